@@ -1,0 +1,16 @@
+using System;
+
+namespace DalveVik.Skins {
+    public static class VideoQuelle {
+        // Reine ASCII-Pfade werden als file-URL weitergegeben, alle anderen unveraendert.
+        public static string Url(string datei) {
+            if (string.IsNullOrEmpty(datei))
+                return datei;
+            string text = datei;
+            for (int i = 0; i < text.Length; i++)
+                if (text[i] > 127)
+                    return datei;
+            return new Uri(datei).AbsoluteUri;
+        }
+    }
+}
