@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using DalveVik.Skins;
-using DalveVik.Skins.Community;
 
 namespace DalveVik.Skins.App {
     // Brücke zwischen Community-Kern und Oberfläche

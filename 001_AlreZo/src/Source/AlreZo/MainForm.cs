@@ -4,8 +4,8 @@ using System.Drawing;
 using System.Linq;
 using System.IO;
 using System.Windows.Forms;
-using M = DalveVik.Skins.App.PlaylistBetrieb;
-using S = DalveVik.Skins.App.PlaylistSpeicher;
+using M = DalveVik.Skins.PlaylistBetrieb;
+using S = DalveVik.Skins.PlaylistSpeicher;
 
 
 namespace DalveVik.Skins.App

@@ -10,15 +10,6 @@ namespace DalveVik.Skins.App
 {
     internal sealed partial class MainForm : NtFenster
     {
-        private Katalog katalog;
-        private string videoLokal;
-        private GalerieEintrag detail;
-        private PictureBox detailBild;
-        private MemoryStream clipStrom;
-        private string seite = "start";
-        private string videoHinweis;
-        private readonly Dictionary<string, Image> vorschauen = new Dictionary<string, Image>();
-        private readonly Dictionary<string, Image> bildMinis = new Dictionary<string, Image>();
 
 
 
