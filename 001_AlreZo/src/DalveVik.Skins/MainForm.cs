@@ -164,6 +164,7 @@ void VideoWaehlen(KatalogSkin s)
     if (!wahl.Ok || string.IsNullOrEmpty(wahl.FassungId)) return;
     var ss = SkinZustand.Laden();
     ss.VideoAkkuPause = wahl.AkkuPause; ss.Speichern();
+    VideoBetrieb.MitDatei(v => v.AkkuPause = wahl.AkkuPause);
     var lade = new ArbeitDialog(s.Titel + " laden",
         p => SkinManager.VideoLaden(katalog!, s, wahl.FassungId!, p), "Jetzt anwenden");
     lade.ShowDialog(this);

@@ -59,6 +59,8 @@ namespace DalveVik.Skins
         static VideoSitzung sitzung = new VideoSitzung();
         static bool akkuPause = true;
         static string appArt = "pause";
+        // Wie viele Starts (Katalog und lokal) es vor dem nächsten schon gab.
+        public static int Vorigeversuche { get; private set; }
 
         sealed class WindowsBesitz : IDesktopBesitz
         {
@@ -107,6 +109,7 @@ namespace DalveVik.Skins
             VideoSchritt schritt;
             lock (Gate)
             {
+                Vorigeversuche++;
                 sitzung = new VideoSitzung();
                 VideoDesktopHost.Vollbild.Leeren();
                 sitzungDiesesThreads = sitzung;
@@ -476,6 +479,7 @@ namespace DalveVik.Skins
             {
                 // Gründe mitnehmen, sonst steht ein gerade noch pausierter Start
                 // am Host vorbei auf null, und NutzerPausiert meldet nicht mehr.
+                Vorigeversuche++;
                 VideoPause merker = sitzung.Pause;
                 pausiert = merker.Pausiert;
                 sitzung = new VideoSitzung(merker);

@@ -386,18 +386,19 @@ namespace DalveVik.Skins.App
             }
             leisteNaechstes = leiste("Nächstes", 130, false, () =>
             {
-                string schluessel = VideoDarstellung.Naechstes();
+                LokalNaechstes();
+                string schluessel = string.IsNullOrEmpty(videoLokal) ? null : VideoDarstellung.Lokal(videoLokal);
                 if (schluessel != null)
                     Harness.Protokoll("ABSPIELEN opfer=" + schluessel + " versuch=" + (VideoLauf.Vorigeversuche + 1));
                 else
                     Log.Schreiben("ABSPIELEN grund=nichts-geladen");
             }, "Nächstes Video der Liste.");
-            leisteStopp = leiste("Stopp", 110, false, () => { VideoDarstellung.EinstellungenRegeln(); MedienStopp("nutzer"); }, "Stoppt Hintergrundvideo, eigenes Bild und Vorschau. Die App bleibt.");
+            leisteStopp = leiste("Stopp", 110, false, () => { VideoDarstellungLauf.LaufendMerken("stopp"); MedienStopp("nutzer"); }, "Stoppt Hintergrundvideo, eigenes Bild und Vorschau. Die App bleibt.");
             leistePause = leiste(VideoLauf.NutzerPausiert ? "Weiter" : "Pause", 120, false, () =>
             {
                 bool pause = !VideoLauf.NutzerPausiert;
-                VideoDarstellung.EinstellungenRegeln();
-                VideoDarstellung.Pause(pause, pause ? "nutzer" : null);
+                VideoDarstellungLauf.LaufendMerken("pause");
+                VideoLauf.NutzerPause(pause);
             }, "Pausiert oder setzt fort. Automatische Pausen bleiben.");
             videoHinweisLbl = leisteStatus;
         }
