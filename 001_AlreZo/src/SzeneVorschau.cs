@@ -53,7 +53,7 @@ namespace DalveVik.Skins
                 string fehler;
                 // das Schreiben hat alles angelegt; die Prüfung liest von der Platte
                 SzeneDokument gelesen = SzeneSpeicher.Lesen(out fehler);
-                SzeneLauf.Lauf vz = SzeneLauf.Vorbereiten(gelesen, 640, 360);
+                Ergebnis vz = SzeneLauf.Vorbereiten(gelesen, 640, 360);
                 if (!vz.Ok) { Log.Schreiben("STOP vorschau vorbereiten"); return 4; }
                 int pw, ph;
                 if (SzenePng.Lesen(SzeneLauf.LetztesPng, out pw, out ph, out fehler) == null

@@ -312,7 +312,7 @@ namespace DalveVik.Skins
                 File.Copy(SzeneSpeicher.Datei, Path.Combine(undo, "vorher.json"), true);
                 File.WriteAllBytes(Path.Combine(undo, "vorher.png"), SzenePng.Kodieren(mitte, 160, 90));
                 string hashVorher = SzeneBild.Sha(mitte);
-                string k2 = SzeneEditor.GewichtSetzen("figur", 0, 0, 0.2);
+                string k2 = SzeneEditor.GewichtSetzen("figur", 0, 0, 0.2, -1, -1);
                 if (k2 == null || SzeneEditor.Arbeit.Ebenen[0].Netz.Einfluss[0].Gewichte[0].Wert != 1.0) { Log.Schreiben("STOP gewicht blieb"); return 5; }
                 File.WriteAllText(Path.Combine(undo, "abgewiesen.txt"), k2, new UTF8Encoding(false));
                 if (SzeneEditor.KnochenSetzen("figur", 1, 1000, rx, ry + 24, 0.0) != null) return 4;
@@ -392,7 +392,7 @@ namespace DalveVik.Skins
             if (SzeneEditor.PunktSetzen("figur", 2, 31, 0) != null) return "p2";
             if (SzeneEditor.KnochenAnlegen("figur", "mitte", -1, 16, 8) != null) return "knochen";
             foreach (int i in new[] { 1, 2, 4, 5 })
-                if (SzeneEditor.GewichtSetzen("figur", i, 1, 1.0) != null) return "gewicht";
+                if (SzeneEditor.GewichtSetzen("figur", i, 1, 1.0, -1, -1) != null) return "gewicht";
             SzeneNetzDaten n = SzeneEditor.Arbeit.Ebenen[0].Netz;
             if (n.Knoten.Count != 6 || n.Dreiecke.Count != 4 || n.Knochen.Count != 2) return "zaehlung";
             return null;
