@@ -334,6 +334,8 @@ namespace DalveVik.Skins.App
             zeile("Vorschau", 520, 136, 200, 22, 12, true, Farben.Akzent);
             var bild = new PictureBox { Bounds = new Rectangle(P(520f), P(156f), P(400f), P(148f)), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Farben.Karte };
             flaeche.Controls.Add(bild);
+            bild.Click += (s, e) => { string f = SzeneEditor.Sichern(); if (f != null) zeile(f, 8, 516, 420, 16, 9, false, Farben.Leise); else SzeneVorschauForm.Oeffnen(this, SzeneSpeicher.Lesen(out f)); };
+            klein("Klick aufs Bild: Vorschaufenster", 724, 142, 196);
             if (SzeneLauf.LetztesPng == null) zeile("Noch kein Bild.", 528, 160, 140, 16, 8, false, Farben.Leise);
             zeile("Lage der gewählten Ebene", 220, 174, 280, 16, 9, true, Farben.Text);
             klein("X px", 220, 192, 70);
@@ -359,59 +361,27 @@ namespace DalveVik.Skins.App
             var spiegel = new CheckBox { Bounds = new Rectangle(P(128f), P(358f), P(200f), P(24f)), Text = "Spiegel horizontal", ForeColor = Farben.Text, BackColor = Farben.Nacht };
             if (aus != null) spiegel.Checked = aus.Spiegeln;
             flaeche.Controls.Add(spiegel);
-            knopf("Schlüssel", 340, 356, 100, true, (s, e) => { if (SzeneEditor.Arbeit == null) return; int i = SzeneEditor.Arbeit.KlammerSchreiben; zeit.Text = i.ToString(); });
-            knopf("Weg", 448, 356, 64, false, (s, e) => { SzeneEditor.Arbeit.KlammerLoeschen(); });
-            knopf("Undo", 520, 356, 70, false, (s, e) => { if (SzeneEditor.Arbeit.KlammerZurueck()) zeige.Invoke(); });
-            knopf("Redo", 598, 356, 70, false, (s, e) => { if (SzeneEditor.Arbeit.KlammerVor()) zeile("Wiederhergestellt.", 8, 516, 420, 16, 9, false, Farben.Text); else zeile("Kein späterer Stand.", 8, 516, 420, 16, 9, false, Farben.Leise); });
-            knopf("Bild", 8, 396, 80, false, (s, e) => { var f = new OpenFileDialog { Filter = "Bild|*.png;*.jpg;*.jpeg;*.bmp;*.gif|GIF mit Zeit|*.gif|Alle Dateien|*.*", RestoreDirectory = true }; if (f.ShowDialog() == DialogResult.OK) SzeneLauf.EbeneBild(Pfade.Kritisch(SzeneEditor.Projekt.Ebenen["ebene1.png"], "PNG"), f.FileName); });
-            knopf("Hintergrund", 96, 396, 120, false, (s, e) => { var f = new OpenFileDialog { Filter = "Bild|*.png;*.jpg;*.jpeg;*.bmp;*.gif|GIF mit Zeit|*.gif|Alle Dateien|*.*", RestoreDirectory = true }; if (f.ShowDialog() == DialogResult.OK) SzeneLauf.HintergrundBild(f.FileName); });
-            knopf("Ebene", 224, 396, 90, true, (s, e) => {
-                if (ebenen.SelectedIndex < 0) { zeile("Zuerst eine Ebene wählen, sonst ist unklar, welche erneuert wird.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                var f = new OpenFileDialog { Filter = "Bild|*.png;*.jpg;*.jpeg;*.bmp;*.gif|GIF mit Zeit|*.gif|Alle Dateien|*.*", RestoreDirectory = true }; if (f.ShowDialog() != DialogResult.OK) return;
-                string wer = d.Ebenen[ebenen.SelectedIndex].Datei;
-                SzeneLauf.EbeneBild(Pfade.Kritisch(SzeneEditor.Projekt.Ebenen[wer], "PNG"), f.FileName);
-                if (SzeneLauf.LetztesPng == null) return;
-                using (var m = new MemoryStream(SzeneEditor.Projekt.Ebenen[wer])) using (var g = Image.FromStream(m))
-                {
-                    d.Ebenen[ebenen.SelectedIndex].EbGroesseSetzen(g.Width, g.Height);
-                    zeit.Text = d.Kopf.EbeneBildAendern();
-                }
-                zeile("Ebene «" + d.Ebenen[ebenen.SelectedIndex].Name + "» ersetzt.", 8, 516, 420, 16, 9, false, Farben.Text);
-            });
+            knopf("Schlüssel", 340, 356, 100, true, (s, e) => SzeneAktion(() => SchluesselAusFeldern(zeit, maus, x, y, skala, deck, dreh, ablauf, spiegel, lauf, titel, dauer, ziel, fps, false)));
+            knopf("Weg", 448, 356, 64, false, (s, e) => SzeneAktion(() => SchluesselAusFeldern(zeit, maus, x, y, skala, deck, dreh, ablauf, spiegel, lauf, titel, dauer, ziel, fps, true)));
+            knopf("Undo", 520, 356, 70, false, (s, e) => SzeneAktion(SzeneEditor.Rueckgaengig));
+            knopf("Redo", 598, 356, 70, false, (s, e) => SzeneAktion(SzeneEditor.Wiederholen));
+            knopf("Bild", 8, 396, 80, false, (s, e) => { var f = new OpenFileDialog { Filter = "Bild|*.png;*.jpg;*.jpeg;*.bmp;*.gif|GIF mit Zeit|*.gif|Alle Dateien|*.*", RestoreDirectory = true }; if (f.ShowDialog() == DialogResult.OK) zeile(SzeneEditor.BildAusDatei(f.FileName) ?? "Bild bereit. Jetzt Ebene oder Hintergrund.", 8, 516, 420, 16, 9, false, Farben.Text); });
+            knopf("Hintergrund", 96, 396, 120, false, (s, e) => { var f = new OpenFileDialog { Filter = "Bild|*.png;*.jpg;*.jpeg;*.bmp;*.gif|GIF mit Zeit|*.gif|Alle Dateien|*.*", RestoreDirectory = true }; if (f.ShowDialog() == DialogResult.OK) SzeneAktion(() => SzeneEditor.BildAusDatei(f.FileName) ?? SzeneEditor.Hintergrund(SzeneEditor.LetztesBild)); });
+            knopf("Ebene", 224, 396, 90, true, (s, e) => SzeneAktion(() =>
+            {
+                string f = EbeneAusFeldern(titel, dauer, x, y, skala, parallax, von, bis, reihe, true);
+                if (f == null) szeneWahl = SzeneEditor.Arbeit.Ebenen.Count - 1;
+                return f;
+            }));
             knopf("Übernehmen", 322, 396, 120, false, (s, e) =>
             {
                 if (ebenen.SelectedIndex < 0) { zeile("Zuerst eine Ebene wählen, sonst ist unklar, welche geändert wird.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                try
-                {
-                    decimal px, py, psk, ppar;
-                    int pvon, pbis, preihe;
-                    var zahl = System.Globalization.NumberStyles.Float;
-                    var kultur = System.Globalization.CultureInfo.InvariantCulture;
-                    if (!decimal.TryParse(x.Text, zahl, kultur, out px) || !decimal.TryParse(y.Text, zahl, kultur, out py) || !decimal.TryParse(skala.Text, zahl, kultur, out psk)) { zeile("X, Y oder Skala ungültig.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                    if (!decimal.TryParse(parallax.Text, zahl, kultur, out ppar)) { zeile("Parallax ungültig.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                    if (!int.TryParse(von.Text, out pvon) || !int.TryParse(bis.Text, out pbis) || !int.TryParse(reihe.Text, out preihe)) { zeile("Von, Bis oder Reihe ungültig.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                    if (pvon > pbis) { zeile("Von muss vor Bis liegen.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                    if (preihe < 0) { zeile("Reihenfolge kann nicht unter 0 liegen.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                    string f = d.Ebenen[ebenen.SelectedIndex].EbeneAendern(
-                        decimal.ToDouble(px), decimal.ToDouble(py), decimal.ToDouble(psk), decimal.ToDouble(ppar),
-                        pvon, pbis, preihe,
-                        ablauf.SelectedItem == null ? "einmal" : ablauf.SelectedItem.ToString(),
-                        spiegel.Checked);
-                    var waehlte = ebenen.SelectedIndex;
-                    zeige.Invoke();
-                    ebenen.SelectedIndex = Math.Min(waehlte, Math.Max(ebenen.Items.Count - 1, 0));
-                    zeile(f, 8, 516, 420, 16, 9, false, Farben.Text);
-                }
-                catch (Exception fehler) { zeile("Lage ungültig: " + fehler.Message, 8, 516, 420, 16, 9, false, Farben.Leise); }
+                SzeneAktion(() => EbeneAusFeldern(titel, dauer, x, y, skala, parallax, von, bis, reihe, false));
             });
             knopf("Sichtbar", 450, 396, 100, false, (s, e) =>
             {
                 if (ebenen.SelectedIndex < 0) { zeile("Zuerst eine Ebene wählen, sonst ist unklar, welche ein- oder ausgeblendet wird.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                string f = SzeneEditor.Arbeit.EbeneSichtbarUmschalten(ebenen.SelectedIndex);
-                ebenen.Items.Clear(); foreach (var eb in SzeneEditor.Arbeit.Ebenen) ebenen.Items.Add(eb.Name + (eb.Sichtbar ? "" : " verborgen") + (eb.Netz == null ? "" : " netz"));
-                ebenen.SelectedIndex = Math.Max(ebenen.Items.Count - 1, 0);
-                zeit.Text = SzeneEditor.Arbeit.Kopf.EbeneGeaendert();
-                zeile(f, 8, 516, 420, 16, 9, false, Farben.Text);
+                SzeneAktion(() => SzeneEditor.SichtbarSchalten(ebenen.SelectedIndex));
             });
             zeile("Partikel", 8, 436, 120, 22, 12, true, Farben.Akzent);
             klein("Anzahl", 8, 454, 70);
@@ -421,25 +391,32 @@ namespace DalveVik.Skins.App
             knopf("Partikel", 156, 466, 100, false, (s, e) => {
                 int n, tc;
                 if (!(int.TryParse(anzahl.Text, out n) && int.TryParse(tempo.Text, out tc) && n > 0 && tc > 0)) { zeile("Nur echte Zahlen angeben, z.B. 4 und 8, nicht leer lassen, keine Klammern, keine Kommata.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                SzeneEditor.Arbeit.ParallelInsert(n, tc);
-                zeit.Text = SzeneEditor.Arbeit.Kopf.ParallelGeaendert();
+                string bildName = SzeneEditor.LetztesBild ?? (SzeneEditor.Arbeit != null && SzeneEditor.Arbeit.Partikel.Count > 0 ? SzeneEditor.Arbeit.Partikel[0].Asset : null);
+                if (bildName == null) { zeile("Zuerst ein Bild wählen.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
+                SzeneAktion(() => SzeneEditor.Partikel(bildName, n, tc));
             });
             zeile("Wiedergabe", 520, 310, 160, 22, 12, true, Farben.Akzent);
-            knopf("Vorschau", 520, 328, 100, false, (s, e) => { szeneWahl = ebenen.SelectedIndex; if (d != null) d.Vorschau(SzeneLauf.ZeitMs); });
+            knopf("Vorschau", 520, 328, 100, false, (s, e) =>
+            {
+                szeneWahl = ebenen.SelectedIndex;
+                int zt, m;
+                if (!int.TryParse(zeit.Text, out zt) || !int.TryParse(maus.Text, out m)) { zeile("Zeit oder Maus ungültig.", 8, 516, 420, 16, 9, false, Farben.Leise); return; }
+                zeile(KopfSchreiben(titel, dauer, ziel, fps, lauf) ?? SzeneEditor.Vorschau(zt, m) ?? "Standbild bei " + zt + " ms.", 8, 516, 420, 16, 9, false, Farben.Text);
+            });
             knopf("Anwenden", 628, 328, 110, true, (s, e) =>
             {
                 try
                 {
                     var f = KopfSchreiben(titel, dauer, ziel, fps, lauf);
                     if (f != null) { zeile(f, 8, 516, 420, 16, 9, false, Farben.Leise); return; }
-                    SzeneLauf.UntertitelAnwenden(SzeneEditor.Arbeit);
+                    zeile(SzeneEditor.Anwenden() ?? "Läuft als Hintergrund.", 8, 516, 420, 16, 9, false, Farben.Text);
                 }
                 catch (Exception fehler) { zeile("Anwenden nicht möglich: " + fehler.Message, 8, 516, 420, 16, 9, false, Farben.Leise); }
             });
-            knopf("Pause", 746, 328, 70, false, (s, e) => { SzeneLauf.Pausieren(); });
-            knopf("Weiter", 822, 328, 70, false, (s, e) => { SzeneLauf.Weiter(); });
-            knopf("Stopp", 746, 362, 70, false, (s, e) => { SzeneLauf.Abbrechen(); });
-            knopf("Speichern", 760, 84, 110, true, (s, e) => { var h = KopfSchreiben(titel, dauer, ziel, fps, lauf); if (h != null) { zeile(h, 8, 516, 420, 16, 9, false, Farben.Leise); return; } zeile(SzeneEditor.Arbeit.Speichern(), 8, 516, 420, 16, 9, false, Farben.Text); });
+            knopf("Pause", 746, 328, 70, false, (s, e) => { SzeneLauf.NutzerPause(true); });
+            knopf("Weiter", 822, 328, 70, false, (s, e) => { SzeneLauf.NutzerPause(false); });
+            knopf("Stopp", 746, 362, 70, false, (s, e) => { SzeneFensterHost.Stop(); SzeneLauf.Stop(); });
+            knopf("Speichern", 760, 84, 110, true, (s, e) => { var h = KopfSchreiben(titel, dauer, ziel, fps, lauf); if (h != null) { zeile(h, 8, 516, 420, 16, 9, false, Farben.Leise); return; } zeile(SzeneEditor.Sichern() ?? "Gespeichert.", 8, 516, 420, 16, 9, false, Farben.Text); });
             zeile("Netz", 8, 508, 120, 22, 12, true, Farben.Akzent);
             var teil = wahl(8, 528, 120, new[] { "Punkt", "Dreieck", "Gewicht", "Pose", "Glied" }, "Punkt");
             klein("Index", 136, 512, 70);
@@ -454,52 +431,70 @@ namespace DalveVik.Skins.App
             teil.SelectedIndexChanged += (s, e) =>
             {
                 string t = teil.SelectedItem as string ?? "Punkt";
-                na.Enabled = nb.Enabled = t != "Pose"; nc.Enabled = t == "Glied";
-                netzHinweis.Text = t == "Punkt" ? "Punkt: Index, X und Y in Bildpixeln." : t == "Dreieck" ? "Dreieck: A, B, C falten X und Y des zweidimensionalen Dreiecks." : t == "Gewicht" ? "Gewicht: A und B auf Punkte, C ganzzahlig ab 1." : t == "Pose" ? "Pose: Index, X und Y für die neue Nullstellung." : "Glied: A und B sind Punkte, C ist x oder y.";
+                nc.Enabled = t == "Dreieck" || t == "Gewicht" || t == "Glied";
+                netzHinweis.Text = t == "Punkt" ? "Punkt: Index, X und Y in Bildpixeln." : t == "Dreieck" ? "Dreieck: Index, A, B und C sind Punktnummern." : t == "Gewicht" ? "Gewicht: Index ist der Punkt, A der Knochen, B ein zweiter oder -1, C das Gewicht auf A." : t == "Pose" ? "Pose: Index ist der Knochen, A und B X und Y zur Zeit oben, Drehung °." : "Glied: C ist der Name, Index das Elternglied oder -1, A und B die Ruhelage.";
             };
+            Func<string> gewaehlt = () => SzeneEditor.Arbeit == null || ebenen.SelectedIndex < 0 || ebenen.SelectedIndex >= SzeneEditor.Arbeit.Ebenen.Count ? null : SzeneEditor.Arbeit.Ebenen[ebenen.SelectedIndex].Name;
             knopf("Setzen", 480, 524, 90, true, (s, e) =>
             {
-                int id, px, py, px2, gewicht;
+                int id, px, py, px2, zt;
+                double wert, dr;
                 if (!int.TryParse(nidx.Text, out id)) { netzHinweis.Text = "Index ungültig."; return; }
+                string eb = gewaehlt();
+                var kultur = System.Globalization.CultureInfo.InvariantCulture;
                 switch (teil.SelectedItem as string)
                 {
                     case "Dreieck":
                         int.TryParse(na.Text, out px); int.TryParse(nb.Text, out py); int.TryParse(nc.Text, out px2);
-                        netzHinweis.Text = d.Gebiet == null ? "Fläche fehlt." : d.Gebiet.DreieckSetzen(id, px, py, px2) == "" ? "Dreieck gesetzt." : "Dreieckzeile ungültig.";
+                        SzeneAktion(() => SzeneEditor.DreieckSetzen(eb, id, px, py, px2));
                         break;
                     case "Gewicht":
-                        int.TryParse(na.Text, out px); int.TryParse(nb.Text, out py); int.TryParse(nc.Text, out gewicht);
-                        netzHinweis.Text = d.Gewicht == null ? "Gewichtung fehlt." : d.Gewicht.HebelSetzen(id, px, py, gewicht) == "ungültig." ? "Hebelzeile ungültig." : "Gewichtung gesetzt.";
+                        if (!int.TryParse(na.Text, out px) || !int.TryParse(nb.Text, out py)) { netzHinweis.Text = "Knochen ungültig."; return; }
+                        if (!double.TryParse(nc.Text, System.Globalization.NumberStyles.Float, kultur, out wert)) wert = 1;
+                        SzeneAktion(() => SzeneEditor.GewichtSetzen(eb, id, px, wert, py, 1 - wert));
                         break;
                     case "Pose":
                         if (!int.TryParse(na.Text, out px) || !int.TryParse(nb.Text, out py)) { netzHinweis.Text = "X und Y sind ungültig."; return; }
-                        netzHinweis.Text = d.Netz == null ? "Kein Netz gewählt." : (d.Netz.PoseSetzen(id, px, py) == "" ? "Pose gesetzt." : "Netz ungültig.");
+                        if (!int.TryParse(zeit.Text, out zt) || !double.TryParse(dreh.Text, System.Globalization.NumberStyles.Float, kultur, out dr)) { netzHinweis.Text = "Zeit oder Drehung ungültig."; return; }
+                        SzeneAktion(() => SzeneEditor.KnochenSetzen(eb, id, zt, px, py, dr));
                         break;
                     case "Glied":
                         int.TryParse(na.Text, out px); int.TryParse(nb.Text, out py);
-                        netzHinweis.Text = d.Hebel == null ? "Hebel fehlt." : d.Hebel.GliedSetzen(id, px, py, nc.Text) == "ungültig." ? "Gliedzeile ungültig." : "Glied gesetzt.";
+                        SzeneAktion(() => SzeneEditor.KnochenAnlegen(eb, nc.Text, id, px, py));
                         break;
                     default:
                         if (!int.TryParse(na.Text, out px) || !int.TryParse(nb.Text, out py)) { netzHinweis.Text = "X und Y sind ungültig."; return; }
-                        if (d.Netz == null) { netzHinweis.Text = "Kein Netz gewählt."; return; }
-                        netzHinweis.Text = d.Netz.PunktSetzen(id, px, py) == "" ? "Punkt gesetzt." : "Netz ungültig.";
+                        SzeneAktion(() => SzeneEditor.PunktSetzen(eb, id, px, py));
                         break;
                 }
             });
-            knopf("Netz", 578, 524, 80, false, (s, e) => { var f = new OpenFileDialog { Filter = "Netz|arrows.obj;*.obj|Alle Dateien|*.*", RestoreDirectory = true }; if (f.ShowDialog() == DialogResult.OK) netzHinweis.Text = d.Netz.NetzLaden(f.FileName); });
-            knopf("Prüfen", 666, 524, 90, false, (s, e) => { if (d.Gebiet != null) { netzHinweis.Text = "Nur Seite bis Seite in Bildpixeln."; return; } netzHinweis.Text = d.Netz == null ? "Kein Netz gewählt." : d.Netz.NetzPruefen(); });
+            knopf("Netz", 578, 524, 80, false, (s, e) => SzeneAktion(() => SzeneEditor.NetzAnlegen(gewaehlt())));
+            knopf("Prüfen", 666, 524, 90, false, (s, e) => { netzHinweis.Text = SzeneEditor.NetzMeldung(gewaehlt()) ?? "Netz gültig."; });
             zeile("Paket", 8, 572, 120, 22, 12, true, Farben.Akzent);
             klein("Lizenz, Selbstauskunft", 8, 586, 220);
             var lizenz = feld(8, 600, 220, "selbstauskunft: eigene dateien");
-            knopf("Laden", 236, 596, 72, false, (s, e) => { var f = new OpenFileDialog { Filter = "Bild|*.png;*.jpg;*.jpeg;*.gif|Alle Dateien|*.*", RestoreDirectory = true }; if (f.ShowDialog() == DialogResult.OK) zeile(SzeneLauf.EbeneBild(true, f.FileName) ? "Ebene 1, bild.png, folgt." : "Nicht lesbar.", 8, 516, 420, 16, 9, false, Color.Black); });
-            knopf("Export", 316, 596, 80, true, (s, e) => { zeile(d.PaketExportieren(), 8, 516, 420, 16, 9, false, Color.Black); });
-            knopf("Import", 404, 596, 80, false, (s, e) => { zeile(d.PaketImportieren(), 8, 516, 420, 16, 9, false, Color.Black); if (d.PaketBereit) { var q = d.PaketSandkasten(); if (q != "OK") { d.PaketBereit = false; zeile(q, 8, 516, 420, 16, 9, false, Color.Black); } } });
-            knopf("Sichern", 492, 596, 80, false, (s, e) => { zeile(d.PaketSichern(), 8, 516, 420, 16, 9, false, Color.Black); });
-            knopf("Holen", 580, 596, 72, false, (s, e) => { zeile(d.PaketHolen(), 8, 516, 420, 16, 9, false, Color.Black); });
-            zeige = () => { zeit.Text = (SzeneZeit.Einzel + SzeneLade.ZeitVersatz).ToString(); };
-            szeneHinweis = () => { if (!bild.IsDisposed) { bild.Image = SzeneLauf.Vorbild(); } };
+            Func<bool, string> zip = speichern =>
+            {
+                FileDialog f = speichern ? (FileDialog)new SaveFileDialog { Filter = "Szenenpaket|*.zip", DefaultExt = "zip" } : new OpenFileDialog { Filter = "Szenenpaket|*.zip|Alle Dateien|*.*" };
+                f.RestoreDirectory = true;
+                return f.ShowDialog() == DialogResult.OK ? f.FileName : null;
+            };
+            knopf("Laden", 236, 596, 72, false, (s, e) => { var f = new OpenFileDialog { Filter = "Bild|*.png;*.jpg;*.jpeg;*.gif|Alle Dateien|*.*", RestoreDirectory = true }; if (f.ShowDialog() == DialogResult.OK) zeile(SzeneEditor.BildAusDatei(f.FileName) ?? "Bild bereit. Jetzt Ebene oder Hintergrund.", 8, 516, 420, 16, 9, false, Farben.Text); });
+            knopf("Export", 316, 596, 80, true, (s, e) => { string z = zip(true); if (z != null) zeile(SzeneEditor.Sichern() ?? SzenePaket.Exportieren(z, "eigene dateien", lizenz.Text) ?? "Exportiert.", 8, 516, 420, 16, 9, false, Farben.Text); });
+            knopf("Import", 404, 596, 80, false, (s, e) => { string z = zip(false); if (z != null) SzeneAktion(() => SzenePaket.Importieren(z) ?? SzeneEditor.Laden()); });
+            knopf("Sichern", 492, 596, 80, false, (s, e) => { string z = zip(true); if (z != null) zeile(SzeneEditor.Sichern() ?? SzenePaket.Sichern(z, "eigene dateien", lizenz.Text) ?? "Gesichert.", 8, 516, 420, 16, 9, false, Farben.Text); });
+            knopf("Holen", 580, 596, 72, false, (s, e) => { string z = zip(false); if (z != null) SzeneAktion(() => SzenePaket.Wiederherstellen(z) ?? SzeneEditor.Laden()); });
+            zeige = () => { zeit.Text = SzeneLauf.ZeitMs.ToString(); };
+            szeneHinweis = () =>
+            {
+                byte[] png = SzeneLauf.LetztesPng;
+                if (bild.IsDisposed || png == null) return;
+                using (var m = new MemoryStream(png)) using (var g = Image.FromStream(m)) bild.Image = new Bitmap(g);
+            };
             SzeneLauf.Geaendert += szeneHinweis;
+            szeneHinweis.Invoke();
             zeige.Invoke();
+            if (szeneMeldung != null) { zeile(szeneMeldung, 8, 516, 420, 16, 9, false, Farben.Leise); szeneMeldung = null; }
             ebenen.SelectedIndexChanged += (s, e) =>
             {
                 if (ebenen.SelectedIndex < 0 || ebenen.SelectedIndex == szeneWahl) return;

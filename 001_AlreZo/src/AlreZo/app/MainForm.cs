@@ -28,7 +28,7 @@ namespace DalveVik.Skins.App
 
         private string EbeneAusFeldern(TextBox titel, TextBox dauer, TextBox x, TextBox y, TextBox skala, TextBox parallax, TextBox von, TextBox bis, TextBox reihe, bool neu)
         {
-            if (string.IsNullOrEmpty(SzeneEditor.LetztesBild) && (SzeneEditor.Arbeit == null || SzeneEditor.Arbeit.Ebenen.Count == 0)) return "Zuerst ein Bild wählen";
+            if (string.IsNullOrEmpty(SzeneEditor.LetztesBild) && (neu || SzeneEditor.Arbeit == null || SzeneEditor.Arbeit.Ebenen.Count == 0)) return "Zuerst ein Bild wählen";
             int dz, px, py, vn, bis_, rh;
             if (!int.TryParse(dauer.Text, out dz) || !int.TryParse(x.Text, out px) || !int.TryParse(y.Text, out py) || !int.TryParse(von.Text, out vn) || !int.TryParse(bis.Text, out bis_) || !int.TryParse(reihe.Text, out rh)) return "Zahl ungültig";
             double sk, par;
@@ -47,10 +47,14 @@ namespace DalveVik.Skins.App
             return SzeneEditor.Ebene(name, asset, px, py, sk, rh, sichtbar, par, vn, bis_);
         }
 
+        // Meldung der letzten Szenenaktion, die neu aufgebaute Seite zeigt sie einmal.
+        private string szeneMeldung;
+
         private void SzeneAktion(Func<string> arbeit)
         {
             string fehler = arbeit();
             if (fehler != null) Log.Schreiben("SZENE fenster " + fehler);
+            szeneMeldung = fehler;
             Zeigen("szene");
         }
 
