@@ -89,7 +89,7 @@ namespace DalveVik.Skins
             var rollen = (pack.Rollen ?? new List<ZeigerRolle>())
                 .Where(x => Rollen.Contains(x.Rolle, StringComparer.OrdinalIgnoreCase))
                 .GroupBy(x => x.Rolle, StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(g => g.Key, g => Path.Combine(ordner, g.First().Pfad.Replace('/', '\\')), StringComparer.OrdinalIgnoreCase);
+                .ToDictionary(g => g.Key, g => Path.Combine(ordner, g.First().Pfad.Replace('/', Path.DirectorySeparatorChar)), StringComparer.OrdinalIgnoreCase);
             if (rollen.Count == 0) return Ergebnis.Fehler("Das Paket enthält keine Mauszeiger.");
 
             progress(15, "Mauszeiger prüfen");

@@ -13,6 +13,14 @@ namespace DalveVik.Skins
         Span = 5,
     }
 
+    [StructLayout(LayoutKind.Sequential)]
+    public struct RECT { public int Left, Top, Right, Bottom; }
+
+    /// <summary>Die COM-Klasse DesktopWallpaper; liefert <see cref="IDesktopWallpaper"/>.</summary>
+    [ComImport]
+    [Guid("C2CF3110-460E-4FC1-B9D0-8A1C0C9CC4BD")]
+    public class DesktopWallpaperCo { }
+
     /// <summary>Windows' eigenes Desktop-Hintergrundbild (COM).</summary>
     [ComImport]
     [Guid("B92B56A9-8B55-4E14-9A89-0199BBB6F93B")]

@@ -28,7 +28,7 @@ namespace DalveVik.Skins
 
             var gewaehlt = b.Fassungen.OrderBy(x => x.Breite).FirstOrDefault(x => x.Breite >= breit)
                         ?? b.Fassungen.OrderBy(x => x.Breite).Last();
-            return Path.Combine(ordner, gewaehlt.Pfad.Replace('/', '\\'));
+            return Path.Combine(ordner, gewaehlt.Pfad.Replace('/', Path.DirectorySeparatorChar));
         }
 
         static IDesktopWallpaper Com()

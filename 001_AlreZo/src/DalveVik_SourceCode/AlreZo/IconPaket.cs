@@ -30,7 +30,7 @@ namespace DalveVik.Skins
         {
             var p = Pakete.Lesen(ordner) ?? throw new InvalidDataException("pack.json fehlt in " + ordner);
             if (p.Typ != "icons") throw new InvalidDataException("Kein Icon Skin");
-            var r = new IconPaket { Id = p.Id, Version = p.Version, Ordner = ordner, DllPfad = Path.Combine(ordner, p.Dll.Replace('/', '\\')) };
+            var r = new IconPaket { Id = p.Id, Version = p.Version, Ordner = ordner, DllPfad = Path.Combine(ordner, p.Dll.Replace('/', Path.DirectorySeparatorChar)) };
             foreach (var zeile in File.ReadAllLines(Path.Combine(ordner, p.Motive)))
             {
                 var t = zeile.TrimEnd('\r').Split('\t');

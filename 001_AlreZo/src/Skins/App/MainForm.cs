@@ -511,7 +511,7 @@ namespace DalveVik.Skins.App
                 }
                 else if (g.Inst != null)
                     knoepfe.Add(Knopf(this, "Vom PC entfernen", X0, ly, 150, false,
-                        () => VideoInstallation.Entfernen(g.Inst), 38, "Löscht die geladene Videodatei von diesem PC."));
+                        () => Entfernen(g.Inst.Id, g.Inst.Titel), 38, "Löscht die geladene Videodatei von diesem PC."));
             }
             if (!g.Katalog)
             {

@@ -145,11 +145,11 @@ namespace DalveVik.Skins
             return v != null && v.IndexOf(Kennzeichen, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        // Ordner unter \NeoTyger\Designs\
-        public const string Kennzeichen = @"\NeoTyger\Designs\";
+        // Ordner unter Pfade.Designs
+        public static string Kennzeichen { get { return Designs + Path.DirectorySeparatorChar; } }
         public static bool GehoertZu(string v, string skinId)
         {
-            return v != null && v.IndexOf(Kennzeichen + skinId + @"\", StringComparison.OrdinalIgnoreCase) >= 0;
+            return v != null && v.IndexOf(Kennzeichen + skinId + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0;
         }
     }
 }
