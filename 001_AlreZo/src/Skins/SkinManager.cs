@@ -13,12 +13,7 @@ namespace DalveVik.Skins
             return Sicher("Laden " + s.Id, () =>
             {
                 VideoAbbruch.Anfang();
-                string ordner = Pakete.LadenUndEntpacken(k, s, p);
-                var z = SkinZustand.Laden();
-                var alt = z.Finde(s.Id);
-                // Eine ältere Fassung bleibt nur liegen, solange Windows sie noch benutzt.
-                if (alt != null && alt.Version != s.Version && !z.IstAktiv(s.Id)) Ordner.Loeschen(alt.Ordner);
-                Eintragen(z, s, ordner, null);
+                Eintragen(s, Pakete.LadenUndEntpacken(k, s, p), null);
                 p(100, "Fertig");
                 return new Ergebnis { Erledigt = { s.Titel + " geladen" } };
             });
@@ -38,14 +33,18 @@ namespace DalveVik.Skins
                 p(92, "Standbild");
                 string poster = VideoCache.PosterSicherstellen(k, s, n => { });
                 VideoCache.LokalSchreiben(null, s, f, datei, poster);
-                Eintragen(SkinZustand.Laden(), s, Pakete.SkinOrdner(s.Id, s.Version), f.Id);
+                Eintragen(s, Pakete.SkinOrdner(s.Id, s.Version), f.Id);
                 p(100, "Fertig");
                 return new Ergebnis { Erledigt = { s.Titel + " geladen (" + (f.Name ?? f.Id) + ")" } };
             });
         }
 
-        static void Eintragen(SkinZustand z, KatalogSkin s, string ordner, string fassungId)
+        static void Eintragen(KatalogSkin s, string ordner, string fassungId)
         {
+            var z = SkinZustand.Laden();
+            var alt = z.Finde(s.Id);
+            // Eine ältere Version bleibt nur liegen, solange Windows sie noch benutzt.
+            if (alt != null && alt.Version != s.Version && !z.IstAktiv(s.Id)) Ordner.Loeschen(alt.Ordner);
             z.Installiert.RemoveAll(x => x.Id == s.Id);
             z.Installiert.Add(new InstSkin { Id = s.Id, Typ = s.Typ, Version = s.Version, Titel = s.Titel, Ordner = ordner, FassungId = fassungId });
             z.Speichern();
@@ -101,6 +100,7 @@ namespace DalveVik.Skins
                 if (bild != null) z.HintergrundBild = bild;
                 if (lokal != null) { z.AktivVideo = id; z.VideoFassungId = lokal.Fassung.Id; }
                 z.Speichern();
+                p(100, "Fertig");
                 return r;
             });
         }
