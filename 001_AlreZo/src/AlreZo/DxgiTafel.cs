@@ -9,16 +9,6 @@ namespace DalveVik.Skins
     /// </summary>
     internal sealed class DxgiTafel : IDisposable
     {
-        [DllImport("d3d11.dll")]
-        private static extern int D3D11CreateDevice(
-            IntPtr adapter, int driver, IntPtr software, uint flags, int[] levels, uint n,
-            uint sdk, out IntPtr device, out int level, out IntPtr context);
-
-        private static readonly int[] Stufen = new int[] { 0xb100, 0xa100, 0xa000 }; // 11_1, 10_1, 10_0
-        private static readonly Guid IidDxgiDevice = new Guid("54ec77fa-1377-44e6-8c32-88fd5f44c84c");
-        private static readonly Guid IidDxgiFactory = new Guid("7b7166ec-21c7-44ae-b21a-c9ae321ae369");
-        private static readonly Guid IidTexture2D = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c");
-
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate int CreateSwapFn(IntPtr self, IntPtr device, IntPtr desc, out IntPtr swapChain);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -61,14 +51,14 @@ namespace DalveVik.Skins
             try
             {
                 int level;
-                int hr = D3D11CreateDevice(IntPtr.Zero, 1, IntPtr.Zero, 0x20, Stufen, (uint)Stufen.Length,
+                int hr = NativeMf.D3D11CreateDevice(IntPtr.Zero, 1, IntPtr.Zero, 0x20, NativeMf.FeatureLevels, (uint)NativeMf.FeatureLevels.Length,
                     7, out d.dev, out level, out d.ctx);
                 if (hr < 0 || d.dev == IntPtr.Zero)
-                    hr = D3D11CreateDevice(IntPtr.Zero, 5, IntPtr.Zero, 0x20, Stufen, (uint)Stufen.Length,
+                    hr = NativeMf.D3D11CreateDevice(IntPtr.Zero, 5, IntPtr.Zero, 0x20, NativeMf.FeatureLevels, (uint)NativeMf.FeatureLevels.Length,
                         7, out d.dev, out level, out d.ctx);
                 if (hr < 0 || d.dev == IntPtr.Zero) { grund = "geraet hr=0x" + hr.ToString("X8"); d.Dispose(); return null; }
 
-                Guid giid = IidDxgiDevice;
+                Guid giid = NativeMf.DxgiDevice;
                 IntPtr gp; int q = Marshal.QueryInterface(d.dev, ref giid, out gp);
                 if (q < 0 || gp == IntPtr.Zero) { grund = "idxgidevice hr=0x" + q.ToString("X8"); d.Dispose(); return null; }
                 IntPtr adapter = IntPtr.Zero, factory = IntPtr.Zero;
@@ -76,7 +66,7 @@ namespace DalveVik.Skins
                 {
                     hr = F<GetAdapterFn>(gp, 7)(gp, out adapter);
                     if (hr < 0 || adapter == IntPtr.Zero) { grund = "adapter hr=0x" + hr.ToString("X8"); d.Dispose(); return null; }
-                    Guid fiid = IidDxgiFactory;
+                    Guid fiid = NativeMf.DxgiFactory;
                     hr = F<GetParentFn>(adapter, 6)(adapter, ref fiid, out factory);
                     if (hr < 0 || factory == IntPtr.Zero) { grund = "factory hr=0x" + hr.ToString("X8"); d.Dispose(); return null; }
                     F<MakeAssocFn>(factory, 8)(factory, hwnd, 1 | 2);   // KEINE Fensteraenderung
@@ -129,7 +119,7 @@ namespace DalveVik.Skins
             IntPtr buf = IntPtr.Zero;
             try
             {
-                Guid tiid = IidTexture2D;
+                Guid tiid = NativeMf.Texture2D;
                 int hr = buffer(swap, 0, ref tiid, out buf);
                 if (hr < 0 || buf == IntPtr.Zero) { Grund = "getbuffer hr=0x" + hr.ToString("X8"); return false; }
                 update(ctx, buf, 0, IntPtr.Zero, bgra, (uint)(w * 4), 0);

@@ -181,16 +181,14 @@ namespace DalveVik.Skins
         [System.Runtime.InteropServices.ComImport]
         [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
         [System.Runtime.InteropServices.Guid("0000010c-0000-0000-C000-000000000046")]
-        private interface IPersistKlasse
+        internal interface IPersistKlasse
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
             int GetClassID(out Guid clsid);
         }
 
-        private static class Quelle
+        internal static class Quelle
         {
-            [System.Runtime.InteropServices.DllImport("mfplat.dll", EntryPoint = "MFTEnumEx")]
-            public static extern int MFTEnumEx(ref Guid category, uint flags, ref RegisterInfo input, IntPtr output, out IntPtr activates, out uint count);
             [System.Runtime.InteropServices.DllImport("mfplat.dll", EntryPoint = "MFCreateMediaType")]
             public static extern int MFCreateMediaType(out IMFAttributes type);
             [System.Runtime.InteropServices.DllImport("mfreadwrite.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, EntryPoint = "MFCreateSourceReaderFromURL")]
@@ -209,7 +207,8 @@ namespace DalveVik.Skins
                 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
                 int SetCurrentMediaType(uint index, IntPtr reserved, IMFAttributes type);
                 void SetCurrentPosition(ref Guid format, IntPtr position);
-                void ReadSample(uint index, uint flags, out uint actual, out uint sampleFlags, out long timestamp, out IntPtr sample);
+                [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+                int ReadSample(uint index, uint flags, IntPtr actual, IntPtr sampleFlags, IntPtr timestamp, IntPtr sample);
                 void Flush(uint index);
                 void GetServiceForStream(uint index, ref Guid service, ref Guid riid, out IntPtr obj);
                 void GetPresentationAttribute(uint index, ref Guid key, IntPtr value);
@@ -225,7 +224,7 @@ namespace DalveVik.Skins
         {
             Ergebnis erg = new Ergebnis { Fakt = "nicht-gelesen", Clsid = "nicht-gelesen" };
             if (!VideoDesktopHost.IstWindows || string.IsNullOrEmpty(datei)) return erg;
-            List<Guid> hardware = HardwareClsids();
+            List<Guid> hardware = NativeMf.HardwareClsids();
             erg.HardwareAnzahl = hardware.Count;
             IntPtr device = IntPtr.Zero, kontext = IntPtr.Zero, manager = IntPtr.Zero;
             object ifManager = null, ifLeser = null;
@@ -333,33 +332,5 @@ namespace DalveVik.Skins
             }
         }
         private static Ergebnis Fertig(Ergebnis erg, int anzahl) { erg.HardwareAnzahl = anzahl; erg.Fakt = VideoDecodePfad.Fakt(false, false, false, false, false, erg.Manager, anzahl); return erg; }
-        private static List<Guid> HardwareClsids()
-        {
-            List<Guid> liste = new List<Guid>();
-            try
-            {
-                Guid kategorie = new Guid("d6c02d4b-6833-45b4-971a-05a4b04bab91");
-                RegisterInfo eingabe = new RegisterInfo { Major = new Guid("73646976-0000-0010-8000-00aa00389b71"), Sub = new Guid(0x34363248, 0x0000, 0x0010, 0x80, 0x00, 0x00, 0xAA, 0x00, 0x38, 0x9B, 0x71) };
-                if (Quelle.MFTEnumEx(ref kategorie, 0x47u, ref eingabe, IntPtr.Zero, out IntPtr feld, out uint anzahl) < 0 || feld == IntPtr.Zero) return liste;
-                Guid klasseId = new Guid("6821c42b-65a4-4e82-99bc-9a88205ecd0c");
-                for (uint i = 0; i < anzahl; i++)
-                {
-                    IntPtr aktiv = Marshal.ReadIntPtr(feld, (int)i * IntPtr.Size);
-                    if (aktiv == IntPtr.Zero) continue;
-                    try
-                    {
-                        IMFAttributes attr = (IMFAttributes)Marshal.GetObjectForIUnknown(aktiv);
-                        attr.GetGUID(ref klasseId, out Guid clsid);
-                        liste.Add(clsid);
-                        Marshal.ReleaseComObject(attr);
-                    }
-                    catch { Marshal.Release(aktiv); }
-                }
-                Marshal.FreeCoTaskMem(feld);
-            }
-            catch (Exception fehler) { Log.Schreiben("DECODE enum fehler=" + fehler.GetType().Name); }
-            return liste;
-        }
-        private struct RegisterInfo { public Guid Major; public Guid Sub; }
     }
 }

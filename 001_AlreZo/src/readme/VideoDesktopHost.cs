@@ -1921,7 +1921,7 @@ namespace DalveVik.Skins
                     + " ausgabe4k=" + (breite >= 3840 && hoehe >= 2160 ? "ja" : "nein") + " sicht=nicht-geprueft");
             }
 
-            void Post(int msgId)
+            void Post(uint msgId)
             {
                 IntPtr ziel = VideoEreignis.Steuerfenster(video, msg);
                 if (ziel != IntPtr.Zero)

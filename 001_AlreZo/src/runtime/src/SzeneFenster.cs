@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using Win32 = DalveVik.Skins.NativeMf;
 
 namespace DalveVik.Skins
 {
@@ -154,11 +155,11 @@ namespace DalveVik.Skins
         private static int Ablauf(bool kurztest, SzeneDokument gegeben = null,
             System.Threading.ManualResetEvent bereit = null)
         {
-            SzeneFensterHost.Win32.Platz p;
-            try { if (!SzeneFensterHost.Win32.PlatzFinden(out p)) { Bereit(bereit, 17); return 17; } }
+            Win32.Platz p;
+            try { if (!Win32.PlatzFinden(out p)) { Bereit(bereit, 17); return 17; } }
             catch (DllNotFoundException) { throw; }
-            SzeneFensterHost.Win32.RECT innen;
-            SzeneFensterHost.Win32.GetClientRect(p.Parent, out innen);
+            Win32.RECT innen;
+            Win32.GetClientRect(p.Parent, out innen);
             int cw = Math.Max(0, innen.Right - innen.Left), ch = Math.Max(0, innen.Bottom - innen.Top);
             if (cw < 1 || ch < 1) { Log.Schreiben("SZENE fenster art=WorkerW client=0 exit=17"); Bereit(bereit, 17); return 17; }
             if ((long)cw * ch > 2073600L || cw >= 3840 || ch >= 2160)
@@ -214,7 +215,7 @@ namespace DalveVik.Skins
             try
             {
                 StringBuilder s = new StringBuilder(260);
-                if (!SzeneFensterHost.Win32.SystemParametersInfoW(0x0073u, (uint)s.Capacity, s, 0)) return "";
+                if (!Win32.SystemParametersInfoW(0x0073u, (uint)s.Capacity, s, 0)) return "";
                 return s.ToString();
             }
             catch { return ""; }
@@ -241,7 +242,7 @@ namespace DalveVik.Skins
 
             /// <summary>An WorkerW gehefteter WS_CHILD mit Millisekunden-Takt. Der Puffer ist eine
             /// Abnahmedatei im Rahmenordner, die manifest.txt beschreibt.</summary>
-            public int Run(SzeneFensterHost.Win32.Platz platz, int cw, int ch, int bilder,
+            public int Run(Win32.Platz platz, int cw, int ch, int bilder,
                 bool kurztest, System.Threading.ManualResetEvent bereit)
             {
                 worker = platz.Parent;
@@ -323,7 +324,7 @@ namespace DalveVik.Skins
                     uhrHost = Stopwatch.StartNew();
                     Win32.SetTimer(hwnd, (IntPtr)1, (uint)Math.Max(1, 1000 / fps), IntPtr.Zero);
                     Win32.MSG m;
-                    while (Win32.GetMessage(out m, IntPtr.Zero, 0, 0))
+                    while (Win32.GetMessage(out m, IntPtr.Zero, 0, 0) > 0)
                     {
                         Win32.TranslateMessage(ref m);
                         Win32.DispatchMessage(ref m);
@@ -349,7 +350,7 @@ namespace DalveVik.Skins
                 }
                 Win32.SetTimer(hwnd, (IntPtr)1, (uint)(1000 / fps), IntPtr.Zero);
                 Win32.MSG msg;
-                while (!ende && Win32.GetMessage(out msg, IntPtr.Zero, 0, 0))
+                while (!ende && Win32.GetMessage(out msg, IntPtr.Zero, 0, 0) > 0)
                 {
                     Win32.TranslateMessage(ref msg);
                     Win32.DispatchMessage(ref msg);
@@ -684,138 +685,6 @@ namespace DalveVik.Skins
                 SzeneFensterHost.Offen = false;
                 if (!powerGesehen) Log.Schreiben("SZENE power ereignis=keins simuliert=nein");
             }
-        }
-
-        /// <summary>Kleine Win32-Deklarationen.</summary>
-        private static class Win32
-        {
-            public const uint WS_CHILD = 0x40000000, WS_VISIBLE = 0x10000000, WS_CLIPSIBLINGS = 0x04000000;
-            public const int GWLP_WNDPROC = -4;
-            public const uint SWP_NOACTIVATE = 0x0010;
-            public const uint GW_HWNDPREV = 3;
-            public const uint MONITOR_DEFAULTTONEAREST = 2;
-            public const uint QS_ALLINPUT = 0x04FF, PM_REMOVE = 1;
-            public const uint WM_DESTROY = 0x0002, WM_CLOSE = 0x0010, WM_QUIT = 0x0012, WM_TIMER = 0x0113, WM_POWERBROADCAST = 0x0218;
-            public const int PBT_POWERSETTINGCHANGE = 0x8013;
-
-            [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-            public static extern IntPtr FindWindowW(string cls, string name);
-            [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-            public static extern IntPtr FindWindowExW(IntPtr parent, IntPtr after, string cls, string name);
-            public delegate bool EnumProc(IntPtr hwnd, IntPtr l);
-            [DllImport("user32.dll")]
-            public static extern bool EnumWindows(EnumProc lp, IntPtr l);
-            [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-            public static extern IntPtr SendMessageTimeoutW(IntPtr h, uint msg, IntPtr w, IntPtr l, uint flags, uint timeout, out IntPtr result);
-
-            // Fenster
-            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-            public struct WNDCLASS
-            {
-                public uint style; public IntPtr lpfnWndProc; public int cbClsExtra, cbWndExtra;
-                public IntPtr hInstance, hIcon, hCursor, hbrBackground; public string lpszMenuName, lpszClassName;
-            }
-            public delegate IntPtr WndProc(IntPtr h, uint m, IntPtr w, IntPtr l);
-            [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-            public static extern ushort RegisterClassW(ref WNDCLASS wc);
-            [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-            public static extern bool UnregisterClassW(string cls, IntPtr inst);
-            [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-            public static extern IntPtr CreateWindowExW(uint ex, string cls, string name, uint style,
-                int x, int y, int w, int h, IntPtr parent, IntPtr menu, IntPtr inst, IntPtr param);
-            [DllImport("user32.dll")] public static extern bool DestroyWindow(IntPtr h);
-            [DllImport("user32.dll")] public static extern IntPtr SetWindowLongPtrW(IntPtr h, int index, IntPtr neu);
-            [DllImport("user32.dll")] public static extern IntPtr GetParent(IntPtr h);
-            [DllImport("user32.dll")] public static extern bool GetClientRect(IntPtr h, out RECT rc);
-            [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern int GetClassNameW(IntPtr h, StringBuilder name, int max);
-            [DllImport("user32.dll")] public static extern uint GetDpiForWindow(IntPtr h);
-            [DllImport("user32.dll")] public static extern IntPtr MonitorFromWindow(IntPtr h, uint flags);
-            [DllImport("shcore.dll")] public static extern int GetDpiForMonitor(IntPtr mon, int typ, out uint x, out uint y);
-            [DllImport("user32.dll")] public static extern IntPtr SetTimer(IntPtr h, IntPtr id, uint ms, IntPtr fn);
-            [DllImport("user32.dll")] public static extern bool KillTimer(IntPtr h, IntPtr id);
-            [DllImport("user32.dll")] public static extern bool GetMessage(out MSG m, IntPtr h, uint min, uint max);
-            [DllImport("user32.dll")] public static extern bool PeekMessage(out MSG m, IntPtr h, uint min, uint max, uint remove);
-            [StructLayout(LayoutKind.Sequential)]
-            public struct MSG { public IntPtr hwnd; public uint message; public IntPtr wParam, lParam; public uint time; public int x, y; }
-            [StructLayout(LayoutKind.Sequential)]
-            public struct RECT { public int Left, Top, Right, Bottom; }
-            [DllImport("user32.dll")] public static extern uint MsgWaitForMultipleObjects(uint n, IntPtr[] handles, bool waitAll, uint ms, uint mask);
-            [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-            public static extern IntPtr CreateWaitableTimerExW(IntPtr attr, string name, uint flags, uint access);
-            [DllImport("kernel32.dll", SetLastError = true)]
-            public static extern bool SetWaitableTimer(IntPtr h, ref long due, int period,
-                IntPtr completion, IntPtr arg, bool resume);
-            [DllImport("kernel32.dll")] public static extern bool CloseHandle(IntPtr h);
-            [DllImport("user32.dll")] public static extern bool TranslateMessage(ref MSG m);
-            [DllImport("user32.dll")] public static extern IntPtr DispatchMessage(ref MSG m);
-            [DllImport("user32.dll")] public static extern IntPtr DefWindowProcW(IntPtr h, uint m, IntPtr w, IntPtr l);
-            [DllImport("user32.dll")] public static extern bool PostMessage(IntPtr h, uint m, IntPtr w, IntPtr l);
-            [DllImport("user32.dll")] public static extern void PostQuitMessage(int code);
-            [DllImport("user32.dll")] public static extern IntPtr GetDC(IntPtr h);
-            [DllImport("user32.dll")] public static extern int ReleaseDC(IntPtr h, IntPtr dc);
-            [DllImport("gdi32.dll")]
-            public static extern int SetDIBitsToDevice(IntPtr dc, int x, int y, uint w, uint h,
-                int xSrc, int ySrc, uint start, uint lines, byte[] bits, ref BITMAPINFO info, uint usage);
-            [StructLayout(LayoutKind.Sequential)]
-            public struct BITMAPINFO
-            {
-                public int biSize, biWidth, biHeight; public short biPlanes, biBitCount; public int biCompression, biSizeImage, biXPelsPerMeter, biYPelsPerMeter, biClrUsed, biClrImportant;
-            }
-            [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-            public static extern bool SystemParametersInfoW(uint action, uint param, StringBuilder wert, uint winini);
-
-            /// <summary>Bevorzugt WorkerW hinter den Symbolen; sonst Progman, wenn DefView darin liegt.</summary>
-            public struct Platz { public IntPtr Parent; public IntPtr DefView; public string Art; }
-            public static bool PlatzFinden(out Platz p)
-            {
-                p = new Platz();
-                IntPtr progman = FindWindowW("Progman", null);
-                if (progman == IntPtr.Zero) { Log.Schreiben("SZENE fenster art=kein-Progman exit=17 wallpaper=unberuehrt icons=unberuehrt"); return false; }
-
-                IntPtr res;
-                SendMessageTimeoutW(progman, 0x052C, IntPtr.Zero, IntPtr.Zero, 0, 1000, out res);
-
-                IntPtr worker = IntPtr.Zero, owner = IntPtr.Zero, def = IntPtr.Zero;
-                EnumWindows(delegate (IntPtr top, IntPtr l)
-                {
-                    IntPtr d = FindWindowExW(top, IntPtr.Zero, "SHELLDLL_DefView", null);
-                    if (d == IntPtr.Zero) return true;
-                    def = d; owner = top;
-                    IntPtr w = FindWindowExW(IntPtr.Zero, top, "WorkerW", null);
-                    if (w != IntPtr.Zero)
-                    {
-                        StringBuilder cs = new StringBuilder(64); GetClassNameW(w, cs, cs.Capacity);
-                        if (cs.ToString() == "WorkerW") worker = w;
-                    }
-                    return true;
-                }, IntPtr.Zero);
-
-                // Bevorzugtes Ziel: WorkerW. DefView ist nicht dessen Kind.
-                if (worker != IntPtr.Zero)
-                {
-                    p.Parent = worker; p.DefView = def; p.Art = "WorkerW";
-                    Log.Schreiben("SZENE fenster suche art=WorkerW parent=" + worker.ToInt64().ToString("X") + " alsWorkerW=ja");
-                    return true;
-                }
-                // Sonst: Progman, falls der DefView dort lebt.
-                if (def != IntPtr.Zero && owner == progman)
-                {
-                    p.Parent = progman; p.DefView = def; p.Art = "Progman-hinter-DefView";
-                    Log.Schreiben("SZENE fenster suche art=Progman-hinter-DefView parent=" + progman.ToInt64().ToString("X") + " alsWorkerW=nein grund=DefView-liegt-in-Progman icon-bleibt-darueber");
-                    return true;
-                }
-                Log.Schreiben("SZENE fenster art=kein-sicherer-parent exit=17 alsWorkerW=nein wallpaper=unberuehrt icons=unberuehrt");
-                return false;
-            }
-
-            [DllImport("user32.dll")]
-            public static extern bool SetWindowPos(IntPtr h, IntPtr nach, int x, int y, int w, int hgt, uint flags);
-            [DllImport("user32.dll")]
-            public static extern IntPtr GetWindow(IntPtr h, uint cmd);
-
-            /// <summary>Energiemeldungen, ausschließlich ein Bildschirm-Zustand.</summary>
-            [DllImport("user32.dll")] public static extern IntPtr RegisterPowerSettingNotification(IntPtr h, ref Guid guid, int flags);
-            [DllImport("user32.dll")] public static extern bool UnregisterPowerSettingNotification(IntPtr h);
         }
     }
 }
