@@ -1,10 +1,21 @@
 /* Stand-in fuer Windows: user32.dll als libuser32.so. Eine Sitzung ohne Explorer-Desktop:
  * kein Fenster (Handles 0, BOOL FALSE, keine Nachrichten). Behalten wird nur, was ein Job
- * zuruecklesen muss: der Hintergrundpfad (SystemParametersInfoW), das Neuladen der Zeiger, DPI 96. */
+ * zuruecklesen muss: der Hintergrundpfad (SystemParametersInfoW, fuer die Sitzung in ~/.dalvevik-win32-hintergrund),
+ * das Neuladen der Zeiger, DPI 96. */
 #include "win32.h"
+#include <stdio.h>
+#include <stdlib.h>
 #include <unistd.h>
 
 static WCHAR hintergrund[1024];
+
+/* Der Hintergrund gilt fuer die ganze Sitzung, nicht nur fuer einen Prozess: er liegt in einer Datei. */
+static FILE *Sitzung(const char *art)
+{
+    char pfad[1024];
+    snprintf(pfad, sizeof pfad, "%s/.dalvevik-win32-hintergrund", getenv("HOME") ? getenv("HOME") : "/tmp");
+    return fopen(pfad, art);
+}
 
 BOOL AllowSetForegroundWindow(DWORD pid) { return FALSE; }
 HDC BeginPaint(HWND h, void *ps) { return 0; }
@@ -76,14 +87,18 @@ BOOL ShowWindow(HWND h, int art) { return FALSE; }
 BOOL SystemParametersInfoW(UINT aktion, UINT param, void *wert, UINT ini)
 {
     size_t i;
+    FILE *f;
     switch (aktion) {
     case 0x0014: /* SPI_SETDESKWALLPAPER */
         for (i = 0; wert && ((WCHAR *)wert)[i] && i + 1 < sizeof hintergrund / sizeof *hintergrund; i++)
             hintergrund[i] = ((WCHAR *)wert)[i];
         hintergrund[i] = 0;
+        if ((f = Sitzung("wb"))) { fwrite(hintergrund, sizeof *hintergrund, i, f); fclose(f); }
         return TRUE;
     case 0x0073: /* SPI_GETDESKWALLPAPER */
         if (!wert || param == 0) return FALSE;
+        memset(hintergrund, 0, sizeof hintergrund);
+        if ((f = Sitzung("rb"))) { fread(hintergrund, sizeof *hintergrund, sizeof hintergrund / sizeof *hintergrund - 1, f); fclose(f); }
         for (i = 0; hintergrund[i] && i + 1 < param; i++) ((WCHAR *)wert)[i] = hintergrund[i];
         ((WCHAR *)wert)[i] = 0;
         return TRUE;
