@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32.SafeHandles;
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AlreZo.Tests")]
 namespace DalveVik.Skins.App
 {
     internal static class Program
@@ -36,6 +37,10 @@ namespace DalveVik.Skins.App
             if (wache != null) { still = true; Log.Quelle = "symbolwache"; }
             try
             {
+                // Testlauf: eigene Wurzel fuer alles, was die App schreibt, dazu eigene Sperre und eigene Pipe.
+                var testordner = Arg(raw, "testordner", null);
+                if (testordner != null && !Pfade.Isolieren(testordner, out string testFehler))
+                { Log.Schreiben("STOP testordner " + testFehler); Console.WriteLine(testFehler); return 3; }
                 if (wache != null)
                 {
                     var teile = wache.Split(':');
@@ -188,7 +193,7 @@ namespace DalveVik.Skins.App
             return true;
         }
         /// <summary>Liest bis zum Zeilenende.</summary>
-        private static string AntwortZeile(Stream s)
+        internal static string AntwortZeile(Stream s)
         {
             var puf = new byte[2048];
             int gesamt = 0;
@@ -203,12 +208,17 @@ namespace DalveVik.Skins.App
             return gesamt > 0 && gesamt < puf.Length ? Encoding.UTF8.GetString(puf, 0, gesamt) : null;
         }
 
-        static void BefehlUebertragen(string befehl, string arg, out int code, out string text)
+        /// <summary>Der Pipename haengt an Sitzung und Nutzer; Klient und Server der App rechnen ihn gleich.</summary>
+        internal static string BefehlPipe()
         {
-            // Der Pipename haengt an Sitzung und Nutzer.
             string mein = null;
             try { using (var w = WindowsIdentity.GetCurrent()) mein = w.User?.Value; } catch { }
-            var pipe = Befehlszeile.PipeName(Process.GetCurrentProcess().SessionId, mein, Pfade.TestWurzel);
+            return Befehlszeile.PipeName(Process.GetCurrentProcess().SessionId, mein, Pfade.TestWurzel);
+        }
+
+        static void BefehlUebertragen(string befehl, string arg, out int code, out string text)
+        {
+            var pipe = BefehlPipe();
             bool verbunden = false;
             try
             {
