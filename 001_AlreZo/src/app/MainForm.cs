@@ -101,6 +101,29 @@ namespace DalveVik.Skins.App
             t.Start();
         }
 
+        // Nimmt das Fenster nach ms Millisekunden vom Bildschirm auf und speichert es als PNG (/bild=).
+        private void BildschirmfotoNach(string datei, int ms)
+        {
+            if (string.IsNullOrEmpty(datei)) return;
+            Timer t = new Timer { Interval = ms };
+            t.Tick += (s, e) =>
+            {
+                t.Stop();
+                try
+                {
+                    using (Bitmap b = new Bitmap(Width, Height))
+                    {
+                        using (Graphics g = Graphics.FromImage(b)) g.CopyFromScreen(Location, Point.Empty, Size);
+                        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(datei)));
+                        b.Save(datei, System.Drawing.Imaging.ImageFormat.Png);
+                    }
+                    Log.Schreiben("BILD gespeichert seite=" + seite + " " + Width + "x" + Height + " datei=" + datei);
+                }
+                catch (Exception ex) { Log.Schreiben("BILD fehler " + ex.GetType().Name + ": " + ex.Message); }
+            };
+            t.Start();
+        }
+
         private void Zeigen(string id)
         {
             zeigenTiefe++;

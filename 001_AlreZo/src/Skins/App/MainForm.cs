@@ -15,9 +15,9 @@ namespace DalveVik.Skins.App
         {
             Lbl("Galerie", X0, 108, 140, 36, 17, true);
 
-            if (!CommunityAn && galerieFilter == "community") galerieFilter = "alle";
+            if (VideoBetrieb.Laden().CommunityAus && galerieFilter == "community") galerieFilter = "alle";
             var filterReihe = new List<string[]> { new[] { "alle", "Alle" }, new[] { "katalog", "Katalog" }, new[] { "eigene", "Meine" } };
-            if (CommunityAn) filterReihe.Add(new[] { "community", "Community" });
+            if (!VideoBetrieb.Laden().CommunityAus) filterReihe.Add(new[] { "community", "Community" });
             float fx = 414;
             foreach (var f in filterReihe)
             {
@@ -393,7 +393,7 @@ namespace DalveVik.Skins.App
                 else
                     Log.Schreiben("ABSPIELEN grund=nichts-geladen");
             }, "Nächstes Video der Liste.");
-            leisteStopp = leiste("Stopp", 110, false, () => { VideoDarstellungLauf.LaufendMerken("stopp"); MedienStopp("nutzer"); }, "Stoppt Hintergrundvideo, eigenes Bild und Vorschau. Die App bleibt.");
+            leisteStopp = leiste("Stopp", 110, false, () => { VideoDarstellungLauf.LaufendMerken("stopp"); BeideStoppen(); EigeneMedienApp.Stoppen("nutzer"); }, "Stoppt Hintergrundvideo, eigenes Bild und Vorschau. Die App bleibt.");
             leistePause = leiste(VideoLauf.NutzerPausiert ? "Weiter" : "Pause", 120, false, () =>
             {
                 bool pause = !VideoLauf.NutzerPausiert;
@@ -444,14 +444,9 @@ namespace DalveVik.Skins.App
                 knoepfe.Add(Knopf(this, reparaturLaeuft != 0 ? "Wird repariert …" : "Reparieren", X0, ly, 150, true, () =>
                 {
                     if (g.Schluessel == null) return;
-                    if (Interlocked.CompareExchange(ref reparaturLaeuft, 1, 0) == 1) return;
                     if (g.Katalog) { VideoKatalogFeld.RueckkehrSetzen(g.Schluessel + "?aktion=reparieren&reparieren=1"); Harness.Protokoll("NACH reparieren=1 rueckkehr-gesetzt opfer=" + g.Schluessel); }
                     var z = GalerieListe().FirstOrDefault(x => x.Schluessel == g.Schluessel) ?? g;
-                    Task.Factory.StartNew(() =>
-                    {
-                        string plan = ReparierPlanLesen(z);
-                        BeginInvoke(new Action(() => Reparieren(plan)));
-                    });
+                    Reparieren(z, null);
                 }, 38, g.Katalog ? "Lädt dieselbe Fassung neu aus dem Katalog." : "Holt die Datei aus dem Original zurück. Fehlt es, wählst du eine Datei."));
             }
             if (g.KatalogBild)
@@ -478,7 +473,7 @@ namespace DalveVik.Skins.App
             else if (g.Katalog && !g.Geladen)
             {
                 bool machbar = g.Skin != null && VideoKatalog.Waehlbare(g.Skin).Count > 0 && !g.Skin.BrauchtUpdate;
-                var dl = Knopf(this, "Herunterladen", X0, ly, 170, true, () => KatalogLaden(detail), 38, "Auflösung wählen und das komplette Video laden. Mit Fortschritt und Abbruch.");
+                var dl = Knopf(this, "Herunterladen", X0, ly, 170, true, () => VideoWaehlen(detail.Skin), 38, "Auflösung wählen und das komplette Video laden. Mit Fortschritt und Abbruch.");
                 dl.Enabled = machbar;
                 knoepfe.Add(dl);
             }
@@ -491,7 +486,7 @@ namespace DalveVik.Skins.App
                 if (laeuft) knoepfe.Add(Knopf(this, "Bild beenden", X0, ly, 130, false,
                     () => { EigeneMedienApp.Stoppen("nutzer"); Zeigen("video"); }, 38, "Blendet das Bild aus. Darunter ist wieder der Windows-Hintergrund."));
                 knoepfe.Add(Knopf(this, "Entfernen", X0, ly, 110, false,
-                    () => MedienEntfernen(detail), 38, "Löscht die Kopie in Skins. Das Original bleibt."));
+                    () => EigenesEntfernen(detail), 38, "Löscht die Kopie in Skins. Das Original bleibt."));
             }
             else
             {
@@ -500,15 +495,15 @@ namespace DalveVik.Skins.App
                 knoepfe.Add(abs);
                 if (!g.Katalog)
                 {
-                    var probe = Knopf(this, "Im Fenster ansehen", X0, ly, 150, false, () => VorschauStarten(g), 38, "Spielt das Video zur Probe in einem kleinen Fenster. Der Desktop bleibt.");
+                    var probe = Knopf(this, "Im Fenster ansehen", X0, ly, 150, false, () => { videoLokal = g.Pfad; VideoLokal(false); }, 38, "Spielt das Video zur Probe in einem kleinen Fenster. Der Desktop bleibt.");
                     probe.Enabled = !g.Fehlt;
                     knoepfe.Add(probe);
                     if (g.Lokal != null)
                         knoepfe.Add(Knopf(this, "Entfernen", X0, ly, 110, false,
-                            () => MedienEntfernen(detail), 38, EigeneMedien.IstKopie(g.Pfad) ? "Löscht die Kopie in Skins. Das Original bleibt." : "Entfernt nur den Verweis. Die Datei bleibt am Ort."));
+                            () => EigenesEntfernen(detail), 38, EigeneMedien.IstKopie(g.Pfad) ? "Löscht die Kopie in Skins. Das Original bleibt." : "Entfernt nur den Verweis. Die Datei bleibt am Ort."));
                     else
                         knoepfe.Add(Knopf(this, "In die Galerie aufnehmen", X0, ly, 150, false,
-                            () => Adoptieren(detail), 38));
+                            () => { videoLokal = detail.Pfad; LokalAufnehmen(); }, 38));
                 }
                 else if (g.Inst != null)
                     knoepfe.Add(Knopf(this, "Vom PC entfernen", X0, ly, 150, false,
@@ -516,7 +511,7 @@ namespace DalveVik.Skins.App
             }
             if (!g.Katalog)
             {
-                var teilen = Knopf(this, "Teilen", X0, ly, 110, false, () => CommunityTeilen(detail.Pfad), 38, "Teilt die Datei mit der Community. Sie wird geprüft und erst nach der Freigabe sichtbar.");
+                var teilen = Knopf(this, "Teilen", X0, ly, 110, false, () => TeilenStarten(detail), 38, "Teilt die Datei mit der Community. Sie wird geprüft und erst nach der Freigabe sichtbar.");
                 teilen.Enabled = !g.Fehlt;
                 teilen.AccessibleName = "In der Community teilen";
                 knoepfe.Add(teilen);

@@ -100,7 +100,7 @@ namespace DalveVik.Skins.App
             communityLaedt = true;
             long vor = mehr && communityWeiter.HasValue ? communityWeiter.Value : 0;
             CommunityListe antwort = null;
-            ImHintergrund(delegate { antwort = Klient.Galerie(null, vor); }, delegate
+            ImHintergrund(delegate { antwort = CommunityApp.Klient.Galerie(null, vor); }, delegate
             {
                 communityLaedt = false;
                 if (antwort == null || antwort.HttpStatus != 200)
@@ -225,7 +225,7 @@ namespace DalveVik.Skins.App
         private void HerunterladenUndAnwenden(CommunityEintrag e)
         {
             long maxi = e.Typ == "video" ? 95L * 1024 * 1024 : 15L * 1024 * 1024;
-            if (e.Bytes <= 0 || e.Bytes > maxi || !Klient.AdresseErlaubt(e.Datei))
+            if (e.Bytes <= 0 || e.Bytes > maxi || !CommunityApp.Klient.AdresseErlaubt(e.Datei))
             {
                 videoHinweis = "Dieser Eintrag kann nicht geladen werden.";
                 Neu();
@@ -279,7 +279,7 @@ namespace DalveVik.Skins.App
                 return;
             }
             CommunityAntwort erg = null;
-            ImHintergrund(delegate { erg = Klient.Melden(e.Id, dlg.Grund); }, delegate
+            ImHintergrund(delegate { erg = CommunityApp.Klient.Melden(e.Id, dlg.Grund); }, delegate
             {
                 videoHinweis = erg != null
                     ? (erg.Ok ? (erg.Text ?? "Danke, wir sehen uns das an.") : erg.Anzeige)
@@ -291,7 +291,7 @@ namespace DalveVik.Skins.App
 
         private string CommunityBadge(GalerieEintrag g)
         {
-            CommunityMerker m = Klient.MerklisteLaden().Uploads.LastOrDefault(delegate(CommunityMerker x) { return x.Schluessel == g.Schluessel; });
+            CommunityMerker m = CommunityApp.Klient.MerklisteLaden().Uploads.LastOrDefault(delegate(CommunityMerker x) { return x.Schluessel == g.Schluessel; });
             if (m != null)
             {
                 return CommunityRegeln.Badge(m.Status, m.Grund);
@@ -374,7 +374,7 @@ namespace DalveVik.Skins.App
             ArbeitDialog dl = new ArbeitDialog("In der Community teilen", delegate(Action<int, string> fort)
             {
                 fort(2, "Verbindung zur Community prüfen");
-                CommunityStatus stand = Klient.Status();
+                CommunityStatus stand = CommunityApp.Klient.Status();
                 if (stand == null)
                 {
                     return Ergebnis.Fehler(CommunityRegeln.FehlerText(0, null, null));
@@ -394,7 +394,7 @@ namespace DalveVik.Skins.App
                     return Ergebnis.Fehler(warum);
                 }
                 long bytes2 = new FileInfo(datei).Length;
-                CommunityAntwort ant = Klient.Teilen(datei, vor.Typ, dlg.Titel, null, g.Schluessel, delegate(long n, long t) { fort(5 + (int)(n * 88 / Math.Max(1L, t)), "Hochladen " + DetailText.Groesse(n) + " von " + DetailText.Groesse(t)); });
+                CommunityAntwort ant = CommunityApp.Klient.Teilen(datei, vor.Typ, dlg.Titel, null, g.Schluessel, delegate(long n, long t) { fort(5 + (int)(n * 88 / Math.Max(1L, t)), "Hochladen " + DetailText.Groesse(n) + " von " + DetailText.Groesse(t)); });
                 if (!ant.Ok)
                 {
                     pausiert = ant.Fehler == "pausiert";
@@ -406,7 +406,7 @@ namespace DalveVik.Skins.App
                     vorschau = CommunityApp.Vorschau(daumen);
                     if (vorschau != null)
                     {
-                        CommunityAntwort vrk = Klient.Teilen(vorschau, "vorschau", null, ant.Id, null, null);
+                        CommunityAntwort vrk = CommunityApp.Klient.Teilen(vorschau, "vorschau", null, ant.Id, null, null);
                         if (!vrk.Ok)
                         {
                             Log.Schreiben("COMMUNITY vorschau nicht gesendet status=" + vrk.HttpStatus);
@@ -504,7 +504,7 @@ namespace DalveVik.Skins.App
                 }
                 if (meineGeteilten.Count(delegate(CommunityUpload u) { return u.Typ != "vorschau"; }) == 0)
                 {
-                    liste.Items.Add(Klient.Angemeldet ? "Du hast noch nichts geteilt." : "Noch nichts geteilt. Teilen geht in der Detailansicht eines eigenen Bildes oder Videos.");
+                    liste.Items.Add(CommunityApp.Klient.Angemeldet ? "Du hast noch nichts geteilt." : "Noch nichts geteilt. Teilen geht in der Detailansicht eines eigenen Bildes oder Videos.");
                     return;
                 }
                 foreach (CommunityUpload u in meineGeteilten.Where(delegate(CommunityUpload x) { return x.Typ != "vorschau"; }))
@@ -531,7 +531,7 @@ namespace DalveVik.Skins.App
 
             // Meine Daten
             z.Gruppe("Meine Community-Daten", "Für das Teilen meldet sich Skins einmalig mit einer zufälligen Kennung an. Der Zugangsschlüssel liegt geschützt nur auf diesem PC.");
-            z.Wert("Installations-ID", Klient.InstallId ?? "noch keine (erst beim ersten Teilen)");
+            z.Wert("Installations-ID", CommunityApp.Klient.InstallId ?? "noch keine (erst beim ersten Teilen)");
             z.Text("Für Auskunft oder Löschung nenne diese ID an info@skins-app.example. Oder lösche hier alles selbst.", Farben.Text2, 9f);
             z.Knoepfe(K("Meine Community-Daten löschen", false, delegate { DatenLoeschen(); }, "Zieht alle deine Uploads zurück, löscht deine Kennung auf dem Server und verwirft den Zugangsschlüssel."));
             z.Ende();
@@ -545,7 +545,7 @@ namespace DalveVik.Skins.App
             }
             meineGeteiltenLaedt = true;
             CommunityAntwort ant = null;
-            ImHintergrund(delegate { ant = Klient.MeineUploads(); if (ant.Ok) Klient.MerklisteAbgleichen(ant.Items); },
+            ImHintergrund(delegate { ant = CommunityApp.Klient.MeineUploads(); if (ant.Ok) CommunityApp.Klient.MerklisteAbgleichen(ant.Items); },
             delegate
             {
                 meineGeteiltenLaedt = false;
@@ -577,7 +577,7 @@ namespace DalveVik.Skins.App
                 }
             }
             CommunityAntwort ant = null;
-            ImHintergrund(delegate { ant = Klient.Zurueckziehen(u.Id); }, delegate
+            ImHintergrund(delegate { ant = CommunityApp.Klient.Zurueckziehen(u.Id); }, delegate
             {
                 videoHinweis = ant != null && ant.Ok ? "„" + u.Titel + "“ zurückgezogen und gelöscht." : (ant == null ? CommunityRegeln.FehlerText(0, null, null) : ant.Anzeige);
                 Log.Schreiben("COMMUNITY zurueckziehen id=" + u.Id + " status=" + (ant != null ? ant.HttpStatus : 0));
@@ -602,7 +602,7 @@ namespace DalveVik.Skins.App
                 }
             }
             CommunityAntwort ant = null;
-            ImHintergrund(delegate { ant = Klient.DatenLoeschen(); }, delegate
+            ImHintergrund(delegate { ant = CommunityApp.Klient.DatenLoeschen(); }, delegate
             {
                 videoHinweis = (ant != null && ant.Ok) ? (ant.Text ?? "Deine Community-Daten wurden gelöscht.") : (ant != null ? ant.Anzeige : CommunityRegeln.FehlerText(0, null, null));
                 Log.Schreiben("COMMUNITY daten-loeschen ok=" + (ant != null && ant.Ok ? "ja" : "nein"));
@@ -635,6 +635,78 @@ namespace DalveVik.Skins.App
         private void VideoLokal(bool desktop)
         {
             VideoLokal(desktop, null, null);
+        }
+
+        private void CommunityDetail(CommunityEintrag e)
+        {
+            communityDetail = e;
+            Log.Schreiben("COMMUNITY detail id=" + e.Id);
+            Zeigen("video");
+        }
+
+        /// <summary>Holt den Stand des Servers (Teilen möglich oder pausiert). Ein Stand gilt fünf Minuten;
+        /// neu holt immer.</summary>
+        private void CommunityStandHolen(bool neu, Action fertig)
+        {
+            if (!neu && communityStand != null && DateTime.UtcNow - communityStandZeit < TimeSpan.FromMinutes(5))
+            {
+                fertig();
+                return;
+            }
+            if (communityStandLaeuft)
+            {
+                return;
+            }
+            communityStandLaeuft = true;
+            CommunityStatus stand = null;
+            ImHintergrund(delegate { stand = CommunityApp.Klient.Status(); }, delegate
+            {
+                communityStandLaeuft = false;
+                if (stand != null)
+                {
+                    communityStand = stand;
+                    communityStandZeit = DateTime.UtcNow;
+                }
+                Log.Schreiben("COMMUNITY stand teilen=" + (stand == null ? "unbekannt" : (stand.Teilen ? "ja" : "pausiert")));
+                fertig();
+            });
+        }
+
+        /// <summary>Arbeit im Hintergrund, danach fertig auf dem Hauptfaden. Ein Fehler der Arbeit
+        /// landet im Protokoll; fertig sieht dann das leere Ergebnis.</summary>
+        private void ImHintergrund(Action arbeit, Action fertig)
+        {
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                try
+                {
+                    arbeit();
+                }
+                catch (Exception ex)
+                {
+                    Log.Schreiben("COMMUNITY hintergrund fehler " + ex.GetType().Name + ": " + ex.Message);
+                }
+                Ui(fertig);
+            });
+        }
+
+        private void Hinweis(FlowLayoutPanel flaeche, string text)
+        {
+            flaeche.Controls.Add(new Label
+            {
+                Text = text,
+                AutoSize = false,
+                Size = new Size(P(900), P(60)),
+                ForeColor = Farben.Text2, BackColor = Color.Transparent,
+                Font = Draw.Schrift(11f),
+                TextAlign = ContentAlignment.MiddleLeft,
+                Margin = new Padding(P(8), P(20), 0, 0),
+            });
+        }
+
+        private static string Pausiert(CommunityStatus stand)
+        {
+            return CommunityRegeln.FehlerText(503, "pausiert", stand != null ? stand.Text : null);
         }
     }
 }

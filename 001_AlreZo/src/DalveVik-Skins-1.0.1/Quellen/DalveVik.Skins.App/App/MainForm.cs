@@ -202,7 +202,7 @@ namespace DalveVik.Skins.App
                     videoDetails.Height = P(120);
                     zl.Frei(new System.Windows.Forms.Panel { Size = new System.Drawing.Size(1, P(100)), BackColor = System.Drawing.Color.Transparent }, 100);
                     zl.Text("Playergründe: " + VideoDesktopHost.PauseStand() + (VideoDesktopHost.Laeuft ? ", Player läuft" : ", Player aus") + ".\nBildschirm aus: " + VideoBetrieb.PolitikName(ve0.DisplayAusPolitik) + ".\n" + VideoKonsole.Stand(ve0) + "\nEine Szene läuft im eigenen Bild, nicht als Video. Web und Programme sind nicht abspielbar.", Farben.Text2, 8.5f);
-                    zl.Knoepfe(K("Vorschaufenster mit gewählter Datei", false, () => { VideoLokal(vorschau: false); VideoMessAktualisieren(); }, "Startet nur die Vorschau im Fenster."),
+                    zl.Knoepfe(K("Vorschaufenster mit gewählter Datei", false, () => { VideoLokal(desktop: false); VideoMessAktualisieren(); }, "Startet nur die Vorschau im Fenster."),
                         K("Vorschau stoppen", false, () => { RolleStoppen("vorschau"); VideoMessAktualisieren(); }));
                 }
                 else
@@ -380,6 +380,23 @@ namespace DalveVik.Skins.App
         {
             if (detail == null || detail.Katalog) return "kein-eigenes";
             var e = detail; EigenesEntfernenOhneFrage(e); return "ok";
+        }
+
+        /// <summary>Ein langer Text (Lizenz) zum Lesen in einem eigenen Fenster.</summary>
+        private void TextZeigen(string titel, string text)
+        {
+            using (var d = new NtDialog(titel, 720, 560))
+            {
+                d.Add(new System.Windows.Forms.TextBox
+                {
+                    Multiline = true, ReadOnly = true, ScrollBars = System.Windows.Forms.ScrollBars.Vertical,
+                    Bounds = d.R(28, 64, 664, 410), Font = Draw.Schrift(9.5f, false),
+                    BackColor = Farben.Karte2, ForeColor = Farben.Text, BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle,
+                    Text = (text ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"), AccessibleName = titel
+                });
+                d.Btn("Schließen", 28, 494, 150, true, delegate { d.Close(); }, 40);
+                d.ShowDialog(this);
+            }
         }
 
         /// <summary>Anzeigename eines eigenen Listeneintrags: gewählter Name vor dem Pfad.</summary>
