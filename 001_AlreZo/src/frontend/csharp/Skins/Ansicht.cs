@@ -49,7 +49,7 @@ namespace DalveVik.Skins.App
         public void Still(int v) { index = items.Count == 0 ? -1 : Math.Max(0, Math.Min(items.Count - 1, v)); Invalidate(); }
         public string Auswahl => index < 0 || index >= items.Count ? "" : items[index];
 
-        private float S => DeviceDpi / 96f * Draw.Faktor;
+        private float S => Fenstermass.SystemSkala() * Draw.Faktor;
 
         protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
         protected override void OnMouseLeave(EventArgs e) { hover = false; Invalidate(); base.OnMouseLeave(e); }
@@ -175,7 +175,7 @@ namespace DalveVik.Skins.App
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            float s = DeviceDpi / 96f * Draw.Faktor;
+            float s = Fenstermass.SystemSkala() * Draw.Faktor;
             float w = 40 * s, hgt = 22 * s;
             float y = (Height - hgt) / 2f;
             RectangleF r = new RectangleF(Width - w - 2 * s, y, w, hgt);
@@ -206,7 +206,7 @@ namespace DalveVik.Skins.App
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            float s = DeviceDpi / 96f * Draw.Faktor;
+            float s = Fenstermass.SystemSkala() * Draw.Faktor;
             if (hover && !Aktiv)
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(28, Farben.Akzent)))
                     g.FillRectangle(b, 0, 0, Width, Height - 3 * s);

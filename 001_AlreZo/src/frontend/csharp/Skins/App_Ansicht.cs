@@ -31,7 +31,7 @@ namespace DalveVik.Skins.App
         public override string Text { get { return Titel; } set { Titel = value ?? ""; Invalidate(); } }
         public static int Gemalt;
         private bool hover;
-        private float S { get { return DeviceDpi / 96f * Draw.Faktor; } }
+        private float S { get { return Fenstermass.SystemSkala() * Draw.Faktor; } }
 
         protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
         protected override void OnMouseLeave(EventArgs e) { hover = false; Invalidate(); base.OnMouseLeave(e); }
