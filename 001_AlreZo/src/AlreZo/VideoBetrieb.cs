@@ -515,6 +515,32 @@ namespace DalveVik.Skins
             return true;
         }
 
+        // Nach einer Katalogreparatur: der Eintrag der eigenen Liste mit dieser Kennung
+        // zeigt auf die frisch geladene Datei, wie nach einer lokalen Reparatur.
+        public static void NachReparaturKatalog(string id)
+        {
+            var inst = SkinZustand.Laden().Finde(id);
+            var frisch = inst == null ? null : VideoCache.LokalLesen(inst.Ordner);
+            if (frisch == null || frisch.Fassung == null || string.IsNullOrEmpty(frisch.Datei)) return;
+            MitDatei(e =>
+            {
+                foreach (var l in e.Lokal.Where(x => x != null && x.Id == id))
+                {
+                    l.Pfad = frisch.Datei; l.Bytes = frisch.Fassung.Bytes; l.Sha256 = frisch.Fassung.Sha256;
+                }
+            });
+        }
+
+        // Der Platz in der Katalogliste steht auf dem reparierten Skin, falls er in der Liste ist.
+        public static void KatalogPlatzIm(string skinId)
+        {
+            MitDatei(e =>
+            {
+                int i = e.Liste.FindIndex(x => x != null && string.Equals(x.SkinId, skinId, StringComparison.OrdinalIgnoreCase));
+                if (i >= 0) e.Index = i;
+            });
+        }
+
         // Den aktuellen Stand unter dem Namen sichern. Gibt es den Namen,
         // wird er still ersetzt und das Profil ganz unten angehängt.
         public static void ProfilSpeichern(VideoEinstellungen e, string name)

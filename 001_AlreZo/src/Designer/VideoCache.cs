@@ -83,6 +83,40 @@ namespace DalveVik.Skins
             return Json.Lesen<VideoLokal>(Path.Combine(ordner, "video_lokal.json"));
         }
 
+        // Ohne lesbare video_lokal.json: eine Fassung ohne fertige Videodatei (nur .teil
+        // oder leer) ist unvollständig und wird mit aussortieren gelöscht.
+        public static void Pruefen(string ordner, bool aussortieren)
+        {
+            string video = Path.Combine(ordner, "video");
+            if (!Directory.Exists(video)) return;
+            foreach (var d in Directory.GetDirectories(video))
+            {
+                if (FertigeDatei(d) != null) continue;
+                Log.Schreiben("Fassung unvollständig " + d);
+                if (aussortieren) OrdnerHelfer.Loeschen(d);
+            }
+        }
+
+        // Die fertige Videodatei einer geladenen Fassung, gefunden ohne video_lokal.json.
+        public static string LokalFallback(string ordner)
+        {
+            string video = Path.Combine(ordner, "video");
+            if (!Directory.Exists(video)) return null;
+            foreach (var d in Directory.GetDirectories(video))
+            {
+                string datei = FertigeDatei(d);
+                if (datei != null) return datei;
+            }
+            return null;
+        }
+
+        static string FertigeDatei(string fassungOrdner)
+        {
+            foreach (var f in Directory.GetFiles(fassungOrdner))
+                if (VideoKatalog.EndungErlaubt(f, VideoKatalog.VideoEndungen)) return f;
+            return null;
+        }
+
         public static string PosterSicherstellen(Katalog k, KatalogSkin s,
             Action<long> fortschritt, string wurzel = null)
         {

@@ -324,11 +324,22 @@ namespace DalveVik.Skins.App
                     bool geladen = false;
                     try { geladen = !string.IsNullOrEmpty(VideoCache.LokalLesen(frisch.Ordner)?.Datei); }
                     catch (Exception e) { Log.Schreiben("REPARATUR katalog quelle=unlesbar ersatz=jetzt-prüfen grund=" + e.GetType().Name); }
+                    if (!geladen)
+                    {
+                        // Standardrücklauf statt Sonderartikel: unvollständiger Satz wird aussortiert,
+                        // vorhandener Satz von MedienPaketErsatz ersetzt — ohne Einzelfallcode.
+                        VideoCache.Pruefen(frisch.Ordner, true);
+                        try { geladen = !string.IsNullOrEmpty(VideoCache.LokalFallback(frisch.Ordner)); } catch { }
+                    }
                     if (!geladen) throw new InvalidOperationException("nach-dem-laden-nicht-spielbereit");
                     this.BeginInvoke((System.Action)(() =>
                     {
                         var landet = SkinZustand.Laden().Finde(s.Id);
                         if (landet?.Id != g.Inst.Id) Log.Schreiben("REPARATUR katalog skin=" + s.Id + " wurde-nicht-zum-laufenden-skin" + " laufend=" + (landet?.Id ?? "-"));
+                        var platz = VideoBetrieb.Laden();
+                        var lokal = platz.Lokal.FirstOrDefault(x => x != null && x.Id == s.Id);
+                        if (lokal != null) VideoBetrieb.NachReparaturKatalog(lokal.Id);
+                        VideoBetrieb.KatalogPlatzIm(s.Id);
                         Log.Schreiben("REPARATUR fertig art=katalog skin=" + landet?.Id + " version=" + frisch.Version + " fassung=" + (frisch.FassungId ?? "-") + " inhalt-frisch");
                         NachReparaturStarten(g.Pfad, null, s.Id);
                         this.videoHinweis = "Repariert. Die frische Fassung läuft.";
