@@ -300,7 +300,7 @@ namespace DalveVik.Skins.App
             videoFlaeche = flaeche;
             try { Fenstermass.DunkleLeisten(flaeche); } catch { }
             flaeche.AutoScrollMinSize = new Size(P(920), P(640));
-            Func<string, float, float, float, float, float, bool, Color?, Label> zeile = (t, dx, dy, dw, dh, pt, bold, col) => { var l = Lbl(t, dx, dy, dw, dh, pt, bold, col); l.Parent = flaeche; return l; };
+            Func<string, float, float, float, float, float, bool, Color?, Label> zeile = (t, dx, dy, dw, dh, pt, bold, col) => { var l = Lbl(t, dx, dy, dw, dh, pt, bold, col); l.Parent = flaeche; l.BringToFront(); return l; };
             Action<string, float, float, float> klein = (t, dx, dy, dw) => { var l = Lbl(t, dx, dy, dw, 18, 8, false, Farben.Leise); l.Parent = flaeche; };
             Func<float, float, float, string, TextBox> feld = (dx, dy, dw, text) =>
             {
@@ -438,7 +438,7 @@ namespace DalveVik.Skins.App
             });
             knopf("Pause", 746, 328, 70, false, (s, e) => { SzeneLauf.NutzerPause(true); });
             knopf("Weiter", 822, 328, 70, false, (s, e) => { SzeneLauf.NutzerPause(false); });
-            knopf("Stopp", 746, 362, 70, false, (s, e) => { SzeneFensterHost.Stop(); SzeneLauf.Stop(); });
+            knopf("Stopp", 746, 362, 70, false, (s, e) => { SzeneVorschauForm.Schliessen(); SzeneFensterHost.Stop(); SzeneLauf.Stop(); });
             knopf("Speichern", 760, 84, 110, true, (s, e) => { var h = KopfSchreiben(titel, dauer, ziel, fps, lauf); if (h != null) { zeile(h, 8, 516, 420, 16, 9, false, Farben.Leise); return; } zeile(SzeneEditor.Sichern() ?? "Gespeichert.", 8, 516, 420, 16, 9, false, Farben.Text); });
             zeile("Netz", 8, 508, 120, 22, 12, true, Farben.Akzent);
             var teil = wahl(8, 528, 120, new[] { "Punkt", "Dreieck", "Gewicht", "Pose", "Glied" }, "Punkt");
