@@ -89,7 +89,7 @@ namespace DalveVik.Skins
                         if (bildOderFassungId != null && bildOderFassungId != lokal.Fassung.Id)
                             return Ergebnis.Fehler("Diese Videofassung ist nicht geladen: " + bildOderFassungId);
                         // Auf dem Faden des Aufrufers: seine Startbedingung gilt nur dort.
-                        r = VideoLauf.Anwenden(id, lokal.Datei, lokal.Fassung, lokal.Poster, z.VideoAkkuPause, p);
+                        r = VideoLauf.Anwenden(id, lokal.Datei, lokal.Fassung, lokal.Poster, VideoBetrieb.Laden().AkkuPause, p);
                         break;
                     default:
                         return Ergebnis.Fehler("Diese Art Skin kann hier nicht angewendet werden: " + inst.Typ);
