@@ -3,5 +3,12 @@
 #include "win32.h"
 
 void SHChangeNotify(int ereignis, UINT flags, const void *eins, const void *zwei) { }
+/* Kein Shell-Element, also weder Miniatur noch Eigenschaften. */
+HRESULT SHCreateItemFromParsingName(const WCHAR *pfad, void *bindung, const void *iid, void **aus) { if (aus) *aus = 0; return E_FAIL; }
 HRESULT SHGetKnownFolderPath(const void *id, DWORD flags, HANDLE token, WCHAR **pfad) { if (pfad) *pfad = 0; return E_FAIL; }
+HRESULT SHGetPropertyStoreFromParsingName(const WCHAR *pfad, void *bindung, int flags, const void *iid, void **aus)
+{
+    if (aus) *aus = 0;
+    return E_FAIL;
+}
 HRESULT SHGetSetFolderCustomSettings(void *einstellungen, const WCHAR *pfad, DWORD art) { return E_FAIL; }

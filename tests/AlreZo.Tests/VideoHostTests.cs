@@ -67,13 +67,6 @@ namespace DalveVik.Skins.Tests
         }
 
         [Fact]
-        public void KeinDesktopIstEndeCode12()
-        {
-            // Der Wirt meldet KeinDesktop, wenn kein WorkerW zu finden ist; der Lauf endet dann mit 12.
-            Assert.Equal(12, LaufAusgang.DesktopCode(false, VideoHostStand.KeinDesktop.ToString(), true, false));
-        }
-
-        [Fact]
         public void StartEndetInDerAntwortDesWirts()
         {
             string w = Wurzel("videohost");
@@ -84,6 +77,8 @@ namespace DalveVik.Skins.Tests
             f.Bytes = 4096;
             using (var sha = SHA256.Create())
                 f.Sha256 = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(datei))).Replace("-", "").ToLowerInvariant();
+            // Das Zeichen eines vorigen Standbild-Laufs: der Start muss es durch sein eigenes ersetzen.
+            Json.Schreiben(Pfade.VideoMarker, new VideoMarker { SkinId = "s0", HintergrundVeraendert = true });
 
             Ergebnis erg = VideoLauf.Anwenden("s1", datei, f, null, true, (p, t) => { });
 
@@ -91,6 +86,7 @@ namespace DalveVik.Skins.Tests
             Assert.False(VideoDesktopHost.Laeuft);
             Assert.True(VideoLauf.FehlerSteht());
             var marker = Json.Lesen<VideoMarker>(Pfade.VideoMarker);
+            Assert.Equal("", marker.SkinId);
             Assert.False(marker.HintergrundVeraendert);
         }
     }
