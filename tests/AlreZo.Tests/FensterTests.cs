@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using DalveVik.Skins.App;
 using Xunit;
 
 namespace DalveVik.Skins.Tests
 {
-    // Fenstergröße (Fenstermass.Anpassen), wie /fenster und das Hauptfenster sie rechnen.
+    // Fenstergröße (Fenstermass.Anpassen), wie /fenster und das Hauptfenster sie rechnen; der Regler der Bildeinstellungen.
     public class FensterTests
     {
         [Fact]
@@ -25,6 +29,29 @@ namespace DalveVik.Skins.Tests
                 Assert.Equal(1f, Draw.Faktor);
             }
             finally { Draw.Faktor = 1f; }
+        }
+
+        // Ziehen meldet den Wert einmal beim Loslassen; ein Doppelklick setzt ihn auf den Standard zurück
+        // (so verspricht es der Hinweis unter den Bildeinstellungen).
+        [Fact]
+        public void ReglerUebernimmtBeimLoslassenUndDoppelklickSetztZurueck()
+        {
+            var r = new NtRegler { Width = 220, Height = 46 };
+            r.Bereich(-100, 100, 1, 0);
+            var werte = new List<int>();
+            r.Uebernommen += (o, e) => werte.Add(r.Wert);
+            float s = Fenstermass.SystemSkala() * Draw.Faktor;
+            int x = (int)Math.Round(10 * s + 0.875f * (220 - 20 * s));
+            foreach (string m in new[] { "OnMouseDown", "OnMouseMove", "OnMouseUp" })
+                Rufen(r, m, new MouseEventArgs(MouseButtons.Left, 1, x, 30, 0));
+            Assert.Equal(new[] { 75 }, werte);
+            Rufen(r, "OnDoubleClick", EventArgs.Empty);
+            Assert.Equal(new[] { 75, 0 }, werte);
+        }
+
+        static void Rufen(Control c, string name, EventArgs e)
+        {
+            typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { e });
         }
     }
 }

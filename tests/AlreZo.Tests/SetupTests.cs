@@ -46,7 +46,8 @@ namespace DalveVik.Skins.Tests
             string skin = Path.Combine(heim, ".local", "share", "DalveVik", "Designs", "probe", "1", "a.ico");
 
             Assert.Equal(0, Setup(heim, SetupExe, "/quiet"));
-            foreach (string f in new[] { Marke.AppExe, "LIZENZ.txt", "Anleitung.txt", Marke.Uninstaller })
+            // Die App braucht ihre .config (dllmap auf den Windows-Ersatz) neben sich, sonst endet ihr Start.
+            foreach (string f in new[] { Marke.AppExe, Marke.AppExe + ".config", "LIZENZ.txt", "Anleitung.txt", Marke.Uninstaller })
                 Assert.True(File.Exists(Path.Combine(programm, f)), f);
             Assert.Contains("entfernen.exe&quot; /uninstall /quiet", File.ReadAllText(eintrag));
 

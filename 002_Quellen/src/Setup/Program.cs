@@ -163,6 +163,7 @@ namespace DalveVik.Skins.Setup
 
             p(30, "Programm kopieren");
             Schreiben(Pfade.AppPfad, Res.Bytes("app.exe"));
+            Schreiben(Pfade.AppPfad + ".config", Res.Bytes("app.exe.config"));
             Schreiben(Path.Combine(dir, "LIZENZ.txt"), Res.Bytes("LIZENZ.txt"));
             Schreiben(Path.Combine(dir, "Anleitung.txt"), Res.Bytes("Anleitung.txt"));
 

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 // Steuerelemente des Hauptfensters.
 //   • NtRegler: Titel links, Wert rechts, darunter eine Schiene mit Knopf; Ziehen meldet WertGeaendert,
-//               Loslassen (oder eine Pfeiltaste) Uebernommen.
+//               Loslassen (oder eine Pfeiltaste, oder ein Doppelklick zurück auf den Standard) Uebernommen.
 //   • NavKnopf: Eintrag der linken Navigation, der aktive mit lila Leiste.
 //   • SkinKarte: Katalogkachel mit Vorschaubild und dem großen Knopf für die Hauptaktion.
 //   • MeineZeile: ein geladener Skin als Zeile mit seinen Knöpfen.
@@ -88,6 +88,17 @@ namespace DalveVik.Skins.App
                 if (wert != wertBeimDruck && Uebernommen != null) Uebernommen(this, EventArgs.Empty);
             }
             base.OnMouseUp(e);
+        }
+
+        // Doppelklick setzt den Regler auf seinen Standard zurück.
+        protected override void OnDoubleClick(EventArgs e)
+        {
+            if (Enabled && wert != standard)
+            {
+                Setzen(standard);
+                if (Uebernommen != null) Uebernommen(this, EventArgs.Empty);
+            }
+            base.OnDoubleClick(e);
         }
 
         protected override bool IsInputKey(Keys k)
