@@ -23,26 +23,33 @@ namespace DalveVik.Skins.App
             fehler = null;
             try
             {
-                using (FileStream s = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.Read))
-                {
-                    BitmapDecoder bitmap = BitmapDecoder.Create(s, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                    BitmapFrame bild = bitmap.Frames[0];
-                    if (bild.PixelWidth <= 0 || bild.PixelHeight <= 0) { fehler = "leer"; return null; }
-                    if ((long)bild.PixelWidth * bild.PixelHeight > 120000000L || Math.Max(bild.PixelWidth, bild.PixelHeight) > 16384)
-                    {
-                        fehler = "zu-gross " + bild.PixelWidth + "x" + bild.PixelHeight; return null;
-                    }
-                    FormatConvertedBitmap quelle = new FormatConvertedBitmap(bild, System.Windows.Media.PixelFormats.Bgra32, null, 0);
-                    int b = quelle.PixelWidth, h = quelle.PixelHeight;
-                    Bitmap kopie = new Bitmap(b, h, PixelFormat.Format32bppArgb);
-                    BitmapData daten = kopie.LockBits(new Rectangle(0, 0, b, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-                    try { quelle.CopyPixels(System.Windows.Int32Rect.Empty, daten.Scan0, daten.Stride * h, daten.Stride); }
-                    finally { kopie.UnlockBits(daten); }
-                    return kopie;
-                }
+                return Dekodieren(pfad, out fehler);
             }
             catch (NotSupportedException) { fehler = "kein-codec"; return null; }
             catch (Exception e) { fehler = e.GetType().Name; return null; }
+        }
+
+        // Eigene Methode wie Kopf: fehlt WPF (PresentationCore), greift der catch in Lesen.
+        private static Bitmap Dekodieren(string pfad, out string fehler)
+        {
+            fehler = null;
+            using (FileStream s = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                BitmapDecoder bitmap = BitmapDecoder.Create(s, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                BitmapFrame bild = bitmap.Frames[0];
+                if (bild.PixelWidth <= 0 || bild.PixelHeight <= 0) { fehler = "leer"; return null; }
+                if ((long)bild.PixelWidth * bild.PixelHeight > 120000000L || Math.Max(bild.PixelWidth, bild.PixelHeight) > 16384)
+                {
+                    fehler = "zu-gross " + bild.PixelWidth + "x" + bild.PixelHeight; return null;
+                }
+                FormatConvertedBitmap quelle = new FormatConvertedBitmap(bild, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+                int b = quelle.PixelWidth, h = quelle.PixelHeight;
+                Bitmap kopie = new Bitmap(b, h, PixelFormat.Format32bppArgb);
+                BitmapData daten = kopie.LockBits(new Rectangle(0, 0, b, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                try { quelle.CopyPixels(System.Windows.Int32Rect.Empty, daten.Scan0, daten.Stride * h, daten.Stride); }
+                finally { kopie.UnlockBits(daten); }
+                return kopie;
+            }
         }
 
         // Nur die Kopfdaten lesen, ohne Pixel in den Speicher zu holen.
@@ -51,15 +58,21 @@ namespace DalveVik.Skins.App
             w = h = 0; fehler = null;
             try
             {
-                using (FileStream s = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.Read))
-                {
-                    BitmapDecoder d = BitmapDecoder.Create(s, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
-                    w = d.Frames[0].PixelWidth; h = d.Frames[0].PixelHeight;
-                    return w > 0 && h > 0;
-                }
+                return Kopf(pfad, out w, out h);
             }
             catch (NotSupportedException) { fehler = "Windows kann dieses Bild nicht lesen (fehlender Codec)."; return false; }
             catch (Exception) { fehler = "Das Bild ist beschädigt oder unvollständig."; return false; }
+        }
+
+        // Eigene Methode: fehlt WPF (PresentationCore), scheitert erst ihr Aufruf, und der catch in Groesse greift.
+        private static bool Kopf(string pfad, out int w, out int h)
+        {
+            using (FileStream s = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                BitmapDecoder d = BitmapDecoder.Create(s, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
+                w = d.Frames[0].PixelWidth; h = d.Frames[0].PixelHeight;
+                return w > 0 && h > 0;
+            }
         }
 
         // Zielflaeche schwarz fuellen, Bild spiegeln und den berechneten

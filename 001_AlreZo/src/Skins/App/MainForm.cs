@@ -408,7 +408,7 @@ namespace DalveVik.Skins.App
         private void DetailAnsicht()
         {
             var g = detail;
-            Btn("‹ Galerie", X0, 110, 120, false, (s, e) => { videoHinweis = null; Zeigen("video"); }, 34f).AccessibleDescription = "Zurück zur Übersicht.";
+            Btn("‹ Galerie", X0, 110, 120, false, (s, e) => { detail = null; videoHinweis = null; Zeigen("video"); }, 34f).AccessibleDescription = "Zurück zur Übersicht.";
             Lbl(g.Titel ?? "", 398, 108, 440, 40, 15, true).AutoEllipsis = true;
 
             // Vorschau oben links

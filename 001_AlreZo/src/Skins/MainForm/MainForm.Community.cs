@@ -50,7 +50,7 @@ namespace DalveVik.Skins.App
                 k.ContextMenuStrip = CommunityMenue(e);
                 flaeche.Controls.Add(k);
                 kacheln.Add(k);
-                CommunityBildLaden(e, delegate { if (gen == communityGen && !k.IsDisposed) k.Bild = communityBilder.ContainsKey(e.Id) ? communityBilder[e.Id] : k.Bild; });
+                CommunityBildLaden(e, delegate { if (gen == communityGen && !k.IsDisposed) { k.Bild = communityBilder.ContainsKey(e.Id) ? communityBilder[e.Id] : k.Bild; k.Invalidate(); } });
             }
             if (communityWeiter.HasValue)
             {
@@ -218,8 +218,8 @@ namespace DalveVik.Skins.App
             knoepfe.Add(Knopf(this, "Melden", X0, 604, 110, false, delegate { CommunityMelden(e); }, 38, "Meldet den Eintrag an DalveVik."));
             KnoepfeSetzen(knoepfe, zy + ((zeilen.Count + 1) / 2) * 24 + 4);
 
-            Absatz(this, "Inhalte aus der Community stammen von anderen Nutzern. Gefällt dir etwas nicht oder verstößt es gegen die Regeln, melde es bitte.",
-                X0 + 580, 154, 402, 9, false, Farben.Text2);
+            Add(Absatz(this, "Inhalte aus der Community stammen von anderen Nutzern. Gefällt dir etwas nicht oder verstößt es gegen die Regeln, melde es bitte.",
+                X0 + 580, 154, 402, 9, false, Farben.Text2));
         }
 
         private void HerunterladenUndAnwenden(CommunityEintrag e)
