@@ -43,12 +43,20 @@ DWORD GetPrivateProfileStringW(const WCHAR *abschnitt, const WCHAR *schluessel, 
 }
 HANDLE GetStdHandle(DWORD art) { return 0; }
 BOOL GetSystemPowerStatus(void *stand) { memset(stand, 0, 12); return FALSE; }
+BOOL GetThreadContext(HANDLE h, void *kontext) { return FALSE; }
 BOOL GetThreadTimes(HANDLE h, void *erstellt, void *beendet, void *kern, void *nutzer) { return FALSE; }
 BOOL MoveFileExW(const WCHAR *alt, const WCHAR *neu, DWORD flags) { return FALSE; }
 HANDLE OpenProcess(DWORD zugriff, BOOL erben, DWORD pid) { return 0; }
 HANDLE OpenThread(DWORD zugriff, BOOL erben, DWORD faden) { return 0; }
 BOOL ProcessIdToSessionId(DWORD pid, DWORD *sitzung) { if (sitzung) *sitzung = 0; return FALSE; }
+BOOL ReadProcessMemory(HANDLE prozess, const void *adresse, void *puffer, size_t groesse, size_t *gelesen)
+{
+    if (gelesen) *gelesen = 0;
+    return FALSE;
+}
+DWORD ResumeThread(HANDLE h) { return 0xFFFFFFFFu; }
 BOOL SetWaitableTimer(HANDLE h, const int64_t *faellig, int32_t periode, void *fertig, void *arg, BOOL wecken) { return FALSE; }
+DWORD SuspendThread(HANDLE h) { return 0xFFFFFFFFu; }
 /* Ein Handle, das nicht von hier stammt, wird nie signalisiert: die Frist laeuft ab. */
 DWORD WaitForSingleObject(HANDLE h, DWORD ms)
 {

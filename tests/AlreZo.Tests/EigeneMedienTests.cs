@@ -7,7 +7,7 @@ using Xunit;
 namespace DalveVik.Skins.Tests
 {
     // Eigene Videos auf der Galerieseite: prüfen, als Kopie übernehmen, in der Liste führen;
-    // eine Datei der falschen Art wird abgewiesen und nichts kommt dazu.
+    // eine Datei der falschen Art wird abgewiesen und nichts kommt dazu; ein Bild beendet die App nicht.
     public class EigeneMedienTests
     {
         [Fact]
@@ -38,6 +38,15 @@ namespace DalveVik.Skins.Tests
                 string nein = frm.MedienUebernehmen(text, true);
                 Assert.StartsWith("abgelehnt", nein);
                 Assert.Single(VideoBetrieb.Laden().Lokal);
+
+                // Bilder liest WPF; fehlt es (Mono), wird das Bild abgewiesen, statt dass die App endet.
+                string bild = Path.Combine(wurzel, "foto.png");
+                using (var b = new System.Drawing.Bitmap(400, 400))
+                {
+                    for (int i = 0; i < 400; i++) b.SetPixel(i, i, System.Drawing.Color.FromArgb(255, i % 256, 7 * i % 256, 0));
+                    b.Save(bild, System.Drawing.Imaging.ImageFormat.Png);
+                }
+                Assert.Matches("^(ok |abgelehnt bild-lesen)", frm.MedienUebernehmen(bild, true));
             }
         }
     }

@@ -20,6 +20,14 @@ namespace DalveVik.Skins.App
         // 120 Mio Pixel insgesamt, Ergebnis als 32bpp ARGB.
         public static Bitmap Lesen(string pfad, out string fehler)
         {
+            // WPF erst im Aufruf binden: fehlt es (Mono), scheitert schon das Uebersetzen
+            // von WpfLesen/WpfGroesse, und das faengt erst dieser catch.
+            try { return WpfLesen(pfad, out fehler); }
+            catch (Exception e) { fehler = e.GetType().Name; return null; }
+        }
+
+        static Bitmap WpfLesen(string pfad, out string fehler)
+        {
             fehler = null;
             try
             {
@@ -45,8 +53,15 @@ namespace DalveVik.Skins.App
             catch (Exception e) { fehler = e.GetType().Name; return null; }
         }
 
-        // Nur die Kopfdaten lesen, ohne Pixel in den Speicher zu holen.
         public static bool Groesse(string pfad, out int w, out int h, out string fehler)
+        {
+            w = h = 0;
+            try { return WpfGroesse(pfad, out w, out h, out fehler); }
+            catch (Exception) { fehler = "Das Bild ist beschädigt oder unvollständig."; return false; }
+        }
+
+        // Nur die Kopfdaten lesen, ohne Pixel in den Speicher zu holen.
+        static bool WpfGroesse(string pfad, out int w, out int h, out string fehler)
         {
             w = h = 0; fehler = null;
             try

@@ -56,7 +56,7 @@ namespace DalveVik.Skins
         }
 
         // Vom PC entfernen; ist er aktiv, kommt vorher der Zustand von vor DalveVik zurück.
-        public void Entfernen(KatalogSkin s)
+        public void Entfernen(InstSkin s)
         {
             foreach (string h in SkinManager.Entfernen(s.Id, (n, t) => { }).Hinweise) Log.Schreiben("Hinweis: " + h);
         }

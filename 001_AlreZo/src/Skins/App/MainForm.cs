@@ -408,7 +408,7 @@ namespace DalveVik.Skins.App
         private void DetailAnsicht()
         {
             var g = detail;
-            Btn("‹ Galerie", X0, 110, 120, false, (s, e) => { videoHinweis = null; Zeigen("video"); }, 34f).AccessibleDescription = "Zurück zur Übersicht.";
+            Btn("‹ Galerie", X0, 110, 120, false, (s, e) => { videoHinweis = null; detail = null; Zeigen("video"); }, 34f).AccessibleDescription = "Zurück zur Übersicht.";
             Lbl(g.Titel ?? "", 398, 108, 440, 40, 15, true).AutoEllipsis = true;
 
             // Vorschau oben links
@@ -461,12 +461,12 @@ namespace DalveVik.Skins.App
                 else
                 {
                     var an = Knopf(this, aktiv ? "Ist aktiv" : "Als Windows-Hintergrund anwenden", X0, ly, 250, true,
-                        () => Anwenden(detail.Skin.Id), 38, "Setzt das Bild als Windows-Hintergrund. Rückgängig über „Zurück zum Original“.");
+                        () => Anwenden(detail.Inst.Id), 38, "Setzt das Bild als Windows-Hintergrund. Rückgängig über „Zurück zum Original“.");
                     an.Enabled = !aktiv;
                     knoepfe.Add(an);
                     knoepfe.Add(Knopf(this, "Vom PC entfernen", X0, ly, 150, false, () =>
                     {
-                        SkinZustand.Laden().Entfernen(detail.Skin); Zeigen("video");
+                        SkinZustand.Laden().Entfernen(detail.Inst); Zeigen("video");
                     }, 38, "Löscht den geladenen Hintergrund von diesem PC."));
                 }
             }
