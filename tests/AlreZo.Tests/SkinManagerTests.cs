@@ -180,6 +180,23 @@ namespace DalveVik.Skins.Tests
                 + ".zip\",\"bytes\":" + bytes.Length + ",\"sha256\":\"" + Pakete.Sha(bytes) + "\"}}";
         }
 
+        [Fact]
+        public void LaufwerkssymboleSetzenUndZuruecknehmenUeberDieHilfsaufrufe()
+        {
+            const string Laufwerk = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\DriveIcons\Q\DefaultIcon";
+            string dll = Path.Combine(wurzel, "designs", "blau", "1.0", "icons.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(dll));
+            File.WriteAllBytes(dll, new byte[64]);
+
+            Assert.Equal(0, IconSkin.HilfsAufruf(new[] { "--laufwerke-setzen", "blau", "1.0", dll, "Q=3" }));
+            string kopie = Path.Combine(Pfade.MaschineDesigns, "blau", "1.0", "icons.dll");
+            using (var k = Registry.LocalMachine.OpenSubKey(Laufwerk)) Assert.Equal(kopie + ",3", k?.GetValue("")?.ToString());
+
+            Assert.Equal(0, IconSkin.HilfsAufruf(new[] { "--laufwerke-entfernen" }));
+            using (var k = Registry.LocalMachine.OpenSubKey(Laufwerk)) Assert.Null(k);
+            Assert.False(File.Exists(kopie));
+        }
+
         static string Reg(string schluessel, string name)
         {
             using (var k = Registry.CurrentUser.OpenSubKey(schluessel)) return k?.GetValue(name)?.ToString();

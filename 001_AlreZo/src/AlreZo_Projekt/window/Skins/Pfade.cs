@@ -142,14 +142,16 @@ namespace DalveVik.Skins
         // Filter auf den Hintergrundpfad: nur der DalveVik-Ordner zaehlt.
         public static bool IstDalveVik(string v)
         {
-            return v != null && v.IndexOf(Kennzeichen, StringComparison.OrdinalIgnoreCase) >= 0;
+            return GehoertZu(v, "");
         }
 
-        // Ordner unter Pfade.Designs
+        // Ordner unter Pfade.Designs (und, für die Laufwerkssymbole, unter Pfade.MaschineDesigns)
         public static string Kennzeichen { get { return Designs + Path.DirectorySeparatorChar; } }
         public static bool GehoertZu(string v, string skinId)
         {
-            return v != null && v.IndexOf(Kennzeichen + skinId + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0;
+            string rest = skinId.Length > 0 ? skinId + Path.DirectorySeparatorChar : "";
+            return v != null && (v.IndexOf(Kennzeichen + rest, StringComparison.OrdinalIgnoreCase) >= 0
+                || v.IndexOf(MaschineDesigns + Path.DirectorySeparatorChar + rest, StringComparison.OrdinalIgnoreCase) >= 0);
         }
     }
 }
