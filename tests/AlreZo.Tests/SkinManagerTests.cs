@@ -183,7 +183,8 @@ namespace DalveVik.Skins.Tests
         [Fact]
         public void LaufwerkssymboleSetzenUndZuruecknehmenUeberDieHilfsaufrufe()
         {
-            const string Laufwerk = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\DriveIcons\Q\DefaultIcon";
+            const string Q = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\DriveIcons\Q", Laufwerk = Q + @"\DefaultIcon";
+            Registry.LocalMachine.DeleteSubKeyTree(Q, false);
             string dll = Path.Combine(wurzel, "designs", "blau", "1.0", "icons.dll");
             Directory.CreateDirectory(Path.GetDirectoryName(dll));
             File.WriteAllBytes(dll, new byte[64]);
