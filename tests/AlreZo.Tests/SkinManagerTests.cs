@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -181,21 +182,25 @@ namespace DalveVik.Skins.Tests
         }
 
         [Fact]
-        public void LaufwerkssymboleSetzenUndZuruecknehmenUeberDieHilfsaufrufe()
+        public void LaufwerkssymboleNimmtDasAusschaltenDerAppZurueck()
         {
             const string Q = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\DriveIcons\Q", Laufwerk = Q + @"\DefaultIcon";
             Registry.LocalMachine.DeleteSubKeyTree(Q, false);
+            var k = KatalogAus(SymbolPaket("blau"));
+            Assert.True(SkinManager.Laden(k, k.Skins[0], p).Ok);
             string dll = Path.Combine(wurzel, "designs", "blau", "1.0", "icons.dll");
-            Directory.CreateDirectory(Path.GetDirectoryName(dll));
-            File.WriteAllBytes(dll, new byte[64]);
 
+            // Die Zeile, die SkinManager dem Hilfsprozess gibt (IconSkin.DriveMap braucht Windows).
             Assert.Equal(0, IconSkin.HilfsAufruf(new[] { "--laufwerke-setzen", "blau", "1.0", dll, "Q=3" }));
             string kopie = Path.Combine(Pfade.MaschineDesigns, "blau", "1.0", "icons.dll");
-            using (var k = Registry.LocalMachine.OpenSubKey(Laufwerk)) Assert.Equal(kopie + ",3", k?.GetValue("")?.ToString());
+            using (var s = Registry.LocalMachine.OpenSubKey(Laufwerk)) Assert.Equal(kopie + ",3", s?.GetValue("")?.ToString());
 
-            Assert.Equal(0, IconSkin.HilfsAufruf(new[] { "--laufwerke-entfernen" }));
-            using (var k = Registry.LocalMachine.OpenSubKey(Laufwerk)) Assert.Null(k);
+            // Ausschalten wie der Nutzer: die App startet den Hilfsprozess, der die Testwurzel braucht.
+            var si = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlreZo.exe")
+                + "\" /quiet \"/testordner=" + wurzel + "\" /aus=blau") { UseShellExecute = false };
+            using (var app = Process.Start(si)) { Assert.True(app.WaitForExit(60000)); Assert.Equal(0, app.ExitCode); }
             Assert.False(File.Exists(kopie));
+            Assert.Empty(LedgerFile.Load(Pfade.MaschineLedger).Entries);
         }
 
         static string Reg(string schluessel, string name)

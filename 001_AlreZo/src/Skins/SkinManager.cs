@@ -218,6 +218,8 @@ namespace DalveVik.Skins
         // Laufwerkssymbole gelten für alle Benutzer: der Schritt läuft erhöht in einem Hilfsprozess.
         static void Erhoeht(string args, Ergebnis r)
         {
+            // Der Testlauf braucht sein eigenes Wurzelverzeichnis, sonst arbeitet der Hilfsprozess auf den produktiven Pfaden.
+            if (Pfade.IstTestLauf) args += " \"/testordner=" + Pfade.TestWurzel + "\"";
             int code = IconSkin.Erhoeht(args);
             if (code == -1) r.Hinweise.Add("Die Administratorabfrage wurde abgelehnt. Die Laufwerkssymbole bleiben, wie sie sind.");
             else if (code != 0) r.Hinweise.Add("Die Laufwerkssymbole konnten nicht geändert werden (Code " + code + ").");
