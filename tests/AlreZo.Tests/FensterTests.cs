@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using DalveVik.Skins.App;
@@ -52,6 +54,30 @@ namespace DalveVik.Skins.Tests
         static void Rufen(Control c, string name, EventArgs e)
         {
             typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { e });
+        }
+    }
+
+    // Die Symbolwache (/symbolwache=<pid>:<start>) nach dem Ende der App, wie Program.Main sie in der Testwurzel startet.
+    public class SymbolWacheTests
+    {
+        [Fact]
+        public void NachDemEndeDerAppZurueckUndDerWunschBleibt()
+        {
+            string wurzel = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalveVik-Test", "symbolwache");
+            if (Directory.Exists(wurzel)) Directory.Delete(wurzel, true);
+            Assert.True(Pfade.Isolieren(wurzel, out string fehler), fehler);
+            int pid;
+            using (var app = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })) { app.WaitForExit(); pid = app.Id; }
+            Directory.CreateDirectory(Pfade.SkinsDaten);
+            Json.Schreiben(DesktopSymbole.Datei, new SymbolStand
+            { Transparenz = 40, Angewendet = true, Hwnd = 77, Verbergen = true, VerstecktAngewendet = true, VerstecktHwnd = 77, Pid = pid, PidStart = 5 });
+
+            Assert.Equal(0, DesktopSymbole.Wache(pid, 5));
+            var s = DesktopSymbole.Laden();
+            Assert.False(s.Angewendet || s.VerstecktAngewendet);
+            Assert.Equal(0, s.Hwnd);
+            Assert.Equal(40, s.Transparenz);
+            Assert.True(s.Verbergen);
         }
     }
 }
