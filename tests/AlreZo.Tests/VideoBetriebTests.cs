@@ -80,7 +80,7 @@ namespace DalveVik.Skins.Tests
         [Fact]
         public void AppRegelnWirkenUeberSignale()
         {
-            Assert.Equal(0, Befehl("/video-laut=20", "/profil-speichern=Leise"));
+            Assert.Equal(0, Befehl("/video-laut=20", "/playlist-setzen=nacht:4k,tag:hd,morgen:hd", "/playlist-intervall=1", "/profil-speichern=Leise"));
             Assert.Equal(0, Befehl("/video-laut=90", "/regeln=spiel.exe:pause,musik:stumm,film:profil:Leise"));
             var e = VideoBetrieb.Laden();
             Assert.True(VideoBetrieb.Signale(e, new[] { "SPIEL.EXE" }).AppPause);
@@ -88,6 +88,13 @@ namespace DalveVik.Skins.Tests
             Assert.Equal("Leise", VideoBetrieb.Signale(e, new[] { "film.exe" }).ProfilName);
             Assert.Equal(20, e.Lautstaerke);
             Assert.Equal(3, e.Regeln.Count);
+
+            // Solange die App läuft, geht die Playlist des Profils Tick für Tick weiter.
+            var mittag = new DateTime(2025, 1, 1, 12, 0, 0);
+            Func<string, string, bool> geladen = (id, fassung) => true;
+            VideoBetrieb.Live(e, mittag, false, new[] { "film.exe" }, geladen, true);
+            Assert.Equal("tag", VideoBetrieb.Live(e, mittag.AddSeconds(60), false, new[] { "film.exe" }, geladen, true).Playlist.SkinId);
+            Assert.Equal("morgen", VideoBetrieb.Live(e, mittag.AddSeconds(120), false, new[] { "film.exe" }, geladen, true).Playlist.SkinId);
         }
 
         [Fact]

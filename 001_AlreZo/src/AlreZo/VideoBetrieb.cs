@@ -325,9 +325,13 @@ namespace DalveVik.Skins
             bool pause = szenario.StartsWith("pause ", StringComparison.Ordinal);
             string profil = szenario.StartsWith("profil ", StringComparison.Ordinal)
                 ? szenario.Substring(7).Trim() : null;
+            string altListe = ListenBild(e);
+            int altIndex = e == null ? 0 : e.Index;
             if (!string.IsNullOrEmpty(profil) &&
                 !ProfilUebernehmen(e, profil))
                 profil = "fehlt:" + profil;
+            else if (!string.IsNullOrEmpty(profil) && ListenBild(e) == altListe)
+                e.Index = altIndex;
             return new LiveSchritt
             {
                 AppPause = pause,
@@ -675,6 +679,13 @@ namespace DalveVik.Skins
         static BetriebSchritt Hinweis(string text)
         {
             return new BetriebSchritt { Hinweis = text };
+        }
+
+        private static string ListenBild(VideoEinstellungen e)
+        {
+            if (e == null || e.Liste == null) return "";
+            return string.Join("\n", e.Liste.Select(x =>
+                x == null ? "" : x.SkinId + "|" + x.FassungId));
         }
     }
 }
