@@ -143,9 +143,11 @@ namespace DalveVik.Skins.App
         string BefehlOeffnen(string datei)
         {
             string grund = null;
-            var pruefer = new Thread(() => { try { grund = Netzpfad.Grund(datei); } catch { } }) { IsBackground = true, Name = "DalveVikPfadServer" };
+            bool pruefFehler = false;
+            var pruefer = new Thread(() => { try { grund = Netzpfad.Grund(datei); } catch { pruefFehler = true; } }) { IsBackground = true, Name = "DalveVikPfadServer" };
             pruefer.Start();
             if (!pruefer.Join(3000)) grund = "zeitlimit";
+            else if (pruefFehler) return BefehlAntwort(Befehlszeile.Ungueltig, "Der Pfad konnte nicht geprüft werden.");
             if (grund != null) return BefehlAntwort(Befehlszeile.Ungueltig, Netzpfad.Text(grund));
             if (Interlocked.CompareExchange(ref oeffnenLaeuft, 1, 0) != 0)
                 return BefehlAntwort(Befehlszeile.Zeitueberschreitung, "Es wird schon eine Datei übernommen.");
