@@ -351,7 +351,8 @@ namespace DalveVik.Skins.App
                 {
                     string grund = ex.GetType().Name;
                     Log.Schreiben("REPARATUR fehler grund=" + grund + " art=katalog");
-                    this.BeginInvoke((System.Action)(() => { this.videoHinweis = "Nicht repariert: " + grund; Neu(); }));
+                    try { this.BeginInvoke((System.Action)(() => { this.videoHinweis = "Nicht repariert: " + grund; Neu(); })); }
+                    catch (InvalidOperationException) { }
                 }
                 finally { Interlocked.Exchange(ref reparaturLaeuft, 0); }
             });
