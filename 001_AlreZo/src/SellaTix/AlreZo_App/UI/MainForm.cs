@@ -108,7 +108,8 @@ namespace DalveVik.Skins.App
                             if (detailBild == null || detailBild.IsDisposed || detail == null || (object)detail.Skin != (object)skin) return;
                             if (clipStrom != null) clipStrom.Dispose();
                             clipStrom = new MemoryStream(daten);
-                            detailBild.Image = Image.FromStream(clipStrom);
+                            try { detailBild.Image = Image.FromStream(clipStrom); }
+                            catch (Exception be) { Log.Schreiben("CLIP " + skin.Id + " dekodieren fehler " + be.GetType().Name); }
                         }));
                     }
                     catch { }
