@@ -503,9 +503,9 @@ namespace DalveVik.Skins.App
                 return f.ShowDialog() == DialogResult.OK ? f.FileName : null;
             };
             knopf("Laden", 236, 596, 72, false, (s, e) => { var f = new OpenFileDialog { Filter = "Bild|*.png;*.jpg;*.jpeg;*.gif|Alle Dateien|*.*", RestoreDirectory = true }; if (f.ShowDialog() == DialogResult.OK) zeile(SzeneEditor.BildAusDatei(f.FileName) ?? "Bild bereit. Jetzt Ebene oder Hintergrund.", 8, 516, 420, 16, 9, false, Farben.Text); });
-            knopf("Export", 316, 596, 80, true, (s, e) => { string z = zip(true); if (z != null) zeile(SzeneEditor.Sichern() ?? SzenePaket.Exportieren(z, "eigene dateien", lizenz.Text) ?? "Exportiert.", 8, 516, 420, 16, 9, false, Farben.Text); });
+            knopf("Export", 316, 596, 80, true, (s, e) => { string z = zip(true); if (z != null) zeile(KopfSchreiben(titel, dauer, ziel, fps, lauf) ?? SzeneEditor.Sichern() ?? SzenePaket.Exportieren(z, "eigene dateien", lizenz.Text) ?? "Exportiert.", 8, 516, 420, 16, 9, false, Farben.Text); });
             knopf("Import", 404, 596, 80, false, (s, e) => { string z = zip(false); if (z != null) SzeneAktion(() => SzenePaket.Importieren(z) ?? SzeneEditor.Laden()); });
-            knopf("Sichern", 492, 596, 80, false, (s, e) => { string z = zip(true); if (z != null) zeile(SzeneEditor.Sichern() ?? SzenePaket.Sichern(z, "eigene dateien", lizenz.Text) ?? "Gesichert.", 8, 516, 420, 16, 9, false, Farben.Text); });
+            knopf("Sichern", 492, 596, 80, false, (s, e) => { string z = zip(true); if (z != null) zeile(KopfSchreiben(titel, dauer, ziel, fps, lauf) ?? SzeneEditor.Sichern() ?? SzenePaket.Sichern(z, "eigene dateien", lizenz.Text) ?? "Gesichert.", 8, 516, 420, 16, 9, false, Farben.Text); });
             knopf("Holen", 580, 596, 72, false, (s, e) => { string z = zip(false); if (z != null) SzeneAktion(() => SzenePaket.Wiederherstellen(z) ?? SzeneEditor.Laden()); });
             zeige = () => { zeit.Text = SzeneLauf.ZeitMs.ToString(); };
             szeneHinweis = () =>
