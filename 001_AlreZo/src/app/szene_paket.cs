@@ -347,6 +347,7 @@ var beschreibung = new Beschreibung
 			foreach (Datei d in beschreibung.Dateien)
 			{
 				if (string.IsNullOrEmpty(d.Pfad)) return "Dateiliste unvollständig";
+				if (!pfade.Contains(d.Pfad.Replace('\\', '/'))) return "Pfad zurückgewiesen: " + d.Pfad;
 				string p = Path.Combine(temp, d.Pfad.Replace('/', Path.DirectorySeparatorChar));
 				if (!File.Exists(p)) return "Abhängigkeit fehlt: " + d.Pfad;
 				byte[] b = File.ReadAllBytes(p);
