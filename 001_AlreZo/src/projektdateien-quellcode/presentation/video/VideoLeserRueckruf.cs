@@ -38,7 +38,6 @@ namespace DalveVik.Skins
 
 		public int OnEvent(uint stream, IntPtr ereignis)
 		{
-			if (ereignis != IntPtr.Zero) Marshal.Release(ereignis);
 			return 0;
 		}
 	}
