@@ -2014,6 +2014,7 @@ namespace DalveVik.Skins
                                 fertig.Set();
                                 return;
                             }
+                            engineGeschlossen = false;
                             if (!Engine(false))
                             {
                                 VideoDesktopHost.EngineDecoder = "nicht-gelesen";
