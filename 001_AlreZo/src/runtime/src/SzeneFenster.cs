@@ -232,7 +232,7 @@ namespace DalveVik.Skins
             private long exportMs, blitMs, warteMs, hashMs, cpuMs;
             private long pauseAnfang = -1;
             private IntPtr warteTimer;
-            private bool hochAufloesung, kurz, messen, pause, ende, powerGesehen;
+            private bool hochAufloesung, kurz, messen, pause, ende, powerGesehen, powerPause;
             private Stopwatch wand, uhrHost;
             private string sha0, shaBewegt, shaPause, shaWeiter;
             private DxgiTafel tafel;
@@ -645,7 +645,17 @@ namespace DalveVik.Skins
                     bool aus = guid == new Guid("2b84c20e-ad23-4ddf-93db-05ffbd7efca5") && n >= 4 && (data == 0 || data == 2);
                     Log.Schreiben("SZENE power guid=" + guid.ToString("D") + " len=" + n + " data=" + data
                         + " politik=" + pol + " simuliert=nein");
-                    if (!aus) return;
+                    if (!aus)
+                    {
+                        if (powerPause && n >= 4 && data == 1)
+                        {
+                            powerPause = false;
+                            pause = false;
+                            SzeneLauf.NutzerPause(false);
+                            Log.Schreiben("SZENE power data=" + data + " politik=" + pol + " pausiert=nein weiter=ja");
+                        }
+                        return;
+                    }
                     powerGesehen = true;
                     if (pol == "weiter")
                     {
@@ -653,6 +663,7 @@ namespace DalveVik.Skins
                         return;
                     }
                     pause = true;
+                    powerPause = true;
                     SzeneLauf.NutzerPause(true);
                     Log.Schreiben("SZENE power data=" + data + " politik=" + pol + " pausiert=ja");
                 }
