@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Ein Ersatz (stand-in) für den Community-Server von DalveVik Skins (https://api.galerie.example),
-# geschrieben nach den Aufrufen von CommunityKlient (001_AlreZo/src/DalveVik.Skins.cs). Nur die Wege,
+# geschrieben nach den Aufrufen von CommunityKlient (001_AlreZo/src/DalveVik.Skins/CommunityKlient.cs). Nur die Wege,
 # die der Client ruft: /v1/status, /v1/install, /v1/uploads, /v1/community, /v1/community/{id}/melden
 # und die Dateien hinter `datei`/`vorschau`. Speichert echt auf der Platte im Datenordner. Ohne
 # Inhaltsfilter: ein Upload ist sofort öffentlich. Liegt die Datei <daten>/pausiert, ist das Teilen
