@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace DalveVik.Skins
 {
-    // P-574: ein Testlauf in einem Prozess. Die Wanduhr laeuft ueber den
+    // Ein Testlauf in einem Prozess. Die Wanduhr laeuft ueber den
     // eigenen Waechter-Thread.
     public static class VideoWacheLauf
     {
@@ -194,7 +194,7 @@ namespace DalveVik.Skins
             if (!Warte(() => Breite(Fix) == SollB && Hoehe(Fix) == SollH, 4000)) return 10;
             Bild("06-ein-sprung", "epoche=" + VideoDesktopHost.LetzteEpoche);
 
-            // P-577: nach dem letzten Nachweis gleich sauber schliessen.
+            // Nach dem letzten Nachweis gleich sauber schliessen.
             VideoWaechter.Stop();
             VideoLauf.LokalStoppen("vorschau");
             anGestoppt = true;

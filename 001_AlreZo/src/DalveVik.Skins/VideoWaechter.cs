@@ -7,8 +7,8 @@ using Microsoft.Win32.SafeHandles;
 
 namespace DalveVik.Skins
 {
-    // P-341: die Wache fuer App-Regeln, Monitorverlust und Playlist. Sie ist
-    // seit P-456 ein eigener Thread mit einem Takt von 2000 ms.
+    // Die Wache fuer App-Regeln, Monitorverlust und Playlist. Sie ist
+    // ein eigener Thread mit einem Takt von 2000 ms.
     public static class VideoWaechter
     {
         static Thread faden;
@@ -83,7 +83,7 @@ namespace DalveVik.Skins
             if (Interlocked.Exchange(ref beschaeftigt, 1) == 1) return;
             try
             {
-                // P-577: ein einmaliger Stopp-Auftrag wird auf dem Waechter-Thread
+                // Ein einmaliger Stopp-Auftrag wird auf dem Waechter-Thread
                 // ausgefuehrt.
                 string auftrag = stopAuftrag;
                 if (!string.IsNullOrEmpty(auftrag))
@@ -92,7 +92,7 @@ namespace DalveVik.Skins
                     Log.Schreiben("NACHLAUF stopp-auftrag rolle=" + auftrag + " thread=waechter");
                     VideoDesktopHost.StoppenSlot(auftrag);
                 }
-                // P-574: Monitorverlust stoppt ohne Fallback in jedem Betriebsmodus.
+                // Monitorverlust stoppt ohne Fallback in jedem Betriebsmodus.
                 var laufend = VideoDesktopHost.LaufendeSchluessel();
                 var bildschirme = VideoDesktopHost.VideoBildschirme.Echt();
                 var weg = VideoMonitor.Weg(laufend, bildschirme);
@@ -149,7 +149,7 @@ namespace DalveVik.Skins
                 }
                 bool soll = schritt.AppStumm || stand.Stumm;
                 if (soll != letzterStumm) { VideoDesktopHost.Ton(soll, stand.Lautstaerke); letzterStumm = soll; }
-                // P-538/539: lokal und Katalog werden nach demselben Ablauf gewaehlt.
+                // Lokal und Katalog werden nach demselben Ablauf gewaehlt.
                 LokalSchritt lokal = default(LokalSchritt);
                 bool desktop = false;
                 int index = 0;
