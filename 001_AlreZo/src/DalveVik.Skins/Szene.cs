@@ -140,7 +140,7 @@ namespace DalveVik.Skins
 
         public static string Schreiben(SzeneDokument d)
         {
-            string ok = SzeneDokument.Pruefen(d); if (ok != null) return ok;
+            string fehler = SzeneDokument.Pruefen(d); if (fehler != null) return fehler;
             Directory.CreateDirectory(Ordner);
             Json.Schreiben(Datei, d);
             return null;
@@ -153,7 +153,7 @@ namespace DalveVik.Skins
             SzeneDokument d; try { d = SzeneDokument.Heben(Json.Lesen<SzeneDokument>(Datei)); } catch { fehler = "Szene nicht lesbar"; return null; }
             if (d == null) { fehler = "Szene nicht lesbar"; return null; }
             fehler = SzeneDokument.Pruefen(d); if (fehler != null) return null;
-            string ass = AssetsDa(d); if (ass != null) { fehler = ass; return null; }
+            string grund = AssetsDa(d); if (grund != null) { fehler = grund; return null; }
             return d;
         }
 

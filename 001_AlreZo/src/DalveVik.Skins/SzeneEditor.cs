@@ -77,7 +77,7 @@ namespace DalveVik.Skins
                 string.Equals(v.Name, name, StringComparison.Ordinal));
             if (e == null)
             {
-                if (Arbeit.Ebenen.Count >= 8)
+                if (Arbeit.Ebenen.Count >= SzeneDokument.MaxEbenen)
                 {
                     return "Zu viele Ebenen";
                 }
@@ -231,7 +231,7 @@ namespace DalveVik.Skins
                 e.Schluessel = new List<SzeneSchluessel>();
             }
             var ersetzt = e.Schluessel.Any(k => k != null && k.ZeitMs == zeit);
-            if (!ersetzt && e.Schluessel.Count >= 16)
+            if (!ersetzt && e.Schluessel.Count >= SzeneDokument.MaxSchluessel)
             {
                 return "Zu viele Schlüssel";
             }
@@ -367,7 +367,7 @@ namespace DalveVik.Skins
             }
             var ersetzt = k.Schluessel.Any(s =>
                 s != null && s.ZeitMs == zeit);
-            if (!ersetzt && k.Schluessel.Count >= 8)
+            if (!ersetzt && k.Schluessel.Count >= SzeneNetz.MaxSchluessel)
             {
                 return "Zu viele Knochenschlüssel";
             }

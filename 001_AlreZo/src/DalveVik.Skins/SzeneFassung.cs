@@ -197,9 +197,9 @@ namespace DalveVik.Skins
             File.WriteAllBytes(Path.Combine(a, "y13.png"), SzenePng.Kodieren(rgb2, 160, 90));
 
             // Kopie des ersten Dokuments mit Zeitlauf loop: Uhr 1200 entspricht Zeit 200.
-            SzeneDokument danach = Json.AusBytes<SzeneDokument>(Json.Bytes(dok));
-            danach.Zeitlauf = "loop";
-            byte[] rgb3 = SzeneBild.Rgb(danach, 1200, 0, out s);
+            SzeneDokument kopie = Json.AusBytes<SzeneDokument>(Json.Bytes(dok));
+            kopie.Zeitlauf = "loop";
+            byte[] rgb3 = SzeneBild.Rgb(kopie, 1200, 0, out s);
             if (rgb3 == null || SzeneBild.Sha(rgb3) != SzeneBild.Sha(rgb)) { Log.Schreiben("STOP kante uhr"); return 5; }
             File.WriteAllBytes(Path.Combine(a, "loop-uhr1200.png"), SzenePng.Kodieren(rgb3, 160, 90));
 

@@ -70,7 +70,7 @@ namespace DalveVik.Skins
             if (!Pfade.IstTestLauf) { Log.Schreiben("STOP szene-host nur im Testordner"); return 3; }
             abbruch = false;
             string vorher = Wallpaper();
-            int endcode; System.Diagnostics.Stopwatch uhr; bool zuruec;
+            int endcode; System.Diagnostics.Stopwatch uhr; bool zurueck;
             if (!string.IsNullOrEmpty(politikArg))
             {
                 VideoEinstellungen e = VideoBetrieb.Laden();
@@ -93,15 +93,15 @@ namespace DalveVik.Skins
                 });
                 t.SetApartmentState(System.Threading.ApartmentState.STA);
                 t.Name = "DalveVikSzeneHost"; t.IsBackground = true;
-                faden = t; t.Start(); zuruec = t.Join(fristMs);
-                endcode = ergebnis[0] == 0 && !zuruec ? 18 : ergebnis[0];
-                if (!zuruec) endcode = 18;
+                faden = t; t.Start(); zurueck = t.Join(fristMs);
+                endcode = ergebnis[0] == 0 && !zurueck ? 18 : ergebnis[0];
+                if (!zurueck) endcode = 18;
             }
             catch (Exception ex) when (ex is DllNotFoundException || ex is PlatformNotSupportedException)
-            { Log.Schreiben("SZENE fenster art=kein-WorkerW grund=" + ex.GetType().Name + " exit=17 wallpaper=unberuehrt icons=unberuehrt"); endcode = 17; zuruec = true; }
+            { Log.Schreiben("SZENE fenster art=kein-WorkerW grund=" + ex.GetType().Name + " exit=17 wallpaper=unberuehrt icons=unberuehrt"); endcode = 17; zurueck = true; }
             uhr.Stop();
             string nachher = Wallpaper(); bool gleich = string.Equals(vorher, nachher, StringComparison.OrdinalIgnoreCase);
-            Log.Schreiben("SZENE fenster joinZurueck=" + (zuruec ? "ja" : "nein") + " ms=" + uhr.ElapsedMilliseconds + " threadLebt=" + (faden != null && faden.IsAlive) + " code=" + endcode + " wallpaperGleich=" + (gleich ? "ja" : "nein") + " frames=" + SzeneFensterHost.Frames + " cache=" + SzeneBild.CacheZahl);
+            Log.Schreiben("SZENE fenster joinZurueck=" + (zurueck ? "ja" : "nein") + " ms=" + uhr.ElapsedMilliseconds + " threadLebt=" + (faden != null && faden.IsAlive) + " code=" + endcode + " wallpaperGleich=" + (gleich ? "ja" : "nein") + " frames=" + SzeneFensterHost.Frames + " cache=" + SzeneBild.CacheZahl);
             faden = null;
             return endcode;
         }
@@ -190,8 +190,8 @@ namespace DalveVik.Skins
             bool fpsGeeignet = warmMs * fps0 <= 700;
             bool treffer = SzeneBild.LetzterStatikTreffer;
             // Ein Cache-Treffer landet nur im Log, nie im Bestehen.
-            string bachGrund = fpsGeeignet ? "probe-im-budget" : "probe-ueber-budget";
-            Log.Schreiben("SZENE fluss probeMs=" + warmMs + " cacheMs=" + warmMs + " treffer=" + (treffer ? "ja" : "nein") + " hintergrund=" + (SzeneBild.LetzterHintergrundTreffer ? "treffer" : "nein") + " grenzeMs=" + grenze + " regel=probeMs*fps<=700 schwelle=700 unveraendert treffer-ist-nicht-das-budget grund=" + bachGrund + " fps24=" + (warmMs * 24 <= 700 ? "messung-ja" : "abgelehnt") + " fps30=" + (warmMs * 30 <= 700 ? "messung-ja" : "abgelehnt") + " spar=4 hinweis=zeichenzeit-nicht-present keine-garantie");
+            string budgetGrund = fpsGeeignet ? "probe-im-budget" : "probe-ueber-budget";
+            Log.Schreiben("SZENE fluss probeMs=" + warmMs + " cacheMs=" + warmMs + " treffer=" + (treffer ? "ja" : "nein") + " hintergrund=" + (SzeneBild.LetzterHintergrundTreffer ? "treffer" : "nein") + " grenzeMs=" + grenze + " regel=probeMs*fps<=700 schwelle=700 unveraendert treffer-ist-nicht-das-budget grund=" + budgetGrund + " fps24=" + (warmMs * 24 <= 700 ? "messung-ja" : "abgelehnt") + " fps30=" + (warmMs * 30 <= 700 ? "messung-ja" : "abgelehnt") + " spar=4 hinweis=zeichenzeit-nicht-present keine-garantie");
             // 24/30 FPS nur mit einer Probe im Budget; kein Ersatz auf 4.
             if (schwer && !fpsGeeignet)
             {
@@ -215,7 +215,7 @@ namespace DalveVik.Skins
             try
             {
                 StringBuilder s = new StringBuilder(260);
-                if (!Win32.SystemParametersInfoW(0x0073u, (uint)s.Capacity, s, 0)) return "";
+                if (!Win32.SystemParametersInfoW(Native.SPI_GETDESKWALLPAPER, (uint)s.Capacity, s, 0)) return "";
                 return s.ToString();
             }
             catch { return ""; }
@@ -238,7 +238,7 @@ namespace DalveVik.Skins
             private DxgiTafel tafel;
             private bool tafelVersucht, tafelFehlerGeloggt;
 
-            public void Beenden() { ende = true; if (hwnd != IntPtr.Zero) Win32.PostMessage(hwnd, 0x0010, IntPtr.Zero, IntPtr.Zero); }
+            public void Beenden() { ende = true; if (hwnd != IntPtr.Zero) Win32.PostMessage(hwnd, Win32.WM_CLOSE, IntPtr.Zero, IntPtr.Zero); }
 
             /// <summary>An WorkerW gehefteter WS_CHILD mit Millisekunden-Takt. Der Puffer ist eine
             /// Abnahmedatei im Rahmenordner, die manifest.txt beschreibt.</summary>
@@ -266,7 +266,7 @@ namespace DalveVik.Skins
                 }
                 hwnd = Win32.CreateWindowExW(0, klasse, "", Win32.WS_CHILD | Win32.WS_VISIBLE | Win32.WS_CLIPSIBLINGS,
                     0, 0, cw, ch, worker, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-                if (hwnd == IntPtr.Zero) { Auf(false); Log.Schreiben("SZENE fenster create=0 exit=17"); Bereit(bereit, 17); return 17; }
+                if (hwnd == IntPtr.Zero) { Aufraeumen(false); Log.Schreiben("SZENE fenster create=0 exit=17"); Bereit(bereit, 17); return 17; }
                 Win32.SetWindowLongPtrW(hwnd, Win32.GWLP_WNDPROC, Marshal.GetFunctionPointerForDelegate(proc));
                 // Unter Progman liegt das Fenster direkt hinter DefView, die Symbole bleiben darüber.
                 if (platz.Art == "Progman-hinter-DefView" && platz.DefView != IntPtr.Zero)
@@ -274,15 +274,15 @@ namespace DalveVik.Skins
                     Win32.SetWindowPos(hwnd, platz.DefView, 0, 0, cw, ch, Win32.SWP_NOACTIVATE);
                 }
 
-                IntPtr nElt = Win32.GetParent(hwnd);
-                IntPtr click = Win32.GetWindow(hwnd, Win32.GW_HWNDPREV);
+                IntPtr eltern = Win32.GetParent(hwnd);
+                IntPtr darueber = Win32.GetWindow(hwnd, Win32.GW_HWNDPREV);
                 StringBuilder cn = new StringBuilder(64);
-                if (click != IntPtr.Zero) Win32.GetClassNameW(click, cn, cn.Capacity);
-                bool icon = platz.Art == "WorkerW" || click == platz.DefView;
+                if (darueber != IntPtr.Zero) Win32.GetClassNameW(darueber, cn, cn.Capacity);
+                bool icon = platz.Art == "WorkerW" || darueber == platz.DefView;
                 if (!icon)
                 {
                     Log.Schreiben("SZENE fenster z-order-nicht-gesichert parentArt=" + platz.Art + " ueberUns=" + cn + " exit=21 icons=unberuehrt");
-                    Auf(true); Bereit(bereit, 21); return 21;
+                    Aufraeumen(true); Bereit(bereit, 21); return 21;
                 }
                 Win32.RECT innenx; Win32.GetClientRect(hwnd, out innenx);
                 int gotw = Math.Max(0, innenx.Right - innenx.Left), goth = Math.Max(0, innenx.Bottom - innenx.Top);
@@ -292,18 +292,18 @@ namespace DalveVik.Skins
                 try { IntPtr mon = Win32.MonitorFromWindow(hwnd, Win32.MONITOR_DEFAULTTONEAREST); uint mx, my;
                       if (mon != IntPtr.Zero && Win32.GetDpiForMonitor(mon, 0, out mx, out my) == 0) { dpiMon = mx; dpiYMon = my; } }
                 catch { }
-                StringBuilder ausn = new StringBuilder(64);
-                Win32.GetClassNameW(nElt, ausn, ausn.Capacity);
+                StringBuilder elternKlasse = new StringBuilder(64);
+                Win32.GetClassNameW(eltern, elternKlasse, elternKlasse.Capacity);
                 SzeneFensterHost.Offen = true;
                 SzeneFensterHost.ClientBreite = gotw; SzeneFensterHost.ClientHoehe = goth;
                 SzeneFensterHost.RenderBreite = cw; SzeneFensterHost.RenderHoehe = ch;
                 if (gotw != cw || goth != ch)
                 {
                     Log.Schreiben("SZENE fenster groesse-abweichend gelesen=" + gotw + "x" + goth + " angefordert=" + cw + "x" + ch + " blit=nein wpe=nicht-beendet exit=19");
-                    Auf(true); Bereit(bereit, 19); return 19;
+                    Aufraeumen(true); Bereit(bereit, 19); return 19;
                 }
-                Log.Schreiben("SZENE fenster hwnd=" + hwnd.ToInt64().ToString("X") + " parentErwartet=" + worker.ToInt64().ToString("X") + " parentGelesen=" + nElt.ToInt64().ToString("X") + " parentKlasse=" + ausn + " parentArt=" + platz.Art + " alsWorkerW=" + (platz.Art == "WorkerW" ? "ja" : "nein") + " iconDarueber=" + (platz.Art == "Progman-hinter-DefView" ? "DefView" : "shell") + " kind=" + (nElt == worker ? "ja" : "nein") + " client=" + gotw + "x" + goth + " render=" + cw + "x" + ch + " dpiFenster=" + dpiFenster + " dpiMonitor=" + dpiMon + "x" + dpiYMon + " fps=" + fps + " rolle=desktop ausgabe4k=nein sicht=nicht-geprueft wallpaper=unberuehrt wpe=nicht-beendet explorer=nicht-neu");
-                Guid ppwr = new Guid("2b84c20e-ad23-4ddf-93db-05ffbd7efca5");
+                Log.Schreiben("SZENE fenster hwnd=" + hwnd.ToInt64().ToString("X") + " parentErwartet=" + worker.ToInt64().ToString("X") + " parentGelesen=" + eltern.ToInt64().ToString("X") + " parentKlasse=" + elternKlasse + " parentArt=" + platz.Art + " alsWorkerW=" + (platz.Art == "WorkerW" ? "ja" : "nein") + " iconDarueber=" + (platz.Art == "Progman-hinter-DefView" ? "DefView" : "shell") + " kind=" + (eltern == worker ? "ja" : "nein") + " client=" + gotw + "x" + goth + " render=" + cw + "x" + ch + " dpiFenster=" + dpiFenster + " dpiMonitor=" + dpiMon + "x" + dpiYMon + " fps=" + fps + " rolle=desktop ausgabe4k=nein sicht=nicht-geprueft wallpaper=unberuehrt wpe=nicht-beendet explorer=nicht-neu");
+                Guid ppwr = Win32.SessionDisplay;
                 power = Win32.RegisterPowerSettingNotification(hwnd, ref ppwr, 0);
                 Log.Schreiben("SZENE power registriert=" + (power != IntPtr.Zero ? "ja" : "nein") + " simuliert=nein");
                 Zeichnen(false);
@@ -314,7 +314,7 @@ namespace DalveVik.Skins
                 // Ein Abbruch während des Starts entfernt das frisch angehängte Fenster wieder.
                 if (abbruch)
                 {
-                    Auf(true);
+                    Aufraeumen(true);
                     Log.Schreiben("SZENE fenster abbruch nach-bereit exit=17 ressourcen=0");
                     return 17;
                 }
@@ -329,19 +329,19 @@ namespace DalveVik.Skins
                         Win32.TranslateMessage(ref m);
                         Win32.DispatchMessage(ref m);
                     }
-                    Auf(true);
+                    Aufraeumen(true);
                     return 0;
                 }
                 if (messen)
                 {
                     Messen();
                     Manifest();
-                    Auf(true);
+                    Aufraeumen(true);
                     SzeneFensterHost.Frames = frames;
                     SzeneFensterHost.Offen = false;
-                    bool geprueft = (((platz.Art == "WorkerW" && ausn.ToString() == "WorkerW")
-                            || (platz.Art == "Progman-hinter-DefView" && ausn.ToString() == "Progman"))
-                        && icon && nElt == worker && gotw == cw && goth == ch
+                    bool geprueft = (((platz.Art == "WorkerW" && elternKlasse.ToString() == "WorkerW")
+                            || (platz.Art == "Progman-hinter-DefView" && elternKlasse.ToString() == "Progman"))
+                        && icon && eltern == worker && gotw == cw && goth == ch
                         && frames >= 8 && gehalten >= 1 && shaPause == shaBewegt && shaWeiter != shaPause);
                     long istFps = aktivMs <= 0 ? 0 : aktivFrames * 1000L / aktivMs;
                     bool ziel = aktivMs > 0 && !(aktivFrames * 1000L * 10 < fps * 9L * aktivMs);
@@ -356,20 +356,20 @@ namespace DalveVik.Skins
                     Win32.DispatchMessage(ref msg);
                 }
                 Manifest();
-                Auf(true);
+                Aufraeumen(true);
                 SzeneFensterHost.Frames = frames;
                 SzeneFensterHost.Offen = false;
                 int bildmin = 3;
-                bool ok2 = ((platz.Art == "WorkerW" && ausn.ToString() == "WorkerW")
-                        || (platz.Art == "Progman-hinter-DefView" && ausn.ToString() == "Progman"))
-                    && icon && nElt == worker && gotw == cw && goth == ch
+                bool ok2 = ((platz.Art == "WorkerW" && elternKlasse.ToString() == "WorkerW")
+                        || (platz.Art == "Progman-hinter-DefView" && elternKlasse.ToString() == "Progman"))
+                    && icon && eltern == worker && gotw == cw && goth == ch
                     && frames >= (messen ? 8 : bildmin) && gehalten >= 1 && shaPause == shaBewegt && shaWeiter != shaPause
                     && (messen || sha0 != shaBewegt);
-                string zot = "";
-                if (messen) zot = " zielFps=" + fps
+                string zusatz = "";
+                if (messen) zusatz = " zielFps=" + fps
                     + " istFps=siehe-aktiv"
                     + " abnahme=nein";
-                Log.Schreiben("SZENE fenster ende frames=" + frames + " gehalten=" + gehalten + " sha0=" + sha0 + " shaBewegt=" + shaBewegt + " shaWeiter=" + shaWeiter + " pauseGleich=" + (shaPause == shaBewegt ? "ja" : "nein") + " hwnd=0 cache=" + SzeneBild.CacheZahl + " ok=" + (ok2 ? "ja" : "nein") + zot + " sicht=nicht-geprueft kein-screencapture");
+                Log.Schreiben("SZENE fenster ende frames=" + frames + " gehalten=" + gehalten + " sha0=" + sha0 + " shaBewegt=" + shaBewegt + " shaWeiter=" + shaWeiter + " pauseGleich=" + (shaPause == shaBewegt ? "ja" : "nein") + " hwnd=0 cache=" + SzeneBild.CacheZahl + " ok=" + (ok2 ? "ja" : "nein") + zusatz + " sicht=nicht-geprueft kein-screencapture");
                 return ok2 ? 0 : 5;
             }
 
@@ -423,7 +423,7 @@ namespace DalveVik.Skins
                 wand = Stopwatch.StartNew();
                 TimeSpan p0 = Process.GetCurrentProcess().TotalProcessorTime;
                 int perioden = Math.Max(1, 1000 / fps);
-                long falligMs = perioden;
+                long faelligMs = perioden;
                 var takt = new System.Text.StringBuilder();
                 while (!ende && messPhase == 0)
                 {
@@ -435,7 +435,7 @@ namespace DalveVik.Skins
                     }
                     if (pauseAnfang >= 0) { pauseSumme += wand.ElapsedMilliseconds - pauseAnfang; pauseAnfang = -1; }
                     long akt = wand.ElapsedMilliseconds - pauseSumme; if (akt >= 2000) break;
-                    if (akt < falligMs) { Stopwatch wz = Stopwatch.StartNew(); Warten((int)(falligMs - akt)); warteMs += wz.ElapsedMilliseconds; }
+                    if (akt < faelligMs) { Stopwatch wz = Stopwatch.StartNew(); Warten((int)(faelligMs - akt)); warteMs += wz.ElapsedMilliseconds; }
                     else
                     {
                         int delta = (int)(akt - letzteAktiv); if (delta < 1) delta = 1;
@@ -445,7 +445,7 @@ namespace DalveVik.Skins
                         if (SzeneLauf.LetzteZeichenMs > zeichenMax) zeichenMax = SzeneLauf.LetzteZeichenMs;
                         byte[] rgb = SzeneLauf.LetztesRgb;
                         Stopwatch bz = Stopwatch.StartNew(); if (rgb != null) Blit(rgb, SzeneFensterHost.RenderBreite, SzeneFensterHost.RenderHoehe); bz.Stop(); blitMs += bz.ElapsedMilliseconds;
-                        frames++; aktivFrames++; letzteAktiv = akt; falligMs += perioden; if (falligMs < akt) falligMs = akt; shaBewegt = SzeneLauf.RahmenSha;
+                        frames++; aktivFrames++; letzteAktiv = akt; faelligMs += perioden; if (faelligMs < akt) faelligMs = akt; shaBewegt = SzeneLauf.RahmenSha;
                         takt.Append("aktivMs=").Append(akt).Append(" zeitMs=").Append(SzeneLauf.ZeitMs).Append(" deltaMs=").Append(delta)
                             .Append(" zeichnenMs=").Append(SzeneLauf.LetzteZeichenMs).Append(" sha=").Append(shaBewegt).Append(Environment.NewLine);
                     }
@@ -455,9 +455,9 @@ namespace DalveVik.Skins
                 Puffer("bewegt.png");
                 // Nutzer-Pause muss das Bild halten, danach echtes Weiter.
                 SzeneLauf.NutzerPause(true); pause = true; shaPause = SzeneLauf.RahmenSha; Puffer("pause.png");
-                int zMilest = SzeneLauf.ZeitMs; messZeit = zMilest;
+                int pausenZeitMs = SzeneLauf.ZeitMs; messZeit = pausenZeitMs;
                 SzeneLauf.Takt(perioden, true);
-                if (SzeneLauf.ZeitMs == zMilest && SzeneLauf.RahmenSha == shaPause) gehalten++;
+                if (SzeneLauf.ZeitMs == pausenZeitMs && SzeneLauf.RahmenSha == shaPause) gehalten++;
                 SzeneLauf.NutzerPause(false); pause = false;
                 Stopwatch wz2 = Stopwatch.StartNew(); Warten(perioden);
                 SzeneLauf.Takt((int)Math.Max(1, wz2.ElapsedMilliseconds), true); shaWeiter = SzeneLauf.RahmenSha;
@@ -473,7 +473,7 @@ namespace DalveVik.Skins
                 }
                 long istFps = aktivMs <= 0 ? 0 : aktivFrames * 1000L / aktivMs;
                 bool gemessen = aktivMs > 0 && !(aktivFrames * 1000L * 10 < fps * 9L * aktivMs);
-                Log.Schreiben("SZENE takt scheduler=warten art=" + (hochAufloesung ? "waitable-timer-hoch" : "msgwait") + " system-timer=unveraendert timeBeginPeriod=nein intervallMs=" + perioden + " aktivMs=" + aktivMs + " cpuMs=" + cpuMs + " warteMs=" + warteMs + " zeitMs=" + zMilest + " framesAktiv=" + aktivFrames + " zeichnenMs=" + zeichenSumme + " blitMs=" + blitMs + " exportMs=" + exportMs + " hashMs=" + hashMs + " istFps=" + istFps + " kriterium=istFps>=90prozent-von-ziel gemessen=" + (gemessen ? "erreicht" : "verfehlt") + " abnahme=nein present=nicht-gemessen garantie=nein fortschritt=verstrichene-aktivzeit");
+                Log.Schreiben("SZENE takt scheduler=warten art=" + (hochAufloesung ? "waitable-timer-hoch" : "msgwait") + " system-timer=unveraendert timeBeginPeriod=nein intervallMs=" + perioden + " aktivMs=" + aktivMs + " cpuMs=" + cpuMs + " warteMs=" + warteMs + " zeitMs=" + pausenZeitMs + " framesAktiv=" + aktivFrames + " zeichnenMs=" + zeichenSumme + " blitMs=" + blitMs + " exportMs=" + exportMs + " hashMs=" + hashMs + " istFps=" + istFps + " kriterium=istFps>=90prozent-von-ziel gemessen=" + (gemessen ? "erreicht" : "verfehlt") + " abnahme=nein present=nicht-gemessen garantie=nein fortschritt=verstrichene-aktivzeit");
             }
 
             private void Warten(int ms)
@@ -641,8 +641,8 @@ namespace DalveVik.Skins
                     int data = n >= 4 ? Marshal.ReadInt32(lParam, 20) : -1;
                     string pol = VideoBetrieb.PolitikName(VideoBetrieb.Laden().DisplayAusPolitik);
 
-                    // GUID_CONSOLE_DISPLAY_STATE; data: 0 = aus, 2 = gedimmt
-                    bool aus = guid == new Guid("2b84c20e-ad23-4ddf-93db-05ffbd7efca5") && n >= 4 && (data == 0 || data == 2);
+                    // GUID_SESSION_DISPLAY_STATUS; data: 0 = aus, 2 = gedimmt
+                    bool aus = guid == Win32.SessionDisplay && n >= 4 && (data == 0 || data == 2);
                     Log.Schreiben("SZENE power guid=" + guid.ToString("D") + " len=" + n + " data=" + data
                         + " politik=" + pol + " simuliert=nein");
                     if (!aus)
@@ -673,7 +673,7 @@ namespace DalveVik.Skins
                 }
             }
 
-            private void Auf(bool esu_stoppen)
+            private void Aufraeumen(bool laufStoppen)
             {
                 if (power != IntPtr.Zero)
                 {
@@ -692,7 +692,7 @@ namespace DalveVik.Skins
                     Win32.DestroyWindow(hwnd); hwnd = IntPtr.Zero;
                 }
                 if (atom != 0) { Win32.UnregisterClassW(klasse, IntPtr.Zero); atom = 0; }
-                if (esu_stoppen) SzeneLauf.Stop();
+                if (laufStoppen) SzeneLauf.Stop();
                 SzeneFensterHost.Offen = false;
                 if (!powerGesehen) Log.Schreiben("SZENE power ereignis=keins simuliert=nein");
             }

@@ -62,8 +62,8 @@ namespace DalveVik.Skins
                         t.Dc = art >> 4; t.Ac = art & 15;
                         o += 2;
                     }
-                    byte se = daten[p + o]; int ende = daten[p + o + 1], hierzu = daten[p + o + 2];
-                    if (se != 0 || ende != 63 || hierzu != 0) { fehler = "Progressives JPEG wird nicht gezeichnet"; return null; }
+                    byte anfang = daten[p + o]; int ende = daten[p + o + 1], naeherung = daten[p + o + 2];
+                    if (anfang != 0 || ende != 63 || naeherung != 0) { fehler = "Progressives JPEG wird nicht gezeichnet"; return null; }
                     p += laenge;
                     scan = Scan(daten, ref p, out fehler);
                     if (scan == null) return null;
@@ -86,8 +86,8 @@ namespace DalveVik.Skins
                     teile = new Teil[anzahl];
                     for (int k = 0; k < anzahl; k++)
                     {
-                        int genau = p + 8 + k * 3;
-                        teile[k] = new Teil { Id = daten[genau], H = daten[genau + 1] >> 4, V = daten[genau + 1] & 15, Q = daten[genau + 2] };
+                        int stelle = p + 8 + k * 3;
+                        teile[k] = new Teil { Id = daten[stelle], H = daten[stelle + 1] >> 4, V = daten[stelle + 1] & 15, Q = daten[stelle + 2] };
                         if (teile[k].H < 1 || teile[k].H > 2 || teile[k].V < 1 || teile[k].V > 2 || teile[k].Q > 3) { fehler = "JPEG-Abtastung wird nicht gezeichnet"; return null; }
                     }
                 }
@@ -122,22 +122,22 @@ namespace DalveVik.Skins
             if (scan == null || teile == null) { fehler = "JPEG ohne Bilddaten"; return null; }
             int hStufe = 1, vStufe = 1;
             for (int k = 0; k < anzahl; k++) { if (teile[k].H > hStufe) hStufe = teile[k].H; if (teile[k].V > vStufe) vStufe = teile[k].V; }
-            int bloecke = (breite + hStufe * 8 - 1) / (hStufe * 8);
-            int spalten = (hoehe + vStufe * 8 - 1) / (vStufe * 8);
+            int spalten = (breite + hStufe * 8 - 1) / (hStufe * 8);
+            int reihen = (hoehe + vStufe * 8 - 1) / (vStufe * 8);
             long gesamt = 0;
-            for (int k = 0; k < anzahl; k++) { int bw = bloecke * teile[k].H * 8, bh = spalten * teile[k].V * 8; gesamt += (long)bw * bh; teile[k].Block = new int[bw * bh]; }
+            for (int k = 0; k < anzahl; k++) { int bw = spalten * teile[k].H * 8, bh = reihen * teile[k].V * 8; gesamt += (long)bw * bh; teile[k].Block = new int[bw * bh]; }
             if (gesamt > 44236800) { fehler = "JPEG überschreitet die Ausgabegrenze"; return null; }
             Strom strom = new Strom(scan);
             int[] wert = new int[64];
             double[] raum = new double[64];
             int[] alt = new int[anzahl];
-            for (int reihe = 0; reihe < spalten; reihe++) for (int spalte = 0; spalte < bloecke; spalte++)
+            for (int reihe = 0; reihe < reihen; reihe++) for (int spalte = 0; spalte < spalten; spalte++)
             {
                 for (int k = 0; k < anzahl; k++)
                 {
                     Teil t = teile[k];
                     if (quant[t.Q] == null || !huftGleich[t.Dc].Da || !huftWechsel[t.Ac].Da) { fehler = "JPEG-Tabelle fehlt"; return null; }
-                    int breit = bloecke * t.H * 8;
+                    int breit = spalten * t.H * 8;
                     for (int v = 0; v < t.V; v++) for (int h = 0; h < t.H; h++)
                     {
                         Array.Clear(wert, 0, 64);
@@ -157,31 +157,31 @@ namespace DalveVik.Skins
                         }
                         Idct(wert, raum);
                         int xBasis = (spalte * t.H + h) * 8, yBasis = (reihe * t.V + v) * 8;
-                        for (int y = 0; y < 8; y++) { int genau = (yBasis + y) * breit + xBasis; for (int x = 0; x < 8; x++) { int pos = (int)Math.Round(raum[y * 8 + x]) + 128; if (pos < 0) pos = 0; if (pos > 255) pos = 255; t.Block[genau + x] = pos; } }
+                        for (int y = 0; y < 8; y++) { int stelle = (yBasis + y) * breit + xBasis; for (int x = 0; x < 8; x++) { int pixelWert = (int)Math.Round(raum[y * 8 + x]) + 128; if (pixelWert < 0) pixelWert = 0; if (pixelWert > 255) pixelWert = 255; t.Block[stelle + x] = pixelWert; } }
                     }
                 }
             }
             byte[] ausgabe = new byte[breite * hoehe * 4];
             if (anzahl == 1)
             {
-                int bw = bloecke * teile[0].H * 8;
+                int bw = spalten * teile[0].H * 8;
                 for (int y = 0; y < hoehe; y++) for (int x = 0; x < breite; x++) { byte wertb = (byte)teile[0].Block[y * bw + x]; int pos = (y * breite + x) * 4; ausgabe[pos] = ausgabe[pos + 1] = ausgabe[pos + 2] = wertb; ausgabe[pos + 3] = 255; }
                 return ausgabe;
             }
-            int yb = bloecke * teile[0].H * 8, cb1 = bloecke * teile[1].H * 8, cb2 = bloecke * teile[2].H * 8;
-            int cv1 = spalten * teile[1].V * 8, cv2 = spalten * teile[2].V * 8;
+            int yb = spalten * teile[0].H * 8, cb1 = spalten * teile[1].H * 8, cb2 = spalten * teile[2].H * 8;
+            int cv1 = reihen * teile[1].V * 8, cv2 = reihen * teile[2].V * 8;
             for (int y = 0; y < hoehe; y++) for (int x = 0; x < breite; x++)
             {
                 int ye = teile[0].Block[y * yb + x];
-                int blau = Probe(teile[1].Block, cb1, cv1, x, y, teile[1].H, teile[1].V, hStufe, vStufe);
-                int rot = Probe(teile[2].Block, cb2, cv2, x, y, teile[2].H, teile[2].V, hStufe, vStufe);
-                int gruen = ye + ((359 * (rot - 128)) >> 8);
-                int cb = ye - ((88 * (blau - 128) + 183 * (rot - 128)) >> 8);
-                int cr = ye + ((454 * (blau - 128)) >> 8);
+                int cb = Probe(teile[1].Block, cb1, cv1, x, y, teile[1].H, teile[1].V, hStufe, vStufe);
+                int cr = Probe(teile[2].Block, cb2, cv2, x, y, teile[2].H, teile[2].V, hStufe, vStufe);
+                int rot = ye + ((359 * (cr - 128)) >> 8);
+                int gruen = ye - ((88 * (cb - 128) + 183 * (cr - 128)) >> 8);
+                int blau = ye + ((454 * (cb - 128)) >> 8);
+                if (rot < 0) rot = 0; if (rot > 255) rot = 255;
                 if (gruen < 0) gruen = 0; if (gruen > 255) gruen = 255;
-                if (cb < 0) cb = 0; if (cb > 255) cb = 255;
-                if (cr < 0) cr = 0; if (cr > 255) cr = 255;
-                int pos = (y * breite + x) * 4; ausgabe[pos] = (byte)gruen; ausgabe[pos + 1] = (byte)cb; ausgabe[pos + 2] = (byte)cr; ausgabe[pos + 3] = 255;
+                if (blau < 0) blau = 0; if (blau > 255) blau = 255;
+                int pos = (y * breite + x) * 4; ausgabe[pos] = (byte)rot; ausgabe[pos + 1] = (byte)gruen; ausgabe[pos + 2] = (byte)blau; ausgabe[pos + 3] = 255;
             }
             return ausgabe;
         }

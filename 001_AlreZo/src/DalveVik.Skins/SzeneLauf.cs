@@ -40,8 +40,8 @@ namespace DalveVik.Skins
                 renderB = d.ZielBreite; renderH = d.ZielHoehe;
                 if (!Zeichnen("")) return Ergebnis.Fehler("Bild nicht zeichnenbar");
             }
-            string host = SzeneHost.Zeigen(d, rahmen == null ? null : (byte[])rahmen.Clone());
-            if (host != null) return Ergebnis.Fehler(host);
+            string hostFehler = SzeneHost.Zeigen(d, rahmen == null ? null : (byte[])rahmen.Clone());
+            if (hostFehler != null) return Ergebnis.Fehler(hostFehler);
             Log.Schreiben("SZENE an id=" + d.Id + " ebenen=" + EbenenSichtbar + " partikel=" + PartikelAktiv + " dauerMs=" + d.DauerMs + " sha=" + RahmenSha
                 + " domain=rgb8 komposition=" + d.ZielBreite + "x" + d.ZielHoehe + " render=" + renderB + "x" + renderH
                 + " katalog=nein wallpaper=unberuehrt");

@@ -111,8 +111,8 @@ namespace DalveVik.Skins
         {
             for (int i = 0; i < n.Knochen.Count; i++)
             {
-                int vorIndex = 0, index = i;
-                while (index >= 0) { if (vorIndex++ > n.Knochen.Count) return true; index = n.Knochen[index].Eltern; }
+                int schritte = 0, index = i;
+                while (index >= 0) { if (schritte++ > n.Knochen.Count) return true; index = n.Knochen[index].Eltern; }
             }
             return false;
         }
@@ -222,9 +222,9 @@ namespace DalveVik.Skins
                 {
                     for (int px = minx; px <= maxx; px++)
                     {
-                        Deckung dk2 = Probe(px + 0.5, py + 0.5, ax, ay, bx, by, cx, cy, ra.X, ra.Y, rb.X, rb.Y, rc.X, rc.Y, src.W, src.H);
-                        if (!dk2.Innen) continue;
-                        int qi = (dk2.Iy * src.W + dk2.Ix) * 4;
+                        Deckung deckung = Probe(px + 0.5, py + 0.5, ax, ay, bx, by, cx, cy, ra.X, ra.Y, rb.X, rb.Y, rc.X, rc.Y, src.W, src.H);
+                        if (!deckung.Innen) continue;
+                        int qi = (deckung.Iy * src.W + deckung.Ix) * 4;
                         int alpha = (src.Px[qi + 3] * dk) / 255;
                         Misch(ziel, (py * bw + px) * 3, src.Px[qi], src.Px[qi + 1], src.Px[qi + 2], alpha);
                     }
@@ -255,10 +255,10 @@ namespace DalveVik.Skins
         {
             if (a >= 255) { ziel[d] = (byte)r; ziel[d + 1] = (byte)g; ziel[d + 2] = (byte)b; return; }
             if (a <= 0 || d < 0 || d + 2 >= ziel.Length) return;
-            int r2 = 255 - a;
-            ziel[d] = (byte)((r * a + ziel[d] * r2) / 255);
-            ziel[d + 1] = (byte)((g * a + ziel[d + 1] * r2) / 255);
-            ziel[d + 2] = (byte)((b * a + ziel[d + 2] * r2) / 255);
+            int zielAnteil = 255 - a;
+            ziel[d] = (byte)((r * a + ziel[d] * zielAnteil) / 255);
+            ziel[d + 1] = (byte)((g * a + ziel[d + 1] * zielAnteil) / 255);
+            ziel[d + 2] = (byte)((b * a + ziel[d + 2] * zielAnteil) / 255);
         }
 
         public static int Runde()
@@ -291,9 +291,9 @@ namespace DalveVik.Skins
                 SzeneDokument spiegel = Json.AusBytes<SzeneDokument>(Json.Bytes(doc)); spiegel.Ebenen[0].Spiegeln = true;
                 string sp = Path.Combine(belege, "spiegel"); Directory.CreateDirectory(sp);
                 Json.Schreiben(Path.Combine(sp, "szene.json"), spiegel);
-                byte[] sb = SzeneBild.Rgb(spiegel, 0, 0, out k);
-                if (sb == null || !Farbe(sb, 131, 24, 220, 160, 40) || !Farbe(sb, 28, 24, 10, 20, 80) || !Farbe(sb, 147, 26, 40, 80, 200) || !Farbe(sb, 12, 26, 10, 20, 80)) { Log.Schreiben("STOP spiegel pixel"); return 5; }
-                File.WriteAllBytes(Path.Combine(sp, "t0.png"), SzenePng.Kodieren(sb, 160, 90));
+                byte[] spiegelRgb = SzeneBild.Rgb(spiegel, 0, 0, out k);
+                if (spiegelRgb == null || !Farbe(spiegelRgb, 131, 24, 220, 160, 40) || !Farbe(spiegelRgb, 28, 24, 10, 20, 80) || !Farbe(spiegelRgb, 147, 26, 40, 80, 200) || !Farbe(spiegelRgb, 12, 26, 10, 20, 80)) { Log.Schreiben("STOP spiegel pixel"); return 5; }
+                File.WriteAllBytes(Path.Combine(sp, "t0.png"), SzenePng.Kodieren(spiegelRgb, 160, 90));
                 File.WriteAllText(Path.Combine(sp, "manifest.txt"), "spiegel=horizontal komposition=160 pixel-131-24=220,160,40 pixel-147-26=40,80,200 ursprung-28-24-und-12-26=grund kein-wasserfall" + Environment.NewLine, new UTF8Encoding(false));
                 var degeneriert = new SzeneNetzDaten { Knoten = new List<SzenePunkt> { new SzenePunkt { X = 0, Y = 0 }, new SzenePunkt { X = 2, Y = 0 }, new SzenePunkt { X = 1, Y = 0 } }, Dreiecke = new List<SzeneDreieck> { new SzeneDreieck { A = 0, B = 1, C = 2 } }, Knochen = new List<SzeneKnochen> { new SzeneKnochen { Name = "a", Eltern = -1, RuheX = 0, RuheY = 0 } }, Einfluss = new List<SzeneEinfluss> { new SzeneEinfluss { Gewichte = new List<SzeneGewicht> { new SzeneGewicht { Knochen = 0, Wert = 1.0 } } }, new SzeneEinfluss { Gewichte = new List<SzeneGewicht> { new SzeneGewicht { Knochen = 0, Wert = 1.0 } } }, new SzeneEinfluss { Gewichte = new List<SzeneGewicht> { new SzeneGewicht { Knochen = 0, Wert = 1.0 } } } } };
                 var nanE = new List<SzeneEinfluss>(); foreach (SzeneEinfluss q in doc.Ebenen[0].Netz.Einfluss) nanE.Add(new SzeneEinfluss { Gewichte = new List<SzeneGewicht> { new SzeneGewicht { Knochen = q.Gewichte[0].Knochen, Wert = q.Gewichte[0].Wert } } });
@@ -598,13 +598,13 @@ namespace DalveVik.Skins
                 man.Append(name).Append(" bytes=").Append(raw.Length).Append(" sha256=").Append(SzeneBild.Sha(raw)).Append(Environment.NewLine);
             }
             File.WriteAllText(Path.Combine(ordner, "manifest.txt"), man.ToString(), new UTF8Encoding(false));
-            SzeneDokument und = SzeneSpeicher.Lesen(out k); und.Zeitlauf = "einmal"; und.Ebenen[0].Ablauf = "einmal";
-            und.Ebenen[0].Netz.Knochen[1].Schluessel = new List<SzeneKnochenSchluessel> { new SzeneKnochenSchluessel { ZeitMs = 0, X = x, Y = y, Drehung = 0 }, new SzeneKnochenSchluessel { ZeitMs = 1000, X = x, Y = y + 12, Drehung = 0 } };
-            string ende = Path.Combine(belege, "sprung"); Directory.CreateDirectory(ende); Json.Schreiben(Path.Combine(ende, "szene.json"), und);
-            Schreib(ende, "t0.png", und, 0); Schreib(ende, "t1000.png", und, 1000);
-            byte[] a = File.ReadAllBytes(Path.Combine(ende, "t0.png")), b = File.ReadAllBytes(Path.Combine(ende, "t1000.png"));
+            SzeneDokument sprung = SzeneSpeicher.Lesen(out k); sprung.Zeitlauf = "einmal"; sprung.Ebenen[0].Ablauf = "einmal";
+            sprung.Ebenen[0].Netz.Knochen[1].Schluessel = new List<SzeneKnochenSchluessel> { new SzeneKnochenSchluessel { ZeitMs = 0, X = x, Y = y, Drehung = 0 }, new SzeneKnochenSchluessel { ZeitMs = 1000, X = x, Y = y + 12, Drehung = 0 } };
+            string sprungOrdner = Path.Combine(belege, "sprung"); Directory.CreateDirectory(sprungOrdner); Json.Schreiben(Path.Combine(sprungOrdner, "szene.json"), sprung);
+            Schreib(sprungOrdner, "t0.png", sprung, 0); Schreib(sprungOrdner, "t1000.png", sprung, 1000);
+            byte[] a = File.ReadAllBytes(Path.Combine(sprungOrdner, "t0.png")), b = File.ReadAllBytes(Path.Combine(sprungOrdner, "t1000.png"));
             if (SzeneBild.Sha(a) == SzeneBild.Sha(b)) { Log.Schreiben("STOP sprung gleich"); return 5; }
-            File.WriteAllText(Path.Combine(ende, "manifest.txt"), "sprung=ja erster-knochen-ungleich-letzter t0-sha256=" + SzeneBild.Sha(a) + " t1000-sha256=" + SzeneBild.Sha(b) + Environment.NewLine, new UTF8Encoding(false));
+            File.WriteAllText(Path.Combine(sprungOrdner, "manifest.txt"), "sprung=ja erster-knochen-ungleich-letzter t0-sha256=" + SzeneBild.Sha(a) + " t1000-sha256=" + SzeneBild.Sha(b) + Environment.NewLine, new UTF8Encoding(false));
             if (vorlage == null) return 5;
             return 0;
         }

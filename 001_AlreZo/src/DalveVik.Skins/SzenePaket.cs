@@ -108,7 +108,7 @@ namespace DalveVik.Skins
 			}
 			assets = assets.Where(n => !string.IsNullOrEmpty(n))
 				.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-var beschreibung = new Beschreibung
+			var beschreibung = new Beschreibung
 			{
 				Art = art,
 				Id = aktiv.Id,
@@ -139,9 +139,9 @@ var beschreibung = new Beschreibung
 						string.Equals(e.Name, ebenenName, StringComparison.Ordinal)).ToList(),
 					Partikel = aktiv.Partikel
 				};
-				string eben_temp = TempDatei("nt-ebene-" + Guid.NewGuid().ToString("N") + ".json");
-				try { Json.Schreiben(eben_temp, eben); daten["szene/ebene.json"] = File.ReadAllBytes(eben_temp); }
-				finally { if (File.Exists(eben_temp)) File.Delete(eben_temp); }
+				string ebeneTemp = TempDatei("nt-ebene-" + Guid.NewGuid().ToString("N") + ".json");
+				try { Json.Schreiben(ebeneTemp, eben); daten["szene/ebene.json"] = File.ReadAllBytes(ebeneTemp); }
+				finally { if (File.Exists(ebeneTemp)) File.Delete(ebeneTemp); }
 			}
 			foreach (string n in assets)
 			{
@@ -271,11 +271,11 @@ var beschreibung = new Beschreibung
 				}
 				aktiv.Ebenen.Add(ebene);
 				if (eben.Partikel != null && aktiv.Partikel.Count == 0) aktiv.Partikel = eben.Partikel;
-				string spar = SzeneSpeicher.Schreiben(aktiv);
-				if (spar != null)
+				string schreibFehler = SzeneSpeicher.Schreiben(aktiv);
+				if (schreibFehler != null)
 				{
 					foreach (string a in angelegt) { try { if (File.Exists(a)) File.Delete(a); } catch { } }
-					return spar;
+					return schreibFehler;
 				}
 				Log.Schreiben("SZENE paket import art=ebene name=" + ebene.Name +
 					" trust=lokal-kein-katalog netz=nicht-gemessen");
@@ -396,9 +396,9 @@ var beschreibung = new Beschreibung
 			try
 			{
 				if (Directory.Exists(SzeneSpeicher.Ordner)) Directory.Delete(SzeneSpeicher.Ordner, true);
-				string grundName = SzeneSpeicher.BildAblegen("grund.png", SzenePng.Fläche(8, 8, 10, 20, 80));
-				string eventName = SzeneSpeicher.BildAblegen("punkt.png", SzenePng.Fläche(4, 4, 220, 180, 0));
-				if (grundName != null || eventName != null) return 4;
+				string grundFehler = SzeneSpeicher.BildAblegen("grund.png", SzenePng.Fläche(8, 8, 10, 20, 80));
+				string punktFehler = SzeneSpeicher.BildAblegen("punkt.png", SzenePng.Fläche(4, 4, 220, 180, 0));
+				if (grundFehler != null || punktFehler != null) return 4;
 				var eigene = new SzeneDokument
 				{
 					Format = 2, Id = "nacht", Titel = "Nacht", DauerMs = 4000, ZielBreite = 160, ZielHoehe = 90,
@@ -542,7 +542,7 @@ var beschreibung = new Beschreibung
 				}
 				if (grund == "gross")
 				{
-					Schreib(archiv, "szene/gross.png", new byte[8L * 1024L * 1024L + 1L]); return;
+					Schreib(archiv, "szene/gross.png", new byte[MaxEintrag + 1L]); return;
 				}
 				if (grund == "fall")
 				{
@@ -559,13 +559,13 @@ var beschreibung = new Beschreibung
 				}
 				byte[] bild = SzenePng.Fläche(2, 2, 1, 2, 3);
 				Schreib(archiv, "szene/a.png", bild);
-				var startet = new SzenePaket.Beschreibung
+				var beschreibung = new SzenePaket.Beschreibung
 				{ Art = "szenenprojekt", Id = "nacht", Titel = "Nacht", Herkunft = "x",
 					Lizenz = "selbstauskunft: x", Dateien = new List<SzenePaket.Datei>
 					{ new SzenePaket.Datei { Pfad = "szene/a.png", Sha256 = new string('a', 64),
 						Bytes = bild.Length } } };
 				string temp = TempDatei("nt-schlecht.json");
-				Json.Schreiben(temp, startet);
+				Json.Schreiben(temp, beschreibung);
 				Schreib(archiv, "projekt.json", File.ReadAllBytes(temp));
 				File.Delete(temp);
 			}
@@ -597,10 +597,10 @@ var beschreibung = new Beschreibung
 			if (a.Hintergrund != b.Hintergrund || a.ZielBreite != b.ZielBreite || a.ZielHoehe != b.ZielHoehe ||
 				a.TaktFps != b.TaktFps) return false;
 			if ((a.Zeitlauf ?? "einmal") != (b.Zeitlauf ?? "einmal")) return false;
-			int partikel_a = a.Partikel == null ? 0 : a.Partikel.Count;
-			int partikel_b = b.Partikel == null ? 0 : b.Partikel.Count;
-			if (partikel_a != partikel_b) return false;
-			for (int i = 0; i < partikel_a; i++) if (a.Partikel[i].Asset != b.Partikel[i].Asset ||
+			int partikelA = a.Partikel == null ? 0 : a.Partikel.Count;
+			int partikelB = b.Partikel == null ? 0 : b.Partikel.Count;
+			if (partikelA != partikelB) return false;
+			for (int i = 0; i < partikelA; i++) if (a.Partikel[i].Asset != b.Partikel[i].Asset ||
 				a.Partikel[i].Anzahl != b.Partikel[i].Anzahl || a.Partikel[i].Tempo != b.Partikel[i].Tempo)
 				return false;
 			bool anderesEnde = false;
@@ -624,8 +624,8 @@ var beschreibung = new Beschreibung
 				return new SzeneEbene { Name = name, Asset = asset, X = 20, Y = 20, Skala = 1.0,
 					Sichtbar = true, Parallax = 0.0, Reihenfolge = ordnung, VonMs = 0, BisMs = 4000 };
 			}
-			string piece = Path.Combine(ordner, "eingaben");
-			Directory.CreateDirectory(piece);
+			string eingaben = Path.Combine(ordner, "eingaben");
+			Directory.CreateDirectory(eingaben);
 			if (SzeneSpeicher.BildAblegen("rot-voll.png", SzenePng.Fläche(48, 48, 200, 20, 20)) != null) return 4;
 			if (SzeneSpeicher.BildAblegen("blau-voll.png", SzenePng.Fläche(48, 48, 20, 40, 200)) != null) return 4;
 			var a = new SzeneDokument { Format = 2, Id = "nacht", Titel = "Sort", DauerMs = 4000,
@@ -637,8 +637,8 @@ var beschreibung = new Beschreibung
 				Ebenen = new List<SzeneEbene> { Schicht("rot", "rot-voll.png", 1),
 					Schicht("blau", "blau-voll.png", 0) }, Partikel = new List<SzenePartikel>() };
 			if (!NurReihenfolge(a, b)) { Log.Schreiben("STOP sort json unterscheidet mehr"); return 5; }
-			string aPfad = Path.Combine(piece, "sort-1.json");
-			string bPfad = Path.Combine(piece, "sort-2.json");
+			string aPfad = Path.Combine(eingaben, "sort-1.json");
+			string bPfad = Path.Combine(eingaben, "sort-2.json");
 			Json.Schreiben(aPfad, a);
 			Json.Schreiben(bPfad, b);
 			SzeneDokument ar = Json.Lesen<SzeneDokument>(aPfad), br = Json.Lesen<SzeneDokument>(bPfad);
@@ -664,18 +664,18 @@ var beschreibung = new Beschreibung
 			sb.Append("sort-1.json sha256=").Append(Sha(File.ReadAllBytes(aPfad))).Append(Environment.NewLine);
 			sb.Append("sort-2.json sha256=").Append(Sha(File.ReadAllBytes(bPfad))).Append(Environment.NewLine);
 			foreach (string anhang in new[] { "grund.png", "rot-voll.png", "blau-voll.png" })
-				File.Copy(Path.Combine(SzeneSpeicher.Ordner, anhang), Path.Combine(piece, anhang), true);
-			SchreibBild(piece, "sort-1.png", r1, 160, 90);
-			SchreibBild(piece, "sort-2.png", r2, 160, 90);
+				File.Copy(Path.Combine(SzeneSpeicher.Ordner, anhang), Path.Combine(eingaben, anhang), true);
+			SchreibBild(eingaben, "sort-1.png", r1, 160, 90);
+			SchreibBild(eingaben, "sort-2.png", r2, 160, 90);
 			foreach (string beleg in new[] { "grund.png", "rot-voll.png", "blau-voll.png", "sort-1.png", "sort-2.png" })
 			{
-				byte[] bytes = File.ReadAllBytes(Path.Combine(piece, beleg));
+				byte[] bytes = File.ReadAllBytes(Path.Combine(eingaben, beleg));
 				sb.Append(beleg).Append(" bytes=").Append(bytes.Length).Append(" sha256=").Append(Sha(bytes));
 				if (beleg.EndsWith(".png") && beleg.StartsWith("sort-"))
 					sb.Append(" roh-sha256=").Append(SzeneBild.Sha(beleg == "sort-1.png" ? r1 : r2)).Append(" domain-roh=rgb8");
 				sb.Append(Environment.NewLine);
 			}
-			File.WriteAllText(Path.Combine(piece, "manifest.txt"), sb.ToString(), new UTF8Encoding(false));
+			File.WriteAllText(Path.Combine(eingaben, "manifest.txt"), sb.ToString(), new UTF8Encoding(false));
 			Log.Schreiben("SZENE sort eingabe nur-reihenfolge=ja datei=sort-1.json datei=sort-2.json assets=grund,rot-voll,blau-voll png=sort-1,sort-2 zeitMs=0 maus=0,0 komposition=160x90 ueberlappung=voll rest=gleich nicht-v153-1920");
 			return 0;
 		}

@@ -57,7 +57,7 @@ namespace DalveVik.Skins
                 }
                 dat = alles.ToArray();
             }
-            if (w < 1 || h < 1 || w > 3840 || h > 3840) { fehler = "Bildmaß außerhalb 1 bis 3840"; return null; }
+            if (w < 1 || h < 1 || w > SzeneJpeg.MaxKante || h > SzeneJpeg.MaxKante) { fehler = "Bildmaß außerhalb 1 bis 3840"; return null; }
             if (bd != 8 || intr != 0 || (tp != 6 && tp != 2 && tp != 0)) { fehler = "PNG-Art nicht unterstützt"; return null; }
             if (dat == null || dat.Length < 6) { fehler = "PNG ohne Bilddaten"; return null; }
             int kanäle = tp == 6 ? 4 : (tp == 2 ? 3 : 1), zeile = w * kanäle;

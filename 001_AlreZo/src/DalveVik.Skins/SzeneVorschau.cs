@@ -63,23 +63,23 @@ namespace DalveVik.Skins
                     SzeneLauf.Stop();
                     return 5;
                 }
-                string sj0 = SzeneLauf.RahmenSha;
+                string sha0 = SzeneLauf.RahmenSha;
                 byte[] rahmen0 = (byte[])SzeneLauf.LetztesPng.Clone();
                 File.WriteAllBytes(Path.Combine(vorschau, "t0.png"), rahmen0);
                 SzeneLauf.Takt(500);
-                string sj500 = SzeneLauf.RahmenSha;
-                if (sj0 == sj500) { Log.Schreiben("STOP vorschau still"); SzeneLauf.Stop(); return 5; }
+                string sha500 = SzeneLauf.RahmenSha;
+                if (sha0 == sha500) { Log.Schreiben("STOP vorschau still"); SzeneLauf.Stop(); return 5; }
                 File.WriteAllBytes(Path.Combine(vorschau, "t500.png"), (byte[])SzeneLauf.LetztesPng.Clone());
                 SzeneLauf.NutzerPause(true);
                 SzeneLauf.Takt(400);
-                if (SzeneLauf.RahmenSha != sj500 || SzeneLauf.ZeitMs != 500)
+                if (SzeneLauf.RahmenSha != sha500 || SzeneLauf.ZeitMs != 500)
                 { Log.Schreiben("STOP vorschau pause"); SzeneLauf.Stop(); return 5; }
                 File.Copy(SzeneSpeicher.Datei, Path.Combine(vorschau, "szene.json"), true);
                 File.WriteAllText(Path.Combine(vorschau, "manifest.txt"),
                     "rolle=vorschau desktop=nein katalog=nein sicht=nicht-abgenommen" + Environment.NewLine
                     + "komposition=1920x1080 vorschau=640x360 keine-stille-verkleinerung-der-gespeicherten-ausgabe" + Environment.NewLine
-                    + "zeitMs=0 sha=" + sj0 + Environment.NewLine
-                    + "zeitMs=500 sha=" + sj500 + " pause haelt diese summe" + Environment.NewLine,
+                    + "zeitMs=0 sha=" + sha0 + Environment.NewLine
+                    + "zeitMs=500 sha=" + sha500 + " pause haelt diese summe" + Environment.NewLine,
                     new UTF8Encoding(false));
                 Log.Schreiben("SZENE vorschau rolle=vorschau groesse=640x360 komposition=1920x1080"
                     + " desktop=nein katalog=nein sicht=nicht-abgenommen pause=haelt");

@@ -11,7 +11,7 @@ namespace DalveVik.Skins
 		public static string Pruefen(List<SzeneSchluessel> liste, int dauerMs)
 		{
 			if (liste == null || liste.Count == 0) return null;
-			if (liste.Count > 16) return "Zu viele Schlüssel";
+			if (liste.Count > SzeneDokument.MaxSchluessel) return "Zu viele Schlüssel";
 			int letzter = int.MinValue;
 			foreach (SzeneSchluessel k in liste)
 			{
@@ -101,12 +101,12 @@ namespace DalveVik.Skins
 				if (SzeneSpeicher.BildAblegen("balken.png", MarkerBalken()) != null) return 4;
 				SzeneDokument dok = new SzeneDokument { Format = 3, Id = "nacht", Titel = "Keys", DauerMs = 1000, ZielBreite = 160, ZielHoehe = 90, TaktFps = 4, Zeitlauf = "einmal", Hintergrund = "grund.png", Ebenen = new List<SzeneEbene> { new SzeneEbene { Name = "block", Asset = "block.png", X = 8, Y = 8, Skala = 1, Sichtbar = true, Parallax = 0, Reihenfolge = 0, VonMs = 0, BisMs = 1000, Ablauf = "einmal", Schluessel = new List<SzeneSchluessel> { new SzeneSchluessel { ZeitMs = 0, X = 8, Y = 8, Skala = 1, Deckkraft = 1, Drehung = 0 }, new SzeneSchluessel { ZeitMs = 1000, X = 40, Y = 8, Skala = 2, Deckkraft = 0, Drehung = 0 } } } }, Partikel = new List<SzenePartikel>() };
 				if (SzeneSpeicher.Schreiben(dok) != null) return 4;
-				string x2; SzeneDokument lesen = SzeneSpeicher.Lesen(out x2);
-				if (lesen == null || lesen.Ebenen[0].Schluessel.Count != 2) { Log.Schreiben("STOP keys lesen " + x2); return 4; }
+				string fehler; SzeneDokument lesen = SzeneSpeicher.Lesen(out fehler);
+				if (lesen == null || lesen.Ebenen[0].Schluessel.Count != 2) { Log.Schreiben("STOP keys lesen " + fehler); return 4; }
 				int px0 = (int)Math.Round(24.0, MidpointRounding.AwayFromZero), py0 = (int)Math.Round(12.0, MidpointRounding.AwayFromZero);
 				Pose mitte = Bei(lesen.Ebenen[0], 500);
 				if ((int)Math.Round(mitte.X, MidpointRounding.AwayFromZero) != px0 || Math.Abs(mitte.Deckkraft - 0.5) > 0.0001) { Log.Schreiben("STOP interpolation"); return 5; }
-				byte[] rgb0 = SzeneBild.Rgb(lesen, 0, 0, out x2), rgbm = SzeneBild.Rgb(lesen, 500, 0, out x2), rgbe = SzeneBild.Rgb(lesen, 1000, 0, out x2);
+				byte[] rgb0 = SzeneBild.Rgb(lesen, 0, 0, out fehler), rgbm = SzeneBild.Rgb(lesen, 500, 0, out fehler), rgbe = SzeneBild.Rgb(lesen, 1000, 0, out fehler);
 				if (rgb0 == null || rgbm == null || rgbe == null) return 5;
 				if (SzeneBild.LetzterStatikTreffer) { Log.Schreiben("STOP cache traf animierte ebene"); return 5; }
 				if (!Farbe(rgb0, 160, 8, 8, 200, 20, 20) || Farbe(rgb0, 160, 40, 8, 200, 20, 20)) { Log.Schreiben("STOP anfang pixel"); return 5; }
@@ -116,13 +116,13 @@ namespace DalveVik.Skins
 				if (!Farbe(rgbm, 160, px0, 8, r1, g1, b1)) { Log.Schreiben("STOP mitte mischung " + r1 + "," + g1 + "," + b1); return 5; }
 				if (SzeneBild.Zaehlen(rgbm, (byte)r1, (byte)g1, (byte)b1) != py0 * py0) { Log.Schreiben("STOP mitte flaeche " + py0); return 5; }
 				if (SzeneBild.Zaehlen(rgbe, 200, 20, 20) != 0 || !Farbe(rgbe, 160, 40, 8, 10, 20, 80)) { Log.Schreiben("STOP ende gehalten"); return 5; }
-				byte[] rgbm2 = SzeneBild.Rgb(lesen, 500, 0, out x2);
+				byte[] rgbm2 = SzeneBild.Rgb(lesen, 500, 0, out fehler);
 				if (SzeneBild.LetzterStatikTreffer) { Log.Schreiben("STOP zweiter treffer als bewegung"); return 5; }
 				if (SzeneBild.Sha(rgbm2) != SzeneBild.Sha(rgbm)) { Log.Schreiben("STOP mitte nicht reproduzierbar"); return 5; }
-				System.Diagnostics.Stopwatch swK = System.Diagnostics.Stopwatch.StartNew(); SzeneBild.Rgb(lesen, 0, 0, out x2); swK.Stop();
-				System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew(); SzeneBild.Rgb(lesen, 250, 0, out x2); sw.Stop();
+				System.Diagnostics.Stopwatch swK = System.Diagnostics.Stopwatch.StartNew(); SzeneBild.Rgb(lesen, 0, 0, out fehler); swK.Stop();
+				System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew(); SzeneBild.Rgb(lesen, 250, 0, out fehler); sw.Stop();
 				System.Diagnostics.Stopwatch sw2 = System.Diagnostics.Stopwatch.StartNew();
-				byte[] frame1920 = SzeneBild.Rgb(lesen, 250, 0, 1920, 1080, out x2);
+				byte[] frame1920 = SzeneBild.Rgb(lesen, 250, 0, 1920, 1080, out fehler);
 				sw2.Stop();
 				if (frame1920 == null || SzeneBild.LetzterStatikTreffer) { Log.Schreiben("STOP 1920 cache"); return 5; }
 				Log.Schreiben("SZENE keys dauer kaltMs=" + swK.ElapsedMilliseconds + " bewegtMs=" + sw.ElapsedMilliseconds + " groesse1920Ms=" + sw2.ElapsedMilliseconds + " statik=neu cache-treffer=kein-motion-beleg v154-cache-gilt-nicht keine-30-garantie");
@@ -135,12 +135,12 @@ namespace DalveVik.Skins
 				lesen.Ebenen[0].Schluessel[1].Skala = 1;
 				lesen.Ebenen[0].Schluessel[1].Deckkraft = 1;
 				lesen.Ebenen[0].Schluessel.Insert(1, new SzeneSchluessel { ZeitMs = 500, X = 40, Y = 8, Skala = 1, Deckkraft = 1, Drehung = 0 });
-				byte[] loopEnde = SzeneBild.Rgb(lesen, 1000, 0, out x2), loopStart = SzeneBild.Rgb(lesen, 0, 0, out x2);
+				byte[] loopEnde = SzeneBild.Rgb(lesen, 1000, 0, out fehler), loopStart = SzeneBild.Rgb(lesen, 0, 0, out fehler);
 				if (Bei(lesen.Ebenen[0], 1000).Sprung || SzeneBild.Sha(loopEnde) != SzeneBild.Sha(loopStart)) { Log.Schreiben("STOP loop grenze"); return 5; }
 				Log.Schreiben("SZENE keys loop grenze=gleich sprung=nein nur-passende-keys kein-wasserfall");
 				lesen.DauerMs = 1000; lesen.Ebenen[0].BisMs = 1000; lesen.Zeitlauf = "loop"; if (SzeneSpeicher.Schreiben(lesen) != null) return 4;
 				if (Ablegen(Path.Combine(belege, "loop"), lesen, 0, 200, 500, 1000) != 0) return 5;
-				if (!SzeneLauf.Anwenden(SzeneSpeicher.Lesen(out x2)).Ok) return 5;
+				if (!SzeneLauf.Anwenden(SzeneSpeicher.Lesen(out fehler)).Ok) return 5;
 				SzeneLauf.Takt(500); if (SzeneLauf.ZeitMs != 500) { Log.Schreiben("STOP loop takt"); SzeneLauf.Stop(); return 5; }
 				string rahmenPause = SzeneLauf.RahmenSha;
 				SzeneLauf.NutzerPause(true); SzeneLauf.Takt(200);
@@ -162,22 +162,22 @@ namespace DalveVik.Skins
 				lesen.Ebenen[0].Schluessel.Add(new SzeneSchluessel { ZeitMs = 1000, X = 8, Y = 30, Skala = 1, Deckkraft = 1, Drehung = 90 });
 				lesen.Ebenen[0].Schluessel.Add(new SzeneSchluessel { ZeitMs = 2000, X = 8, Y = 30, Skala = 1, Deckkraft = 1, Drehung = 270 });
 				lesen.Ebenen[0].Asset = "balken.png"; lesen.Ebenen[0].BisMs = 2000;
-				byte[] r90 = SzeneBild.Rgb(lesen, 0, 0, out x2), r270 = SzeneBild.Rgb(lesen, 1000, 0, out x2), r360 = SzeneBild.Rgb(lesen, 2000, 0, out x2);
-				if (!Farbe(r90, 160, 9, 31, 220, 30, 30) || !Farbe(r90, 160, 22, 36, 30, 30, 220)) { Log.Schreiben("STOP marker 0"); return 5; }
-				if (!Farbe(r270, 160, 14, 31, 220, 30, 30) || !Farbe(r270, 160, 9, 44, 30, 30, 220)) { Log.Schreiben("STOP marker 90"); return 5; }
-				if (!Farbe(r360, 160, 9, 44, 220, 30, 30) || !Farbe(r360, 160, 14, 31, 30, 30, 220)) { Log.Schreiben("STOP marker 270"); return 5; }
-				if (SzeneBild.Sha(r270) == SzeneBild.Sha(r360)) { Log.Schreiben("STOP 90 gleich 270"); return 5; }
+				byte[] r0 = SzeneBild.Rgb(lesen, 0, 0, out fehler), r90 = SzeneBild.Rgb(lesen, 1000, 0, out fehler), r270 = SzeneBild.Rgb(lesen, 2000, 0, out fehler);
+				if (!Farbe(r0, 160, 9, 31, 220, 30, 30) || !Farbe(r0, 160, 22, 36, 30, 30, 220)) { Log.Schreiben("STOP marker 0"); return 5; }
+				if (!Farbe(r90, 160, 14, 31, 220, 30, 30) || !Farbe(r90, 160, 9, 44, 30, 30, 220)) { Log.Schreiben("STOP marker 90"); return 5; }
+				if (!Farbe(r270, 160, 9, 44, 220, 30, 30) || !Farbe(r270, 160, 14, 31, 30, 30, 220)) { Log.Schreiben("STOP marker 270"); return 5; }
+				if (SzeneBild.Sha(r90) == SzeneBild.Sha(r270)) { Log.Schreiben("STOP 90 gleich 270"); return 5; }
 				if (Ablegen(Path.Combine(belege, "drehung"), lesen, 0, 1000, 2000) != 0) return 5;
 				Nachtrag(Path.Combine(belege, "drehung"), "marker quelle=1,1 farbe=220,30,30 und quelle=14,6 farbe=30,30,220; 90:(h-1-y,x)=(6,1)/(1,14); 270:(y,w-1-x)=(1,14)/(6,1); ursprung=8,30");
 				// Skala
 				SzeneDokument skala = new SzeneDokument { Format = 3, Id = "nacht", Titel = "Skala", DauerMs = 1000, ZielBreite = 160, ZielHoehe = 90, TaktFps = 4, Zeitlauf = "einmal", Hintergrund = "grund.png", Ebenen = new List<SzeneEbene> { new SzeneEbene { Name = "block", Asset = "block.png", X = 8, Y = 8, Skala = 1, Sichtbar = true, Reihenfolge = 0, VonMs = 0, BisMs = 1000, Ablauf = "einmal", Schluessel = new List<SzeneSchluessel> { new SzeneSchluessel { ZeitMs = 0, X = 8, Y = 8, Skala = 1, Deckkraft = 1 }, new SzeneSchluessel { ZeitMs = 1000, X = 8, Y = 8, Skala = 2, Deckkraft = 1 } } } }, Partikel = new List<SzenePartikel>() };
-				byte[] ska0 = SzeneBild.Rgb(skala, 0, 0, out x2), ska1 = SzeneBild.Rgb(skala, 1000, 0, out x2);
+				byte[] ska0 = SzeneBild.Rgb(skala, 0, 0, out fehler), ska1 = SzeneBild.Rgb(skala, 1000, 0, out fehler);
 				if (SzeneBild.Zaehlen(ska0, 200, 20, 20) != 64 || SzeneBild.Zaehlen(ska1, 200, 20, 20) != 256) { Log.Schreiben("STOP skala sichtbar"); return 5; }
 				if (Ablegen(Path.Combine(belege, "skala"), skala, 0, 1000) != 0) return 5;
 				// Spiegelung
 				lesen.Ebenen[0].Spiegeln = true;
 				lesen.Ebenen[0].Schluessel.Clear(); lesen.Ebenen[0].Schluessel.Add(new SzeneSchluessel { ZeitMs = 0, X = 8, Y = 30, Skala = 1, Deckkraft = 1, Drehung = 0 });
-				byte[] rSp = SzeneBild.Rgb(lesen, 0, 0, out x2);
+				byte[] rSp = SzeneBild.Rgb(lesen, 0, 0, out fehler);
 				if (!Farbe(rSp, 160, 150, 31, 220, 30, 30) || Farbe(rSp, 160, 137, 31, 220, 30, 30)) { Log.Schreiben("STOP spiegel marker"); return 5; }
 				if (Ablegen(Path.Combine(belege, "spiegel"), lesen, 0) != 0) return 5;
 				Nachtrag(Path.Combine(belege, "spiegel"), "spiegel=lokal-x-gespiegelt ursprung=160-8-16=136 marker-1,1-wird-14,1 screen=150,31 nicht-nur-verschoben=137,31");
@@ -202,20 +202,20 @@ namespace DalveVik.Skins
 				if (SzeneEditor.SchluesselSetzen("block", 1000, 40, 8, 1, 1, 0, "einmal", false) != null) return 4;
 				SzeneEditor.Arbeit.ZielBreite = 160; SzeneEditor.Arbeit.ZielHoehe = 90;
 				if (SzeneEditor.Sichern() != null) return 4;
-				byte[] vorher = SzeneBild.Rgb(SzeneSpeicher.Lesen(out x2), 1000, 0, out x2);
-				Stand(belege, "undo", "vorher", SzeneSpeicher.Lesen(out x2), vorher);
+				byte[] vorher = SzeneBild.Rgb(SzeneSpeicher.Lesen(out fehler), 1000, 0, out fehler);
+				Stand(belege, "undo", "vorher", SzeneSpeicher.Lesen(out fehler), vorher);
 				if (SzeneEditor.SchluesselSetzen("block", 1000, 70, 8, 1, 1, 0, "einmal", false) != null) return 4;
 				SzeneEditor.Sichern();
-				byte[] nachher = SzeneBild.Rgb(SzeneSpeicher.Lesen(out x2), 1000, 0, out x2);
-				Stand(belege, "undo", "edit", SzeneSpeicher.Lesen(out x2), nachher);
+				byte[] nachher = SzeneBild.Rgb(SzeneSpeicher.Lesen(out fehler), 1000, 0, out fehler);
+				Stand(belege, "undo", "edit", SzeneSpeicher.Lesen(out fehler), nachher);
 				if (SzeneBild.Sha(vorher) == SzeneBild.Sha(nachher)) { Log.Schreiben("STOP undo bewegung fehlt"); return 5; }
 				if (SzeneEditor.Rueckgaengig() != null || SzeneEditor.Sichern() != null) return 4;
-				byte[] undoRgb = SzeneBild.Rgb(SzeneSpeicher.Lesen(out x2), 1000, 0, out x2);
-				Stand(belege, "undo", "undo", SzeneSpeicher.Lesen(out x2), undoRgb);
+				byte[] undoRgb = SzeneBild.Rgb(SzeneSpeicher.Lesen(out fehler), 1000, 0, out fehler);
+				Stand(belege, "undo", "undo", SzeneSpeicher.Lesen(out fehler), undoRgb);
 				if (SzeneBild.Sha(undoRgb) != SzeneBild.Sha(vorher) || SzeneEditor.Arbeit.Ebenen[0].Schluessel[1].X != 40) { Log.Schreiben("STOP undo modell"); return 5; }
 				if (SzeneEditor.Wiederholen() != null || SzeneEditor.Sichern() != null) return 4;
-				byte[] redoRgb = SzeneBild.Rgb(SzeneSpeicher.Lesen(out x2), 1000, 0, out x2);
-				Stand(belege, "undo", "redo", SzeneSpeicher.Lesen(out x2), redoRgb);
+				byte[] redoRgb = SzeneBild.Rgb(SzeneSpeicher.Lesen(out fehler), 1000, 0, out fehler);
+				Stand(belege, "undo", "redo", SzeneSpeicher.Lesen(out fehler), redoRgb);
 				if (SzeneBild.Sha(redoRgb) != SzeneBild.Sha(nachher) || SzeneEditor.Arbeit.Ebenen[0].Schluessel[1].X != 70) { Log.Schreiben("STOP redo"); return 5; }
 				// Partikel: Keys müssen danach weiterhin vorhanden sein
 				int keysVorher = SzeneEditor.Arbeit.Ebenen[0].Schluessel.Count;
@@ -228,7 +228,7 @@ namespace DalveVik.Skins
 				SzeneEditor.Arbeit.Zeitlauf = "loop";
 				SzeneEditor.Arbeit.Ebenen[0].Schluessel[1].X = 40;
 				if (SzeneEditor.Sichern() != null) return 4;
-				if (!SzeneLauf.Anwenden(SzeneSpeicher.Lesen(out x2)).Ok) return 5;
+				if (!SzeneLauf.Anwenden(SzeneSpeicher.Lesen(out fehler)).Ok) return 5;
 				SzeneLauf.Takt(400); SzeneLauf.Takt(400);
 				if (SzeneLauf.ZeitMs != 800) { Log.Schreiben("STOP loop uhr"); SzeneLauf.Stop(); return 5; }
 				string imLoopSha = SzeneLauf.RahmenSha; int imLoopZeit = SzeneLauf.ZeitMs;
@@ -242,13 +242,13 @@ namespace DalveVik.Skins
 				SzeneLauf.Stop();
 				Log.Schreiben("SZENE keys pause=gehalten weiter=naechster-zustand loop-uhr=ja fenster=nein kein-desktop");
 				string paket = Path.Combine(belege, "keys.zip");
-				string keysSha = SzeneBild.Sha(SzeneBild.Rgb(SzeneSpeicher.Lesen(out x2), 1000, 0, out x2));
+				string keysSha = SzeneBild.Sha(SzeneBild.Rgb(SzeneSpeicher.Lesen(out fehler), 1000, 0, out fehler));
 				if (SzenePaket.Exportieren(paket, "eigene pruefgrafik", "selbstauskunft: keyframes, kein cd-cover") != null) return 4;
-				if (Ablegen(Path.Combine(belege, "position"), SzeneSpeicher.Lesen(out x2), 0, 500, 1000) != 0) return 5;
+				if (Ablegen(Path.Combine(belege, "position"), SzeneSpeicher.Lesen(out fehler), 0, 500, 1000) != 0) return 5;
 				Directory.Delete(SzeneSpeicher.Ordner, true);
 				if (SzenePaket.Importieren(paket) != null) return 4;
-				SzeneDokument importiert = SzeneSpeicher.Lesen(out x2);
-				byte[] impRgb = SzeneBild.Rgb(importiert, 1000, 0, out x2);
+				SzeneDokument importiert = SzeneSpeicher.Lesen(out fehler);
+				byte[] impRgb = SzeneBild.Rgb(importiert, 1000, 0, out fehler);
 				if (importiert.Ebenen[0].Schluessel.Count != 2 || SzeneBild.Sha(impRgb) != keysSha) { Log.Schreiben("STOP keys paket"); return 5; }
 				File.Copy(SzeneSpeicher.Datei, Path.Combine(belege, "position", "import.json"), true);
 				Schreib(Path.Combine(belege, "position"), "import.png", importiert, 1000);
@@ -260,11 +260,11 @@ namespace DalveVik.Skins
 				// Takt
 				SzeneDokument tempo = new SzeneDokument { Format = 3, Id = "nacht", Titel = "Takt", DauerMs = 4000, ZielBreite = 160, ZielHoehe = 90, TaktFps = 30, Zeitlauf = "einmal", Hintergrund = "grund.png", Ebenen = new List<SzeneEbene> { new SzeneEbene { Name = "punkt", Asset = "block.png", X = 12, Y = 12, Skala = 1, Sichtbar = true, VonMs = 0, BisMs = 4000, Ablauf = "einmal", Reihenfolge = 0, Schluessel = new List<SzeneSchluessel> { new SzeneSchluessel { ZeitMs = 0, X = 12, Y = 12, Skala = 1, Deckkraft = 1 }, new SzeneSchluessel { ZeitMs = 2000, X = 80, Y = 12, Skala = 1, Deckkraft = 1 } } } }, Partikel = new List<SzenePartikel> { new SzenePartikel { Asset = "block.png", Anzahl = 4, Tempo = 40 } } };
 				System.Diagnostics.Stopwatch swKalt = System.Diagnostics.Stopwatch.StartNew();
-				byte[] kalt = SzeneBild.Rgb(tempo, 0, 0, 800, 600, out x2); swKalt.Stop();
+				byte[] kalt = SzeneBild.Rgb(tempo, 0, 0, 800, 600, out fehler); swKalt.Stop();
 				System.Diagnostics.Stopwatch swDreissig = System.Diagnostics.Stopwatch.StartNew();
-				byte[] letzter = null; for (int i = 1; i <= 30; i++) letzter = SzeneBild.Rgb(tempo, i * 33, 0, 800, 600, out x2); swDreissig.Stop();
+				byte[] letzter = null; for (int i = 1; i <= 30; i++) letzter = SzeneBild.Rgb(tempo, i * 33, 0, 800, 600, out fehler); swDreissig.Stop();
 				bool hgTreffer = SzeneBild.LetzterHintergrundTreffer, stTreffer = SzeneBild.LetzterStatikTreffer;
-				byte[] hgNur = SzeneBild.Rgb(new SzeneDokument { Format = 3, Id = "nacht", Titel = "Grund", DauerMs = 4000, ZielBreite = 160, ZielHoehe = 90, TaktFps = 4, Zeitlauf = "einmal", Hintergrund = "grund.png", Ebenen = new List<SzeneEbene>(), Partikel = new List<SzenePartikel>() }, 0, 0, 800, 600, out x2);
+				byte[] hgNur = SzeneBild.Rgb(new SzeneDokument { Format = 3, Id = "nacht", Titel = "Grund", DauerMs = 4000, ZielBreite = 160, ZielHoehe = 90, TaktFps = 4, Zeitlauf = "einmal", Hintergrund = "grund.png", Ebenen = new List<SzeneEbene>(), Partikel = new List<SzenePartikel>() }, 0, 0, 800, 600, out fehler);
 				if (kalt == null || letzter == null || hgNur == null || stTreffer || !hgTreffer) { Log.Schreiben("STOP takt-cache"); return 5; }
 				if (!(kalt[0] == hgNur[0] && kalt[1] == hgNur[1] && kalt[2] == hgNur[2])) { Log.Schreiben("STOP hintergrund pixel"); return 5; }
 				if (SzeneBild.Sha(kalt) == SzeneBild.Sha(letzter)) { Log.Schreiben("STOP takt bewegung"); return 5; }
