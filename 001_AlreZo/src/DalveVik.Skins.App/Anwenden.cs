@@ -40,23 +40,23 @@ namespace DalveVik.Skins.App
 
             Lbl("Ordner", 30, 156, 200, 22, 10, true);
             var wurzeln = Sync.Wurzeln();
-            var fest = new List<string>(); string hersteller = null;
+            var abgeglichen = new List<string>(); string anbieter = null;
             for (int i = 0; i < IconSkin.SuggestedFolders.Length; i++)
             {
                 var f = IconSkin.SuggestedFolders[i];
                 string pfad = IconSkin.SuggestedPath(f), d = Sync.Dienst(pfad, wurzeln);
-                if (d != null) { fest.Add(f[1]); hersteller = hersteller == null || hersteller == d ? d : "Cloud Diensten"; }
+                if (d != null) { abgeglichen.Add(f[1]); anbieter = anbieter == null || anbieter == d ? d : "Cloud Diensten"; }
                 bool vor = (inst && d == null) || o.Ordner.Any(x => string.Equals(x.Path, pfad, StringComparison.OrdinalIgnoreCase));
                 ordner.Add(Add(new NtCheck { Text = f[1] + (d != null ? " (" + (d == "einem Cloud Dienst" ? "Cloud" : d) + ")" : ""),
                     Checked = pfad != null && vor, Enabled = pfad != null,
                     Bounds = R(30 + (i / 3) * 280, 182 + (i % 3) * 28, 270, 26), Tag = f }));
             }
             int y = 268;
-            if (fest.Count > 0)
+            if (abgeglichen.Count > 0)
             {
-                Lbl(string.Join(", ", fest) + (fest.Count == 1 ? " liegt" : " liegen") + " in " + hersteller +
+                Lbl(string.Join(", ", abgeglichen) + (abgeglichen.Count == 1 ? " liegt" : " liegen") + " in " + anbieter +
                     ". Die Ordnersymbole würden auf deine anderen Geräte übertragen und dort nicht passen. Darum " +
-                    (fest.Count == 1 ? "ist dieser Ordner" : "sind diese Ordner") + " nicht vorausgewählt.",
+                    (abgeglichen.Count == 1 ? "ist dieser Ordner" : "sind diese Ordner") + " nicht vorausgewählt.",
                     30, y, 560, 44, 9, false, Color.FromArgb(255, 214, 120));
                 y += 48;
             }

@@ -298,14 +298,14 @@ namespace DalveVik.Skins.App
             }
             float x = 12 * s, y = flaeche.Bottom + 6 * s;
             int w = Width - (int)(2 * x);
-            TextFormatFlags z1 = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis;
+            TextFormatFlags einzeilig = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis;
             using (Font klein = Draw.Schrift(8.5f))
             using (Font titel = Draw.Schrift(10.5f, true))
             {
-                TextRenderer.DrawText(g, SkinTyp.NameEinzahl(skin.Typ), klein, new Rectangle((int)x, (int)y, w, (int)(18 * s)), Farben.Akzent2, z1);
-                TextRenderer.DrawText(g, skin.Titel, titel, new Rectangle((int)x, (int)(y + 18 * s), w, (int)(24 * s)), Farben.Text, z1);
+                TextRenderer.DrawText(g, SkinTyp.NameEinzahl(skin.Typ), klein, new Rectangle((int)x, (int)y, w, (int)(18 * s)), Farben.Akzent2, einzeilig);
+                TextRenderer.DrawText(g, skin.Titel, titel, new Rectangle((int)x, (int)(y + 18 * s), w, (int)(24 * s)), Farben.Text, einzeilig);
                 TextRenderer.DrawText(g, stand, klein, new Rectangle((int)x, (int)(y + 42 * s), w, (int)(18 * s)),
-                    aktiv ? Farben.Akzent : update ? Color.FromArgb(255, 214, 120) : Farben.Text2, z1);
+                    aktiv ? Farben.Akzent : update ? Color.FromArgb(255, 214, 120) : Farben.Text2, einzeilig);
             }
             if (aktiv || skin.Neu)
                 using (Font fb = Draw.Schrift(8f, true))
@@ -384,12 +384,12 @@ namespace DalveVik.Skins.App
                 using (SolidBrush b = new SolidBrush(Farben.Akzent))
                     g.FillPath(b, p);
             int x = (int)(20 * s), w = (knoepfe.Length > 0 ? knoepfe[0].Left : Width) - x - (int)(12 * s);
-            TextFormatFlags z1 = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis;
+            TextFormatFlags einzeilig = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis;
             using (Font titel = Draw.Schrift(11f, true))
             using (Font klein = Draw.Schrift(9f))
             {
-                TextRenderer.DrawText(g, skin.Titel, titel, new Rectangle(x, (int)(14 * s), w, (int)(26 * s)), Farben.Text, z1);
-                TextRenderer.DrawText(g, unter, klein, new Rectangle(x, (int)(42 * s), w, (int)(20 * s)), aktiv ? Farben.Akzent : Farben.Text2, z1);
+                TextRenderer.DrawText(g, skin.Titel, titel, new Rectangle(x, (int)(14 * s), w, (int)(26 * s)), Farben.Text, einzeilig);
+                TextRenderer.DrawText(g, unter, klein, new Rectangle(x, (int)(42 * s), w, (int)(20 * s)), aktiv ? Farben.Akzent : Farben.Text2, einzeilig);
             }
         }
     }

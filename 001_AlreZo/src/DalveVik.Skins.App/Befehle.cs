@@ -34,7 +34,7 @@ namespace DalveVik.Skins.App
                 return VideoLauf.DiagnoseAbbau(art, exit, Program.Arg(a, "besitz", null) != "klar", Program.Arg(a, "poster", null) != "nein", Program.Arg(a, "poster-schon", null) == "ja", Program.Arg(a, "join", null) == "vorab" ? "vorab" : "final");
             }
             VideoLauf.NachStart();
-            Action<int, string> w = (int n, string txt) => Log.Schreiben("Fortschritt " + n + " " + txt);
+            Action<int, string> fortschritt = (int n, string txt) => Log.Schreiben("Fortschritt " + n + " " + txt);
             Ergebnis e = null;
             if (a.Contains("/fenster", StringComparer.OrdinalIgnoreCase))
             {
@@ -382,10 +382,10 @@ namespace DalveVik.Skins.App
                     e = Ergebnis.Fehler("Nicht im Katalog: " + Program.Arg(a, "laden", null));
                 else if (s.Typ == "video")
                 {
-                    e = SkinManager.VideoLaden(k, s, Program.Arg(a, "fassung", null), w);
+                    e = SkinManager.VideoLaden(k, s, Program.Arg(a, "fassung", null), fortschritt);
                 }
                 else
-                    e = SkinManager.Laden(k, s, w);
+                    e = SkinManager.Laden(k, s, fortschritt);
             }
             else if (Program.Arg(a, "anwenden", null) != null)
             {
@@ -409,7 +409,7 @@ namespace DalveVik.Skins.App
                 }
                 try
                 {
-                    e = SkinManager.Anwenden(Program.Arg(a, "anwenden", null), o, Program.Arg(a, "fassung", null) ?? Program.Arg(a, "bildid", null), w);
+                    e = SkinManager.Anwenden(Program.Arg(a, "anwenden", null), o, Program.Arg(a, "fassung", null) ?? Program.Arg(a, "bildid", null), fortschritt);
                 }
                 finally
                 {
@@ -418,15 +418,15 @@ namespace DalveVik.Skins.App
             }
             else if (Program.Arg(a, "aus", null) != null)
             {
-                e = SkinManager.Ausschalten(Program.Arg(a, "aus", null), w);
+                e = SkinManager.Ausschalten(Program.Arg(a, "aus", null), fortschritt);
             }
             else if (a.Contains("/original", StringComparer.OrdinalIgnoreCase))
             {
-                e = SkinManager.Original(w);
+                e = SkinManager.Original(fortschritt);
             }
             else if (Program.Arg(a, "entfernen", null) != null)
             {
-                e = SkinManager.Entfernen(Program.Arg(a, "entfernen", null), w);
+                e = SkinManager.Entfernen(Program.Arg(a, "entfernen", null), fortschritt);
             }
             if (e == null) { Log.Schreiben("Unbekannter Befehl"); return 64; }
             foreach (string zeile in e.Erledigt) Log.Schreiben("Erledigt: " + zeile);

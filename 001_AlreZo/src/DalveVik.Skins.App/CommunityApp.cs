@@ -65,21 +65,21 @@ namespace DalveVik.Skins.App {
             fehler = null;
             if (!v.AlsPng)
                 return pfad;
-            string why;
-            using (Bitmap b = EigeneMedienApp.Lesen(pfad, out why)) {
+            string grund;
+            using (Bitmap b = EigeneMedienApp.Lesen(pfad, out grund)) {
                 if (b == null) {
-                    fehler = why ?? "Das Bild ließ sich nicht lesen.";
+                    fehler = grund ?? "Das Bild ließ sich nicht lesen.";
                     return null;
                 }
                 string ziel = Path.Combine(Arbeitsordner, Guid.NewGuid().ToString("N") + ".png");
                 b.Save(ziel, ImageFormat.Png);
-                if (new FileInfo(ziel).Length <= 15728640L)
+                if (new FileInfo(ziel).Length <= CommunityRegeln.BildMaxBytes)
                     return ziel;
                 Aufraeumen(ziel);
                 // PNG ist verlustfrei und kann größer sein als das Original; dann als JPG.
                 string alt = Path.Combine(Arbeitsordner, Guid.NewGuid().ToString("N") + ".jpg");
                 JpegSpeichern(b, alt, 92L);
-                if (new FileInfo(alt).Length <= 15728640L)
+                if (new FileInfo(alt).Length <= CommunityRegeln.BildMaxBytes)
                     return alt;
                 Aufraeumen(alt);
                 fehler = "Das Bild ist auch umgewandelt größer als 15 MB.";
@@ -92,13 +92,13 @@ namespace DalveVik.Skins.App {
             if (quelle == null)
                 return null;
             try {
-                double f = Math.Min(1.0, 1280.0 / Math.Max(quelle.Width, quelle.Height));
+                double f = Math.Min(1.0, (double)CommunityRegeln.VorschauMaxSeite / Math.Max(quelle.Width, quelle.Height));
                 using (Bitmap klein = new Bitmap(quelle,
                           Math.Max(80, (int)(quelle.Width * f)), Math.Max(80, (int)(quelle.Height * f)))) {
                     foreach (long q in new[] { 88L, 75L, 60L, 45L }) {
                         string ziel = Path.Combine(Arbeitsordner, Guid.NewGuid().ToString("N") + "-vorschau.jpg");
                         JpegSpeichern(klein, ziel, q);
-                        if (new FileInfo(ziel).Length <= 1048576L)
+                        if (new FileInfo(ziel).Length <= CommunityRegeln.VorschauMaxBytes)
                             return ziel;
                         Aufraeumen(ziel);
                     }

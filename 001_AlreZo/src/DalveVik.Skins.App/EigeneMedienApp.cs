@@ -35,10 +35,10 @@ namespace DalveVik.Skins.App
             fehler = null;
             using (FileStream s = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                BitmapDecoder bitmap = BitmapDecoder.Create(s, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                BitmapFrame bild = bitmap.Frames[0];
+                BitmapDecoder dekoder = BitmapDecoder.Create(s, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                BitmapFrame bild = dekoder.Frames[0];
                 if (bild.PixelWidth <= 0 || bild.PixelHeight <= 0) { fehler = "leer"; return null; }
-                if ((long)bild.PixelWidth * bild.PixelHeight > 120000000L || Math.Max(bild.PixelWidth, bild.PixelHeight) > 16384)
+                if ((long)bild.PixelWidth * bild.PixelHeight > EigeneMedien.BildMaxPixel || Math.Max(bild.PixelWidth, bild.PixelHeight) > EigeneMedien.BildMaxSeite)
                 {
                     fehler = "zu-gross " + bild.PixelWidth + "x" + bild.PixelHeight; return null;
                 }
@@ -157,10 +157,10 @@ namespace DalveVik.Skins.App
                 using (Bitmap x = Rendern(zwischen, d, ziel.Width, ziel.Height))
                 {
                     jpg = Jpeg(x, 92);
-                    if (jpg.Length > 8 * 1024 * 1024) jpg = Jpeg(x, 80);
-                    if (jpg.Length > 8 * 1024 * 1024) jpg = Jpeg(x, 65);
+                    if (jpg.Length > SzeneDokument.MaxAssetBytes) jpg = Jpeg(x, 80);
+                    if (jpg.Length > SzeneDokument.MaxAssetBytes) jpg = Jpeg(x, 65);
                 }
-                if (jpg.Length > 8 * 1024 * 1024) return "Das Bild ist nach dem Umrechnen zu groß.";
+                if (jpg.Length > SzeneDokument.MaxAssetBytes) return "Das Bild ist nach dem Umrechnen zu groß.";
                 string name = EigeneMedien.AnzeigeName(bild.Id, d);
                 try
                 {
@@ -168,15 +168,15 @@ namespace DalveVik.Skins.App
                         if (!f.EndsWith(name, StringComparison.OrdinalIgnoreCase)) File.Delete(f);
                 }
                 catch { }
-                string hoeheres = SzeneSpeicher.BildAblegen(name, jpg);
-                if (hoeheres != null) return hoeheres;
+                string ablageFehler = SzeneSpeicher.BildAblegen(name, jpg);
+                if (ablageFehler != null) return ablageFehler;
                 var doc = new SzeneDokument
                 {
                     Format = 2, Id = SzeneId, Titel = "Eigenes Bild",
                     DauerMs = 8000, ZielBreite = 1920, ZielHoehe = 1080, TaktFps = 1, Hintergrund = name, Zeitlauf = "loop"
                 };
-                string hoch = SzeneDokument.Pruefen(doc);
-                if (hoch != null) return hoch;
+                string pruefFehler = SzeneDokument.Pruefen(doc);
+                if (pruefFehler != null) return pruefFehler;
                 if (VideoDesktopHost.RolleLebt("desktop")) VideoLauf.LokalStoppen("desktop");
                 SkinZustand z = SkinZustand.Laden();
                 if (!string.IsNullOrEmpty(z.AktivVideo))

@@ -224,7 +224,7 @@ namespace DalveVik.Skins.App
 
         private void HerunterladenUndAnwenden(CommunityEintrag e)
         {
-            long maxi = e.Typ == "video" ? 95L * 1024 * 1024 : 15L * 1024 * 1024;
+            long maxi = e.Typ == "video" ? CommunityRegeln.VideoMaxBytes : CommunityRegeln.BildMaxBytes;
             if (e.Bytes <= 0 || e.Bytes > maxi || !CommunityApp.Klient.AdresseErlaubt(e.Datei))
             {
                 videoHinweis = "Dieser Eintrag kann nicht geladen werden.";
@@ -406,10 +406,10 @@ namespace DalveVik.Skins.App
                     vorschau = CommunityApp.Vorschau(daumen);
                     if (vorschau != null)
                     {
-                        CommunityAntwort vrk = CommunityApp.Klient.Teilen(vorschau, "vorschau", null, ant.Id, null, null);
-                        if (!vrk.Ok)
+                        CommunityAntwort vorschauAntwort = CommunityApp.Klient.Teilen(vorschau, "vorschau", null, ant.Id, null, null);
+                        if (!vorschauAntwort.Ok)
                         {
-                            Log.Schreiben("COMMUNITY vorschau nicht gesendet status=" + vrk.HttpStatus);
+                            Log.Schreiben("COMMUNITY vorschau nicht gesendet status=" + vorschauAntwort.HttpStatus);
                         }
                     }
                 }

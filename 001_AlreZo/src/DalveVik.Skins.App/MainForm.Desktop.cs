@@ -67,9 +67,9 @@ namespace DalveVik.Skins.App {
                     }
                 } catch (Exception ex) {
                     fehler = ex.GetType().Name;
-                    string der = ex.ToString().Replace("\r", "").Replace("\n", " | ");
+                    string ausnahme = ex.ToString().Replace("\r", "").Replace("\n", " | ");
                     Log.Schreiben("DESKTOPSTART fehler startNr=" + nr + " " +
-                        der.Substring(0, Math.Min(1500, der.Length)));
+                        ausnahme.Substring(0, Math.Min(1500, ausnahme.Length)));
                 } finally { VideoLauf.StartBedingungSetzen(null); }
                 Log.Schreiben("VIDEO lokal ui rolle=desktop wahlMs=" + wahl + " startMs=" +
                     dauer + " shaGemerkt=" + (VideoLokalWahl.ShaAusCache ? "ja" : "nein") +
@@ -330,21 +330,21 @@ namespace DalveVik.Skins.App {
             if (playlistWirdBeendet) return;
             try { AbbruchWache(); }
             catch (Exception abbruch) { Log.Schreiben("ABBRUCH wache fehler " + abbruch.GetType().Name + ": " + abbruch.Message); }
-            PlaylistSpeicher guard = PlaylistBetrieb.Laden();
-            Playliste pl = guard.Aktuell;
+            PlaylistSpeicher sp = PlaylistBetrieb.Laden();
+            Playliste pl = sp.Aktuell;
             DateTime jetzt = DateTime.Now;
             bool arbeitet = Volatile.Read(ref playlistArbeit) != 0;
             bool aussetzen = !arbeitet && pl.Aktiv && VideoLauf.Pausiert && VideoRolleLebt() &&
                 !VideoBetrieb.Laden().WechselWaehrendPause;
             if (aussetzen && PlaylistBetrieb.Anhalten(pl, jetzt)) {
-                PlaylistBetrieb.Speichern(guard);
+                PlaylistBetrieb.Speichern(sp);
                 Log.Schreiben("PLAYLIST uhr angehalten restSek=" +
                     PlaylistBetrieb.RestSekunden(pl, jetzt).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) +
                     " gruende=" + string.Join(",", VideoLauf.Gruende()));
             } else if (!aussetzen && !arbeitet && PlaylistBetrieb.Angehalten(pl)) {
                 double rest = PlaylistBetrieb.RestSekunden(pl, jetzt);
                 PlaylistBetrieb.Fortsetzen(pl, jetzt);
-                PlaylistBetrieb.Speichern(guard);
+                PlaylistBetrieb.Speichern(sp);
                 Log.Schreiben("PLAYLIST uhr weiter restSek=" + rest.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) +
                     " faellig=" + new DateTime(pl.NaechsterTicks).ToString("HH:mm:ss.fff"));
             }

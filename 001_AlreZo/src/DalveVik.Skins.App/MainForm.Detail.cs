@@ -80,7 +80,7 @@ namespace DalveVik.Skins.App
                 if (!g.Skin.VorschauClip.EndsWith(".gif", StringComparison.OrdinalIgnoreCase))
                 { Log.Schreiben("CLIP format-nicht-unterstuetzt " + g.Skin.Id); return "Standbild. Der Vorschau-Clip ist kein GIF und wird nicht gezeigt."; }
                 var skin = g.Skin; var cat = katalog;
-                var zaehler = new Thread(() =>
+                var clipLader = new Thread(() =>
                 {
                     byte[] daten = null; string grund = null;
                     try
@@ -114,8 +114,8 @@ namespace DalveVik.Skins.App
                     }
                     catch { }
                 });
-                zaehler.IsBackground = true;
-                zaehler.Start();
+                clipLader.IsBackground = true;
+                clipLader.Start();
                 return "Kurze Vorschau aus dem Katalog (Loop).";
             }
             if (g.KatalogBild)

@@ -11,9 +11,9 @@ namespace DalveVik.Skins.App
         private void EinstellungsPanel(GalerieEintrag g)
         {
             // Die Einstellungen stehen untereinander in einer rollbaren Spalte.
-            float w = 844f;
-            float h = 404f;
-            Panel karte = Karte(this, w, 110f, h, 534f);
+            float links = 844f;
+            float breite = 404f;
+            Panel karte = Karte(this, links, 110f, breite, 534f);
             page.Add(karte);
             karte.BringToFront();
             
@@ -27,7 +27,7 @@ namespace DalveVik.Skins.App
             // Auch dieses Fenster bekommt eine dunkle Rollleiste, sonst steht da das helle Windows.
             try { Fenstermass.DunkleLeisten(scroller); } catch { }
             seiteVideoFlaeche = scroller;
-            float breiteInnen = h - 26f - SystemInformation.VerticalScrollBarWidth / S;
+            float breiteInnen = breite - 26f - SystemInformation.VerticalScrollBarWidth / S;
             float linksR = 12f;
             float y = 10f;
             
@@ -87,7 +87,7 @@ namespace DalveVik.Skins.App
             voreinName.ForeColor = Farben.Text;
             voreinName.BorderStyle = BorderStyle.FixedSingle;
             voreinName.AccessibleName = "Name der Voreinstellung";
-            voreinName.MaxLength = 40;
+            voreinName.MaxLength = VideoDarstellung.NameMax;
             scroller.Controls.Add(voreinName);
             y += 42f;
             Knopf(scroller, "Auf Standard zurücksetzen", linksR, y, breiteInnen, false, delegate
@@ -109,17 +109,17 @@ namespace DalveVik.Skins.App
                 Array.IndexOf(BildAnpassung.Modi, panelD.Anpassung), "Bildanpassung");
             y += 40f;
             Absatz(scroller, "Ausrichtung", linksR, y + 6f, 92f, 9f, false, Farben.Text2);
-            float hoch = (breiteInnen - 100f) / 2f;
-            lageHWahl = Wahl(scroller, linksR + 100f, y, hoch - 4f, BildAnpassung.HText,
+            float halbeBreite = (breiteInnen - 100f) / 2f;
+            lageHWahl = Wahl(scroller, linksR + 100f, y, halbeBreite - 4f, BildAnpassung.HText,
                 Array.IndexOf(BildAnpassung.Lagen, panelD.AusrichtungH), "Ausrichtung waagrecht");
-            lageVWahl = Wahl(scroller, linksR + 100f + hoch + 4f, y, hoch - 4f, BildAnpassung.VText,
+            lageVWahl = Wahl(scroller, linksR + 100f + halbeBreite + 4f, y, halbeBreite - 4f, BildAnpassung.VText,
                 Array.IndexOf(BildAnpassung.Lagen, panelD.AusrichtungV), "Ausrichtung senkrecht");
             y += 42f;
-            zoomZahl = Regler(scroller, "Zoom (Frei)", linksR, y, breiteInnen, 25, 400, 5, 100, panelD.Zoom, ReglerText.Prozent);
+            zoomZahl = Regler(scroller, "Zoom (Frei)", linksR, y, breiteInnen, BildFarbe.ZoomMin, BildFarbe.ZoomMax, 5, 100, panelD.Zoom, ReglerText.Prozent);
             y += 50f;
-            posXZahl = Regler(scroller, "Position waagrecht (Frei)", linksR, y, breiteInnen, -100, 100, 5, 0, panelD.PosX, ReglerText.Vorzeichen);
+            posXZahl = Regler(scroller, "Position waagrecht (Frei)", linksR, y, breiteInnen, BildFarbe.PosMin, BildFarbe.PosMax, 5, 0, panelD.PosX, ReglerText.Vorzeichen);
             y += 50f;
-            posYZahl = Regler(scroller, "Position senkrecht (Frei)", linksR, y, breiteInnen, -100, 100, 5, 0, panelD.PosY, ReglerText.Vorzeichen);
+            posYZahl = Regler(scroller, "Position senkrecht (Frei)", linksR, y, breiteInnen, BildFarbe.PosMin, BildFarbe.PosMax, 5, 0, panelD.PosY, ReglerText.Vorzeichen);
             y += 52f;
             spiegelHKasten = Schalter(scroller, "Waagrecht spiegeln", linksR + breiteInnen - 110f, y, 110f, panelD.SpiegelH);
             Absatz(scroller, "Waagrecht spiegeln", linksR, y + 5f, breiteInnen - 120f, 10f, false, Farben.Text);
@@ -131,7 +131,7 @@ namespace DalveVik.Skins.App
             {
                 Absatz(scroller, "Wiedergabe", linksR, y, breiteInnen, 9.5f, true, Farben.Text2);
                 y += 24f;
-                tempoZahl = Regler(scroller, "Geschwindigkeit", linksR, y, breiteInnen, 25, 200, 5, 100, panelD.Tempo, ReglerText.Prozent);
+                tempoZahl = Regler(scroller, "Geschwindigkeit", linksR, y, breiteInnen, BildAnpassung.TempoMin, BildAnpassung.TempoMax, 5, 100, panelD.Tempo, ReglerText.Prozent);
                 y += 54f;
             }
             else
@@ -140,13 +140,13 @@ namespace DalveVik.Skins.App
             }
             Absatz(scroller, "Farbe", linksR, y, breiteInnen, 9.5f, true, Farben.Text2);
             y += 24f;
-            hellZahl = Regler(scroller, "Helligkeit", linksR, y, breiteInnen, -100, 100, 1, 0, panelD.Helligkeit, ReglerText.Vorzeichen);
+            hellZahl = Regler(scroller, "Helligkeit", linksR, y, breiteInnen, BildFarbe.ReglerMin, BildFarbe.ReglerMax, 1, 0, panelD.Helligkeit, ReglerText.Vorzeichen);
             y += 50f;
-            kontrastZahl = Regler(scroller, "Kontrast", linksR, y, breiteInnen, -100, 100, 1, 0, panelD.Kontrast, ReglerText.Vorzeichen);
+            kontrastZahl = Regler(scroller, "Kontrast", linksR, y, breiteInnen, BildFarbe.ReglerMin, BildFarbe.ReglerMax, 1, 0, panelD.Kontrast, ReglerText.Vorzeichen);
             y += 50f;
-            saettZahl = Regler(scroller, "Sättigung", linksR, y, breiteInnen, -100, 100, 1, 0, panelD.Saettigung, ReglerText.Vorzeichen);
+            saettZahl = Regler(scroller, "Sättigung", linksR, y, breiteInnen, BildFarbe.ReglerMin, BildFarbe.ReglerMax, 1, 0, panelD.Saettigung, ReglerText.Vorzeichen);
             y += 50f;
-            tonZahl = Regler(scroller, "Farbton", linksR, y, breiteInnen, -180, 180, 1, 0, panelD.Farbton, ReglerText.Grad);
+            tonZahl = Regler(scroller, "Farbton", linksR, y, breiteInnen, BildFarbe.FarbtonMin, BildFarbe.FarbtonMax, 1, 0, panelD.Farbton, ReglerText.Grad);
             y += 52f;
             Knopf(scroller, "Farbe zurücksetzen", linksR, y, breiteInnen, false, delegate
             {

@@ -208,8 +208,7 @@ namespace DalveVik.Skins.App
             if (still)
             {
                 var v = MedienVorbereiten(quelle, (p, n) => { }, () => false);
-                string kurz = MedienEintragen(v, true);
-                return kurz;
+                return MedienEintragen(v, true);
             }
             var pruefung = EigeneMedien.Pruefen(quelle);
             Log.Schreiben("EIGENE pruefung datei=" + Path.GetFileName(quelle) + " " + pruefung.Kurz);
@@ -227,10 +226,10 @@ namespace DalveVik.Skins.App
                 Log.Schreiben("EIGENE abgelehnt grund=bild-lesen");
                 return "abgelehnt bild-lesen";
             }
-            string aufgeloest = EigeneMedien.AufloesungPruefen(pruefung.Video, breite, hoehe);
-            if (aufgeloest != null)
+            string aufloesungFehler = EigeneMedien.AufloesungPruefen(pruefung.Video, breite, hoehe);
+            if (aufloesungFehler != null)
             {
-                MedienAbgelehnt(aufgeloest, still);
+                MedienAbgelehnt(aufloesungFehler, still);
                 Log.Schreiben("EIGENE abgelehnt grund=aufloesung " + breite + "x" + hoehe);
                 return "abgelehnt aufloesung";
             }
@@ -285,10 +284,10 @@ namespace DalveVik.Skins.App
             }
             v.Breite = breite;
             v.Hoehe = hoehe;
-            string aufgeloest = EigeneMedien.AufloesungPruefen(pruefung.Video, breite, hoehe);
-            if (aufgeloest != null)
+            string aufloesungFehler = EigeneMedien.AufloesungPruefen(pruefung.Video, breite, hoehe);
+            if (aufloesungFehler != null)
             {
-                v.Abgelehnt = aufgeloest;
+                v.Abgelehnt = aufloesungFehler;
                 v.Kurz = "abgelehnt aufloesung";
                 Log.Schreiben("EIGENE abgelehnt grund=aufloesung " + breite + "x" + hoehe);
                 return v;
@@ -428,7 +427,7 @@ namespace DalveVik.Skins.App
             float oy = 470;
             for (int i = 0; i < zeilen.Count; i++)
             {
-                float px = X0 + (i % 2 == 0 ? 0 : 284 + 0);
+                float px = X0 + (i % 2 == 0 ? 0 : 284);
                 float py = oy + (i / 2) * 24;
                 Lbl(zeilen[i][0], px, py, 100, 22, 9f, false, Farben.Text2);
                 var wert = Lbl(zeilen[i][1], px + 100, py, 178, 22, 9.5f, true, Farben.Text);

@@ -130,8 +130,8 @@ namespace DalveVik.Skins.App
                     K("Nächstes Video", false, () => LokalNaechstes()));
                 zl.Schalter("Video wiederholen", "Spielt das Video am Ende von vorn. Standard an.", ve0.Wiederholen,
                     (an) => { VideoEinstellungen v = VideoBetrieb.Laden(); v.Wiederholen = an; VideoBetrieb.Speichern(v); VideoDesktopHost.WiederholenSetzen(an); Log.Schreiben("EINSTELLUNG wiederholen=" + (an ? "an" : "aus")); });
-                int lokalWerte = VideoBetrieb.EffektiveSekunden(ve0);
-                zl.Regler("Automatisch wechseln", "Aus, oder alle 10 Sekunden bis 2 Stunden.", 0, Math.Max(7200, lokalWerte), 10, 0, lokalWerte, ReglerText.Sekunden,
+                int lokalSekunden = VideoBetrieb.EffektiveSekunden(ve0);
+                zl.Regler("Automatisch wechseln", "Aus, oder alle 10 Sekunden bis 2 Stunden.", 0, Math.Max(7200, lokalSekunden), 10, 0, lokalSekunden, ReglerText.Sekunden,
                     (v) => IntervallSetzenStill(v));
                 zl.Wahl("Wechsel gilt für", "Wo die eigene Liste wechselt.", new[] { "Desktop", "Vorschaufenster" }, ve0.PlaylistRolle == "desktop" ? 0 : 1,
                     (i) => { VideoEinstellungen v = VideoBetrieb.Laden(); if ((i == 0) != (v.PlaylistRolle == "desktop")) RolleWechseln(); });
@@ -379,7 +379,7 @@ namespace DalveVik.Skins.App
         internal string SteuerEntfernen()
         {
             if (detail == null || detail.Katalog) return "kein-eigenes";
-            var e = detail; EigenesEntfernenOhneFrage(e); return "ok";
+            EigenesEntfernenOhneFrage(detail); return "ok";
         }
 
         /// <summary>Ein langer Text (Lizenz) zum Lesen in einem eigenen Fenster.</summary>

@@ -116,9 +116,9 @@ namespace DalveVik.Skins.App {
             playlistSelbst = true;
             try {
                 if (g.IstBild) {
-                    string warum;
-                    var daObild = VideoDarstellungLauf.Anzeigen(g.Schluessel, out warum);
-                    var hinweis = EigeneMedienApp.Zeigen(g.Bild, daObild);
+                    string herkunft;
+                    var darstellung = VideoDarstellungLauf.Anzeigen(g.Schluessel, out herkunft);
+                    var hinweis = EigeneMedienApp.Zeigen(g.Bild, darstellung);
                     if (hinweis == null) videoHinweis = "";  // weg mit dem Fehlersatz
                     return hinweis;
                 }

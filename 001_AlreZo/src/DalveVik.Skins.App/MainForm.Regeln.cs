@@ -24,11 +24,11 @@ namespace DalveVik.Skins.App
             lb.DrawItem += delegate(object snd, DrawItemEventArgs ev)
             {
                 if (ev.Index < 0) return;
-                bool row = (ev.State & DrawItemState.Selected) != 0;
+                bool markiert = (ev.State & DrawItemState.Selected) != 0;
                 bool run = p.Aktiv && ev.Index == p.Index && p.Eintraege.Count > 0;
-                using (SolidBrush bg = new SolidBrush(row ? Farben.Tief : Farben.Karte2)) ev.Graphics.FillRectangle(bg, ev.Bounds);
+                using (SolidBrush bg = new SolidBrush(markiert ? Farben.Tief : Farben.Karte2)) ev.Graphics.FillRectangle(bg, ev.Bounds);
                 // Der laufende oder der gewaehlte Eintrag bekommt einen Strich am Rand.
-                if (row || run) using (SolidBrush el = new SolidBrush(run ? Farben.Akzent : Farben.Rand))
+                if (markiert || run) using (SolidBrush el = new SolidBrush(run ? Farben.Akzent : Farben.Rand))
                             ev.Graphics.FillRectangle(el, ev.Bounds.X, ev.Bounds.Y, P(3), ev.Bounds.Height);
                 TextRenderer.DrawText(ev.Graphics, lb.Items[ev.Index].ToString(), lb.Font,
                     new Rectangle(ev.Bounds.X + P(10), ev.Bounds.Y, ev.Bounds.Width - P(12), ev.Bounds.Height),
@@ -42,11 +42,11 @@ namespace DalveVik.Skins.App
             if (p.Eintraege.Count == 0) lb.Items.Add("Noch leer. Mit „Hinzufügen“ Videos und Bilder wählen.");
             else lb.SelectedIndex = Math.Max(0, Math.Min(p.Index, p.Eintraege.Count - 1));
             z.Frei(lb, 156);
-            Func<int> sel0 = delegate { return p.Eintraege.Count == 0 ? -1 : lb.SelectedIndex; };
+            Func<int> gewaehlterIndex = delegate { return p.Eintraege.Count == 0 ? -1 : lb.SelectedIndex; };
             z.Knoepfe(new[] { K("Hinzufügen …", true, delegate { PlaylistAuswahl(); }, "Eigene Medien und geladene Katalogvideos wählen."),
-                K("Entfernen", false, delegate { int i = sel0(); if (i >= 0) PlaylistAendern(delegate(S s) { M.Weg(s.Aktuell, i); }, true); }, "Nimmt den gewählten Eintrag aus der Playlist. Die Datei bleibt."),
-                K("Nach oben", false, delegate { int i = sel0(); if (i > 0) PlaylistAendern(delegate(S s) { M.Schieben(s.Aktuell, i, -1); }, true); }, null),
-                K("Nach unten", false, delegate { int i = sel0(); if (i >= 0) PlaylistAendern(delegate(S s) { M.Schieben(s.Aktuell, i, +1); }, true); }, null) });
+                K("Entfernen", false, delegate { int i = gewaehlterIndex(); if (i >= 0) PlaylistAendern(delegate(S s) { M.Weg(s.Aktuell, i); }, true); }, "Nimmt den gewählten Eintrag aus der Playlist. Die Datei bleibt."),
+                K("Nach oben", false, delegate { int i = gewaehlterIndex(); if (i > 0) PlaylistAendern(delegate(S s) { M.Schieben(s.Aktuell, i, -1); }, true); }, null),
+                K("Nach unten", false, delegate { int i = gewaehlterIndex(); if (i >= 0) PlaylistAendern(delegate(S s) { M.Schieben(s.Aktuell, i, +1); }, true); }, null) });
             // Tageszeit des gewaehlten Eintrags. Mit Uhrzeit hat er in seinem Zeitraum Vorrang,
             // sonst laufen die uebrigen. Ueber Mitternacht geht auch (22:00 bis 06:00).
             string[] stunden = Enumerable.ToArray(Enumerable.Concat(new[] { "Immer" },
@@ -55,15 +55,15 @@ namespace DalveVik.Skins.App
             bool zeitStill = false;
             Action zeitSetzen = delegate
             {
-                int i = sel0();
+                int i = gewaehlterIndex();
                 if (zeitStill || i < 0 || zeitVon == null || zeitBis == null) return;
-                string z2 = (zeitVon.SelectedIndex <= 0 || zeitBis.SelectedIndex <= 0) ? "" : stunden[zeitVon.SelectedIndex] + "-" + stunden[zeitBis.SelectedIndex];
-                if (PlaylistZeitSetzen(i, z2, "einstellung") == null)
+                string zeit = (zeitVon.SelectedIndex <= 0 || zeitBis.SelectedIndex <= 0) ? "" : stunden[zeitVon.SelectedIndex] + "-" + stunden[zeitBis.SelectedIndex];
+                if (PlaylistZeitSetzen(i, zeit, "einstellung") == null)
                     if (i < lb.Items.Count) // genau der Eintrag, nicht die ganze Liste: die behaelt ihre Scrollposition
                     {
-                        WechselEintrag geleistet = M.Laden().Aktuell.Eintraege[i];
-                        p.Eintraege[i].Zeit = geleistet.Zeit;
-                        lb.Items[i] = (i + 1) + ".  " + geleistet.Titel + "   ·   " + PlaylistArtText(geleistet.Art) + (M.ZeitText(geleistet).Length > 0 ? "   ·   " + M.ZeitText(geleistet) : "") + (p.Aktiv && i == p.Index ? "   ·   läuft" : "");
+                        WechselEintrag gespeichert = M.Laden().Aktuell.Eintraege[i];
+                        p.Eintraege[i].Zeit = gespeichert.Zeit;
+                        lb.Items[i] = (i + 1) + ".  " + gespeichert.Titel + "   ·   " + PlaylistArtText(gespeichert.Art) + (M.ZeitText(gespeichert).Length > 0 ? "   ·   " + M.ZeitText(gespeichert) : "") + (p.Aktiv && i == p.Index ? "   ·   läuft" : "");
                     }
             };
             zeitVon = z.Wahl("Läuft ab (Tageszeit)", "Für den gewählten Eintrag. Einträge mit Uhrzeit haben in ihrem Zeitraum Vorrang, sonst laufen die übrigen. Über Mitternacht geht auch.", stunden, 0,
@@ -73,10 +73,10 @@ namespace DalveVik.Skins.App
             // Anzeige folgt der Auswahl: jeder Eintrag hat seine eigene Zeit.
             Action zeitZeigen = delegate
             {
-                int i = sel0();
-                string z2 = i >= 0 ? PlaylistBetrieb.ZeitPruefen(p.Eintraege[i].Zeit) : "";
+                int i = gewaehlterIndex();
+                string zeit = i >= 0 ? PlaylistBetrieb.ZeitPruefen(p.Eintraege[i].Zeit) : "";
                 int vn = 0, bn = 0;
-                if (!string.IsNullOrEmpty(z2)) { vn = 1 + int.Parse(z2.Substring(0, 2)); bn = 1 + int.Parse(z2.Substring(6, 2)); }
+                if (!string.IsNullOrEmpty(zeit)) { vn = 1 + int.Parse(zeit.Substring(0, 2)); bn = 1 + int.Parse(zeit.Substring(6, 2)); }
                 zeitStill = true;
                 try { zeitVon.SelectedIndex = vn; zeitBis.SelectedIndex = bn; }
                 finally { zeitStill = false; }
@@ -96,7 +96,7 @@ namespace DalveVik.Skins.App
                     PlaylistAendern(delegate(S s) { s.Aktuell.Minuten = M.MinutenPruefen(m); s.Aktuell.TestSekunden = 0; M.Planen(s.Aktuell, DateTime.Now); Log.Schreiben("PLAYLIST minuten=" + s.Aktuell.Minuten); }, false);
                 });
             int ei = (p.Minuten > 0 ? p.Minuten : 10);
-            eigen = z.Regler("Eigene Minuten", "1 bis 240 Minuten. Gilt, wenn oben „Eigene Minuten“ gewählt ist.", 1, Seite, 1, 10, Math.Max(1, Math.Min(Seite, ei)), delegate(int v) { return v + " min"; }, delegate(int v)
+            eigen = z.Regler("Eigene Minuten", "1 bis 240 Minuten. Gilt, wenn oben „Eigene Minuten“ gewählt ist.", 1, 240, 1, 10, Math.Max(1, Math.Min(240, ei)), delegate(int v) { return v + " min"; }, delegate(int v)
             {
                 PlaylistAendern(delegate(S s) { s.Aktuell.Minuten = M.MinutenPruefen(v); s.Aktuell.TestSekunden = 0; M.Planen(s.Aktuell, DateTime.Now); Log.Schreiben("PLAYLIST minuten=" + s.Aktuell.Minuten + " weg=eigene"); }, false);
             });
@@ -104,7 +104,7 @@ namespace DalveVik.Skins.App
             playlistStatus = z.Text(M.Text(p, DateTime.Now), p.Aktiv ? Farben.Akzent2 : Farben.Text2, 9f);
             if (p.Aktiv) z.Knoepfe(new[] { K("Nächster Eintrag", true, delegate { PlaylistWeiter("knopf"); }, null),
                 K("Playlist stoppen", false, delegate { PlaylistStoppen("knopf"); Zeigen("info"); }, "Hält den Wechsel an. Der aktuelle Hintergrund bleibt.") });
-            else z.Knoepfe(new[] { K("Playlist starten", true, delegate { int i = sel0(); PlaylistStarten(p.Zufall ? -1 : Math.Max(0, i), "knopf"); Zeigen("info"); }, "Startet beim gewählten Eintrag. Die automatische Liste unten schaltet sich dabei aus.") });
+            else z.Knoepfe(new[] { K("Playlist starten", true, delegate { int i = gewaehlterIndex(); PlaylistStarten(p.Zufall ? -1 : Math.Max(0, i), "knopf"); Zeigen("info"); }, "Startet beim gewählten Eintrag. Die automatische Liste unten schaltet sich dabei aus.") });
             z.Ende();
 
             z.Gruppe("Gespeicherte Playlists", "Speichert Einträge, Reihenfolge und Wechselzeit unter einem Namen.");
@@ -139,12 +139,12 @@ namespace DalveVik.Skins.App
             lb.DrawItem += delegate (object s, DrawItemEventArgs ev)
             {
                 if (ev.Index < 0 || ev.Index >= lb.Items.Count) return;
-                bool bereit = leer != null && leer();
-                bool gewaehlt = (ev.State & DrawItemState.Selected) != 0 && !bereit;
+                bool istLeer = leer != null && leer();
+                bool gewaehlt = (ev.State & DrawItemState.Selected) != 0 && !istLeer;
                 using (SolidBrush bg = new SolidBrush(gewaehlt ? Farben.Tief : lb.BackColor)) ev.Graphics.FillRectangle(bg, ev.Bounds);
                 if (gewaehlt) using (SolidBrush el = new SolidBrush(Farben.Akzent)) ev.Graphics.FillRectangle(el, ev.Bounds.X, ev.Bounds.Y, P(3), ev.Bounds.Height);
                 TextRenderer.DrawText(ev.Graphics, lb.Items[ev.Index].ToString(), lb.Font, new Rectangle(ev.Bounds.X + P(10), ev.Bounds.Y, ev.Bounds.Width - P(12), ev.Bounds.Height),
-                    bereit ? Farben.Leise : (gewaehlt ? Farben.AkzentHell : Farben.Text), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                    istLeer ? Farben.Leise : (gewaehlt ? Farben.AkzentHell : Farben.Text), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
             };
         }
 
@@ -177,9 +177,9 @@ namespace DalveVik.Skins.App
         // Die gewaehlte Wirkung: der Wert der aktuellen Liste oder „fehlt“.
         internal string RegelWirkungWaehlen(string wert)
         {
-            string pos = Enumerable.FirstOrDefault(RegelWirkungWerte(VideoBetrieb.Laden()), delegate(string x) { return string.Equals(x, wert, StringComparison.OrdinalIgnoreCase); });
-            if (pos != null) regelWirkung = pos;
-            return pos ?? "fehlt";
+            string gefunden = Enumerable.FirstOrDefault(RegelWirkungWerte(VideoBetrieb.Laden()), delegate(string x) { return string.Equals(x, wert, StringComparison.OrdinalIgnoreCase); });
+            if (gefunden != null) regelWirkung = gefunden;
+            return gefunden ?? "fehlt";
         }
 
         internal string RegelWirkungStand { get { return regelWirkung; } }

@@ -13,11 +13,11 @@ namespace DalveVik.Skins.App
         private void NachReparaturStarten(string altPfad, string neuPfad, string skinId)
         {
             var merker = reparaturNeustart;
-            int pid; string beschreibung; int ablauf; bool autostart, attach;
+            int epoche; string datei; int stempel; bool lebt, beendet;
             bool kopieLaeuft = altPfad != null
-                && VideoDesktopHost.RolleInfo("desktop", out pid, out beschreibung, out ablauf, out autostart, out attach)
-                && autostart
-                && string.Equals(beschreibung, altPfad, StringComparison.OrdinalIgnoreCase);
+                && VideoDesktopHost.RolleInfo("desktop", out epoche, out datei, out stempel, out lebt, out beendet)
+                && lebt
+                && string.Equals(datei, altPfad, StringComparison.OrdinalIgnoreCase);
             bool wurdeGestoppt = (merker != null && ((skinId != null && string.Equals(merker.SkinId, skinId, StringComparison.OrdinalIgnoreCase))
                                   || (altPfad != null && string.Equals(merker.Pfad, altPfad, StringComparison.OrdinalIgnoreCase))))
                 || kopieLaeuft;
@@ -133,10 +133,10 @@ namespace DalveVik.Skins.App
                 bool bild = g.IstBild;
                 string id = bild ? g.Bild.Id : g.Lokal.Id;
                 string altSha = bild ? g.Bild.Sha256 : g.Lokal.Sha256;
-                int pid, ablauf; string laufend; bool autostart, attach;
+                int epoche, stempel; string laufend; bool lebt, beendet;
                 if (!bild
-                    && VideoDesktopHost.RolleInfo("desktop", out pid, out laufend, out ablauf, out autostart, out attach)
-                    && autostart
+                    && VideoDesktopHost.RolleInfo("desktop", out epoche, out laufend, out stempel, out lebt, out beendet)
+                    && lebt
                     && string.Equals(laufend, ziel, StringComparison.OrdinalIgnoreCase))
                     ReparaturMerken(ziel, null, "laeuft-bei-start");
                 videoHinweis = "„" + g.Titel + "“ wird repariert …";
@@ -383,7 +383,7 @@ namespace DalveVik.Skins.App
                 + " hinweis=" + videoHinweis;
         }
 
-        // Auflösungsunabhängige Bausteine (Prinzip 13)
+        // Auflösungsunabhängige Bausteine
         private Label Absatz(Control ort, string text, float x, float y, float w, float size, bool fett, Color farbe)
         {
             var f = Draw.Schrift(size, fett);
@@ -436,11 +436,11 @@ namespace DalveVik.Skins.App
 
         private NtWahl Wahl(Control ort, float x, float y, float w, IEnumerable<string> texte, int index, string name)
         {
-            var w2 = new NtWahl { Bounds = new Rectangle(P(x), P(y), P(w), P(32)), AccessibleName = name };
-            w2.Items.AddRange(texte);
-            w2.Still(index);
-            ort.Controls.Add(w2);
-            return w2;
+            var wahl = new NtWahl { Bounds = new Rectangle(P(x), P(y), P(w), P(32)), AccessibleName = name };
+            wahl.Items.AddRange(texte);
+            wahl.Still(index);
+            ort.Controls.Add(wahl);
+            return wahl;
         }
 
         private NtSchalter Schalter(Control ort, string name, float x, float y, float w, bool wert)
@@ -491,7 +491,7 @@ namespace DalveVik.Skins.App
                         Skin = s, Inst = inst,
                         Geladen = inst != null && inst.Version == s.Version,
                         Fehlt = inst != null && inst.Version == s.Version && KatalogDateiFehlt(inst),
-                        Herkunft = (s.Typ == "wallpaper" ? "Katalog-Hintergrund" : "Katalog"), // Prinzip 10
+                        Herkunft = (s.Typ == "wallpaper" ? "Katalog-Hintergrund" : "Katalog"),
                     });
                 }
             // Nur geladene Skins ohne Katalogeintrag (Platzhalter und zurückgezogene) laufen offline weiter
@@ -501,7 +501,7 @@ namespace DalveVik.Skins.App
                     Schluessel = VideoDarstellung.Katalog(inst.Id), Titel = inst.Titel, Katalog = true,
                     Inst = inst, Geladen = true, Fehlt = KatalogDateiFehlt(inst), Herkunft = "Katalog (geladen, offline)",
                 });
-            // Eigene Videos: alle bekannten, nicht nur die aktuelle Einzel-Zeile (Prinzip 7/8/10/13)
+            // Eigene Videos: alle bekannten, nicht nur die aktuelle Einzel-Zeile
             var platz = VideoBetrieb.Laden();
             var eigenePfade = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var lv in platz.Lokal.Where(x => x != null && !string.IsNullOrEmpty(x.Pfad)))

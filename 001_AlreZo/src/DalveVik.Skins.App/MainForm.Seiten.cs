@@ -77,7 +77,7 @@ namespace DalveVik.Skins.App
             if (startDialog == "original")
             {
                 FrageDialog fd = new FrageDialog("Zurück zum Original", OriginalText, "Zurück zum Original", "Abbrechen");
-                BildschirmfotoNach2(fd);
+                DialogSpaeterSchliessen(fd);
                 fd.ShowDialog(this);
             }
             else if (startDialog.StartsWith("anwenden:"))
@@ -87,14 +87,14 @@ namespace DalveVik.Skins.App
                 if (s != null)
                 {
                     AnwendenDialog ad = new AnwendenDialog(s, z);
-                    BildschirmfotoNach2(ad);
+                    DialogSpaeterSchliessen(ad);
                     ad.ShowDialog(this);
                 }
             }
         }
 
         // Schließt den Dialog nach 20 Sekunden von selbst.
-        private void BildschirmfotoNach2(Form f)
+        private void DialogSpaeterSchliessen(Form f)
         {
             Timer t = new Timer { Interval = 20000 };
             t.Tick += (s, e) => { t.Stop(); f.Close(); };
@@ -174,11 +174,11 @@ namespace DalveVik.Skins.App
 
         private FlowLayoutPanel Liste(float y)
         {
-            // Breite feste Spur: Navigation 264 px + 996 px, Schrift l\u00e4uft mit.
-            int innen = Math.Min(P(996f) + SystemInformation.VerticalScrollBarWidth, ClientSize.Width - P(264f) - 2);
+            // Breite feste Spur: Navigation 264 px + 996 px, Schrift läuft mit.
+            int innen = Math.Min(P(996f) + SystemInformation.VerticalScrollBarWidth, ClientSize.Width - P(X0) - 2);
             ListePanel p = new ListePanel(this)
             {
-                Bounds = new Rectangle(P(264f), P(y), innen, P(720f - y - 16f)),
+                Bounds = new Rectangle(P(X0), P(y), innen, P(H - y - 16f)),
                 Padding = new Padding(0), Margin = new Padding(0)
             };
             bool handleVorher = p.IsHandleCreated;
@@ -196,7 +196,7 @@ namespace DalveVik.Skins.App
 
         private void SeiteSkins()
         {
-            Lbl("Skins entdecken", 264, 114, 600, 36, 17, true);
+            Lbl("Skins entdecken", X0, 114, 600, 36, 17, true);
             string[][] typen = new string[][]
             {
                 new string[] { null, "Alle" },
@@ -207,7 +207,7 @@ namespace DalveVik.Skins.App
             };
             TextBox feld = new TextBox
             {
-                Bounds = R(264, 196, 280, 24),
+                Bounds = R(X0, 196, 280, 24),
                 Text = suche,
                 Font = Draw.Schrift(10f, false),
                 BackColor = Farben.Karte2,
@@ -230,7 +230,7 @@ namespace DalveVik.Skins.App
                 suche = feld.Text ?? "";
                 Zeigen("skins");
             }, 28f);
-            float fx = 264f;
+            float fx = X0;
             foreach (string[] t in typen)
             {
                 string typ = t[0];
@@ -246,7 +246,7 @@ namespace DalveVik.Skins.App
                 Lbl(katalogFehler == null
                     ? "Der Katalog wird geladen und geprüft."
                     : "Der Katalog ist gerade nicht erreichbar.\n\n" + katalogFehler
-                      + "\n\nBereits geladene Skins findest du unter Meine Skins.", 264, 216, 700, 160, 10.5f, false, Farben.Text2);
+                      + "\n\nBereits geladene Skins findest du unter Meine Skins.", X0, 216, 700, 160, 10.5f, false, Farben.Text2);
                 return;
             }
             FlowLayoutPanel liste = Liste(232f);
@@ -255,30 +255,30 @@ namespace DalveVik.Skins.App
             {
                 Image bild;
                 lock (vorschauen) { vorschauen.TryGetValue(s.Id, out bild); }
-                SkinKarte kacheln = new SkinKarte(this, s, zustand.Finde(s.Id), zustand.IstAktiv(s.Id), bild)
+                SkinKarte karte = new SkinKarte(this, s, zustand.Finde(s.Id), zustand.IstAktiv(s.Id), bild)
                 {
                     Size = new Size(P(236f), P(262f)),
                     Margin = new Padding(0, 0, P(12f), P(16f))
                 };
-                kacheln.Haupt += () => Hauptaktion(s);
-                kacheln.Aus += () => Ausschalten(s.Id, s.Titel);
-                liste.Controls.Add(kacheln);
-                skinKarten.Add(kacheln);
+                karte.Haupt += () => Hauptaktion(s);
+                karte.Aus += () => Ausschalten(s.Id, s.Titel);
+                liste.Controls.Add(karte);
+                skinKarten.Add(karte);
             }
             if (liste.Controls.Count == 0)
-                Lbl("Hier kommen bald " + SkinTyp.Name(filter) + " dazu.", 264, 216, 700, 30, 10.5f, false, Farben.Text2);
+                Lbl("Hier kommen bald " + SkinTyp.Name(filter) + " dazu.", X0, 216, 700, 30, 10.5f, false, Farben.Text2);
         }
 
         private void SeiteMeine()
         {
-            Lbl("Meine Skins", 264, 114, 600, 36, 17, true);
+            Lbl("Meine Skins", X0, 114, 600, 36, 17, true);
             SkinZustand zustand = SkinZustand.Laden();
             if (zustand.Installiert.Count == 0)
             {
-                Lbl("Noch keine Skins geladen. Unter Skins entdecken findest du alle DalveVik Skins.", 264, 162, 800, 30, 10.5f, false, Farben.Text2);
+                Lbl("Noch keine Skins geladen. Unter Skins entdecken findest du alle DalveVik Skins.", X0, 162, 800, 30, 10.5f, false, Farben.Text2);
                 return;
             }
-            Lbl("Geladene Skins bleiben auf diesem PC, auch ohne Internet. Aktiv ist je Art immer einer.", 264, 154, 900, 24, 9.5f, false, Farben.Akzent2);
+            Lbl("Geladene Skins bleiben auf diesem PC, auch ohne Internet. Aktiv ist je Art immer einer.", X0, 154, 900, 24, 9.5f, false, Farben.Akzent2);
             FlowLayoutPanel liste = Liste(192f);
             foreach (InstSkin s in zustand.Installiert.OrderBy(x => x.Typ).ThenBy(x => x.Titel))
             {
@@ -295,7 +295,7 @@ namespace DalveVik.Skins.App
         {
             if (SzeneEditor.Arbeit == null) SzeneEditor.Laden();
             var d = SzeneEditor.Arbeit;
-            var flaeche = new Panel { Bounds = R(264, 98, 976, 620), AutoScroll = true, BackColor = Farben.Nacht };
+            var flaeche = new Panel { Bounds = R(X0, 98, 976, 620), AutoScroll = true, BackColor = Farben.Nacht };
             Add(flaeche);
             videoFlaeche = flaeche;
             try { Fenstermass.DunkleLeisten(flaeche); } catch { }

@@ -64,7 +64,7 @@ static void DarstellungLaden()
     Log.Schreiben("FPS start grenze=" + (VideoDesktopHost.FpsGrenze == 0 ? "unbegrenzt" : VideoDesktopHost.FpsGrenze.ToString()));
     BildFarbe.Setzen(boot.Helligkeit, boot.Kontrast, boot.Saettigung, boot.Farbton, boot.SpiegelH, boot.SpiegelV);
     BildFarbe.FreiSetzen(boot.Zoom, boot.PosX, boot.PosY);
-    TonFremd.Melden = (Action<bool, string>)VideoLauf.TonFremdMelden;
+    TonFremd.Melden = VideoLauf.TonFremdMelden;
     TonFremd.AusnahmenSetzen(boot.TonAusnahmen);
     if (boot.TonAndere != "aus") TonFremd.Setzen(boot.TonAndere);
     Log.Schreiben("FARBE start " + BildFarbe.Text() + " zoom=" + boot.Zoom + " posX=" + boot.PosX + " posY=" + boot.PosY + " fokusPause=" + (boot.FokusPause ? "an" : "aus") + " tonAndere=" + boot.TonAndere + " kuerzel=" + (boot.Tastenkuerzel ? "an" : "aus"));
@@ -265,13 +265,13 @@ void AbbruchWache()
             if (!da) { WiedergabeAbbruch.Melden(r, epo, "player-beendet", "thread=beendet ohne-stopp"); continue; }
             if (!string.IsNullOrEmpty(datei)) dateien.Add(Tuple.Create(r, epo, datei));
             // Stillstand: Zeit, die in einem FADEN ohne Puls vergeht. Wer weiterliest, steht nicht.
-            if (!stillstand.TryGetValue(r, out VideoStillstand? zeig)){ stillstand[r] = zeig = new VideoStillstand(); }
-            zeig.GrenzeMs = StillstandGrenzeMs;
-            if (VideoDesktopHost.RollePuls(r, out int pulsEpo, out long pvorne, out long sto, out bool pda, out bool ppau) && pulsEpo == epo)
+            if (!stillstand.TryGetValue(r, out VideoStillstand? wache)){ stillstand[r] = wache = new VideoStillstand(); }
+            wache.GrenzeMs = StillstandGrenzeMs;
+            if (VideoDesktopHost.RollePuls(r, out int pulsEpo, out long pulsAlter, out long steht, out bool erwartet, out bool lebt) && pulsEpo == epo)
             {
-                string? grund = zeig.Pruefen(jetzt, epo, pda && !angehalten, sto, pvorne, ppau);
+                string? grund = wache.Pruefen(jetzt, epo, erwartet && !angehalten, steht, pulsAlter, lebt);
                 if (grund != null) WiedergabeAbbruch.Melden(r, epo, grund,
-                    (grund == "haenger" ? "faden-ohne-puls ms=" + pvorne : "keine-medienzeit ms=" + sto) + " bilder=" + bilder);
+                    (grund == "haenger" ? "faden-ohne-puls ms=" + pulsAlter : "keine-medienzeit ms=" + steht) + " bilder=" + bilder);
             }
         }
         // Pruefung in den Pool - nicht am Hauptthread
@@ -327,12 +327,12 @@ void AbbruchBehandeln(WiedergabeAbbruchMeldung m)
         FlaecheAbbruch(m, laeuft ? slotEpoche : 0, datei);
         return;
     }
-    var spOl = PlaylistBetrieb.Laden(); var plOl = spOl.Aktuell;
-    bool playlistLaeuft = plOl.Aktiv && plOl.Index >= 0 && plOl.Index < plOl.Eintraege.Count
-        && plOl.Index == playlistBindIndex && plOl.Eintraege[plOl.Index].Schluessel == playlistBindSchluessel
-        && plOl.Eintraege[plOl.Index].Art != "bild";
+    var sp = PlaylistBetrieb.Laden(); var pl = sp.Aktuell;
+    bool playlistLaeuft = pl.Aktiv && pl.Index >= 0 && pl.Index < pl.Eintraege.Count
+        && pl.Index == playlistBindIndex && pl.Eintraege[pl.Index].Schluessel == playlistBindSchluessel
+        && pl.Eintraege[pl.Index].Art != "bild";
     var aktion = WiedergabeAbbruch.Entscheiden(m.Epoche, laeuft ? slotEpoche : 0,
-        plOl.Aktiv, m.Rolle, playlistLaeuft, playlistBindRolle, playlistBindEpoche);
+        pl.Aktiv, m.Rolle, playlistLaeuft, playlistBindRolle, playlistBindEpoche);
     string rolleText = m.Rolle.Length == 0 ? "primaer" : m.Rolle;
     if (aktion == WiedergabeAbbruchAktion.Ignoriert)
     {
@@ -373,13 +373,13 @@ void AbbruchBehandeln(WiedergabeAbbruchMeldung m)
     // sofort weiter - eine Playlist spielt den naechsten Eintrag
     if (aktion == WiedergabeAbbruchAktion.PlaylistWeiter)
     {
-        int defekt = plOl.Index;
+        int defekt = pl.Index;
         playlistFehlKette.Add(defekt); // die Kette - was hier fehlschlaegt, kommt der Reihe nach nicht wieder. Stabile Phase leert sie.
         PlaylistBindungLoesen();
-        Log.Schreiben("PLAYLIST abbruch index=" + defekt + " grund=" + m.Grund + " weiter=sofort versucht=" + playlistFehlKette.Count + "/" + plOl.Eintraege.Count);
-        int statt = PlaylistBetrieb.NaechsterUnversucht(plOl, defekt, playlistFehlKette, playlistZufall);
-        if (statt < 0) PlaylistAlleFehlgeschlagen(spOl, "abbruch");
-        else PlaylistZeigen(spOl, statt, "fehler", false);
+        Log.Schreiben("PLAYLIST abbruch index=" + defekt + " grund=" + m.Grund + " weiter=sofort versucht=" + playlistFehlKette.Count + "/" + pl.Eintraege.Count);
+        int statt = PlaylistBetrieb.NaechsterUnversucht(pl, defekt, playlistFehlKette, playlistZufall);
+        if (statt < 0) PlaylistAlleFehlgeschlagen(sp, "abbruch");
+        else PlaylistZeigen(sp, statt, "fehler", false);
     }
     else
     {
@@ -401,7 +401,7 @@ void AbbruchBehandeln(WiedergabeAbbruchMeldung m)
         else
         {
             videoHinweis = WiedergabeAbbruch.Statustext(titel, m.Grund);
-            Log.Schreiben("VIDEO abbruch angehalten rolle=" + rolleText + " playlist=" + (plOl.Aktiv ? "andere-rolle" : "nein") + " status=" + videoHinweis);
+            Log.Schreiben("VIDEO abbruch angehalten rolle=" + rolleText + " playlist=" + (pl.Aktiv ? "andere-rolle" : "nein") + " status=" + videoHinweis);
         }
     }
     if (seite == "video" || seite == "info") Zeigen(seite);
@@ -430,9 +430,9 @@ void FlaecheAbbruch(WiedergabeAbbruchMeldung m, int slotEpoche, string? datei)
             };
             StillstandNeustarts++;
             ergebnis = "neustart-im-hintergrund";
-            int nr0 = Volatile.Read(ref katalogStartNr);
-            int st0 = Volatile.Read(ref StoppZaehler);
-            Func<bool> gilt = () => Volatile.Read(ref katalogStartNr) == nr0 && Volatile.Read(ref StoppZaehler) == st0
+            int startStand = Volatile.Read(ref katalogStartNr);
+            int stoppStand = Volatile.Read(ref StoppZaehler);
+            Func<bool> gilt = () => Volatile.Read(ref katalogStartNr) == startStand && Volatile.Read(ref StoppZaehler) == stoppStand
                 && VideoDesktopHost.RolleLebt("desktop");
             new System.Threading.Thread(() =>
             {

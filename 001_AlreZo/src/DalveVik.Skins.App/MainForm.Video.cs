@@ -18,9 +18,9 @@ namespace DalveVik.Skins.App
             double sk, dk, dr;
             if (!double.TryParse(skala.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out sk) || !double.TryParse(deck.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dk) || !double.TryParse(dreh.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dr)) return "Zahl ungültig";
             double m;
-            int weite = Math.Max(0, Math.Min(szeneWahl, SzeneEditor.Arbeit.Ebenen.Count - 1));
-            string eben = SzeneEditor.Arbeit.Ebenen[weite].Name;
-            string e = weg ? SzeneEditor.SchluesselWeg(eben, zt) : SzeneEditor.SchluesselSetzen(eben, zt, px, py, sk, dk, dr, (ablauf.SelectedItem as string) == "loop" || (ablauf.SelectedItem as string) == "pendel" ? ablauf.SelectedItem as string : "einmal", spiegel.Checked);
+            int index = Math.Max(0, Math.Min(szeneWahl, SzeneEditor.Arbeit.Ebenen.Count - 1));
+            string ebene = SzeneEditor.Arbeit.Ebenen[index].Name;
+            string e = weg ? SzeneEditor.SchluesselWeg(ebene, zt) : SzeneEditor.SchluesselSetzen(ebene, zt, px, py, sk, dk, dr, (ablauf.SelectedItem as string) == "loop" || (ablauf.SelectedItem as string) == "pendel" ? ablauf.SelectedItem as string : "einmal", spiegel.Checked);
             if (e != null) return e;
             if (!double.TryParse(maus.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out m)) return "Maus ungültig";
             return SzeneEditor.Vorschau(zt, (int)m);
@@ -303,7 +303,7 @@ namespace DalveVik.Skins.App
             if (videoDetails != null && videoDetailsOffen && !videoDetails.IsDisposed)
             {
                 videoDetails.Text =
-                    "Fenster " + p.Phase + ", " + p.WandMs + " ms von " + 4000 + " ms. CPU " + p.CpuMs + " ms, " + videoCpu.Text + " von einem Kern. Rohanteil " + anteil.ToString("0.000", inv) + " = Prozesszeit durch Wandzeit, ein Kern = 1. Working Set " + p.WsAnfang + " → " + p.WsEnde + " Bytes, privat " + p.PrivAnfang + " → " + p.PrivEnde + " Bytes. Kein Grafikspeicher." + "\n" +
+                    "Fenster " + p.Phase + ", " + p.WandMs + " ms von " + ProzessFenster.SollMs + " ms. CPU " + p.CpuMs + " ms, " + videoCpu.Text + " von einem Kern. Rohanteil " + anteil.ToString("0.000", inv) + " = Prozesszeit durch Wandzeit, ein Kern = 1. Working Set " + p.WsAnfang + " → " + p.WsEnde + " Bytes, privat " + p.PrivAnfang + " → " + p.PrivEnde + " Bytes. Kein Grafikspeicher." + "\n" +
                     "Present S_OK " + VideoDesktopHost.PresentOk + ", verschiedene PTS " + VideoDesktopHost.PtsEinzig + ". Zähler, keine gesehene Bildrate." + "\n" +
                     VideoDecodePfad.Seite(VideoDesktopHost.DecodeKlasseName, VideoDesktopHost.DxgiGesetzt, VideoDesktopHost.EngineDecoder) + "\n" +
                     "Zuletzt " + ProzessFenster.Kurz(ProzessFenster.Letzte("leerlauf")) + " " + ProzessFenster.Kurz(ProzessFenster.Letzte("aktiv")) + " " + ProzessFenster.Kurz(ProzessFenster.Letzte("pause")) + " " + ProzessFenster.Kurz(ProzessFenster.Letzte("nach-stopp"));
@@ -399,12 +399,12 @@ namespace DalveVik.Skins.App
                 return;
             }
             System.Diagnostics.Stopwatch w = System.Diagnostics.Stopwatch.StartNew();
-            string neu = VideoLauf.LokalWaehlen(videoLokal);
+            string fehler = VideoLauf.LokalWaehlen(videoLokal);
             long wahlMs = w.ElapsedMilliseconds;
-            if (neu != null)
+            if (fehler != null)
             {
                 videoHinweis = "Datei nicht verwendbar. " + rolle + " bleibt aus.";
-                Log.Schreiben("VIDEO lokal " + neu + " gestartet=nein katalog=nein rolle=" + rolle);
+                Log.Schreiben("VIDEO lokal " + fehler + " gestartet=nein katalog=nein rolle=" + rolle);
                 return;
             }
             VideoHostStand stand = VideoLauf.LokalStart(desktop);
@@ -449,14 +449,14 @@ namespace DalveVik.Skins.App
             reparaturNeustart = null;
             KatalogStartVerwerfen("stopp");
             VideoLauf.LokalStoppen(null);
-            SkinZustand st0 = SkinZustand.Laden();
-            VideoLauf.Stoppen(st0 == null || string.IsNullOrEmpty(st0.AktivVideo) ? null : st0.AktivVideo);
-            if (st0 != null && !string.IsNullOrEmpty(st0.AktivVideo))
+            SkinZustand zustand = SkinZustand.Laden();
+            VideoLauf.Stoppen(zustand == null || string.IsNullOrEmpty(zustand.AktivVideo) ? null : zustand.AktivVideo);
+            if (zustand != null && !string.IsNullOrEmpty(zustand.AktivVideo))
             {
-                Log.Schreiben("STOP katalog-video=" + st0.AktivVideo + " gemerkt=nein");
-                st0.AktivVideo = null;
-                st0.VideoFassungId = null;
-                st0.Speichern();
+                Log.Schreiben("STOP katalog-video=" + zustand.AktivVideo + " gemerkt=nein");
+                zustand.AktivVideo = null;
+                zustand.VideoFassungId = null;
+                zustand.Speichern();
             }
             int vorher = Volatile.Read(ref katalogStartGueltig);
             PlaylistVonHand("stopp", false);
@@ -482,14 +482,14 @@ namespace DalveVik.Skins.App
             else if (seite == "video") Zeigen("video");
         }
 
-        internal void SteuerRollen(int y)
+        internal void SteuerRollen(int stufe)
         {
             Panel p = seiteVideoFlaeche != null && !seiteVideoFlaeche.IsDisposed ? seiteVideoFlaeche : (videoFlaeche != null && !videoFlaeche.IsDisposed ? videoFlaeche : null);
             if (p == null) return;
-            if (y >= 2) p.AutoScrollPosition = new Point(0, 100000);
-            else if (y > 0 && tempoZahl != null && !tempoZahl.IsDisposed && p.Contains(tempoZahl)) p.ScrollControlIntoView(tempoZahl);
+            if (stufe >= 2) p.AutoScrollPosition = new Point(0, 100000);
+            else if (stufe > 0 && tempoZahl != null && !tempoZahl.IsDisposed && p.Contains(tempoZahl)) p.ScrollControlIntoView(tempoZahl);
             else p.AutoScrollPosition = new Point(0, 0);
-            Log.Schreiben("SEITE rollen stufe=" + y + " position=" + (-p.AutoScrollPosition.Y));
+            Log.Schreiben("SEITE rollen stufe=" + stufe + " position=" + (-p.AutoScrollPosition.Y));
         }
 
         internal bool AutostartWahl(bool an)

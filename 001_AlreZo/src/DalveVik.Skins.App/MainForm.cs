@@ -203,7 +203,7 @@ namespace DalveVik.Skins.App
                 nav.Add(b);
                 Controls.Add(b);
             }
-            lblStatus = new System.Windows.Forms.Label { Bounds = R(20, DetailSpalte, 204, 58), BackColor = Color.Transparent, ForeColor = Farben.Leise, Font = Draw.Schrift(8.5f, false), Text = "Katalog wird geladen" };
+            lblStatus = new System.Windows.Forms.Label { Bounds = R(20, 570, 204, 58), BackColor = Color.Transparent, ForeColor = Farben.Leise, Font = Draw.Schrift(8.5f, false), Text = "Katalog wird geladen" };
             Controls.Add(lblStatus);
             var reset = new NtButton { Text = "Zurück zum Original", Bounds = R(16, 642, 208, 40) };
             reset.Click += (s, e) => ZurueckZumOriginal();
@@ -301,15 +301,15 @@ namespace DalveVik.Skins.App
             if (lebt && warumListe.Count > 0)
                 menue.Items.Add(TrayStil.Eintrag(new ToolStripMenuItem(Alltag.GrundeKlar(warumListe)) { Enabled = false }, "info", false));
             menue.Items.Add(TrayStil.Eintrag(new ToolStripMenuItem(voll.Stumm ? "Ton an" : "Ton aus", null, (s, e) => TrayTon()), voll.Stumm ? "tonaus" : "tonan", false));
-            bool meheres = voll.Lokal != null && voll.Lokal.Count > 1;
-            bool meheresL = voll.Liste != null && voll.Liste.Count > 1;
-            var plNaechster = PlaylistBetrieb.Laden().Aktuell;
-            bool meheresPl = plNaechster.Aktiv && plNaechster.Eintraege.Count > 1;
-            var naechster = new ToolStripMenuItem(meheresPl ? "Nächstes aus der Playlist" : "Nächstes Video", null, (s, e) => {
-                if (meheresPl) { PlaylistWeiter("tray"); return; }
+            bool mehreres = voll.Lokal != null && voll.Lokal.Count > 1;
+            bool mehreresL = voll.Liste != null && voll.Liste.Count > 1;
+            var plAktuell = PlaylistBetrieb.Laden().Aktuell;
+            bool mehreresPl = plAktuell.Aktiv && plAktuell.Eintraege.Count > 1;
+            var naechster = new ToolStripMenuItem(mehreresPl ? "Nächstes aus der Playlist" : "Nächstes Video", null, (s, e) => {
+                if (mehreresPl) { PlaylistWeiter("tray"); return; }
                 var v = VideoBetrieb.Laden();
                 if (v.Lokal.Count > 1) LokalNaechstes(); else NaechstesVideo();
-            }) { Enabled = meheresPl || meheres || meheresL };
+            }) { Enabled = mehreresPl || mehreres || mehreresL };
             menue.Items.Add(TrayStil.Eintrag(naechster, "naechstes", false));
             menue.Items.Add(TrayStil.Eintrag(new ToolStripMenuItem(DesktopSymbole.Verborgen ? "Desktop-Symbole einblenden" : "Desktop-Symbole ausblenden", null, (s, e) => { SymboleVerbergen(!DesktopSymbole.Verborgen, "tray"); TrayText(); }), "symbole", false));
             menue.Items.Add(TrayStil.Eintrag(new ToolStripMenuItem("Hintergrundvideo stoppen", null, (s, e) => { BeideStoppen(); TrayText(); }) { Enabled = lebt }, "stopp", false));
@@ -413,38 +413,38 @@ namespace DalveVik.Skins.App
             new Thread(() =>
             {
                 var gesamt = Stopwatch.StartNew();
-                Katalog laden = null; string fehler = null;
-                try { laden = KatalogLader.Laden(quelle); }
+                Katalog geladen = null; string fehler = null;
+                try { geladen = KatalogLader.Laden(quelle); }
                 catch (Exception ex) { fehler = ex.Message; }
                 long katalogMs = gesamt.ElapsedMilliseconds;
                 Ui(() =>
                 {
-                    katalog = laden; katalogFehler = fehler;
-                    lblStatus.Text = KatalogStatus(laden, laden != null && laden.Skins.Count > 0);
+                    katalog = geladen; katalogFehler = fehler;
+                    lblStatus.Text = KatalogStatus(geladen, geladen != null && geladen.Skins.Count > 0);
                     Zeigen(seite);
-                    Log.Schreiben("KATALOG sichtbar ms=" + katalogMs + " skins=" + (laden == null ? 0 : laden.Skins.Count) + " vorschauen=folgen");
+                    Log.Schreiben("KATALOG sichtbar ms=" + katalogMs + " skins=" + (geladen == null ? 0 : geladen.Skins.Count) + " vorschauen=folgen");
                 });
                 var takt = new AuffrischTakt(400);
-                if (laden != null && laden.Skins.Count > 0)
+                if (geladen != null && geladen.Skins.Count > 0)
                 {
                     try { if (ServicePointManager.DefaultConnectionLimit < 8) ServicePointManager.DefaultConnectionLimit = 8; } catch { }
-                    List<KatalogSkin> reihen = VorschauLader.Reihenfolge(laden.Skins, s => File.Exists(VorschauCachePfad(s)));
+                    List<KatalogSkin> reihen = VorschauLader.Reihenfolge(geladen.Skins, s => File.Exists(VorschauCachePfad(s)));
                     int bilder = 0;
-                    VorschauLader.Alle(reihen, 6, s =>
+                    VorschauLader.Alle(reihen, VorschauLader.Parallel, s =>
                     {
-                        if (!VorschauHolen(laden, s)) return;
+                        if (!VorschauHolen(geladen, s)) return;
                         Interlocked.Increment(ref bilder);
                         if (takt.Melden(Environment.TickCount))
                             Ui(VorschauenAuffrischen);
                     });
                     Log.Schreiben("VORSCHAU fertig ms=" + gesamt.ElapsedMilliseconds + " bilder=" + bilder
-                        + " von=" + laden.Skins.Count + " parallel=" + 6);
+                        + " von=" + geladen.Skins.Count + " parallel=" + VorschauLader.Parallel);
                 }
                 Ui(() =>
                 {
                     takt.Schluss();
                     VorschauenAuffrischen();
-                    if (katalog == laden) lblStatus.Text = KatalogStatus(laden, false);
+                    if (katalog == geladen) lblStatus.Text = KatalogStatus(geladen, false);
                     StartDialog();
                     BildschirmfotoNach(bild, 2500);
                 });

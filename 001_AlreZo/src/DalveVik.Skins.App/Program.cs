@@ -64,7 +64,7 @@ namespace DalveVik.Skins.App
                         // Die Instanz darf sich nach vorn holen.
                         try { AllowSetForegroundWindow(-1); } catch { }
                         try { BefehlUebertragen("zeigen", "", out kod, out antwort); } catch { kod = -1; }
-                        if (kod == 0) { StartNotiz(0, "vorgeholt", "Die laufende Instanz zeigt ihr Fenster."); return 0; }
+                        if (kod == Befehlszeile.Ok) { StartNotiz(0, "vorgeholt", "Die laufende Instanz zeigt ihr Fenster."); return 0; }
                         StartNotiz(3, "schon-geoeffnet", "Eine andere Instanz hält die Sperre. Es wurde kein zweites Fenster geöffnet.");
                         MessageBox.Show("DalveVik Skins ist schon geöffnet.", "DalveVik Skins", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return 3;
@@ -90,14 +90,14 @@ namespace DalveVik.Skins.App
                     return frm.EndeCode;
                 }
             }
-            catch (Exception lz)
+            catch (Exception ex)
             {
-                Log.Schreiben("Fehler: " + lz);
+                Log.Schreiben("Fehler: " + ex);
                 // Nach einem Absturz die Desktop-Symbole zurückstellen.
                 if (hauptInstanz) try { DesktopSymbole.Zuruecksetzen("absturz", false); } catch { }
-                StartNotiz(1, "fehler", lz.GetType().Name + ": " + lz.Message + " Protokoll: " + Log.Datei);
+                StartNotiz(1, "fehler", ex.GetType().Name + ": " + ex.Message + " Protokoll: " + Log.Datei);
                 if (!raw.Contains("/quiet", StringComparer.OrdinalIgnoreCase))
-                    MessageBox.Show("Leider ist ein Fehler aufgetreten:\n" + lz.Message + "\n\nProtokoll: " + Log.Datei + "\nHilfe: support@hilfe.example",
+                    MessageBox.Show("Leider ist ein Fehler aufgetreten:\n" + ex.Message + "\n\nProtokoll: " + Log.Datei + "\nHilfe: support@hilfe.example",
                         "DalveVik Skins", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 1;
             }
@@ -111,8 +111,8 @@ namespace DalveVik.Skins.App
             if (stdout == IntPtr.Zero || stdout == new IntPtr(-1)) AttachConsole(-1);
             if (!Befehlszeile.Parsen(a, out string befehl, out string arg, out string fehler))
             {
-                int kod2 = 2;
-                string text2 = fehler == "Netzwerkpfade werden nicht geöffnet. Bitte eine lokale Datei angeben." ? fehler : fehler + "\r\n" + Befehlszeile.Hilfe;
+                int kod2 = Befehlszeile.Ungueltig;
+                string text2 = fehler == Befehlszeile.NetzText ? fehler : fehler + "\r\n" + Befehlszeile.Hilfe;
                 try { Log.Schreiben("BEFEHL client " + befehl + " code=" + kod2 + " text=" + text2.Replace("\r\n", " | ")); } catch { }
                 try { Console.Out.WriteLine("FEHLER " + kod2 + " " + text2); Console.Out.Flush(); } catch { }
                 return kod2;
@@ -139,10 +139,10 @@ namespace DalveVik.Skins.App
                 t.Start();
                 if (t.Join(3000)) netzGrund = erg;
             }
-            if (netzGrund != null) { kod = 2; text = Netzpfad.Text(netzGrund); }
+            if (netzGrund != null) { kod = Befehlszeile.Ungueltig; text = Netzpfad.Text(netzGrund); }
             else BefehlUebertragen(befehl, arg, out kod, out text);
             try { Log.Schreiben("BEFEHL client " + befehl + " code=" + kod + " text=" + text.Replace("\r\n", " | ")); } catch { }
-            try { Console.Out.WriteLine((kod == 0 ? "OK " : "FEHLER " + kod + " ") + text); Console.Out.Flush(); }
+            try { Console.Out.WriteLine((kod == Befehlszeile.Ok ? "OK " : "FEHLER " + kod + " ") + text); Console.Out.Flush(); }
             catch { }
             return kod;
         }
@@ -195,7 +195,7 @@ namespace DalveVik.Skins.App
         /// <summary>Liest bis zum Zeilenende.</summary>
         internal static string AntwortZeile(Stream s)
         {
-            var puf = new byte[2048];
+            var puf = new byte[Befehlszeile.MaxZeile];
             int gesamt = 0;
             while (gesamt < puf.Length)
             {
@@ -229,17 +229,17 @@ namespace DalveVik.Skins.App
                     verbunden = true;
                     // Vor dem Versenden pruefen, nicht nach der Antwort.
                     if (!BefehlServerEcht(c, out string warum))
-                    { code = 6; text = "Gegenstelle nicht vertrauenswürdig (" + warum + ")."; return; }
+                    { code = Befehlszeile.Abgelehnt; text = "Gegenstelle nicht vertrauenswürdig (" + warum + ")."; return; }
                     byte[] nutz = Encoding.UTF8.GetBytes(Befehlszeile.Anfrage(befehl, arg) + "\n");
                     c.Write(nutz, 0, nutz.Length);
                     c.Flush();
                     // Jeder Lesevorgang braucht ein Zeitlimit, sonst haengt der Aufruf.
                     var aufgabe = System.Threading.Tasks.Task.Run(() => AntwortZeile(c));
-                    bool vor;
-                    try { vor = aufgabe.Wait(befehl == "oeffnen" ? 600000 : befehl == "naechstes" ? 95000 : 15000); }
-                    catch (AggregateException ae) { var ba = ae.GetBaseException(); code = 6; text = "Verbindung abgebrochen: " + ba.Message; return; }
-                    if (!vor) { code = 5; text = "Keine Antwort von der App."; return; }
-                    if (!Befehlszeile.AntwortLesen(aufgabe.Result, out code, out text)) { code = 6; text = "Antwort unlesbar."; }
+                    bool rechtzeitig;
+                    try { rechtzeitig = aufgabe.Wait(befehl == "oeffnen" ? 600000 : befehl == "naechstes" ? 95000 : 15000); }
+                    catch (AggregateException ae) { var ba = ae.GetBaseException(); code = Befehlszeile.Abgelehnt; text = "Verbindung abgebrochen: " + ba.Message; return; }
+                    if (!rechtzeitig) { code = Befehlszeile.Zeitueberschreitung; text = "Keine Antwort von der App."; return; }
+                    if (!Befehlszeile.AntwortLesen(aufgabe.Result, out code, out text)) { code = Befehlszeile.Abgelehnt; text = "Antwort unlesbar."; }
                 }
             }
             catch (TimeoutException)
@@ -249,17 +249,17 @@ namespace DalveVik.Skins.App
                 try { if (Mutex.TryOpenExisting(Marke.LaufMutex, out var _m)) { laeuft = true; _m.Dispose(); } }
                 catch (UnauthorizedAccessException) { laeuft = true; }
                 catch { }
-                code = laeuft ? 5 : 4;
+                code = laeuft ? Befehlszeile.Zeitueberschreitung : Befehlszeile.KeineInstanz;
                 text = laeuft ? "Die App ist beschäftigt, bitte gleich nochmal." : "DalveVik Skins läuft nicht.";
             }
-            catch (IOException e) { code = verbunden ? 6 : 4; text = (verbunden ? "Verbindung abgebrochen: " : "Keine Verbindung zur App: ") + e.Message; }
+            catch (IOException e) { code = verbunden ? Befehlszeile.Abgelehnt : Befehlszeile.KeineInstanz; text = (verbunden ? "Verbindung abgebrochen: " : "Keine Verbindung zur App: ") + e.Message; }
             catch (UnauthorizedAccessException)
             {
                 bool laeuft = false;
                 try { if (Mutex.TryOpenExisting(Marke.LaufMutex, out var _m)) { laeuft = true; _m.Dispose(); } }
                 catch (UnauthorizedAccessException) { laeuft = true; }
                 catch { }
-                code = laeuft ? 6 : 4;
+                code = laeuft ? Befehlszeile.Abgelehnt : Befehlszeile.KeineInstanz;
                 text = laeuft ? "Die laufende App ist für diesen Nutzer nicht erreichbar." : "DalveVik Skins läuft nicht.";
             }
         }
@@ -286,8 +286,8 @@ namespace DalveVik.Skins.App
                 // Der Testlauf braucht sein eigenes Wurzelverzeichnis, sonst beobachtet die Wache die produktiven Symbole.
                 string argumente = "/symbolwache=" + Process.GetCurrentProcess().Id + ":" + DesktopSymbole.EigenerStart;
                 if (Pfade.IstTestLauf) argumente += " \"/testordner=" + Pfade.TestWurzel + "\"";
-                int code = WacheLoesgeloestStarten(ziel, argumente, ExeOrdner(), out int fehler);
-                if (code > 0) { Log.Schreiben("SYMBOLWACHE gestartet pid=" + code + " job=geloest"); return; }
+                int pid = WacheLoesgeloestStarten(ziel, argumente, ExeOrdner(), out int fehler);
+                if (pid > 0) { Log.Schreiben("SYMBOLWACHE gestartet pid=" + pid + " job=geloest"); return; }
                 var info = new ProcessStartInfo(ziel, argumente);
                 info.UseShellExecute = false;
                 info.CreateNoWindow = true;

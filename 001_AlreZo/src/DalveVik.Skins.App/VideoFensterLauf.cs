@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace DalveVik.Skins.App
 {
-    /// <summary>§8.30: Hülle eines EINZELNEN Lebens. Die Form ist Windows'
+    /// <summary>Hülle eines EINZELNEN Lebens. Die Form ist Windows'
     /// eigene Nachrichtenpumpe; der Code kommt nach dem Verlassen dieser Pumpe.</summary>
     internal static class VideoFensterLauf
     {
@@ -14,16 +14,16 @@ namespace DalveVik.Skins.App
         {
             if (zelle != "lang-640") { Log.Schreiben("STOP video-fenster zelle nur lang-640"); return 3; }
             VideoPilot.StapelAn = false; VideoPilot.JitterMs = -1;
-            Log.Schreiben("FENSTER vertrag zelle=" + zelle + " rolle=vorschau intervallSek=10 stapel=aus anhalten=nein grenzeMs=4000 aufsichtMs=" + 55000 + " huelleMs=60000");
+            Log.Schreiben("FENSTER vertrag zelle=" + zelle + " rolle=vorschau intervallSek=10 stapel=aus anhalten=nein grenzeMs=4000 aufsichtMs=" + FensterSitzung.AufsichtMs + " huelleMs=60000");
             if (!string.IsNullOrEmpty(politik))
             {
                 VideoEinstellungen politikE = VideoBetrieb.Laden(); politikE.DisplayAusPolitik = VideoBetrieb.PolitikName(politik); VideoBetrieb.Speichern(politikE);
                 Log.Schreiben("VIDEO politik session=" + politikE.DisplayAusPolitik + " produkt-default=pause override=ausdruecklich datei=testordner");
             }
-            string quellePfad, sha2, fixturePfad, shaFix; long gr, gr2; string gruen = VideoLokalWahl.Waehlen(quelle, sha, out quellePfad, out sha2, out gr);
-            if (gruen != null) { Log.Schreiben("STOP quelle " + gruen); return gruen == "datei-fehlt" ? 2 : 3; }
-            gruen = VideoLokalWahl.Waehlen(fixture, fixtureSha, out fixturePfad, out shaFix, out gr2);
-            if (gruen != null) { Log.Schreiben("STOP fixture " + gruen); return gruen == "datei-fehlt" ? 2 : 3; }
+            string quellePfad, sha2, fixturePfad, shaFix; long gr, gr2; string grund = VideoLokalWahl.Waehlen(quelle, sha, out quellePfad, out sha2, out gr);
+            if (grund != null) { Log.Schreiben("STOP quelle " + grund); return grund == "datei-fehlt" ? 2 : 3; }
+            grund = VideoLokalWahl.Waehlen(fixture, fixtureSha, out fixturePfad, out shaFix, out gr2);
+            if (grund != null) { Log.Schreiben("STOP fixture " + grund); return grund == "datei-fehlt" ? 2 : 3; }
             VideoEinstellungen e = VideoBetrieb.Laden(); e.AutoPlay = false; e.PlaylistRolle = "vorschau"; e.Lokal.Clear();
             if (VideoLokalBibliothek.Merken(e, fixturePfad) == null || VideoLokalBibliothek.Merken(e, quellePfad) == null) return 4;
             e.LokalIndex = 0; if (!VideoBetrieb.IntervallWaehlen(e, 10, DateTime.Now)) return 4; VideoBetrieb.Speichern(e);

@@ -64,7 +64,7 @@ namespace DalveVik.Skins.App
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             float s = S;
             RectangleF r = new RectangleF(1.5f, 1.5f, Width - 4, Height - 4);
-            float bilder = (Width - 4) * 9f / 16f;   // das Bild füllt die Kachelbreite im Format 16:9, darunter folgen die Zeilen
+            float bildHoehe = (Width - 4) * 9f / 16f;   // das Bild füllt die Kachelbreite im Format 16:9, darunter folgen die Zeilen
 
             using (GraphicsPath p = Draw.Round(r, 10 * s))
             {
@@ -72,7 +72,7 @@ namespace DalveVik.Skins.App
                     g.FillPath(f, p);
 
                 g.SetClip(p);
-                RectangleF bild = new RectangleF(r.X, r.Y, r.Width, bilder);
+                RectangleF bild = new RectangleF(r.X, r.Y, r.Width, bildHoehe);
                 if (Bild != null)
                 {
                     Region alt = g.Clip;
@@ -106,7 +106,7 @@ namespace DalveVik.Skins.App
                     g.DrawPath(pn, p);
             }
 
-            float x = 10 * s, y = bilder + 6 * s;
+            float x = 10 * s, y = bildHoehe + 6 * s;
             TextRenderer.DrawText(g, Titel, titelSchrift,
                 new Rectangle((int)x, (int)y, Width - (int)(2 * x), (int)(22 * s)),
                 Farben.Text, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
