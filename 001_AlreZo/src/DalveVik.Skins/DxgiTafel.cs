@@ -51,10 +51,10 @@ namespace DalveVik.Skins
             try
             {
                 int level;
-                int hr = NativeMf.D3D11CreateDevice(IntPtr.Zero, 1, IntPtr.Zero, 0x20, NativeMf.FeatureLevels, (uint)NativeMf.FeatureLevels.Length,
+                int hr = NativeMf.D3D11CreateDevice(IntPtr.Zero, 1, IntPtr.Zero, VideoRahmen.DeviceFlagBgra, NativeMf.FeatureLevels, (uint)NativeMf.FeatureLevels.Length,
                     7, out d.dev, out level, out d.ctx);
                 if (hr < 0 || d.dev == IntPtr.Zero)
-                    hr = NativeMf.D3D11CreateDevice(IntPtr.Zero, 5, IntPtr.Zero, 0x20, NativeMf.FeatureLevels, (uint)NativeMf.FeatureLevels.Length,
+                    hr = NativeMf.D3D11CreateDevice(IntPtr.Zero, 5, IntPtr.Zero, VideoRahmen.DeviceFlagBgra, NativeMf.FeatureLevels, (uint)NativeMf.FeatureLevels.Length,
                         7, out d.dev, out level, out d.ctx);
                 if (hr < 0 || d.dev == IntPtr.Zero) { grund = "geraet hr=0x" + hr.ToString("X8"); d.Dispose(); return null; }
 
@@ -64,31 +64,31 @@ namespace DalveVik.Skins
                 IntPtr adapter = IntPtr.Zero, factory = IntPtr.Zero;
                 try
                 {
-                    hr = F<GetAdapterFn>(gp, 7)(gp, out adapter);
+                    hr = F<GetAdapterFn>(gp, VideoRahmen.DxgiDeviceGetAdapter)(gp, out adapter);
                     if (hr < 0 || adapter == IntPtr.Zero) { grund = "adapter hr=0x" + hr.ToString("X8"); d.Dispose(); return null; }
                     Guid fiid = NativeMf.DxgiFactory;
-                    hr = F<GetParentFn>(adapter, 6)(adapter, ref fiid, out factory);
+                    hr = F<GetParentFn>(adapter, VideoRahmen.DxgiObjectGetParent)(adapter, ref fiid, out factory);
                     if (hr < 0 || factory == IntPtr.Zero) { grund = "factory hr=0x" + hr.ToString("X8"); d.Dispose(); return null; }
-                    F<MakeAssocFn>(factory, 8)(factory, hwnd, 1 | 2);   // KEINE Fensteraenderung
-                    CreateSwapFn mk = F<CreateSwapFn>(factory, 10);
-                    uint[] bufW = new uint[] { 2, 1 }, swp = new uint[] { 4, 0 };
-                    string[] namen2 = new string[] { "flip", "discard" };
+                    F<MakeAssocFn>(factory, VideoRahmen.DxgiFactoryMakeAssoc)(factory, hwnd, 1 | 2);   // KEINE Fensteraenderung
+                    CreateSwapFn mk = F<CreateSwapFn>(factory, VideoRahmen.DxgiFactoryCreateSwapChain);
+                    uint[] pufferZahl = new uint[] { 2, 1 }, swp = new uint[] { 4, 0 };
+                    string[] namen = new string[] { "flip", "discard" };
                     string letzterFehler = "";
                     for (int tries = 0; tries < 2 && d.swap == IntPtr.Zero; tries++)
                     {
                         VideoRahmen.SwapKettenBeschreibung desc = new VideoRahmen.SwapKettenBeschreibung();
                         desc.Width = (uint)w; desc.Height = (uint)h; desc.Format = 87; // B8G8R8A8
-                        desc.SampleCount = 1; desc.BufferUsage = 0x20; desc.BufferCount = bufW[tries];
+                        desc.SampleCount = 1; desc.BufferUsage = 0x20; desc.BufferCount = pufferZahl[tries];
                         desc.OutputWindow = hwnd; desc.Windowed = 1; desc.SwapEffect = swp[tries];
                         IntPtr pd = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(VideoRahmen.SwapKettenBeschreibung)));
                         try
                         {
                             Marshal.StructureToPtr(desc, pd, false);
-                            IntPtr sw_;
-                            hr = mk(factory, d.dev, pd, out sw_);
-                            letzterFehler = namen2[tries] + " hr=0x" + hr.ToString("X8");
-                            if (hr >= 0 && sw_ != IntPtr.Zero) { d.swap = sw_; d.Grund = "swapchain " + namen2[tries]; }
-                            else if (sw_ != IntPtr.Zero) Marshal.Release(sw_);
+                            IntPtr kette;
+                            hr = mk(factory, d.dev, pd, out kette);
+                            letzterFehler = namen[tries] + " hr=0x" + hr.ToString("X8");
+                            if (hr >= 0 && kette != IntPtr.Zero) { d.swap = kette; d.Grund = "swapchain " + namen[tries]; }
+                            else if (kette != IntPtr.Zero) Marshal.Release(kette);
                         }
                         finally { Marshal.FreeHGlobal(pd); }
                     }
@@ -100,8 +100,8 @@ namespace DalveVik.Skins
                     if (adapter != IntPtr.Zero) Marshal.Release(adapter);
                     Marshal.Release(gp);
                 }
-                d.present = F<PresentFn>(d.swap, 8);
-                d.buffer = F<GetBufferFn>(d.swap, 9);
+                d.present = F<PresentFn>(d.swap, VideoRahmen.DxgiSwapPresent);
+                d.buffer = F<GetBufferFn>(d.swap, VideoRahmen.DxgiSwapGetBuffer);
                 d.update = F<UpdateFn>(d.ctx, 48);
                 grund = d.Grund + " " + w + "x" + h + " level=0x" + level.ToString("X");
                 return d;

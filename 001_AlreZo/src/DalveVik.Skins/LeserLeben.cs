@@ -104,7 +104,7 @@ namespace DalveVik.Skins
         public string FreigabeVersuch(int warteMs, Func<bool> drain)
         {
             if (warteMs < 0) warteMs = 0;
-            Stopwatch haltezeit = Stopwatch.StartNew();
+            Stopwatch wartezeit = Stopwatch.StartNew();
             for (;;)
             {
                 string offen = "callback-offen";
@@ -124,13 +124,13 @@ namespace DalveVik.Skins
                     finally { Monitor.Exit(tor); }
                 }
                 if (offen == null) break;
-                if (haltezeit.ElapsedMilliseconds >= warteMs) return offen;
+                if (wartezeit.ElapsedMilliseconds >= warteMs) return offen;
                 Thread.Sleep(1);
             }
             if (drain != null && !drain()) return "queue-offen";
-            bool nackt = false;
-            Monitor.TryEnter(tor, 0, ref nackt);
-            if (!nackt) return "callback-offen";
+            bool torGenommen = false;
+            Monitor.TryEnter(tor, 0, ref torGenommen);
+            if (!torGenommen) return "callback-offen";
             try
             {
                 if (!VideoLeserTakt.FreigabeDarf(inCallback) || lesenOffen != 0)

@@ -116,7 +116,7 @@ namespace DalveVik.Skins
             try
             {
                 int stufe;
-                int hr = NativeMf.D3D11CreateDevice(IntPtr.Zero, 1, IntPtr.Zero, 0x20, NativeMf.FeatureLevels,
+                int hr = NativeMf.D3D11CreateDevice(IntPtr.Zero, 1, IntPtr.Zero, VideoRahmen.DeviceFlagBgra, NativeMf.FeatureLevels,
                     (uint)NativeMf.FeatureLevels.Length, 7, out dev, out stufe, out ctx);
                 if (hr < 0 || dev == IntPtr.Zero) return r;
                 object objekt = Marshal.GetObjectForIUnknown(dev);

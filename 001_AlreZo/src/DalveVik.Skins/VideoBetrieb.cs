@@ -460,9 +460,9 @@ namespace DalveVik.Skins
                 }
                 // nur an die einzige Stelle mit demselben Gerät.
                 string geraet = (alt.Schluessel ?? "").Split('|')[0];
-                int voriges = jetzt.Count(m => string.Equals(
+                int gleicheGeraete = jetzt.Count(m => string.Equals(
                     m.Geraet, geraet, StringComparison.OrdinalIgnoreCase));
-                if (voriges == 1)
+                if (gleicheGeraete == 1)
                 {
                     MonitorBildschirm neu = jetzt.First(m => string.Equals(
                         m.Geraet, geraet, StringComparison.OrdinalIgnoreCase));

@@ -15,8 +15,8 @@ namespace DalveVik.Skins
                 Log.Schreiben("VIDEO politik session=" + p.DisplayAusPolitik + " produkt-default=pause override=ausdruecklich datei=testordner powerEreignis=nicht-erfunden");
             }
             string quelle, hash; long bytes;
-            string w = VideoLokalWahl.Waehlen(datei, sha, out quelle, out hash, out bytes);
-            if (w != null) { Log.Schreiben("STOP " + w + " gestartet=nein katalog=nein"); return w == "datei-fehlt" ? 2 : 3; }
+            string fehler = VideoLokalWahl.Waehlen(datei, sha, out quelle, out hash, out bytes);
+            if (fehler != null) { Log.Schreiben("STOP " + fehler + " gestartet=nein katalog=nein"); return fehler == "datei-fehlt" ? 2 : 3; }
             var e = VideoBetrieb.Laden();
             e.AutoPlay = false; e.Wiederholen = false; e.PlaylistRolle = "vorschau"; e.IntervallMinuten = 0;
             e.Lokal.Clear(); e.LokalIndex = 0;

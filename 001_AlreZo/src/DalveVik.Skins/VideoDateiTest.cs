@@ -384,8 +384,8 @@ namespace DalveVik.Skins
         {
             try
             {
-                string plan = Path.GetDirectoryName(Log.Datei);
-                if (!string.IsNullOrEmpty(plan)) ExitDatei.Schreiben(Path.Combine(plan, name), code);
+                string logOrdner = Path.GetDirectoryName(Log.Datei);
+                if (!string.IsNullOrEmpty(logOrdner)) ExitDatei.Schreiben(Path.Combine(logOrdner, name), code);
             }
             catch (Exception e) { Log.Schreiben("EXITDATEI " + e.GetType().Name); }
         }
@@ -602,8 +602,8 @@ namespace DalveVik.Skins
             }
             try
             {
-                string plan = Path.GetDirectoryName(Log.Datei);
-                if (!string.IsNullOrEmpty(plan)) ExitDatei.Schreiben(Path.Combine(plan, "exit-helfer.txt"), 0);
+                string logOrdner = Path.GetDirectoryName(Log.Datei);
+                if (!string.IsNullOrEmpty(logOrdner)) ExitDatei.Schreiben(Path.Combine(logOrdner, "exit-helfer.txt"), 0);
             }
             catch { }
             if (!geschrieben) Log.Schreiben("HELFER ende log-kollision pid=" + Process.GetCurrentProcess().Id);

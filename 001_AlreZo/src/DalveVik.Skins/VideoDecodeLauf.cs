@@ -22,11 +22,11 @@ namespace DalveVik.Skins
                 VideoBetrieb.Speichern(s);
                 Log.Schreiben("VIDEO politik session=" + s.DisplayAusPolitik + " produkt-default=pause override=ausdruecklich datei=testordner");
             }
-            string art, voll;
-            var basis = VideoLokalWahl.Waehlen(datei, sha, out voll, out art, out long g);
-            if (basis != null) { Log.Schreiben("STOP quelle " + basis); return basis == "datei-fehlt" ? 2 : 3; }
+            string shaGelesen, voll;
+            var fehler = VideoLokalWahl.Waehlen(datei, sha, out voll, out shaGelesen, out long bytes);
+            if (fehler != null) { Log.Schreiben("STOP quelle " + fehler); return fehler == "datei-fehlt" ? 2 : 3; }
 
-            Log.Schreiben("PHASE tore quelle=" + g + " frage=leser-transform-und-prozessspeicher katalog=nein simulation=nein");
+            Log.Schreiben("PHASE tore quelle=" + bytes + " frage=leser-transform-und-prozessspeicher katalog=nein simulation=nein");
             if (!VideoDesktopHost.IstWindows)
             {
                 Log.Schreiben("DECODE klasse=unbekannt fakt=nicht-gelesen engineDecoder=nicht-gelesen pipeline=kein-windows");
@@ -64,17 +64,17 @@ namespace DalveVik.Skins
 
         private static void Bewegt(double mindest, int ms)
         {
-            double was = Zahl(VideoDesktopHost.Position);
+            double anfang = Zahl(VideoDesktopHost.Position);
             var sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < ms)
             {
                 if (ZuLang()) break;
                 Thread.Sleep(200);
-                if (Zahl(VideoDesktopHost.Position) >= was + mindest
+                if (Zahl(VideoDesktopHost.Position) >= anfang + mindest
                     && Zahl(VideoDesktopHost.Position) >= 0) break;
             }
         }
-        private static bool ZuLang() { using (var p = Process.GetCurrentProcess()) return (DateTime.Now - p.StartTime).TotalMilliseconds > 55000; }
+        private static bool ZuLang() { using (var p = Process.GetCurrentProcess()) return (DateTime.Now - p.StartTime).TotalMilliseconds > FensterSitzung.AufsichtMs; }
         private static double Zahl(string t) { double v; return double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : -1; }
     }
 }

@@ -225,16 +225,16 @@ namespace DalveVik.Skins
 
         public static void DecoderFrei()
         {
-            List<PlayerThread> abs;
+            List<PlayerThread> alle;
             lock (Gate)
             {
-                abs = Schnappschuss();
+                alle = Schnappschuss();
             }
-            if (abs.Count == 0)
+            if (alle.Count == 0)
             {
                 return;
             }
-            foreach (PlayerThread vt in abs)
+            foreach (PlayerThread vt in alle)
             {
                 vt.DecoderFrei();
             }
@@ -242,12 +242,12 @@ namespace DalveVik.Skins
 
         public static void DecoderWieder()
         {
-            List<PlayerThread> wd;
+            List<PlayerThread> alle;
             lock (Gate)
             {
-                wd = Schnappschuss();
+                alle = Schnappschuss();
             }
-            foreach (PlayerThread vt in wd)
+            foreach (PlayerThread vt in alle)
             {
                 vt.DecoderWieder();
             }
@@ -345,11 +345,11 @@ namespace DalveVik.Skins
             }
             WunschLesen();
             TelemetrieZurueck();
-            JoinBeleg sb;
-            int gb;
-            bool nbS;
-            StoppenSlot("", out sb, out gb, true, out nbS);
-            if (nbS)
+            JoinBeleg beleg;
+            int vorher;
+            bool ueberholt;
+            StoppenSlot("", out beleg, out vorher, true, out ueberholt);
+            if (ueberholt)
             {
                 Log.Schreiben("START verworfen grund=startnummer-ueberholt ort=vor-stopp");
                 return VideoHostStand.Verworfen;
@@ -1762,7 +1762,7 @@ namespace DalveVik.Skins
                 string queue = "nicht-gelesen";
                 if (dieserThread)
                 {
-                    uint status = NativeMf.GetQueueStatus(0x4FF);
+                    uint status = NativeMf.GetQueueStatus(NativeMf.QS_ALLINPUT);
                     queueGelesen = true;
                     queueAktuell = QueueStand.Aktuell(status);
                     queue = QueueStand.Text(status);
@@ -1825,7 +1825,7 @@ namespace DalveVik.Skins
                             return false;
                         }
                         uint exitCode;
-                        if (!nachlaufGeloggt && procBeendet && NativeMf.GetExitCodeThread(handle, out exitCode) && exitCode == 259u)
+                        if (!nachlaufGeloggt && procBeendet && NativeMf.GetExitCodeThread(handle, out exitCode) && exitCode == AbbauEntscheid.StillActive)
                         {
                             FolgeLage lage = new FolgeLage
                             {
@@ -1859,9 +1859,9 @@ namespace DalveVik.Skins
                         if (pumpen)
                         {
                             NativeMf.MSG m;
-                            for (int i = 0; i < 8 && NativeMf.PeekMessage(out m, IntPtr.Zero, 0, 0, 1); i++)
+                            for (int i = 0; i < 8 && NativeMf.PeekMessage(out m, IntPtr.Zero, 0, 0, NativeMf.PM_REMOVE); i++)
                             {
-                                if (m.message == 0x12)
+                                if (m.message == NativeMf.WM_QUIT)
                                 {
                                     NativeMf.PostQuitMessage(0);
                                     break;
@@ -2131,7 +2131,7 @@ namespace DalveVik.Skins
                     danach = IntPtr.Zero;
                     lage = "kind-von-hintergrund-workerw";
                 }
-                NativeMf.SetWindowPos(video, danach, x, y, breite, hoehe, 0x10);
+                NativeMf.SetWindowPos(video, danach, x, y, breite, hoehe, NativeMf.SWP_NOACTIVATE);
                 VideoDesktopHost.HostLage = lage;
                 Log.Schreiben("HOST lage=" + lage + " ebene=" + ebene + " defView=" + defView.ToInt64().ToString("X") + " wandWorkerW=" + wandWorker.ToInt64().ToString("X") + " eltern=" + eltern.ToInt64().ToString("X"));
                 FensterVertrag(video, eltern);
@@ -2190,7 +2190,7 @@ namespace DalveVik.Skins
                 {
                     return;
                 }
-                IntPtr vorher = NativeMf.SetWindowLongPtrW(hwnd, -4, Marshal.GetFunctionPointerForDelegate<NativeMf.WndProc>(proc));
+                IntPtr vorher = NativeMf.SetWindowLongPtrW(hwnd, NativeMf.GWLP_WNDPROC, Marshal.GetFunctionPointerForDelegate<NativeMf.WndProc>(proc));
                 Log.Schreiben("PROC hwnd=" + hwnd.ToInt64().ToString("X") + " gebunden=diese-instanz epoche=" + epoche + " vorher=" + vorher.ToInt64().ToString("X"));
             }
 
@@ -2648,7 +2648,7 @@ namespace DalveVik.Skins
                     leserSitzung.ZaehlerAufSta();
                     return IntPtr.Zero;
                 }
-                if (message == 0x0002)
+                if (message == NativeMf.WM_DESTROY)
                 {
                     Log.Schreiben("STOP WM_DESTROY hwnd=" + h.ToInt64().ToString("X"));
                 }
@@ -2865,11 +2865,11 @@ namespace DalveVik.Skins
                     }
                     return IntPtr.Zero;
                 }
-                if (message == 0x0218 && wParam.ToInt32() == 0x8013)
+                if (message == NativeMf.WM_POWERBROADCAST && wParam.ToInt32() == NativeMf.PBT_POWERSETTINGCHANGE)
                 {
                     Power(lParam);
                 }
-                else if (message == 0x0218)
+                else if (message == NativeMf.WM_POWERBROADCAST)
                 {
                     Log.Schreiben("ENERGIE WM_POWERBROADCAST wParam=0x" + wParam.ToInt32().ToString("X") + (PowerMeldung.IstSystemSuspend(message, wParam.ToInt32()) ? " name=PBT_APMSUSPEND" : "") + " gewertet=nein");
                 }
@@ -2878,28 +2878,28 @@ namespace DalveVik.Skins
                 {
                     NativeMf.SetWindowPos(video, IntPtr.Zero, 0, 0, Math.Max(1, rc.Right - rc.Left), Math.Max(1, rc.Bottom - rc.Top), 0x14);
                 }
-                if (message == 0x0113 && wParam.ToInt64() == 4L && leserSitzung != null)
+                if (message == NativeMf.WM_TIMER && wParam.ToInt64() == 4L && leserSitzung != null)
                 {
                     leserSitzung.Takt("takt");
                     return IntPtr.Zero;
                 }
-                if (message == 0x0113 && wParam.ToInt64() == 2L)
+                if (message == NativeMf.WM_TIMER && wParam.ToInt64() == 2L)
                 {
                     Puls();
                     BildZiehen();
                     return IntPtr.Zero;
                 }
-                if (message == 0x0113)
+                if (message == NativeMf.WM_TIMER)
                 {
                     Puls();
                     StandLesen();
                 }
-                if (message == 0x0113 && wParam.ToInt64() == 1L && !taktGemeldet)
+                if (message == NativeMf.WM_TIMER && wParam.ToInt64() == 1L && !taktGemeldet)
                 {
                     taktGemeldet = true;
                     Log.Schreiben("FOKUS takt laeuft fenster=" + h.ToInt64().ToString("X"));
                 }
-                if (message == 0x0113 && wParam.ToInt64() == 1L)
+                if (message == NativeMf.WM_TIMER && wParam.ToInt64() == 1L)
                 {
                     IntPtr vorne = IntPtr.Zero;
                     IntPtr test = VideoDesktopHost.TestVordergrund;
@@ -2912,7 +2912,7 @@ namespace DalveVik.Skins
                     }
                     Vordergrund(vorne, test != IntPtr.Zero ? "test" : "takt");
                 }
-                if (message == 0x0113 && desktop && !tot && worker != IntPtr.Zero && !NativeMf.IsWindow(worker))
+                if (message == NativeMf.WM_TIMER && desktop && !tot && worker != IntPtr.Zero && !NativeMf.IsWindow(worker))
                 {
                     Melde(VideoGrund.ExplorerWeg, true);
                     EngineWeg();
@@ -3001,7 +3001,7 @@ namespace DalveVik.Skins
             {
                 tor.Anwenden(code);
                 VideoDesktopHost.TimeUpdates = tor.TimeUpdates;
-                if (code == 18u)
+                if (code == VideoEreignis.TimeUpdate)
                 {
                     string jetzt = DateTime.Now.ToString("HH:mm:ss.fff");
                     if (tor.TimeUpdates == 1)
@@ -3015,11 +3015,11 @@ namespace DalveVik.Skins
                         NativeMf.PostMessage(video, MsgStand, IntPtr.Zero, IntPtr.Zero);
                     }
                 }
-                if (code == 1009u)
+                if (code == VideoEreignis.FirstFrameReady)
                 {
                     VideoDesktopHost.BildMelden(epoche, "first-frame", slot ?? "");
                 }
-                if (code == 19u)
+                if (code == VideoEreignis.Ended)
                 {
                     VideoDesktopHost.EndedAnzahl++;
                     if (!schleife)
@@ -3027,7 +3027,7 @@ namespace DalveVik.Skins
                         endeGesehen = true;
                     }
                 }
-                if (code == 9u && stoppWartetPause && video != IntPtr.Zero)
+                if (code == VideoEreignis.Pause && stoppWartetPause && video != IntPtr.Zero)
                 {
                     NativeMf.PostMessage(video, MsgPauseEreignis, IntPtr.Zero, IntPtr.Zero);
                 }
@@ -3036,9 +3036,9 @@ namespace DalveVik.Skins
                     NativeMf.PostMessage(video, MsgPumpe, IntPtr.Zero, IntPtr.Zero);
                 }
                 letztesEreignis = code + " " + tor.Letztes;
-                if (code != 18u || tor.TimeUpdates == 1)
+                if (code != VideoEreignis.TimeUpdate || tor.TimeUpdates == 1)
                 {
-                    Log.Schreiben("EVENT " + tor.Letztes + " code=" + code + (code == 18u ? " anzahl=1 weitere=nur-zaehler" : ""));
+                    Log.Schreiben("EVENT " + tor.Letztes + " code=" + code + (code == VideoEreignis.TimeUpdate ? " anzahl=1 weitere=nur-zaehler" : ""));
                 }
                 if (VideoEreignis.IstFehler(code) && fertig.WaitOne(0) && !gewollt && !ende && !quitBegonnen && !stoppWartetPause && !inEngineWeg && !engineGeschlossen && Interlocked.CompareExchange(ref abbruchGemeldet, 1, 0) == 0)
                 {
@@ -3341,9 +3341,9 @@ namespace DalveVik.Skins
             {
                 int n = 0;
                 NativeMf.MSG m;
-                while (n < 16 && NativeMf.PeekMessage(out m, IntPtr.Zero, 0, 0, 1))
+                while (n < 16 && NativeMf.PeekMessage(out m, IntPtr.Zero, 0, 0, NativeMf.PM_REMOVE))
                 {
-                    if (m.message == 0x12)
+                    if (m.message == NativeMf.WM_QUIT)
                     {
                         NativeMf.PostQuitMessage(0);
                         break;

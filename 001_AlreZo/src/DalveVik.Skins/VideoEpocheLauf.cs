@@ -190,8 +190,8 @@ namespace DalveVik.Skins
             if (!VideoDesktopHost.LetzterJoinZurueck || VideoDesktopHost.LetzteFreigabe != "thread-ende")
             { Abbruch("join-unvollstaendig"); Log.Schreiben("EXIT code=10 grund=join-unvollstaendig"); return 10; }
             // Dann zur neuen Epoche: Laufen, nicht Kleben.
-            int neu; string vorgok;
-            if (!NeueEpoche(epoche, out neu, out vorgok)) { Abbruch(vorgok); return 10; }
+            int neu; string grund;
+            if (!NeueEpoche(epoche, out neu, out grund)) { Abbruch(grund); return 10; }
             if (!FortschrittEpoche(neu, 0.3, 4000)) { Abbruch("fortschritt-neue-epoche"); return 10; }
             // Am Fixture NACH dem Warten auf die neue Epoche: umgekehrt misst man die alte Datei.
             if (!Warte(() => Breite(Fix) == SollB && Hoehe(Fix) == SollH, 4000)) { Abbruch("fixture-groesse"); return 10; }

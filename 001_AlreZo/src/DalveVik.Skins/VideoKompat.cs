@@ -43,15 +43,15 @@ namespace DalveVik.Skins
             bool rahmen = f.Breite >= 48 && f.Hoehe >= 48
                           && f.Breite <= MaxBreite && f.Hoehe <= MaxHoehe;
             bool imDx = f.Breite <= DxvaBreite && f.Hoehe <= DxvaHoehe;
-            bool lvierte = lvOk && lv <= MaxLevel && lv > 0;
-            if (codec && profil && cm && lvierte && rahmen && imDx)
+            bool levelPasst = lvOk && lv <= MaxLevel && lv > 0;
+            if (codec && profil && cm && levelPasst && rahmen && imDx)
             {
                 b.Stufe = VideoStufe.Dokumentiert;
                 b.SoftwareErlaubt = true;
                 b.Text = "Innerhalb der dokumentierten Stufe bis 1920×1088, H.264 " + f.Profil + " Level " + f.Level
                        + ". Hardwaredecode wird benutzt, wenn der Treiber ihn anbietet. Sonst darf der Windows-Decoder hier in Software laufen.";
             }
-            else if (codec && profil && cm && lvierte && rahmen)
+            else if (codec && profil && cm && levelPasst && rahmen)
             {
                 b.Stufe = VideoStufe.HardwareOffen;
                 b.Text = f.Breite + "×" + f.Hoehe + " liegt im Maximum 4096×2304 und Level 5.1, aber über der zugesagten DXVA-Größe 1920×1088."

@@ -30,10 +30,10 @@ namespace DalveVik.Skins
         public const string VerworfenText = "Der Start wurde durch eine neuere Wahl ersetzt.";
         [ThreadStatic] static VideoSitzung sitzungDiesesThreads;
         // Zahl, die der Läufer bei seinem Start will. Der Start nimmt sie und hält den Dienst,
-        // und der Läden prüft dieselbe Zahl erst danach unter diesem Schloss. So ist beides derselbe Ablauf.
+        // und der Laden prüft dieselbe Zahl erst danach unter diesem Schloss. So ist beides derselbe Ablauf.
         public static bool PrimaerZuruecknehmen(string skinId)
         {
-            // Nur gezähltes abbauen. Die Zahl wird nicht selbst hochgezählt, der Läden fragt sonst danach.
+            // Nur gezähltes abbauen. Die Zahl wird nicht selbst hochgezählt, der Laden fragt sonst danach.
             int epoche = VideoDesktopHost.StartEpocheDiesesThreads;
             bool jetzt;
             lock (Gate)
@@ -678,7 +678,7 @@ namespace DalveVik.Skins
         // Aufräumen wartet außerhalb des Schlosses.
         public static void Stoppen(string skinId)
         {
-            string poster = null;
+            string posterSkin = null;
             lock (Gate)
             {
                 if (skinId != null && skin != null && !string.Equals(skinId, skin, StringComparison.Ordinal))
@@ -689,7 +689,7 @@ namespace DalveVik.Skins
                 if (skin != null && skin != "lokal" && skin != "diagnose"
                     && VideoDarstellung.Laufend.StartsWith("katalog:"))
                     VideoDarstellungLauf.Gestoppt("katalog-stopp");
-                if (s.HintergrundWiederherstellen) poster = skin;
+                if (s.HintergrundWiederherstellen) posterSkin = skin;
                 skin = null; datei = null; posterDatei = null;
                 sitzung = new VideoSitzung();
                 VideoDesktopHost.Vollbild.Leeren();
@@ -701,10 +701,10 @@ namespace DalveVik.Skins
                 return;
             }
             MarkerSchreiben("stopp-sauber");
-            if (poster != null)
+            if (posterSkin != null)
             {
                 var ledger = LedgerFile.Load(Pfade.Ledger);
-                Hintergrund.Zuruecknehmen(ledger, poster, new Ergebnis(), false);
+                Hintergrund.Zuruecknehmen(ledger, posterSkin, new Ergebnis(), false);
                 ledger.Save(Pfade.Ledger);
             }
         }

@@ -48,14 +48,14 @@ namespace DalveVik.Skins
                 Log.Schreiben("VIDEO politik session=" + einstellungen.DisplayAusPolitik + " produkt-default=pause override=ausdruecklich datei=testordner");
             }
             else Log.Schreiben("VIDEO politik session=" + VideoBetrieb.PolitikName(VideoBetrieb.Laden().DisplayAusPolitik) + " produkt-default=pause override=nein");
-            string w, u; long lange;
-            string auswahl = VideoLokalWahl.Waehlen(datei, sha, out w, out u, out lange);
+            string pfad, hash; long lange;
+            string auswahl = VideoLokalWahl.Waehlen(datei, sha, out pfad, out hash, out lange);
             if (auswahl != null) { Log.Schreiben("STOP quelle " + auswahl); return auswahl == "datei-fehlt" ? 2 : 3; }
             string vorher = VideoDesktopHost.WegWunsch;
             VideoDesktopHost.WegWunsch = "reader";
             try
             {
-                if (VideoLauf.LokalWaehlen(w) != null) return 2;
+                if (VideoLauf.LokalWaehlen(pfad) != null) return 2;
                 VideoHostStand stand = VideoLauf.LokalStart(false);
                 Log.Schreiben("WEG ergebnis stand=" + stand + " engineStandard=unveraendert");
                 if (stand != VideoHostStand.LeserOffen) return 10;
@@ -80,17 +80,17 @@ namespace DalveVik.Skins
                 System.Diagnostics.Stopwatch warten = System.Diagnostics.Stopwatch.StartNew();
                 while (VideoDesktopHost.LeserPresentWeiter < 1 && warten.ElapsedMilliseconds < 3000) System.Threading.Thread.Sleep(50);
                 int frames = VideoDesktopHost.LeserPresentVor + VideoDesktopHost.LeserPresentWeiter;
-                int descarteVorher = VideoDesktopHost.JoinVersuche;
+                int joinsVorher = VideoDesktopHost.JoinVersuche;
                 VideoDesktopHost.StoppenSlot("vorschau");
-                bool join = VideoDesktopHost.JoinVersuche > descarteVorher && VideoDesktopHost.LetzterJoinZurueck && VideoDesktopHost.LetzteFreigabe == "thread-ende" && VideoDesktopHost.LetzterExitGelesen && VideoDesktopHost.LetzterExitCode == 0;
+                bool join = VideoDesktopHost.JoinVersuche > joinsVorher && VideoDesktopHost.LetzterJoinZurueck && VideoDesktopHost.LetzteFreigabe == "thread-ende" && VideoDesktopHost.LetzterExitGelesen && VideoDesktopHost.LetzterExitCode == 0;
                 bool stopPost = VideoDesktopHost.LeserStoppWandMs >= 0 && VideoDesktopHost.LeserStoppPostWandMs >= VideoDesktopHost.LeserStoppWandMs;
-                string absatz = VideoLeserMessung.Urteil(VideoDesktopHost.LeserPresentVor, VideoDesktopHost.LeserPresentPause, VideoDesktopHost.LeserPresentWeiter, VideoDesktopHost.LeserPresentNachStopp, pause, weiter, VideoDesktopHost.LeserPauseWandMs, VideoDesktopHost.LeserWeiterWandMs, 1000, stopPost, VideoDesktopHost.LeserPresentAnzahl);
+                string phasenUrteil = VideoLeserMessung.Urteil(VideoDesktopHost.LeserPresentVor, VideoDesktopHost.LeserPresentPause, VideoDesktopHost.LeserPresentWeiter, VideoDesktopHost.LeserPresentNachStopp, pause, weiter, VideoDesktopHost.LeserPauseWandMs, VideoDesktopHost.LeserWeiterWandMs, 1000, stopPost, VideoDesktopHost.LeserPresentAnzahl);
                 bool effektiv = VideoDecodePfad.HardwareDarf(VideoDesktopHost.LeserDecoderKlasse, VideoDesktopHost.LeserDecoderClsid) || VideoDesktopHost.LeserDecoderKlasse != "nachweis-leser-hardware";
                 bool lasttest = lauf.Status == "intervall" && lauf.ReadDelta > 0 && lauf.PresentDelta > 0;
                 bool ruheTest = ruhe.Status == "intervall" && ruhe.ReadDelta == 0 && ruhe.PresentDelta == 0;
-                string probe = absatz == "ja" && lasttest && ruheTest && effektiv && bild ? "ja" : "intervall";
-                if (probe != "ja") Log.Schreiben("ABBRUCH grund=" + (absatz != "ja" ? absatz : (lasttest ? "intervall-pause" : "intervall-lauf")));
-                Log.Schreiben("WEG join=" + (join ? "signal" : "offen") + " phaseVor="+VideoDesktopHost.LeserPresentVor+" phasePause="+VideoDesktopHost.LeserPresentPause+" phaseWeiter="+VideoDesktopHost.LeserPresentWeiter+" phaseStopp="+VideoDesktopHost.LeserPresentNachStopp+" summe="+(VideoDesktopHost.LeserPresentVor+VideoDesktopHost.LeserPresentPause+VideoDesktopHost.LeserPresentWeiter+VideoDesktopHost.LeserPresentNachStopp)+" roh="+VideoDesktopHost.LeserPresentAnzahl+" pauseMs=" + (VideoDesktopHost.LeserWeiterWandMs - VideoDesktopHost.LeserPauseWandMs) + " frames=" + frames + " pid=" + VideoDesktopHost.LeserRessourcePid + " ressourcePause=" + VideoDesktopHost.LeserRessourcePause + " ressourceLauf=" + VideoDesktopHost.LeserRessourceLauf + " geraet=" + VideoDesktopHost.LeserGeraetEigen + " klasse=" + (string.IsNullOrEmpty(VideoDesktopHost.LeserDecoderKlasse) ? "nicht-gelesen" : VideoDesktopHost.LeserDecoderKlasse) + " clsid=" + (string.IsNullOrEmpty(VideoDesktopHost.LeserDecoderClsid) ? "nicht-gelesen" : VideoDesktopHost.LeserDecoderClsid) + " bild=" + (bild ? "ja" : "nein") + " phase=" + absatz + " lauf=" + lauf.Status + " pauseIntervall=" + ruhe.Status + " abbau=" + (VideoDesktopHost.LeserAbbauOffen != 0 ? "offen" : "frei") + " probe=" + probe + " effizienz=nein ton=nein gpu=nein");
+                string probe = phasenUrteil == "ja" && lasttest && ruheTest && effektiv && bild ? "ja" : "intervall";
+                if (probe != "ja") Log.Schreiben("ABBRUCH grund=" + (phasenUrteil != "ja" ? phasenUrteil : (lasttest ? "intervall-pause" : "intervall-lauf")));
+                Log.Schreiben("WEG join=" + (join ? "signal" : "offen") + " phaseVor="+VideoDesktopHost.LeserPresentVor+" phasePause="+VideoDesktopHost.LeserPresentPause+" phaseWeiter="+VideoDesktopHost.LeserPresentWeiter+" phaseStopp="+VideoDesktopHost.LeserPresentNachStopp+" summe="+(VideoDesktopHost.LeserPresentVor+VideoDesktopHost.LeserPresentPause+VideoDesktopHost.LeserPresentWeiter+VideoDesktopHost.LeserPresentNachStopp)+" roh="+VideoDesktopHost.LeserPresentAnzahl+" pauseMs=" + (VideoDesktopHost.LeserWeiterWandMs - VideoDesktopHost.LeserPauseWandMs) + " frames=" + frames + " pid=" + VideoDesktopHost.LeserRessourcePid + " ressourcePause=" + VideoDesktopHost.LeserRessourcePause + " ressourceLauf=" + VideoDesktopHost.LeserRessourceLauf + " geraet=" + VideoDesktopHost.LeserGeraetEigen + " klasse=" + (string.IsNullOrEmpty(VideoDesktopHost.LeserDecoderKlasse) ? "nicht-gelesen" : VideoDesktopHost.LeserDecoderKlasse) + " clsid=" + (string.IsNullOrEmpty(VideoDesktopHost.LeserDecoderClsid) ? "nicht-gelesen" : VideoDesktopHost.LeserDecoderClsid) + " bild=" + (bild ? "ja" : "nein") + " phase=" + phasenUrteil + " lauf=" + lauf.Status + " pauseIntervall=" + ruhe.Status + " abbau=" + (VideoDesktopHost.LeserAbbauOffen != 0 ? "offen" : "frei") + " probe=" + probe + " effizienz=nein ton=nein gpu=nein");
                 if (VideoDesktopHost.LeserAbbauOffen != 0)
                 {
                     FolgeErgebnis fb = AbbauEntscheid.Entscheiden(AbbauEntscheid.AusHost(true, VideoDesktopHost.LetzterExitGelesen, VideoDesktopHost.LetzterExitCode, VideoDesktopHost.ExitLesung, "final", false, false, true));
@@ -235,8 +235,8 @@ namespace DalveVik.Skins
                 shutdown = true;
                 IMFAttributes attr;
                 if (NativeMf.MFCreateAttributes(out attr, 4) < 0 || attr == null) return Fertig(erg, hardware.Count);
-                Guid nummerierung = new Guid("a634a91c-822b-41b9-a494-4de4643612b0");
-                attr.SetUINT32(ref nummerierung, 1);
+                Guid hardwareTransformId = new Guid("a634a91c-822b-41b9-a494-4de4643612b0");
+                attr.SetUINT32(ref hardwareTransformId, 1);
                 uint flags = 0x00000820;
                 int erzeug = NativeMf.D3D11CreateDevice(IntPtr.Zero, 1, IntPtr.Zero, flags, NativeMf.FeatureLevels, (uint)NativeMf.FeatureLevels.Length, 7, out device, out _, out kontext);
                 if (erzeug < 0 || device == IntPtr.Zero)
@@ -253,8 +253,8 @@ namespace DalveVik.Skins
                     Marshal.ReleaseComObject(da);
                     if (reset >= 0)
                     {
-                        Guid krelegung = new Guid("ec822da2-e1e9-4b29-a0d8-563c719f5269");
-                        if (attr.SetUnknown(ref krelegung, ifManager) >= 0) erg.Manager = true;
+                        Guid managerId = new Guid("ec822da2-e1e9-4b29-a0d8-563c719f5269");
+                        if (attr.SetUnknown(ref managerId, ifManager) >= 0) erg.Manager = true;
                     }
                 }
                 int hr = Quelle.MFCreateSourceReaderFromURL(datei, attr, out IntPtr readerPtr);
@@ -275,23 +275,23 @@ namespace DalveVik.Skins
                         erg.Groesse = erg.Breite > 0 && erg.Hoehe > 0;
                     }
                     catch { }
-                    Guid subtype = Guid.Empty, majorId = new Guid("f7e34c9a-42e8-4714-b74b-cb29d72c35e5");
-                    try { nativ.GetGUID(ref majorId, out subtype); } catch { }
+                    Guid subtype = Guid.Empty, subtypeId = new Guid("f7e34c9a-42e8-4714-b74b-cb29d72c35e5");
+                    try { nativ.GetGUID(ref subtypeId, out subtype); } catch { }
                     bool eingang = subtype == new Guid(0x34363248, 0x0000, 0x0010, 0x80, 0x00, 0x00, 0xAA, 0x00, 0x38, 0x9B, 0x71);
                     if (Quelle.MFCreateMediaType(out IMFAttributes ausgang) >= 0)
                     {
-                        Guid nv12 = new Guid("73646976-0000-0010-8000-00AA00389B71");
-                        Guid major = new Guid("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");
-                        Guid nv12Id = new Guid("3231564E-0000-0010-8000-00AA00389B71");
-                        ausgang.SetGUID(ref major, ref nv12);
-                        ausgang.SetGUID(ref majorId, ref nv12Id);
+                        Guid videoTyp = new Guid("73646976-0000-0010-8000-00AA00389B71");
+                        Guid majorId = new Guid("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");
+                        Guid nv12 = new Guid("3231564E-0000-0010-8000-00AA00389B71");
+                        ausgang.SetGUID(ref majorId, ref videoTyp);
+                        ausgang.SetGUID(ref subtypeId, ref nv12);
                         if (erg.Groesse) { Guid groesse = new Guid("1652c33d-d6b2-4012-b834-72030849a37d"); ausgang.SetUINT64(ref groesse, ((ulong)(uint)erg.Breite << 32) | (uint)erg.Hoehe); }
                         int ausgangsHr = leser.SetCurrentMediaType(erster, IntPtr.Zero, ausgang);
                         Log.Schreiben("DECODE ausgang hr=0x" + ausgangsHr.ToString("X8") + " subtype=NV12 pipeline=source-reader");
                         Marshal.ReleaseComObject(ausgang);
                     }
                     int transformHr = leser.GetTransformForStream(erster, 0, out Guid kategorie, out IntPtr transformPtr);
-                    bool clsidGelesen = false, klasse = false, mfHardware = false;
+                    bool clsidGelesen = false, microsoftH264 = false, mfHardware = false;
                     if (transformHr >= 0 && transformPtr != IntPtr.Zero)
                     {
                         IPersistKlasse persist = Marshal.GetObjectForIUnknown(transformPtr) as IPersistKlasse;
@@ -299,9 +299,9 @@ namespace DalveVik.Skins
                             Log.Schreiben("DECODE clsid grund=persist-fehlt pipeline=source-reader");
                         else
                         {
-                            Guid ausgabe;
-                            int clsidHr = persist.GetClassID(out ausgabe);
-                            if (clsidHr >= 0) { clsidGelesen = true; erg.Clsid = ausgabe.ToString("D"); mfHardware = hardware.Contains(ausgabe); klasse = ausgabe == VideoDecodePfad.MicrosoftH264; }
+                            Guid clsid;
+                            int clsidHr = persist.GetClassID(out clsid);
+                            if (clsidHr >= 0) { clsidGelesen = true; erg.Clsid = clsid.ToString("D"); mfHardware = hardware.Contains(clsid); microsoftH264 = clsid == VideoDecodePfad.MicrosoftH264; }
                             else Log.Schreiben("DECODE clsid hr=0x" + clsidHr.ToString("X8") + " pipeline=source-reader");
                             Marshal.ReleaseComObject(persist);
                         }
@@ -309,7 +309,7 @@ namespace DalveVik.Skins
                     }
                     Log.Schreiben("DECODE transform hr=0x" + transformHr.ToString("X8") + " pipeline=source-reader engine=nein");
                     bool hardwareKategorie = kategorie == new Guid("d6c02d4b-6833-45b4-971a-05a4b04bab91");
-                    erg.Fakt = !clsidGelesen || hardwareKategorie ? VideoDecodePfad.Fakt(clsidGelesen, clsidGelesen && hardwareKategorie, eingang, mfHardware, klasse, erg.Manager, hardware.Count) : "keine-decoder-kategorie";
+                    erg.Fakt = !clsidGelesen || hardwareKategorie ? VideoDecodePfad.Fakt(clsidGelesen, clsidGelesen && hardwareKategorie, eingang, mfHardware, microsoftH264, erg.Manager, hardware.Count) : "keine-decoder-kategorie";
                     Marshal.ReleaseComObject(nativ);
                 }
                 if (erg.Fakt == "nicht-gelesen") erg.Fakt = VideoDecodePfad.Fakt(false, false, false, false, false, erg.Manager, hardware.Count);

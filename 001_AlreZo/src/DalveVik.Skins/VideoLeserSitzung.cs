@@ -418,7 +418,7 @@ namespace DalveVik.Skins
 		bool Leeren()
 		{
 			NativeMf.MSG m;
-			while (NativeMf.PeekMessage(out m, video, MsgPaket, MsgPaket, 1))
+			while (NativeMf.PeekMessage(out m, video, MsgPaket, MsgPaket, NativeMf.PM_REMOVE))
 			{
 				GCHandle g = GCHandle.FromIntPtr(m.lParam);
 				VideoLeserPaket p = (VideoLeserPaket)g.Target;

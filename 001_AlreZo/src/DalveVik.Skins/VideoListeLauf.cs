@@ -184,7 +184,7 @@ namespace DalveVik.Skins
 				Aufraeumen();
 				return 10;
 			}
-			 VideoHostStand s2 = VideoLauf.LokalStart(false);
+			VideoHostStand s2 = VideoLauf.LokalStart(false);
 			Log.Schreiben("PHASE wechsel stand=" + s2 + " desktopLebt="
 				+ (VideoDesktopHost.RolleLebt("desktop") ? "ja" : "nein")
 				+ " pfad=" + weiter2.Pfad);

@@ -121,8 +121,8 @@ namespace DalveVik.Skins
 
         static int Kurz(string datei)
         {
-            string uriFehler = VideoLauf.LokalWaehlen(datei);
-            if (uriFehler != null) return 2;
+            string fehler = VideoLauf.LokalWaehlen(datei);
+            if (fehler != null) return 2;
             VideoHostStand h = VideoLauf.LokalStart(false);
             if (h != VideoHostStand.GestartetSoftware &&
                 h != VideoHostStand.GestartetMitDxgi &&
@@ -159,8 +159,8 @@ namespace DalveVik.Skins
             VideoWaechter.Start();
             try
             {
-                var uriFehler = VideoLauf.LokalWaehlen(erste);
-                if (uriFehler != null) return 2;
+                var fehler = VideoLauf.LokalWaehlen(erste);
+                if (fehler != null) return 2;
                 var h = VideoLauf.LokalStart(false);
                 if (h != VideoHostStand.GestartetSoftware &&
                     h != VideoHostStand.GestartetMitDxgi) return 10;
@@ -230,8 +230,8 @@ namespace DalveVik.Skins
             {
                 if (ZuLang()) return false;
                 Thread.Sleep(200);
-                double navb = Zahl(VideoDesktopHost.Position);
-                if (navb >= 0 && navb >= erste + mindest) return true;
+                double aktuell = Zahl(VideoDesktopHost.Position);
+                if (aktuell >= 0 && aktuell >= erste + mindest) return true;
             }
             return false;
         }

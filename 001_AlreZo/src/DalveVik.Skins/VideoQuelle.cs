@@ -6,9 +6,8 @@ namespace DalveVik.Skins {
         public static string Url(string datei) {
             if (string.IsNullOrEmpty(datei))
                 return datei;
-            string text = datei;
-            for (int i = 0; i < text.Length; i++)
-                if (text[i] > 127)
+            for (int i = 0; i < datei.Length; i++)
+                if (datei[i] > 127)
                     return datei;
             return new Uri(datei).AbsoluteUri;
         }

@@ -28,7 +28,7 @@ namespace DalveVik.Skins
 
         public static bool BildEreignis(uint code)
         {
-            return code == 1009u || code == 13u;
+            return code == VideoEreignis.FirstFrameReady || code == VideoEreignis.Playing;
         }
 
         public static bool ZeitPlausibel(double wert)
@@ -53,8 +53,8 @@ namespace DalveVik.Skins
                                     int transferOk, int presentOk)
         {
             if (code != 0) return code;
-            if (!uhrBewegt) return DxgiFactoryCreateSwapChain;
-            if (dxgi && (transferOk <= 0 || presentOk <= 0)) return DxgiFactoryCreateSwapChain;
+            if (!uhrBewegt) return 10;
+            if (dxgi && (transferOk <= 0 || presentOk <= 0)) return 10;
             return 0;
         }
 

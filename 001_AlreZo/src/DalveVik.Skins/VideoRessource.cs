@@ -27,11 +27,11 @@ namespace DalveVik.Skins
             else
                 Log.Schreiben("VIDEO politik session=" + VideoBetrieb.PolitikName(VideoBetrieb.Laden().DisplayAusPolitik) + " produkt-default=pause override=nein");
             string pfad; string nachgewiesenSha; long bytes;
-            string gruen = VideoLokalWahl.Waehlen(datei, sha, out pfad, out nachgewiesenSha, out bytes);
-            if (gruen != null)
+            string grund = VideoLokalWahl.Waehlen(datei, sha, out pfad, out nachgewiesenSha, out bytes);
+            if (grund != null)
             {
-                Log.Schreiben("STOP " + gruen + " gestartet=nein katalog=nein");
-                return gruen == "datei-fehlt" ? 2 : 3;
+                Log.Schreiben("STOP " + grund + " gestartet=nein katalog=nein");
+                return grund == "datei-fehlt" ? 2 : 3;
             }
             string fehler = VideoLauf.LokalWaehlen(pfad);
             if (fehler != null)
@@ -40,9 +40,9 @@ namespace DalveVik.Skins
                 return fehler == "datei-fehlt" ? 2 : 3;
             }
             Log.Schreiben("VIDEO datei bytes=" + bytes + " sha256=gleich schreibgeschuetzt=gelesen katalog=nein decoder=unbekannt pfad=" + pfad);
-            Log.Schreiben("MESSUNG plan fenster=4 sollMs=" + 4000 + " phasen=leerlauf,aktiv,pause,nach-stopp prozess=lebt einheit=prozessCpuMs/wandMs einKern=1 ram=WorkingSet+PrivateBytes vram=nein fps=nein gewinnziel=keins");
+            Log.Schreiben("MESSUNG plan fenster=4 sollMs=" + ProzessFenster.SollMs + " phasen=leerlauf,aktiv,pause,nach-stopp prozess=lebt einheit=prozessCpuMs/wandMs einKern=1 ram=WorkingSet+PrivateBytes vram=nein fps=nein gewinnziel=keins");
             StringBuilder zusammen = new StringBuilder();
-            zusammen.AppendLine("einheit=prozessCpuMs/wandMs einKern=1 ram=bytes vram=nein fps=nein decoder=unbekannt sollMs=" + 4000);
+            zusammen.AppendLine("einheit=prozessCpuMs/wandMs einKern=1 ram=bytes vram=nein fps=nein decoder=unbekannt sollMs=" + ProzessFenster.SollMs);
             zusammen.AppendLine(Messen("leerlauf", false, 0, 0));
             VideoHostStand start = VideoHostStand.KeinWindows;
             bool gespielt = false;
@@ -87,7 +87,7 @@ namespace DalveVik.Skins
         private static string Messen(string phase, bool gespielt, int present0, int pts0)
         {
             ProzessFenster.Beginn(phase);
-            Thread.Sleep(4000);
+            Thread.Sleep(ProzessFenster.SollMs);
             ProzessProbe ende = ProzessFenster.Ende();
             int p1 = VideoDesktopHost.PresentOk, t1 = VideoDesktopHost.PtsEinzig;
             string zeile = ProzessFenster.Zeile(ende) + " gespielt=" + (gespielt ? "ja" : "nein") + " presentAnfang=" + present0 + " presentEnde=" + p1 + " presentDelta=" + (p1 - present0) + " ptsAnfang=" + pts0 + " ptsEnde=" + t1 + " ptsDelta=" + (t1 - pts0) + " presentBedeutung=S_OK-zaehler keine-sicht keine-fps quelle=" + VideoDesktopHost.EngineRahmen + " ausgabe=" + VideoDesktopHost.AusgabeBreite + "x" + VideoDesktopHost.AusgabeHoehe + " decoder=unbekannt";

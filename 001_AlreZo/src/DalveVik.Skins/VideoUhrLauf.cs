@@ -17,7 +17,7 @@ namespace DalveVik.Skins
         public static int Runde(string datei, string sha, string fixture, string fixtureSha,
             string fixtureBreite, string fixtureHoehe, string politik)
         {
-            bool Start = false;
+            bool gestartet = false;
             try
             {
                 int akt = Vorbereiten(datei, sha, fixture, fixtureSha, fixtureBreite, fixtureHoehe, politik);
@@ -30,13 +30,13 @@ namespace DalveVik.Skins
                     return 0;
                 }
 
-                Start = true;
+                gestartet = true;
                 VideoWaechter.Start();
                 return Spielen();
             }
             finally
             {
-                if (Start)
+                if (gestartet)
                 {
                     try { VideoWaechter.Stop(); } catch { }
                     try { VideoLauf.LokalStoppen("vorschau"); } catch { }
@@ -238,11 +238,11 @@ namespace DalveVik.Skins
             Bild("07-ein-sprung", "position=" + VideoDesktopHost.Position
                 + " rahmen=" + VideoDesktopHost.EngineRahmen);
             // 8. Dateien unverändert, Maße stimmen.
-            string p1, p2, k1, k2d;
+            string p1, p2, k1, k2;
             long n1, n2;
             if (VideoLokalWahl.Waehlen(Quelle, null, out p1, out k1, out n1) != null
                 || n1 != QuelleBytes) return 10;
-            if (VideoLokalWahl.Waehlen(Fix, null, out p2, out k2d, out n2) != null
+            if (VideoLokalWahl.Waehlen(Fix, null, out p2, out k2, out n2) != null
                 || n2 != FixBytes) return 10;
             VideoEinstellungen end = VideoBetrieb.Laden();
             LokalEintrag e3 = end.Lokal.FirstOrDefault(delegate(LokalEintrag x)
@@ -283,8 +283,8 @@ namespace DalveVik.Skins
         }
         static bool Warte(Func<bool> da, int ms)
         {
-            Stopwatch ziel = Stopwatch.StartNew();
-            while (ziel.ElapsedMilliseconds < ms)
+            Stopwatch uhr = Stopwatch.StartNew();
+            while (uhr.ElapsedMilliseconds < ms)
             {
                 if (ZuLang()) return false;
                 if (da()) return true;
@@ -319,8 +319,7 @@ namespace DalveVik.Skins
         static string Text() { return VideoSeiteText.Gruende(VideoLauf.Gruende()); }
         static void LiesPause()
         {
-            string pos = VideoDesktopHost.Position;
-            Log.Schreiben("PHASE lage position=" + pos
+            Log.Schreiben("PHASE lage position=" + VideoDesktopHost.Position
                 + " pausiert=" + (VideoDesktopHost.PausiertEngine ? "ja" : "nein") + " " + Text());
         }
         // Wartet, bis die Position um mindestens 'mindest' vorgerückt ist.
@@ -328,9 +327,9 @@ namespace DalveVik.Skins
         {
             erste = Zahl(VideoDesktopHost.Position);
             letzte = erste;
-            Stopwatch ziel = Stopwatch.StartNew();
+            Stopwatch uhr = Stopwatch.StartNew();
             int probe = 0;
-            while (ziel.ElapsedMilliseconds < ms)
+            while (uhr.ElapsedMilliseconds < ms)
             {
                 if (ZuLang()) break;
                 Thread.Sleep(250);
@@ -338,7 +337,7 @@ namespace DalveVik.Skins
                 letzte = Zahl(VideoDesktopHost.Position);
                 Log.Schreiben("PHASE " + phase + " probe=" + probe + " position=" + VideoDesktopHost.Position
                     + " pausiert=" + (VideoDesktopHost.PausiertEngine ? "ja" : "nein")
-                    + " wandMs=" + ziel.ElapsedMilliseconds + " index=" + VideoBetrieb.Laden().LokalIndex);
+                    + " wandMs=" + uhr.ElapsedMilliseconds + " index=" + VideoBetrieb.Laden().LokalIndex);
                 if (letzte >= erste + mindest && letzte >= 0) return true;
             }
             return letzte >= erste + mindest && letzte >= 0;

@@ -62,10 +62,10 @@ namespace DalveVik.Skins
             long qb, fb2;
             if (!string.IsNullOrEmpty(politik))
             {
-                VideoEinstellungen sicher0 = VideoBetrieb.Laden();
-                sicher0.DisplayAusPolitik = VideoBetrieb.PolitikName(politik);
-                VideoBetrieb.Speichern(sicher0);
-                Log.Schreiben("VIDEO politik session=" + sicher0.DisplayAusPolitik +
+                VideoEinstellungen einstellungen = VideoBetrieb.Laden();
+                einstellungen.DisplayAusPolitik = VideoBetrieb.PolitikName(politik);
+                VideoBetrieb.Speichern(einstellungen);
+                Log.Schreiben("VIDEO politik session=" + einstellungen.DisplayAusPolitik +
                     " produkt-default=pause override=ausdruecklich datei=testordner powerEreignis=nicht-erfunden");
             }
             string grund = VideoLokalWahl.Waehlen(datei, sha, out quelle, out q2, out qb);
@@ -207,14 +207,14 @@ namespace DalveVik.Skins
             if (VideoLokalWahl.Waehlen(Fix, null, out l2, out l4, out n2) != null || n2 != FixBytes)
                 return 10;
 
-            bool nocho = VideoDesktopHost.RolleLebt("desktop") || VideoDesktopHost.RolleLebt("vorschau");
+            bool nochDa = VideoDesktopHost.RolleLebt("desktop") || VideoDesktopHost.RolleLebt("vorschau");
             Log.Schreiben("PHASE ende stops=" + VideoWaechter.MonitorStops +
                 " join=" + VideoDesktopHost.LetzteFreigabe + " zurueck=" + (VideoDesktopHost.LetzterJoinZurueck ? "ja" : "nein") +
                 " unvollstaendig=" + VideoDesktopHost.JoinUnvollstaendig +
                 " desktopLebt=" + (VideoDesktopHost.RolleLebt("desktop") ? "ja" : "nein") +
                 " sicht=nicht-abgenommen mehrereIntervalle=nicht-geprueft");
             if (VideoWaechter.MonitorStops != 0 || VideoDesktopHost.JoinUnvollstaendig != 0 ||
-                VideoDesktopHost.LetzteFreigabe != "thread-ende" || nocho)
+                VideoDesktopHost.LetzteFreigabe != "thread-ende" || nochDa)
             {
                 return 10;
             }
