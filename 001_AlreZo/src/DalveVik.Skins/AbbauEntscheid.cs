@@ -23,16 +23,16 @@ namespace DalveVik.Skins
                 k.ExitHerkunft = "injiziert";
                 return k;
             }
-            bool erg = exitGelesen && exitLesung > 0;
+            bool gelesen = exitGelesen && exitLesung > 0;
             return new FolgeLage
             {
                 BesitzUnklar = besitzUnklar,
                 SlotBelegt = slotBelegt,
                 PosterDa = posterDa,
                 PosterSchon = posterSchon,
-                ExitGelesen = erg,
-                ExitCode = erg ? exitCode : 0,
-                ExitHerkunft = erg ? "gelesen" : "nicht-gelesen",
+                ExitGelesen = gelesen,
+                ExitCode = gelesen ? exitCode : 0,
+                ExitHerkunft = gelesen ? "gelesen" : "nicht-gelesen",
                 JoinArt = string.IsNullOrEmpty(joinArt) ? "keiner" : joinArt,
                 Art = "host",
             };
@@ -45,7 +45,7 @@ namespace DalveVik.Skins
                 ? "nicht-gelesen" : lage.ExitHerkunft;
             string join = string.IsNullOrEmpty(lage.JoinArt) ? "keiner" : lage.JoinArt;
             // Ein Urteil zählt nur, wenn es "gelesen" oder "injiziert" ist.
-            bool erg = lage.ExitGelesen
+            bool gueltig = lage.ExitGelesen
                 && (herk == "gelesen" || herk == "injiziert");
 
             FolgeErgebnis e;
@@ -53,7 +53,7 @@ namespace DalveVik.Skins
             e.Art = art;
             e.JoinArt = join;
             e.ExitHerkunft = herk;
-            e.ExitCode = erg ? lage.ExitCode : 0;
+            e.ExitCode = gueltig ? lage.ExitCode : 0;
             e.EngineNeu = 0; e.ReaderNeu = 0;
             e.EngineCreate = EngineCreate;
             e.ReaderCreate = ReaderCreate;
@@ -74,11 +74,11 @@ namespace DalveVik.Skins
                 e.ProzessExit = 10;
                 return e;
             }
-            if (join == "vorab" && erg && lage.ExitCode == StillActive)
+            if (join == "vorab" && gueltig && lage.ExitCode == StillActive)
             {
                 e.Grund = "vorab-259"; return e;
             }
-            if (join == "final" && erg && lage.ExitCode == 0)
+            if (join == "final" && gueltig && lage.ExitCode == 0)
             {
                 e.Grund = "frei";
                 e.StartErlaubt = true;
@@ -87,7 +87,7 @@ namespace DalveVik.Skins
                 e.ProzessExit = 0;
                 return e;
             }
-            if (join == "final" && erg && lage.ExitCode != 0)
+            if (join == "final" && gueltig && lage.ExitCode != 0)
             {
                 e.Grund = "final-nicht-null"; e.FehlerStatus = true;
                 e.PosterNeu = lage.PosterDa && !lage.PosterSchon;

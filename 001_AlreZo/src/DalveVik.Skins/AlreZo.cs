@@ -208,15 +208,15 @@ namespace DalveVik.Skins
         public Playliste Normal()
         {
             // Doppelte Schlüssel raus, Reihenfolge bleibt
-            var sichtbar = Eintraege ?? new List<WechselEintrag>();
+            var vorher = Eintraege ?? new List<WechselEintrag>();
             var bleiben = new List<WechselEintrag>();
             // Abbild Quell-Zeile -> neue Zeile (weggefallene werden `-1')
-            var abb = new int[sichtbar.Count];
+            var abb = new int[vorher.Count];
             var gesehen = new HashSet<string>(StringComparer.Ordinal);
-            for (int i = 0; i < sichtbar.Count; i++)
+            for (int i = 0; i < vorher.Count; i++)
             {
                 abb[i] = -1;
-                var e = sichtbar[i];
+                var e = vorher[i];
                 if (e == null || PlaylistBetrieb.Art(e.Schluessel) == null) continue;
                 if (!gesehen.Add(e.Schluessel)) continue; // doppelt
                 e.Zeit = PlaylistBetrieb.ZeitPruefen(e.Zeit) ?? "";

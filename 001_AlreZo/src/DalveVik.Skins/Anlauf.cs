@@ -150,9 +150,9 @@ namespace DalveVik.Skins {
 
         /// <summary>Beschädigte Datei wird zur Seite gelegt statt gelöscht.</summary>
         static void Quarantäne(string pfad) {
-            var siegel = pfad + ".korrupt";
-            if (File.Exists(siegel)) File.Delete(siegel);
-            File.Move(pfad, siegel);
+            var ziel = pfad + ".korrupt";
+            if (File.Exists(ziel)) File.Delete(ziel);
+            File.Move(pfad, ziel);
         }
 
         static void Loeschen(string pfad) {

@@ -37,9 +37,9 @@ namespace DalveVik.Skins
         {
             lock (tor)
             {
-                bool solltenDa = offen;
+                bool warOffen = offen;
                 offen = false;
-                return solltenDa;
+                return warOffen;
             }
         }
     }

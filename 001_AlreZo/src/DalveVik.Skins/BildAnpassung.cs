@@ -87,8 +87,8 @@ namespace DalveVik.Skins
                     a.R = (float)Math.Min(1, (rechts - px) / dw);
                     a.T = (float)Math.Max(0, (oben - py) / dh);
                     a.B = (float)Math.Min(1, (unten - py) / dh);
-                    if (a.R <= a.L) a.R = (float)Math.Min(1, a.L + 0.001f);
-                    if (a.B <= a.T) a.B = (float)Math.Min(1, a.T + 0.001f);
+                    if (a.R <= a.L) a.R = Math.Min(1, a.L + 0.001f);
+                    if (a.B <= a.T) a.B = Math.Min(1, a.T + 0.001f);
                     a.Voll = a.X == 0 && a.Y == 0 && a.W == cb && a.H == ch;
                     break;
                 }
@@ -184,7 +184,7 @@ namespace DalveVik.Skins
         public static int PosY => posY;
         public const int ZoomMin = 25, ZoomMax = 400, PosMin = -100, PosMax = 100;
         public static int ZoomPruefen(int v) => v <= 0 ? 100 : Math.Max(ZoomMin, Math.Min(ZoomMax, v));
-        public static int PosPruefen(int v) => Math.Max(-100, Math.Min(100, v));
+        public static int PosPruefen(int v) => Math.Max(PosMin, Math.Min(PosMax, v));
         public static bool Neutral => hell == 0 && kontrast == 0 && saettigung == 0 && farbton == 0 && !spiegelH && !spiegelV;
         public static bool FarbeNeutral => hell == 0 && kontrast == 0 && saettigung == 0 && farbton == 0;
 

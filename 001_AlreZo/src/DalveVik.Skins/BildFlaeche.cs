@@ -79,15 +79,15 @@ namespace DalveVik.Skins
             {
                 keys = flaechen.Keys.ToList();
             }
-            var zaehler = 0;
+            var gestoppt = 0;
             foreach (var k in keys)
             {
                 if (Stoppen(k, grund))
                 {
-                    zaehler++;
+                    gestoppt++;
                 }
             }
-            return zaehler;
+            return gestoppt;
         }
 
         public static IList<string> Laufend()
@@ -291,7 +291,7 @@ namespace DalveVik.Skins
                     }
                     hBitmap = bild.GetHbitmap(Color.Black);
                     hwnd = NativeMf.CreateWindowExW(0, klasse, "",
-                        unchecked((int)(WS_CHILD | WS_VISIBLE | WS_CLIPSIBLINGS)),
+                        WS_CHILD | WS_VISIBLE | WS_CLIPSIBLINGS,
                         pos.X, pos.Y, ort.B, ort.H,
                         workerw, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                     if (hwnd == IntPtr.Zero)

@@ -87,9 +87,9 @@ namespace DalveVik.Skins
         {
             try
             {
-                long pos = 0, datei = s.Length;
+                long pos = 0, dateiLaenge = s.Length;
                 byte[] kopf = new byte[16];
-                for (int i = 0; i < 4096 && pos + 8 <= datei; i++)
+                for (int i = 0; i < 4096 && pos + 8 <= dateiLaenge; i++)
                 {
                     s.Position = pos;
                     if (s.Read(kopf, 0, 8) < 8) return 0;
@@ -102,7 +102,7 @@ namespace DalveVik.Skins
                         groesse = 0; for (int j = 8; j < 16; j++) groesse = (groesse << 8) | kopf[j];
                         kopfLen = 16;
                     }
-                    else if (groesse == 0) groesse = datei - pos;
+                    else if (groesse == 0) groesse = dateiLaenge - pos;
                     if (groesse < kopfLen) return 0;
                     if (typ == "moov")
                     {

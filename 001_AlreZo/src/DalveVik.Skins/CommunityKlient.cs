@@ -132,7 +132,7 @@ namespace DalveVik.Skins
         public CommunityAntwort Anmelden()
         {
             if (Angemeldet) return new CommunityAntwort { Ok = true, HttpStatus = 200, InstallId = InstallId };
-            byte[] gb = Encoding.UTF8.GetBytes("{\"app_version\":\"1.3.101\"}");
+            byte[] gb = Encoding.UTF8.GetBytes("{\"app_version\":\"" + Marke.Version + "\"}");
             var r = Senden("POST", "/v1/install",
                 new Dictionary<string, string> { { "Content-Type", "application/json" } },
                 new MemoryStream(gb), gb.Length, null, false);
@@ -151,7 +151,7 @@ namespace DalveVik.Skins
         {
             var a = Anmelden();
             if (!a.Ok) return a;
-            for (int o = 0; ; o++)
+            for (int versuch = 0; ; versuch++)
             {
                 CommunityAntwort antwort;
                 using (var dat = File.OpenRead(datei))
@@ -169,20 +169,20 @@ namespace DalveVik.Skins
                 }
                 Log.Schreiben("COMMUNITY teilen typ=" + typ + " status=" + antwort.HttpStatus.ToString()
                     + " fehler=" + (antwort.Fehler ?? "-") + " id=" + (antwort.Id ?? "-"));
-                if (antwort.HttpStatus == 401 && o == 0)
+                if (antwort.HttpStatus == 401 && versuch == 0)
                 {
                     TokenVerwerfen();
                     var neu = Anmelden();
                     if (!neu.Ok) return neu;
                     continue;
                 }
-                int wie = CommunityRegeln.WiederholenNachSekunden(antwort.HttpStatus, antwort.Fehler, o);
-                if (wie <= 0)
+                int warteSekunden = CommunityRegeln.WiederholenNachSekunden(antwort.HttpStatus, antwort.Fehler, versuch);
+                if (warteSekunden <= 0)
                 {
                     if (antwort.Ok && typ != "vorschau") Merken(antwort.Id, schluessel, titel, antwort.Status);
                     return antwort;
                 }
-                Warten(wie * 1000);
+                Warten(warteSekunden * 1000);
             }
         }
 
@@ -236,8 +236,8 @@ namespace DalveVik.Skins
             CommunityListe l = r.Item1 == 200 ? Lesen<CommunityListe>(r.Item2) : null;
             if (l == null)
             {
-                var hata = Lesen<CommunityAntwort>(r.Item2);
-                l = new CommunityListe { Fehler = hata != null ? hata.Fehler : null, Text = CommunityRegeln.FehlerText(r.Item1, hata != null ? hata.Fehler : null, hata != null ? hata.Text : null) };
+                var antwort = Lesen<CommunityAntwort>(r.Item2);
+                l = new CommunityListe { Fehler = antwort != null ? antwort.Fehler : null, Text = CommunityRegeln.FehlerText(r.Item1, antwort != null ? antwort.Fehler : null, antwort != null ? antwort.Text : null) };
             }
             l.HttpStatus = r.Item1;
             if (l.Items == null) l.Items = new List<CommunityEintrag>();
@@ -302,14 +302,14 @@ namespace DalveVik.Skins
         private Tuple<int, byte[]> Senden(string methode, string pfad, Dictionary<string, string> kopf,
             Stream body, long laenge, Action<long, long> fortschritt, bool mitToken)
         {
-            string adres = Basis.TrimEnd('/') + pfad;
-            if (!AdresseErlaubt(adres)) throw new InvalidDataException("Nur sichere Verbindungen (https) sind erlaubt.");
+            string adresse = Basis.TrimEnd('/') + pfad;
+            if (!AdresseErlaubt(adresse)) throw new InvalidDataException("Nur sichere Verbindungen (https) sind erlaubt.");
             try
             {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                var req = (HttpWebRequest)WebRequest.Create(adres);
+                var req = (HttpWebRequest)WebRequest.Create(adresse);
                 req.Method = methode;
-                req.UserAgent = "DalveVik Skins/1.3.101";
+                req.UserAgent = "DalveVik Skins/" + Marke.Version;
                 req.Timeout = 30000;
                 req.ReadWriteTimeout = 120000;
                 req.AllowAutoRedirect = false;
@@ -395,8 +395,8 @@ namespace DalveVik.Skins
             }
             if (string.Equals(ereignis, "decoder", StringComparison.Ordinal))
             {
-                // Decoder'ın kurulumu bitmiş. Pending prime'un Skin'i korunsun —
-                // aksi halde kapatma sonraki açılışta Eski görseli geri çağırırdı.
+                // Der Decoder ist fertig eingerichtet. Der Skin eines noch offenen Posters bleibt gemerkt –
+                // sonst holte das Schließen beim nächsten Start das alte Bild zurück.
                 if (bisher != null && bisher.HintergrundVeraendert)
                     return new VideoMarker { Format = 1, SkinId = (bisher.SkinId ?? string.Empty), HintergrundVeraendert = true };
                 return new VideoMarker { Format = 1, SkinId = string.Empty,

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace DalveVik.Skins
 {
-    // B6.1 + B6.2: Prüfung und Kopierdienst für eigene Bilder UND Videos.
+    // Prüfung und Kopierdienst für eigene Bilder UND Videos.
     public static class EigeneMedien
     {
         public const long VideoMaxBytes = 2147483648;     // 2 GiB
@@ -196,7 +196,7 @@ namespace DalveVik.Skins
             return "";
         }
 
-        // Die Prüfung schreibt nichts auf die Platte (B6.4).
+        // Die Prüfung schreibt nichts auf die Platte.
         public static MedienPruefung Pruefen(string pfad)
         {
             MedienPruefung e = new MedienPruefung();
@@ -247,7 +247,7 @@ namespace DalveVik.Skins
                     e.Art = ArtAusKopf(kopf);
                     if (!EndungPasst(endung, e.Art))
                     {
-                        // B6.4.2: Der Inhalt zählt, nicht die Endung
+                        // Der Inhalt zählt, nicht die Endung
                         e.Grund = "Der Inhalt passt nicht zur Endung " + endung + ". Die Datei wird nicht übernommen.";
                         e.Kurz = "kopf=" + (e.Art == "" ? "unbekannt" : e.Art);
                         return e;
@@ -352,7 +352,7 @@ namespace DalveVik.Skins
             return (sha ?? "").Substring(0, Math.Min(12, (sha ?? "").Length)) + "_" + stamm + endung;
         }
 
-        // B6.4.5 und B6.4.6: blockweise kopieren, ohne die ganze Datei im Speicher zu halten.
+        // Blockweise kopieren, ohne die ganze Datei im Speicher zu halten.
         public static string Kopieren(string quelle, Action<int, string> fortschritt,
             Func<bool> abbrechen, out string sha, out string fehler)
         {
@@ -380,7 +380,7 @@ namespace DalveVik.Skins
                 using (FileStream fout = new FileStream(zwischen, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536))
                 using (SHA256 hash = SHA256.Create())
                 {
-                    // K6: den Endpfad erst an der geöffneten Datei prüfen, damit ein
+                    // Den Endpfad erst an der geöffneten Datei prüfen, damit ein
                     // Austausch der Datei zwischen Prüfung und Öffnen nicht greift.
                     if (Netzpfad.EndPfadImNetz(Netzpfad.EndPfad(fin.SafeFileHandle)))
                     {
@@ -428,7 +428,7 @@ namespace DalveVik.Skins
                 }
                 string ziel = Path.Combine(Ordner, KopieName(quelle, sha));
                 // Derselbe SHA256-Name darf nicht die Datei ersetzen, auf die ein
-                // bereits installierter Skin schon verweist (B6.4.6).
+                // bereits installierter Skin schon verweist.
                 if (File.Exists(ziel))
                 {
                     File.Delete(zwischen);
@@ -496,7 +496,7 @@ namespace DalveVik.Skins
         public static EigenesBild BildMerken(EigeneBilderListe l, string kopie, string original,
             string art, int breite, int hoehe, string sha)
         {
-            // Dieselbe Kopie wird nicht doppelt geführt (B6.4.7).
+            // Dieselbe Kopie wird nicht doppelt geführt.
             EigenesBild vorhanden = l.Bilder.FirstOrDefault(delegate (EigenesBild x)
             {
                 return string.Equals(x.Pfad, kopie, StringComparison.OrdinalIgnoreCase);

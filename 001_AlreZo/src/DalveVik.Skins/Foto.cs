@@ -65,7 +65,7 @@ namespace DalveVik.Skins
             if (anzahl < 0) anzahl = 0;
             if (erste == null || erste.Count == 0 || anzahl == 0)
                 return anzahl.ToString(CultureInfo.InvariantCulture);
-            int n = Math.Min(Math.Min(8, erste.Count), erste.Count);
+            int n = Math.Min(8, erste.Count);
             var namen = new List<string>(n);
             for (int i = 0; i < n; i++)
             {

@@ -173,7 +173,7 @@ namespace DalveVik.Skins
             if (Alltag.Restore(unsere(jetzt), bewusst) == "behalten")
             {
                 KonfliktOffen = true;
-                if (r != null) r.Hinweise.Add("Der Hintergrund wurde seit der Übernahme geändert und bleibt. Nochmal Zurück zum Original setzt den gemerkten Stand.");
+                if (r != null) r.Hinweise.Add(Alltag.RestoreSatz);
                 Log.Schreiben("Hintergrund behalten grund=fremd pfad=" + jetzt);
                 return false;
             }
@@ -185,17 +185,17 @@ namespace DalveVik.Skins
             var soll = o.RegBild ?? o.Bild ?? "";
             // Pro Monitor zurueck, wenn verschiedene Bilder gestanden haben.
             bool proMonitor = o.Monitore.Select(m => m.Bild ?? "").Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1;
-            bool durchReg = false;
+            bool monitoreGesetzt = false;
             var wp = proMonitor ? Com() : null;
             if (wp != null)
             {
-                try { foreach (var m in o.Monitore) wp.SetWallpaper(m.Monitor, m.Bild ?? ""); durchReg = true; }
+                try { foreach (var m in o.Monitore) wp.SetWallpaper(m.Monitor, m.Bild ?? ""); monitoreGesetzt = true; }
                 catch (Exception e) { Log.Schreiben("Monitore zurueck: " + e.Message); }
             }
-            if (!durchReg) Native.HintergrundSetzen(soll);
+            if (!monitoreGesetzt) Native.HintergrundSetzen(soll);
             RegSetzen("WallpaperStyle", o.Stil);
             RegSetzen("TileWallpaper", o.Kachel);
-            if (!durchReg && o.RegBild != null && RegLesen("WallPaper") != o.RegBild) RegSetzen("WallPaper", o.RegBild);
+            if (!monitoreGesetzt && o.RegBild != null && RegLesen("WallPaper") != o.RegBild) RegSetzen("WallPaper", o.RegBild);
             if (o.VerlaufErfasst) VerlaufHerstellen(o.Verlauf);
             Log.Schreiben("Hintergrund zurueckgesetzt auf " + (soll == "" ? "(keiner)" : soll)
                 + (unsere(jetzt) ? "" : " ausdruecklich=ja"));

@@ -430,7 +430,7 @@ namespace DalveVik.Skins
                 // Gesperrte Dateien werden beim nächsten Neustart gelöscht.
                 foreach (string rest in Directory.GetFiles(Pfade.MaschineDesigns, "*", SearchOption.AllDirectories))
                     try { File.Delete(rest); }
-                    catch { Native.MoveFileEx(rest, null, 4); }
+                    catch { Native.MoveFileEx(rest, null, Native.MOVEFILE_DELAY_UNTIL_REBOOT); }
             Ordner.LeereEltern(Pfade.MaschineDesigns, 1);
             Ordner.LeereEltern(Pfade.MaschineLedger, 2);
             return 0;
@@ -441,10 +441,10 @@ namespace DalveVik.Skins
         {
             if (!Directory.Exists(Pfade.MaschineDesigns)) return;
             foreach (string idDir in Directory.GetDirectories(Pfade.MaschineDesigns))
-                foreach (string version2 in Directory.GetDirectories(idDir))
+                foreach (string versionDir in Directory.GetDirectories(idDir))
                 {
-                    if (Path.GetFileName(idDir) == id && Path.GetFileName(version2) == version) continue;
-                    Ordner.Loeschen(version2);
+                    if (Path.GetFileName(idDir) == id && Path.GetFileName(versionDir) == version) continue;
+                    Ordner.Loeschen(versionDir);
                 }
         }
 

@@ -185,14 +185,14 @@ namespace DalveVik.Skins
             int hauptIndex = flach.FindIndex(delegate(MonitorFlaeche x) { return !x.Bild && x.Herkunft != "eigen"; });
             if (hauptIndex < 0) hauptIndex = flach.FindIndex(delegate(MonitorFlaeche x) { return !x.Bild; });
             if (hauptIndex < 0) hauptIndex = 0;
-            MonitorFlaeche vorher = flach[hauptIndex];
-            if (vorher.Bild) vorher.Herkunft = "haupt-statt-bild";
-            else vorher.Herkunft = vorher.Herkunft == "eigen" ? "haupt-statt-eigen" : (hauptIndex == 0 ? "haupt" : "haupt-verlegt");
-            vorher.Bild = false;
-            vorher.Datei = haupt;
-            vorher.Haupt = true;
-            vorher.Schluessel = "desktop";
-            plan.Add(vorher);
+            MonitorFlaeche hauptFlaeche = flach[hauptIndex];
+            if (hauptFlaeche.Bild) hauptFlaeche.Herkunft = "haupt-statt-bild";
+            else hauptFlaeche.Herkunft = hauptFlaeche.Herkunft == "eigen" ? "haupt-statt-eigen" : (hauptIndex == 0 ? "haupt" : "haupt-verlegt");
+            hauptFlaeche.Bild = false;
+            hauptFlaeche.Datei = haupt;
+            hauptFlaeche.Haupt = true;
+            hauptFlaeche.Schluessel = "desktop";
+            plan.Add(hauptFlaeche);
             for (int j = 0; j < flach.Count; j++) if (j != hauptIndex) plan.Add(flach[j]);
             return plan;
         }

@@ -48,7 +48,7 @@ namespace DalveVik.Skins
         public static void NotifyDir(string path)
         {
             IntPtr p = Marshal.StringToHGlobalUni(path);
-            try { SHChangeNotify(SHCNE_UPDATEITEM, 0x1005, p, IntPtr.Zero); SHChangeNotify(SHCNE_UPDATEDIR, 0x1005, p, IntPtr.Zero); }
+            try { SHChangeNotify(SHCNE_UPDATEITEM, SHCNF_PATHW | SHCNF_FLUSH, p, IntPtr.Zero); SHChangeNotify(SHCNE_UPDATEDIR, SHCNF_PATHW | SHCNF_FLUSH, p, IntPtr.Zero); }
             finally { Marshal.FreeHGlobal(p); }
         }
 
@@ -143,7 +143,7 @@ namespace DalveVik.Skins
         public static bool HintergrundSetzen(string path)
         {
             // SPIF_UPDATEINIFILE|SPIF_SENDCHANGE: dauerhaft speichern und alle Fenster benachrichtigen.
-            return SystemParametersInfo(SPI_SETDESKWALLPAPER, 0, path ?? "", 0x1 | 0x2);
+            return SystemParametersInfo(SPI_SETDESKWALLPAPER, 0, path ?? "", SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
         }
     }
 }

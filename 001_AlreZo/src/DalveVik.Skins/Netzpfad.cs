@@ -31,7 +31,7 @@ namespace DalveVik.Skins
 
         public static string Grund(string voll)
         {
-            return Grund(voll, Attribute, ZielLesen, Program_NetzLaufwerk);
+            return Grund(voll, Attribute, ZielLesen, IstNetzLaufwerk);
         }
 
         public static string Grund(string voll, Func<string, long> attr, Func<string, string> ziel, Func<string, bool> netzLaufwerk)
@@ -54,7 +54,7 @@ namespace DalveVik.Skins
                     return "pfad-ungueltig";
 
                 string dir = wurzel;
-                string ziel_neu = null;
+                string zielNeu = null;
                 for (int i = 0; i < teile.Length; i++)
                 {
                     dir = dir.EndsWith(@"\") ? dir + teile[i] : dir + @"\" + teile[i];
@@ -72,13 +72,13 @@ namespace DalveVik.Skins
                         return "verknuepfung-unlesbar";
                     if (nach == "volume")
                         continue;
-                    ziel_neu = rest.Length == 0 ? nach : nach.TrimEnd('\\') + @"\" + rest;
+                    zielNeu = rest.Length == 0 ? nach : nach.TrimEnd('\\') + @"\" + rest;
                     break;
                 }
-                if (ziel_neu == null)
+                if (zielNeu == null)
                     return null; // kein Verweis mehr im Weg: die Datei liegt auf der Platte
 
-                p = Normal(ziel_neu);
+                p = Normal(zielNeu);
                 verlinkt = true;
                 if (p == null)
                     return "verknuepfung-unlesbar";
@@ -187,7 +187,7 @@ namespace DalveVik.Skins
             }
         }
 
-        private static bool Program_NetzLaufwerk(string voll)
+        private static bool IstNetzLaufwerk(string voll)
         {
             string p = (voll ?? "").Replace('/', '\\');
             try

@@ -60,9 +60,9 @@ namespace DalveVik.Skins
         public static bool Anhalten(Playliste p, System.DateTime jetzt)
         {
             if (p == null || !p.Aktiv || p.PauseRestTicks > 0 || p.NaechsterTicks <= 0) return false;
-            long vol = IntervallSekunden(p) * System.TimeSpan.TicksPerSecond; if (vol <= 0) return false;
+            long intervall = IntervallSekunden(p) * System.TimeSpan.TicksPerSecond; if (intervall <= 0) return false;
             long rest = p.NaechsterTicks - jetzt.Ticks;
-            p.PauseRestTicks = System.Math.Max(1L, System.Math.Min(vol, rest));
+            p.PauseRestTicks = System.Math.Max(1L, System.Math.Min(intervall, rest));
             p.NaechsterTicks = 0;
             return true;
         }
@@ -70,10 +70,10 @@ namespace DalveVik.Skins
         public static bool Fortsetzen(Playliste p, System.DateTime jetzt)
         {
             if (p == null || p.PauseRestTicks <= 0) return false;
-            long vol = IntervallSekunden(p) * System.TimeSpan.TicksPerSecond;
-            long rest = System.Math.Min(p.PauseRestTicks, vol > 0 ? vol : p.PauseRestTicks);
+            long intervall = IntervallSekunden(p) * System.TimeSpan.TicksPerSecond;
+            long rest = System.Math.Min(p.PauseRestTicks, intervall > 0 ? intervall : p.PauseRestTicks);
             p.PauseRestTicks = 0;
-            if (!p.Aktiv || vol <= 0 || p.Eintraege.Count <= 1) { p.NaechsterTicks = 0; return true; }
+            if (!p.Aktiv || intervall <= 0 || p.Eintraege.Count <= 1) { p.NaechsterTicks = 0; return true; }
             p.NaechsterTicks = jetzt.Ticks + System.Math.Min(rest, System.DateTime.MaxValue.Ticks - jetzt.Ticks);
             return true;
         }
@@ -517,8 +517,8 @@ namespace DalveVik.Skins
         {
             lock (Tor)
             {
-                ProzessProbe ohne = null;
-                if (Offen) ohne = Schliessen("unterbrochen");
+                ProzessProbe unterbrochen = null;
+                if (Offen) unterbrochen = Schliessen("unterbrochen");
                 var p = System.Diagnostics.Process.GetCurrentProcess();
                 try { p.Refresh(); } catch { }
                 uhr = System.Diagnostics.Stopwatch.StartNew();
@@ -527,7 +527,7 @@ namespace DalveVik.Skins
                 priv0 = Privat(p);
                 phase = string.IsNullOrEmpty(name) ? "unbenannt" : name;
                 Offen = true;
-                return ohne;   // Nachweis des unterbrochenen Fensters, falls es ein altes gab
+                return unterbrochen;   // Nachweis des unterbrochenen Fensters, falls es ein altes gab
             }
         }
 
@@ -589,11 +589,11 @@ namespace DalveVik.Skins
             long wand = uhr == null ? 0 : uhr.ElapsedMilliseconds;
             long cpu = (long)(p.TotalProcessorTime - cpu0).TotalMilliseconds;
             if (cpu < 0) cpu = 0;
-            var msg = new ProzessProbe { Phase = phase, SollMs = SollMs, WandMs = wand, CpuMs = cpu, WsAnfang = ws0, WsEnde = p.WorkingSet64, PrivAnfang = priv0, PrivEnde = Privat(p), Geschlossen = true, Hinweis = hinweis };
-            if (!string.IsNullOrEmpty(phase)) letzte[phase] = msg;
+            var probe = new ProzessProbe { Phase = phase, SollMs = SollMs, WandMs = wand, CpuMs = cpu, WsAnfang = ws0, WsEnde = p.WorkingSet64, PrivAnfang = priv0, PrivEnde = Privat(p), Geschlossen = true, Hinweis = hinweis };
+            if (!string.IsNullOrEmpty(phase)) letzte[phase] = probe;
             Offen = false;
             uhr = null;
-            return msg;
+            return probe;
         }
 
         static long Privat(System.Diagnostics.Process p) { try { return p.PrivateMemorySize64; } catch { return -1; } }

@@ -8,7 +8,7 @@ namespace DalveVik.Skins
     {
         public static bool Zustellen(uint message)
         {
-            return message != 275 && message != 18;
+            return message != NativeMf.WM_TIMER && message != NativeMf.WM_QUIT;
         }
     }
 
@@ -225,7 +225,7 @@ namespace DalveVik.Skins
 
         public void Anwenden(uint code)
         {
-            if (code == 18u) TimeUpdates++;
+            if (code == VideoEreignis.TimeUpdate) TimeUpdates++;
             Letztes = VideoEreignis.Name(code);
             if (VideoEreignis.IstFehler(code))
             {

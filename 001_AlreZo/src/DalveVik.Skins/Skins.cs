@@ -79,7 +79,7 @@ namespace DalveVik.Skins {
         public bool BrauchtUpdate {
             get {
                 System.Version v;
-                return (!string.IsNullOrEmpty(MinProgramm) && System.Version.TryParse(MinProgramm, out v) && v > System.Version.Parse("1.3.101"))
+                return (!string.IsNullOrEmpty(MinProgramm) && System.Version.TryParse(MinProgramm, out v) && v > System.Version.Parse(Marke.Version))
                     || !SkinTyp.KannAnwenden(Typ);
             }
         }
@@ -156,7 +156,7 @@ namespace DalveVik.Skins {
                     throw new InvalidDataException("Nur sichere Verbindungen (https) sind erlaubt.");
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 var r = (HttpWebRequest)WebRequest.Create(quelle);
-                r.UserAgent = "DalveVik Skins/1.3.101";
+                r.UserAgent = "DalveVik Skins/" + Marke.Version;
                 r.Timeout = 30000; r.ReadWriteTimeout = 60000;
                 r.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 using (var a = (HttpWebResponse)r.GetResponse())
@@ -178,7 +178,7 @@ namespace DalveVik.Skins {
                         throw new InvalidDataException("Nur sichere Verbindungen (https) sind erlaubt.");
                     ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                     var r = (HttpWebRequest)WebRequest.Create(quelle);
-                    r.UserAgent = "DalveVik Skins/1.3.101";
+                    r.UserAgent = "DalveVik Skins/" + Marke.Version;
                     r.Timeout = 30000; r.ReadWriteTimeout = 120000;
                     r.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                     using (var a = (HttpWebResponse)r.GetResponse())

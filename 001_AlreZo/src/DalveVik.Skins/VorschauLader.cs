@@ -34,10 +34,10 @@ namespace DalveVik.Skins
             n = Math.Max(1, Math.Min(n, liste.Count));
             int naechster = -1;
             int gut = 0;
-            var fadeden = new Thread[n];
+            var faeden = new Thread[n];
             for (int i = 0; i < n; i++)
             {
-                fadeden[i] = new Thread(() =>
+                faeden[i] = new Thread(() =>
                 {
                     while (true)
                     {
@@ -57,9 +57,9 @@ namespace DalveVik.Skins
                     }
                 })
                 { IsBackground = true, Name = "Vorschau" + i };
-                fadeden[i].Start();
+                faeden[i].Start();
             }
-            foreach (var f in fadeden) f.Join();
+            foreach (var f in faeden) f.Join();
             return gut;
         }
     }

@@ -53,13 +53,13 @@ namespace DalveVik.Skins {
             int o = 12, bilder = 0;
             bool kopf = false;
             while (o + 8 <= ende) {
-                string nummer = Id(d, o);
+                string kennung = Id(d, o);
                 int groesse = (int)U32(d, o + 4);
                 if (groesse < 0 || o + 8L + groesse > ende)
                     return "Animierter Mauszeiger " + name + " ist beschädigt.";
-                if (nummer == "anih")
+                if (kennung == "anih")
                     kopf = true;
-                if (nummer == "LIST" && groesse >= 4 && Id(d, o + 8) == "fram") {
+                if (kennung == "LIST" && groesse >= 4 && Id(d, o + 8) == "fram") {
                     int p = o + 12;
                     int listenende = o + 8 + groesse;
                     while (p + 8 <= listenende) {
@@ -69,9 +69,9 @@ namespace DalveVik.Skins {
                             return "Animierter Mauszeiger " + name + " ist beschädigt.";
                         if (teil == "icon") {
                             bilder++;
-                            string why = Cur(d, p + 8, teillaenge, name);
-                            if (why != null)
-                                return why;
+                            string grund = Cur(d, p + 8, teillaenge, name);
+                            if (grund != null)
+                                return grund;
                             int groessen = U16(d, p + 8 + 4);
                             if (groessen > MaxGroessenProBild)
                                 return "Animierter Mauszeiger " + name + " hat " + groessen +

@@ -131,8 +131,8 @@ namespace DalveVik.Skins.Setup
             Directory.CreateDirectory(Path.GetDirectoryName(ziel));
             if (File.Exists(ziel))
             {
-                var vorhandenKennung = File.ReadAllBytes(ziel);
-                if (vorhandenKennung.Length == daten.Length && vorhandenKennung.SequenceEqual(daten))
+                var vorhanden = File.ReadAllBytes(ziel);
+                if (vorhanden.Length == daten.Length && vorhanden.SequenceEqual(daten))
                     return;
                 try
                 {
@@ -190,7 +190,7 @@ namespace DalveVik.Skins.Setup
 
             p(85, "In Installierte Apps eintragen");
             Registrieren();
-            r.Erledigt.Add("DalveVik Skins 1.3.101 installiert");
+            r.Erledigt.Add("DalveVik Skins " + Marke.Version + " installiert");
             p(100, "Fertig");
             return r;
         }
@@ -204,7 +204,7 @@ namespace DalveVik.Skins.Setup
             using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(UninstallRoot + "DalveVik.Skins"))
             {
                 k.SetValue("DisplayName", "DalveVik Skins");
-                k.SetValue("DisplayVersion", "1.3.101");
+                k.SetValue("DisplayVersion", Marke.Version);
                 k.SetValue("Publisher", "DalveVik Studio");
                 k.SetValue("DisplayIcon", Pfade.AppPfad + ",0");
                 k.SetValue("UninstallString", "\"" + Pfade.UninstallerPfad + "\" /uninstall");
@@ -242,14 +242,14 @@ namespace DalveVik.Skins.Setup
             {
                 // Was sich jetzt nicht löschen lässt, wird nach einer kurzen Pause gelöscht
                 // und sonst beim nächsten Anmelden.
-                const string alter = "DalveVikSkinsAufraeumen";
+                const string eintrag = "DalveVikSkinsAufraeumen";
                 string zeile = "rmdir /s /q \"" + Pfade.ProgrammOrdner + "\"";
                 using (var runOnce = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\RunOnce"))
-                    runOnce.SetValue(alter, "cmd.exe /c " + zeile);
+                    runOnce.SetValue(eintrag, "cmd.exe /c " + zeile);
                 try
                 {
                     string cmd = "/c ping -n 6 127.0.0.1 >nul & " + zeile +
-                        " & if not exist \"" + Pfade.ProgrammOrdner + "\" reg delete HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\RunOnce /v " + alter + " /f";
+                        " & if not exist \"" + Pfade.ProgrammOrdner + "\" reg delete HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\RunOnce /v " + eintrag + " /f";
                     Process.Start(new ProcessStartInfo("cmd.exe", cmd)
                         { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
                 }
