@@ -273,7 +273,7 @@ namespace DalveVik.Skins.App
             string rv = VideoSeiteText.Rolle(vLebt, pausiert, vJe, abbauHaengt);
             videoRollen.Text = VideoSeiteText.RollenZeile(rd, rv, quelle);
             videoRollen.AccessibleName = videoRollen.Text + " " + satz;
-            string gruende = Alltag.GrundeKlar(VideoLauf.Gruende());
+            string gruende = Alltag.GruendeKlar(VideoLauf.Gruende());
             videoGrund.Text = gruende;
             videoZustand.AccessibleName = videoZustand.AccessibleName + " " + gruende + ".";
             if (videoUhr != null && !videoUhr.IsDisposed) videoUhr.Text = VideoSeiteText.Uhr(VideoBetrieb.EffektiveSekunden(einst), einst.LokalWechselTicks, DateTime.Now, pausiert);

@@ -299,7 +299,7 @@ namespace DalveVik.Skins.App
             else menue.Items.Add(TrayStil.Eintrag(new ToolStripMenuItem("Pausieren", null, (s, e) => TrayPause(true)) { Enabled = lebt }, "pause", false));
             var warumListe = VideoLauf.Gruende().Where(g => g != "Nutzer").ToList();
             if (lebt && warumListe.Count > 0)
-                menue.Items.Add(TrayStil.Eintrag(new ToolStripMenuItem(Alltag.GrundeKlar(warumListe)) { Enabled = false }, "info", false));
+                menue.Items.Add(TrayStil.Eintrag(new ToolStripMenuItem(Alltag.GruendeKlar(warumListe)) { Enabled = false }, "info", false));
             menue.Items.Add(TrayStil.Eintrag(new ToolStripMenuItem(voll.Stumm ? "Ton an" : "Ton aus", null, (s, e) => TrayTon()), voll.Stumm ? "tonaus" : "tonan", false));
             bool mehreres = voll.Lokal != null && voll.Lokal.Count > 1;
             bool mehreresL = voll.Liste != null && voll.Liste.Count > 1;

@@ -43,7 +43,7 @@ namespace DalveVik.Skins
             return "Aus";
         }
 
-        public static string GrundeKlar(IEnumerable<string> namen)
+        public static string GruendeKlar(IEnumerable<string> namen)
         {
             if (namen == null) return "Keine Pause";
             List<string> gut = new List<string>();

@@ -11,7 +11,7 @@ namespace DalveVik.Skins
     /// <summary>
     /// Symbol-Skins: tauscht die Windows-Symbole für Desktop, Ordner und Laufwerke.
     /// Diese Klasse legt eine Dll ab, trägt Registrierungswerte ein und schreibt desktop.ini in
-    /// gewählte Ordner. Jedes Original steht im Gassenbuch und wird wieder zurückgenommen.
+    /// gewählte Ordner. Jedes Original steht im Ledger und wird wieder zurückgenommen.
     /// </summary>
     public static class IconSkin
     {
@@ -34,7 +34,7 @@ namespace DalveVik.Skins
                 Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Default);
         }
 
-        /// <summary>Setzt einen Registrierungswert und legt zuerst die Vorkenntnis ins Gassenbuch.</summary>
+        /// <summary>Setzt einen Registrierungswert und legt zuerst die Vorkenntnis in den Ledger.</summary>
         internal static string ApplyReg(LedgerFile ledger, string user, string hive, string subKey,
             string valueName, string value)
         {
@@ -302,7 +302,7 @@ namespace DalveVik.Skins
             return r;
         }
 
-        /// Nimmt alles zurück, was für diesen Nutzer im Gassenbuch steht.
+        /// Nimmt alles zurück, was für diesen Nutzer im Ledger steht.
         public static void Zuruecknehmen(LedgerFile ledger, string user, Ergebnis r)
         {
             var finished = new List<Original>();

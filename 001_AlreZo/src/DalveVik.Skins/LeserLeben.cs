@@ -45,7 +45,7 @@ namespace DalveVik.Skins
             lock (tor) lesenOffen = 1;
         }
 
-        public void LesenEnded()
+        public void LesenEndet()
         {
             lock (tor) lesenOffen = 0;
         }

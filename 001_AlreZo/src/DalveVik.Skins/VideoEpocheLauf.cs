@@ -349,7 +349,7 @@ namespace DalveVik.Skins
         static bool ZuLang()
         {
             Process self = Process.GetCurrentProcess();
-            return (DateTime.Now - self.StartTime).TotalMilliseconds > 55000;
+            return (DateTime.Now - self.StartTime).TotalMilliseconds > FensterSitzung.AufsichtMs;
         }
 
         static int Breite(string pfad) { LokalEintrag e = Ein(pfad); return e == null ? 0 : e.Breite; }

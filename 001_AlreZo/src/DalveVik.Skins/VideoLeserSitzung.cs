@@ -136,7 +136,7 @@ namespace DalveVik.Skins
 		{
 			leben.ImCallback(() =>
 			{
-				leben.LesenEnded();
+				leben.LesenEndet();
 				if (!leben.DarfZustellen(NativeMf.IsWindow(video))) return;
 				if (sample != IntPtr.Zero) { Marshal.AddRef(sample); leben.SampleGehalten(); }
 				VideoLeserPaket p = new VideoLeserPaket { Epoche = epoche, Nr = ++nr, Hr = hr, Flags = flags, Zeit100ns = zeit, ZeitDa = sampleDa, Sample = sample };
@@ -147,7 +147,7 @@ namespace DalveVik.Skins
 
 		public void RueckrufFlush()
 		{
-			leben.ImCallback(() => leben.LesenEnded());
+			leben.ImCallback(() => leben.LesenEndet());
 			Log.Schreiben("LESER flush epoche=" + epoche);
 		}
 
@@ -221,7 +221,7 @@ namespace DalveVik.Skins
 			leben.LesenBeginnt();
 			int hr = leser.ReadSample(ErsterVideo, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 			VideoDesktopHost.LeserReadAnzahl++;
-			if (hr < 0) { leben.LesenEnded(); Log.Schreiben("LESER ReadSample hr=0x" + hr.ToString("X8") + " epoche=" + epoche); }
+			if (hr < 0) { leben.LesenEndet(); Log.Schreiben("LESER ReadSample hr=0x" + hr.ToString("X8") + " epoche=" + epoche); }
 		}
 
 		void Suchen(long ziel)

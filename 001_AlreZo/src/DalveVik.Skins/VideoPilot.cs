@@ -264,7 +264,7 @@ namespace DalveVik.Skins
         static bool ZuLang()
         {
             var p = Process.GetCurrentProcess();
-            return (DateTime.Now - p.StartTime).TotalMilliseconds > 55000;
+            return (DateTime.Now - p.StartTime).TotalMilliseconds > FensterSitzung.AufsichtMs;
         }
 
         static double Zahl(string text)

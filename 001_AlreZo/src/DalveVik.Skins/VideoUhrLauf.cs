@@ -295,7 +295,7 @@ namespace DalveVik.Skins
         static bool ZuLang()
         {
             Process ich = Process.GetCurrentProcess();
-            return (DateTime.Now - ich.StartTime).TotalMilliseconds > 55000;
+            return (DateTime.Now - ich.StartTime).TotalMilliseconds > FensterSitzung.AufsichtMs;
         }
         static int Breite(string pfad)
         {

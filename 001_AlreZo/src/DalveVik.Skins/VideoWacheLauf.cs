@@ -276,7 +276,7 @@ namespace DalveVik.Skins
         static bool ZuLang()
         {
             var p = System.Diagnostics.Process.GetCurrentProcess();
-            return (DateTime.Now - p.StartTime).TotalMilliseconds > 55000;
+            return (DateTime.Now - p.StartTime).TotalMilliseconds > FensterSitzung.AufsichtMs;
         }
         static int Breite(string pfad) { var e = Ein(pfad); return e == null ? 0 : e.Breite; }
         static int Hoehe(string pfad) { var e = Ein(pfad); return e == null ? 0 : e.Hoehe; }
