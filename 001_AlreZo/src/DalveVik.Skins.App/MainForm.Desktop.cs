@@ -239,9 +239,9 @@ namespace DalveVik.Skins.App {
         // Startet den laufenden Hintergrund neu, damit die neue Aufteilung gilt.
         internal string BildschirmeNeuAnwenden(string quelle)
         {
-            int u, b; string p; bool d, v;
-            if (VideoDesktopHost.RolleInfo("desktop", out u, out p, out b, out d, out v) && d && File.Exists(p)) {
-                videoLokal = p;
+            int epoche, stempel; string datei; bool lebt, beendet;
+            if (VideoDesktopHost.RolleInfo("desktop", out epoche, out datei, out stempel, out lebt, out beendet) && lebt && File.Exists(datei)) {
+                videoLokal = datei;
                 VideoLokal(true);
                 Log.Schreiben("MONITOR neu-anwenden art=lokal quelle=" + quelle);
                 return "neu=lokal";
