@@ -388,7 +388,7 @@ namespace DalveVik.Skins.App
                 LokalNaechstes();
                 string schluessel = string.IsNullOrEmpty(videoLokal) ? null : VideoDarstellung.Lokal(videoLokal);
                 if (schluessel != null)
-                    Harness.Protokoll("ABSPIELEN opfer=" + schluessel + " versuch=" + (VideoLauf.Vorigeversuche + 1));
+                    Harness.Protokoll("ABSPIELEN opfer=" + schluessel + " versuch=" + (VideoLauf.VorigeVersuche + 1));
                 else
                     Log.Schreiben("ABSPIELEN grund=nichts-geladen");
             }, "Nächstes Video der Liste.");

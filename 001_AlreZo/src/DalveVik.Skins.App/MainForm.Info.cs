@@ -86,7 +86,7 @@ namespace DalveVik.Skins.App
                 zl.Gruppe("Desktop-Symbole", null);
                 // Nicht bei jedem Ziehschritt auf die Shell gehen: angewandt wird gebündelt
                 // nach der Bewegung.
-                symbolRegler = zl.Regler("Transparenz der Symbole", "0 % ist normal, höchstens 80 %, damit die Symbole bedienbar bleiben. Wird gespeichert und beim Beenden zurückgesetzt.", 0, 80, 1, 0, DesktopSymbole.Begrenzen(DesktopSymbole.Laden().Transparenz), ReglerText.Prozent,
+                symbolRegler = zl.Regler("Transparenz der Symbole", "0 % ist normal, höchstens 80 %, damit die Symbole bedienbar bleiben. Wird gespeichert und beim Beenden zurückgesetzt.", 0, DesktopSymbole.Hoechstens, 1, 0, DesktopSymbole.Begrenzen(DesktopSymbole.Laden().Transparenz), ReglerText.Prozent,
                     (v) => SymbolSpaeter());
                 symbolRegler.WertGeaendert += (s, e) => SymbolSpaeter();
                 symbolSichtKasten = zl.Schalter("Desktop-Symbole ausblenden", "Blendet die Symbole auf dem Desktop aus, damit nur der Hintergrund zu sehen ist. Beim Beenden kommen sie zurück. Standard aus.", DesktopSymbole.Verborgen,

@@ -60,7 +60,7 @@ namespace DalveVik.Skins
         static bool akkuPause = true;
         static string appArt = "pause";
         // Wie viele Starts (Katalog und lokal) es vor dem nächsten schon gab.
-        public static int Vorigeversuche { get; private set; }
+        public static int VorigeVersuche { get; private set; }
 
         sealed class WindowsBesitz : IDesktopBesitz
         {
@@ -109,7 +109,7 @@ namespace DalveVik.Skins
             VideoSchritt schritt;
             lock (Gate)
             {
-                Vorigeversuche++;
+                VorigeVersuche++;
                 sitzung = new VideoSitzung();
                 VideoDesktopHost.Vollbild.Leeren();
                 sitzungDiesesThreads = sitzung;
@@ -479,7 +479,7 @@ namespace DalveVik.Skins
             {
                 // Gründe mitnehmen, sonst steht ein gerade noch pausierter Start
                 // am Host vorbei auf null, und NutzerPausiert meldet nicht mehr.
-                Vorigeversuche++;
+                VorigeVersuche++;
                 VideoPause merker = sitzung.Pause;
                 pausiert = merker.Pausiert;
                 sitzung = new VideoSitzung(merker);
